@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+
+/// <summary>
+/// Represents a class for asynchronous analysis execution. It ensures that there won't be multiple analyses of the same file at the same time.
+/// </summary>
+internal sealed class BackgroundWorkQueue
+{
+    private string currentKey;
+    /// <summary>
+    /// Keys are file names compared without case. Enqueuing the same key again replaces the queued
+    /// action, so only the latest work for a file runs.
+    /// </summary>
+    private readonly Dictionary<string, Action> pending = new Dictionary<string, Action>(StringComparer.InvariantCultureIgnoreCase);
+    private readonly AutoResetEvent signal = new AutoResetEvent(false);
+
+    public BackgroundWorkQueue()
+    {
+        ActivityLog.WriteActivityLog(false, StringTable.aim(1632534730));
+        // Between 1 and 4 workers, leaving one core free. For example, 8 processors give 4 workers
+        // and 2 processors give 1.
+        int count = Math.Max(Math.Min(4, Environment.ProcessorCount - 1), 1);
+        for (var i = 0; i < count; i++)
+        {
+            // The threads are foreground threads that loop forever and are never stopped, so they
+            // can keep the process alive.
+            new Thread(ProcessQueue)
+            {
+                Priority = ThreadPriority.Lowest,
+            }.Start();
+        }
+    }
+
+    public int GetPendingCount()
+    {
+        return pending.Count;
+    }
+
+    public void Enqueue(string key, Action action)
+    {
+        lock (pending)
+        {
+            // Work for the file that is running right now is dropped, not queued. This is what
+            // keeps the same file from being analysed twice at once.
+            if (StringUtilities.aic(key, currentKey))
+                return;
+
+            pending[key] = action;
+            signal.Set();
+        }
+    }
+
+    public bool Remove(string key)
+    {
+        lock (pending)
+        {
+            return pending.Remove(key);
+        }
+    }
+
+    private void ProcessQueue()
+    {
+        ActivityLog.WriteActivityLog(false, StringTable.aim(1632534768));
+
+        while (true)
+        {
+            // This count is read without the lock only as a quick check. It is checked again under
+            // the lock before an item is taken.
+            if (pending.Count > 0)
+            {
+                KeyValuePair<string, Action> pair;
+                lock (pending)
+                {
+                    if (pending.Count > 0)
+                    {
+                        pair = pending.First();
+                        // currentKey is set under the same lock as the removal, so Enqueue can
+                        // never see the key as neither pending nor running.
+                        currentKey = pair.Key;
+                        pending.Remove(pair.Key);
+                    }
+                    else
+                    {
+                        // Another worker took the last item, so the loop goes back to the top.
+                        continue;
+                    }
+                }
+
+                try
+                {
+                    // The action runs outside the lock so other workers can take items meanwhile.
+                    // An exception is logged and does not end the thread.
+                    pair.Value();
+                }
+                catch (Exception ex)
+                {
+                    ActivityLog.LogException(ex);
+                }
+
+                lock (pending)
+                {
+                    currentKey = null;
+
+                    if (pending.Count > 0)
+                        continue;
+                }
+
+                // Reset is left out while work remains. When the queue is empty, the worker waits
+                // for up to 30 seconds or until Enqueue signals.
+                signal.Reset();
+            }
+            else
+            {
+                signal.WaitOne(30000);
+            }
+        }
+    }
+}

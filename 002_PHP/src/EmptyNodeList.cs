@@ -1,0 +1,9 @@
+/// <summary>
+/// Marker type with no members.
+/// </summary>
+internal sealed class EmptyNodeList
+{
+    public EmptyNodeList()
+    {
+    }
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// Marks a keyword with the text to display for it.
+/// </summary>
+internal sealed class KeywordMarker
+{
+    /// <summary>
+    /// Stays null until the creator assigns it.
+    /// </summary>
+    public string DisplayName;
+}

@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+using PHP.Core;
+using PHP.Core.AST.Analysis;
+
+internal sealed partial class NameSegmentSource
+{
+	/// <summary>
+	/// A null array yields nothing, and null or empty segments are skipped.
+	/// </summary>
+	public static IEnumerable<BaseSymbol> GetSegmentSymbols(string[] segments)
+	{
+		if (segments == null)
+		{
+			yield break;
+		}
+		foreach (string segment in segments)
+		{
+			if (!string.IsNullOrEmpty(segment))
+			{
+				yield return ns(segment);
+			}
+		}
+	}
+}

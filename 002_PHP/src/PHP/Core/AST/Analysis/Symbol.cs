@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+
+namespace PHP.Core.AST.Analysis
+{
+    [Serializable]
+    internal sealed partial class ClassInstance : BaseSymbol, ClassLookup
+    {
+        #region Parent Enumeration
+
+        /// <summary>
+        /// Yields the class symbols an expression may refer to; a class yields itself, a sequence
+        /// of symbols yields its members, and anything else yields nothing.
+        /// </summary>
+        internal static IEnumerable<BaseSymbol> EnumerateParents(SymbolResolutionContext context, BaseSymbol expressionSymbol)
+        {
+            if (expressionSymbol == null) yield break;
+
+            ClassSymbol currentSymbol = expressionSymbol as ClassSymbol;
+            if (currentSymbol != null)
+            {
+                yield return currentSymbol;
+                yield break;
+            }
+
+            IEnumerable<BaseSymbol> baseInstanceParents = expressionSymbol as IEnumerable<BaseSymbol>;
+            if (baseInstanceParents == null) yield break;
+
+            // Candidate names resolve their parents through the context rather than plain
+            // enumeration.
+            IEnumerator<BaseSymbol> enumerator = expressionSymbol.GetType() == typeof(CandidateNames) ?
+                ((CandidateNames)expressionSymbol).EnumerateParents(context) : baseInstanceParents.GetEnumerator();
+
+            if (enumerator == null) yield break;
+
+            while (enumerator.MoveNext()) yield return enumerator.Current;
+        }
+
+        #endregion
+    }
+
+    [Serializable]
+    internal partial class BaseObjectInstanceSymbol : BaseSymbol, ClassLookup
+    {
+        #region Expression Enumeration
+
+        public IEnumerable<ExpressionPrint> EnumerateAllExpressions()
+        {
+            for (ExpressionPrint i = _rememberedExpressions; i != null; i = i.next)
+                yield return i;
+        }
+
+        public IEnumerable<BaseSymbol> EnumerateExpressionSymbols(SymbolResolutionContext context, bool includeAutoGlobals)
+        {
+            // TryEnter guards against re-entering resolution; Leave runs only after the whole list
+            // is walked, so stopping the enumeration early skips it.
+            if (!HasRememberedExpressions() || !context.TryEnter()) yield break;
+
+            for (ExpressionPrint i = _rememberedExpressions; i != null; i = i.next)
+            {
+                // Auto-global variables are skipped unless asked for.
+                if (!includeAutoGlobals && VariableBindingVisitor.IsAutoGlobalVariable(i.expression as VarLikeConstructUse)) continue;
+
+                foreach (BaseSymbol symbol in CompletionVisitor.FindSymbols(
+                    context, (LangElement)i.expression, i.expressionScope, false, i.naming))
+                {
+                    yield return symbol;
+                }
+            }
+
+            context.Leave();
+        }
+
+        #endregion
+    }
+}

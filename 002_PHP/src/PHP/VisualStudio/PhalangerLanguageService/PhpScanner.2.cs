@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.VisualStudio.Package;
+using PHP.Core;
+using PHP.Core.Parsers;
+
+namespace PHP.VisualStudio.PhalangerLanguageService
+{
+	/// <summary>
+	/// Custom scanner for VS.
+	/// Uses PHP classic lexer (non-threadsafe) to provide lexical information.
+	/// </summary>
+	public sealed partial class PhpScanner : IScanner
+	{
+		/// <summary>
+		/// Called during the tokenization of the line in order for the colorizer to retrieve information 
+		/// of each parsed token.
+		/// </summary>
+		public IEnumerable<TokenInfo> ScanTokensFromState(string source, int offset)
+		{
+			TokenInfo tokenInfo = new TokenInfo();
+			SourceTextReader reader = new SourceTextReader(source, offset);
+			int previousTokenEndPosition = offset; // first character after previous token
+
+			// Initialize and restore Tokenizer state using the last committed compressed state:
+			lexer.Initialize(reader, Lexer.LexicalStates.INITIAL, true);
+			// The string scanner state must be restored before its start index is looked up,
+			// because lastCommitStart is then moved to that start.
+			constantStringScanning.RestoreState(lastCommitStart);
+			lastCommitStart = constantStringScanning.GetStateStart(lastCommitStart);
+			// The lexer resumes from the compressed state at the index of the outermost committed
+			// state.
+			lexer.RestoreCompressedState(compressedStates[lastCommitStart]);
+
+			bool redo = false;
+
+			while (!redo)
+			{
+				// Scan the next token
+				string text = lexer.RealToken;
+				Tokens type = lexer.GetNextToken();
+				TokenCategory category = lexer.TokenCategory;
+
+				// Find an action for current state and token
+				if (type == Tokens.AT_STATE)
+				{
+					// Reaching a state boundary ends the loop after this token, so each call scans
+					// up to one saved state.
+					redo = true;
+
+					// Create current compressed state representation
+					Tokenizer.CompressedState state = lexer.GetCompressedState();
+
+					// Unfinished string states report the pending text as string tokens so it is
+					// still coloured.
+					switch (lexer.CurrentLexicalState)
+					{
+						case Lexer.LexicalStates.BACKQUOTED_STRING:
+							type = Tokens.UndecidedTokenType1;
+							category = TokenCategory.String;
+							break;
+
+						case Lexer.LexicalStates.DOUBLE_QUOTED_STRING:
+							type = Tokens.UndecidedTokenType2;
+							category = TokenCategory.String;
+							break;
+
+						case Lexer.LexicalStates.HEREDOC:
+							type = Tokens.UndecidedTokenTypeHeredoc;
+							category = TokenCategory.StringCode;
+							break;
+					}
+
+					// Compress the current state
+					if (!stateToIndex.TryGetValue(state, out lastCommitStart))
+					{
+						// Equal states share one index, which keeps compressedStates free of
+						// duplicates.
+						stateToIndex.Add(state, lastCommitStart = compressedStates.Count);
+						compressedStates.Add(state);
+					}
+
+					// Move to the top parent
+					lastCommitStart = constantStringScanning.GetStateEnd(lastCommitStart);
+
+					// Stop if there is no token to report
+					if (type == Tokens.AT_STATE) continue;
+				}
+
+				AdditionalScanningInfo additionalScanningInfo = null;
+
+				// Constant strings and backquoted text are split into finer tokens by a secondary
+				// scanner instead of being reported whole.
+				if (type == Tokens.T_CONSTANT_ENCAPSED_STRING)
+				{
+					additionalScanningInfo = this.constantStringScanning;
+				}
+				else if (type == Tokens.UndecidedTokenType1)
+				{
+					additionalScanningInfo = new EmbeddedTokenScanner();
+				}
+
+				if (additionalScanningInfo != null)
+				{
+					additionalScanningInfo.SetTokenText(lexer.TokenText, previousTokenEndPosition);
+
+					while (additionalScanningInfo.GetNextState())
+					{
+						if (!additionalScanningInfo.FillTokenInfo(tokenInfo, ref lastCommitStart))
+						{
+							// The secondary scanner can stop scanning the line, ending the
+							// sequence.
+							yield break;
+						}
+
+						yield return tokenInfo;
+					}
+
+					// The position still advances past the whole token text once its pieces are
+					// reported.
+					previousTokenEndPosition = GetBufferPosition(previousTokenEndPosition, reader.GetReadBuffer().Length, lexer.TokenText);
+					continue;
+				}
+
+				// Set TokenInfo values and return token.
+				tokenInfo.StartIndex = previousTokenEndPosition;
+				previousTokenEndPosition = GetBufferPosition(previousTokenEndPosition, reader.GetReadBuffer().Length, lexer.TokenText);
+				// EndIndex is inclusive, so it is one before the next start.
+				tokenInfo.EndIndex = previousTokenEndPosition - 1;
+
+				this.SetTokenInfo(type, category, tokenInfo, text);
+
+				if (category == TokenCategory.WhiteSpace && tokenInfo.Token == (int)Tokens.T_WHITESPACEANDNEWLINE)
+				{
+					// Trailing line break characters are split off so the whitespace token and the
+					// newline are reported separately; e.g. "  \r\n" at 10 gives 10..11 then
+					// newline 12..13.
+					int currentTokenEnd = lexer.TokenText.TrimEnd().Length;
+					int lineEndLength = tokenInfo.EndIndex - tokenInfo.StartIndex + 1 - currentTokenEnd;
+					tokenInfo.EndIndex -= lineEndLength;
+
+					yield return tokenInfo;
+
+					if (lineEndLength != 0)
+					{
+						tokenInfo.StartIndex = tokenInfo.EndIndex + 1;
+						tokenInfo.EndIndex += lineEndLength;
+						// The same TokenInfo instance is reused, so the whitespace token must be
+						// consumed before these fields are overwritten.
+						tokenInfo.Color = TokenColor.Text;
+						tokenInfo.Type = TokenType.WhiteSpace;
+						tokenInfo.Trigger = TokenTriggers.None;
+						tokenInfo.Token = (int)Tokens.T_NEWLINE;
+
+						yield return tokenInfo;
+					}
+				}
+				else
+				{
+					yield return tokenInfo;
+				}
+			}
+		}
+	}	
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Package;
+using Microsoft.VisualStudio.TextManager.Interop;
+using PHP.Core.AST;
+using PHP.Core.Parsers;
+using PHP.Core.AST.Analysis;
+
+internal sealed partial class PhpAuthoringScope : AuthoringScope
+{
+    /// <summary>
+    /// Lazy: nothing is checked until the result is enumerated. Null symbols yield an empty
+    /// sequence.
+    /// </summary>
+    private IEnumerable<BaseSymbol> FilterByName(IEnumerable<BaseSymbol> symbols, VariableUse PRS)
+    {
+        if (symbols == null) yield break;
+
+        // this condition cannot be dene generally, therefore
+        // we want to exclude expressions like $this->...
+        if (PRS is DirectVarUse && ((DirectVarUse)PRS).IsMemberOf == null)
+        {
+            string prstr = ((DirectVarUse)PRS).VarName.Value;
+
+            // A plain variable with an empty name matches nothing.
+            if (string.IsNullOrEmpty(prstr)) yield break;
+
+            foreach (var item in symbols)
+            {
+                // Names are compared by ordinal rules while ignoring case.
+                if (item.GetName().Equals(prstr, StringComparison.OrdinalIgnoreCase)) yield return item;
+            }
+        }
+        else
+        {
+            // This is also reached when PRS is null or is a member access, and then every symbol
+            // passes unfiltered.
+            foreach (var item in symbols)
+            {
+                yield return item;
+            }
+        }
+    }
+}

@@ -1,0 +1,70 @@
+using PHP.Core.AST.Analysis;
+
+/// <summary>
+/// Helpers for testing symbol type flags.
+/// </summary>
+internal static class SymbolFlags
+{
+    /// <summary>
+    /// True when types shares at least one bit with flags. For a combined mask, one matching bit is
+    /// enough; not all of them need to be set.
+    /// </summary>
+    public static bool HasAnyOf(this BaseSymbol.SymbolTypes types, BaseSymbol.SymbolTypes flags)
+    {
+        return (types & flags) != 0;
+    }
+
+    public static bool HasVariable(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.Variable);
+    }
+
+    public static bool HasConstant(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.Constant);
+    }
+
+    public static bool HasFunctionOrMethod(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.FunctionOrMethod);
+    }
+
+    public static bool HasKeyword(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.Keyword);
+    }
+
+    public static bool HasField(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.Field);
+    }
+
+    public static bool HasNamespace(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.Namespace);
+    }
+
+    public static bool HasType(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.Type);
+    }
+
+    /// <summary>
+    /// This is exact equality, not a bit test, so a value with any other bit set alongside is not
+    /// reported as unknown.
+    /// </summary>
+    public static bool IsUnknown(this BaseSymbol.SymbolTypes types)
+    {
+        return types == BaseSymbol.SymbolTypes.Unknown;
+    }
+
+    public static bool HasTheSameFileOnly(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.TheSameFileOnly);
+    }
+
+    public static bool HasMetaSymbol(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.IsMetaSymbol);
+    }
+}

@@ -1,0 +1,24 @@
+using EnvDTE;
+
+internal static class VsInstallInfo
+{
+    /// <summary>
+    /// Reads the "Flavor" value under the IDE's General registry key, or null when the value is
+    /// missing.
+    /// </summary>
+    internal static string GetInstallDirectory()
+    {
+        DTE dte = DocumentNavigator.ahx();
+
+        using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(((_DTE)dte).RegistryRoot + "\\General"))
+        {
+            return key.GetValue("Flavor", null) as string;
+        }
+    }
+
+    internal static bool IsExpectedInstall()
+    {
+        // Ordinal, case-insensitive comparison against a fixed name.
+        return string.Equals(GetInstallDirectory(), "ReSharper", System.StringComparison.OrdinalIgnoreCase);
+    }
+}
