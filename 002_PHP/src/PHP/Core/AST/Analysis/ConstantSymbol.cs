@@ -183,11 +183,11 @@ namespace PHP.Core.AST.Analysis
 
             if (this.value != null)
             {
-                destination.Add(short_space + String.Format(ErrorMessages.ResourceText12, this.GetName(), this.value));
+                destination.Add(short_space + String.Format(ErrorMessages.ResourceText12(), this.GetName(), this.value));
             }
             else
             {
-                destination.Add(short_space + String.Format(ErrorMessages.ResourceText13, this.GetName()));
+                destination.Add(short_space + String.Format(ErrorMessages.ResourceText13(), this.GetName()));
             }
             return true;            
         }
