@@ -12,6 +12,17 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 	/// </summary>
 	public sealed partial class PhpScanner : IScanner
 	{
+		private readonly Tokenizer lexer = new Tokenizer(System.IO.TextReader.Null, LexerFeatures);
+		private readonly AdditionalScanningInfo constantStringScanning = new AdditionalScanningInfo();
+
+		/// <summary>
+		/// The position after a token of the given text, kept within the buffer.
+		/// </summary>
+		private static int GetBufferPosition(int position, int bufferLength, string tokenText)
+		{
+			return Math.Min(position + tokenText.Length, bufferLength);
+		}
+
 		/// <summary>
 		/// Called during the tokenization of the line in order for the colorizer to retrieve information 
 		/// of each parsed token.
@@ -25,19 +36,19 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 			// Initialize and restore Tokenizer state using the last committed compressed state:
 			lexer.Initialize(reader, Lexer.LexicalStates.INITIAL, true);
 			// The string scanner state must be restored before its start index is looked up,
-			// because lastCommitStart is then moved to that start.
-			constantStringScanning.RestoreState(lastCommitStart);
-			lastCommitStart = constantStringScanning.GetStateStart(lastCommitStart);
+			// because currentState is then moved to that start.
+			constantStringScanning.RestoreState(currentState);
+			currentState = constantStringScanning.GetStateStart(currentState);
 			// The lexer resumes from the compressed state at the index of the outermost committed
 			// state.
-			lexer.RestoreCompressedState(compressedStates[lastCommitStart]);
+			lexer.RestoreCompressedState(states[currentState]);
 
 			bool redo = false;
 
 			while (!redo)
 			{
 				// Scan the next token
-				string text = lexer.RealToken;
+				Tokens text = lexer.RealToken;
 				Tokens type = lexer.GetNextToken();
 				TokenCategory category = lexer.TokenCategory;
 
@@ -72,16 +83,16 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 					}
 
 					// Compress the current state
-					if (!stateToIndex.TryGetValue(state, out lastCommitStart))
+					if (!lategeneratedStateMap.TryGetValue(state, out currentState))
 					{
-						// Equal states share one index, which keeps compressedStates free of
+						// Equal states share one index, which keeps states free of
 						// duplicates.
-						stateToIndex.Add(state, lastCommitStart = compressedStates.Count);
-						compressedStates.Add(state);
+						lategeneratedStateMap.Add(state, currentState = states.Count);
+						states.Add(state);
 					}
 
 					// Move to the top parent
-					lastCommitStart = constantStringScanning.GetStateEnd(lastCommitStart);
+					currentState = constantStringScanning.GetStateEnd(currentState);
 
 					// Stop if there is no token to report
 					if (type == Tokens.AT_STATE) continue;
@@ -106,7 +117,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
 					while (additionalScanningInfo.GetNextState())
 					{
-						if (!additionalScanningInfo.FillTokenInfo(tokenInfo, ref lastCommitStart))
+						if (!additionalScanningInfo.FillTokenInfo(tokenInfo, ref currentState))
 						{
 							// The secondary scanner can stop scanning the line, ending the
 							// sequence.
@@ -128,7 +139,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 				// EndIndex is inclusive, so it is one before the next start.
 				tokenInfo.EndIndex = previousTokenEndPosition - 1;
 
-				this.SetTokenInfo(type, category, tokenInfo, text);
+				this.AssignSpecificProperties(type, category, tokenInfo, text);
 
 				if (category == TokenCategory.WhiteSpace && tokenInfo.Token == (int)Tokens.T_WHITESPACEANDNEWLINE)
 				{
