@@ -32,6 +32,10 @@ namespace PHP.Core.Parsers
 
         public bool IsValid { get { return FirstLine > 0; } }
 
+        /// <summary>The offset of the first character and the count of characters.</summary>
+        public int Start { get { return FirstOffset; } }
+        public int Length { get { return LastOffset - FirstOffset + 1; } }
+
         public static explicit operator ShortPosition(Position position)
         {
             return new ShortPosition(position.FirstLine, position.FirstColumn);

@@ -23,6 +23,18 @@ namespace PHP.Core.Parsers
             Initialize(reader, LexicalStates.INITIAL, false);
         }
 
+        /// <summary>The token read last and the real token before it (see ReadNextToken).</summary>
+        public Tokens TokenType { get; private set; }
+        public Tokens LastToken { get; private set; }
+
+        /// <summary>Reads the next token into TokenType; false at the end of the text.</summary>
+        public bool ReadNextToken()
+        {
+            LastToken = RealToken;
+            TokenType = GetNextToken();
+            return TokenType != Tokens.EOF;
+        }
+
         /// <summary>What the lexer carries from one token to the next: its states and heredoc label. Equal states are equal.</summary>
         public sealed class CompressedState
         {

@@ -53,6 +53,8 @@ namespace PHP.Core.Parsers
         AT_STATE = 292,
         /// <summary>Backquoted, double-quoted and heredoc text cut off by the end of a line.</summary>
         UndecidedTokenType1, UndecidedTokenType2, UndecidedTokenTypeHeredoc,
+        /// <summary>Named by the scanner's whole-text pass; this lexer reports every comment as T_COMMENT.</summary>
+        T_SINGLE_LINE_COMMENT, T_MULTI_LINE_COMMENT,
     }
 
     /// <summary>How a token is coloured.</summary>

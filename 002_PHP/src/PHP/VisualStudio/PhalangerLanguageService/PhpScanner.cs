@@ -131,6 +131,63 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
 		#endregion
 
+        private IEnumerable<TokenInfo> Tokenize(string source, int beginning)
+        {
+            // The whole string is lexed from its start. The offset only shifts the reported
+            // positions.
+            var tokenizer = new Tokenizer(new System.IO.StringReader(source), LexerFeatures);
+
+            while (tokenizer.ReadNextToken())
+            {
+                var tokenInfo = new TokenInfo();
+
+                // Offsets a token's start by the given amount. Example: a start of 5 with an
+                // offset of 40 gives 45.
+                int tokenStartAdjusted = AdjustForHtmlColorMissing(tokenizer.TokenPosition.Start, source.Length, beginning);
+
+                tokenInfo.StartIndex = tokenStartAdjusted;
+                // EndIndex is inclusive: a start of 4 and a length of 3 give an end of 6.
+                tokenInfo.EndIndex = tokenStartAdjusted + tokenizer.TokenPosition.Length - 1;
+
+                Tokens token = tokenizer.TokenType;
+
+                switch (token)
+                {
+                    case Tokens.T_OPEN_TAG:
+                    case Tokens.T_OPEN_TAG_WITH_ECHO:
+                    case Tokens.T_SINGLE_LINE_COMMENT:
+                    case Tokens.T_MULTI_LINE_COMMENT:
+                        // This continue applies to the while loop, so open tags and comments
+                        // produce no TokenInfo at all.
+                        continue;
+                    case Tokens.T_CLOSE_TAG:
+                        // This break only leaves the switch, so close tags are still classified
+                        // and yielded.
+                        break;
+                }
+
+                // The previous token is passed on because one token's trigger depends on what came
+                // before it.
+                AssignSpecificProperties(token, tokenizer.TokenCategory, tokenInfo, tokenizer.LastToken);
+                
+                yield return tokenInfo;
+            }
+        }
+
+	    /// <summary>
+	    /// Pulls the position back by 2 only when it lands exactly two past the end. Example:
+	    /// length 10, offset 0, start 12 gives 10; start 11 stays 11.
+	    /// </summary>
+	    private int AdjustForHtmlColorMissing(int tokenStart, int sourceLength, int beginning)
+        {
+            if (tokenStart + beginning == sourceLength + 2)
+            {
+                beginning -= 2;
+            }
+
+            return tokenStart + beginning;
+        }
+
         private void AssignSpecificProperties(Tokens token, TokenCategory tokenCategory, TokenInfo tokenInfo, Tokens lastToken)
         {
             tokenInfo.Token = (int)token;
