@@ -5,7 +5,7 @@ using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
-using PHP.VisualStudio.PhalangerLanguageService.PhpLanguage;
+using static PHP.VisualStudio.PhalangerLanguageService.PhpLanguage;
 using OleCommandConstants = Microsoft.VisualStudio.OLE.Interop.Constants;
 using TextSpan = Microsoft.VisualStudio.TextManager.Interop.TextSpan;
 

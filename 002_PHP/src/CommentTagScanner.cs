@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using EnvDTE;
-using PHP.VisualStudio.PhalangerLanguageService.PhpLanguage;
+using static PHP.VisualStudio.PhalangerLanguageService.PhpLanguage;
 
-internal sealed class CommentTagScanner
+internal sealed partial class CommentTagScanner
 {
     #region CodeError processing
 

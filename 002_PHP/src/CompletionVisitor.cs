@@ -5,7 +5,7 @@ using System.Linq;
 using PHP.Core;
 using PHP.Core.AST;
 using PHP.Core.AST.Analysis;
-using PHP.VisualStudio.PhalangerLanguageService.PhpLanguage;
+using static PHP.VisualStudio.PhalangerLanguageService.PhpLanguage;
 
 internal sealed partial class CompletionVisitor : TreeVisitor
 {

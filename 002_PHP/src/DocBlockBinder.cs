@@ -5,7 +5,7 @@ using PHP.Core;
 using PHP.Core.AST;
 using PHP.Core.AST.Analysis;
 using PHP.Core.Reflection;
-using PHP.VisualStudio.PhalangerLanguageService.PhpLanguage;
+using static PHP.VisualStudio.PhalangerLanguageService.PhpLanguage;
 
 /// <summary>
 /// Walks global module AST and collects declarations (namespaces, functions, class interface, constants, ...).

@@ -5,7 +5,7 @@ using System.Threading;
 /// <summary>
 /// Helpers for chaining sequences.
 /// </summary>
-internal static class EnumerableExtensions
+internal static partial class EnumerableExtensions
 {
     /// <summary>
     /// Enumerates several sequences one after another.

@@ -2,7 +2,7 @@ using System;
 using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.TextManager.Interop;
 using System.CodeDom.Compiler;
-using PHP.VisualStudio.PhalangerLanguageService.PhpScanner;
+using static PHP.VisualStudio.PhalangerLanguageService.PhpScanner;
 
 /// <summary>
 /// Line scanner for HTML markup; the scan state survives between lines by being packed into the

@@ -6,7 +6,7 @@ using System.Globalization;
 
 using PHP.Core;
 using PHP.Core.AST.Analysis;
-using PHP.Core.AST.Analysis.Keywords;
+using static PHP.Core.AST.Analysis.Keywords;
 using PHP.VisualStudio.PhalangerLanguageService;
 
 using Microsoft.VisualStudio.Package;

@@ -6,7 +6,7 @@ using PHP.Core;
 using PHP.Core.AST;
 using PHP.Core.AST.Analysis;
 
-using PHP.VisualStudio.PhalangerLanguageService.PhpLanguage;
+using static PHP.VisualStudio.PhalangerLanguageService.PhpLanguage;
 
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace PHP.Core.AST.Analysis
 {
-	[Serializable]
 	internal partial class BaseObjectInstanceSymbol : BaseSymbol, ISymbolOwner
 	{
 		public IEnumerable<BaseSymbol> GetRememberedSymbols(SymbolResolver resolver, bool includeVariables)

@@ -11,7 +11,7 @@ namespace PHP.Core.AST.Analysis {
 	using global::PHP.Core;
 	using global::PHP.Core.Parsers;
 	[Serializable]
-	internal class BaseObjectInstanceSymbol : BaseSymbol, ClassLookup {
+	internal partial class BaseObjectInstanceSymbol : BaseSymbol, ClassLookup {
 		public BaseObjectInstanceSymbol(string name, bool unique, TextSpan span, int scopeId, SymbolTypes symbolType, BaseSymbol context)
 			: base(name, unique, span, scopeId, symbolType, context) {
 		}

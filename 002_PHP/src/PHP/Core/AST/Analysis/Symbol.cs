@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace PHP.Core.AST.Analysis
 {
-    [Serializable]
     internal sealed partial class ClassInstance : BaseSymbol, ClassLookup
     {
         #region Parent Enumeration
@@ -39,7 +38,6 @@ namespace PHP.Core.AST.Analysis
         #endregion
     }
 
-    [Serializable]
     internal partial class BaseObjectInstanceSymbol : BaseSymbol, ClassLookup
     {
         #region Expression Enumeration
