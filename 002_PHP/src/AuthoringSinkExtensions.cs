@@ -11,7 +11,7 @@ internal static class AuthoringSinkExtensions
     {
         NewHiddenRegion hiddenRegion = new NewHiddenRegion();
         hiddenRegion.dwBehavior = 0;
-        hiddenRegion.dwClient = 25;
+        hiddenRegion.dwClient = (System.IntPtr)25;
         // A state of 0 leaves the region expanded and 1 collapses it.
         hiddenRegion.dwState = fExpanded ? 0u : 1u;
         hiddenRegion.iType = 1;

@@ -12,14 +12,14 @@ using TextSpan = Microsoft.VisualStudio.TextManager.Interop.TextSpan;
 /// <summary>
 /// Base command target.
 /// </summary>
-internal abstract partial class CommandFilterBase : IOleCommandTarget
+internal abstract partial class CommandFilter : IOleCommandTarget
 {
     #region GUID
 
     /// <summary>
     /// Defines a command group.
     /// </summary>
-    protected abstract Guid GetCommandGroupId();
+    protected abstract Guid CommandSetGuid { get; }
 
     #endregion
 
@@ -43,7 +43,7 @@ internal abstract partial class CommandFilterBase : IOleCommandTarget
     /// Default instance constructor.
     /// </summary>
     /// <param name="textView">The <see cref="IVsTextView"/> that this handler filters.</param>
-    protected CommandFilterBase(IVsTextView textView)
+    protected CommandFilter(IVsTextView textView)
     {
         if (textView == null)
             throw new ArgumentNullException("textView");
@@ -61,7 +61,7 @@ internal abstract partial class CommandFilterBase : IOleCommandTarget
     /// </summary>
     /// <param name="textView">The text view.</param>
     /// <param name="frame">The window frame whose view helper is chained.</param>
-    protected CommandFilterBase(IVsTextView textView, IVsWindowFrame frame)
+    protected CommandFilter(IVsTextView textView, IVsWindowFrame frame)
     {
         if (textView == null)
             throw new ArgumentNullException("textView");
@@ -88,14 +88,14 @@ internal abstract partial class CommandFilterBase : IOleCommandTarget
 
     /// <summary>
     /// Implements IOleCommandTarget.Exec for a command group.
-    /// <para>Called by the service if <paramref name="pguidCmdGroup"/> == GetCommandGroupId()</para>
+    /// <para>Called by the service if <paramref name="pguidCmdGroup"/> == CommandSetGuid</para>
     /// </summary>
     /// <param name="pguidCmdGroup">GUID of command group.</param>
     /// <param name="nCmdID">Command id.</param>
     /// <param name="nCmdexecopt">Whether the command is default of is being valued.</param>
     /// <param name="pvaIn">Command input parameter.</param>
     /// <param name="pvaOut">Command output parameter.</param>
-    protected virtual int ExecCommand(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
+    protected virtual int ExecuteCommand(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
     {
         // By default every command is reported as handled. An override that returns anything other
         // than S_OK passes the command on to the next target.
@@ -112,7 +112,7 @@ internal abstract partial class CommandFilterBase : IOleCommandTarget
     /// <param name="pvaOut">Command output parameter.</param>
     /// <remarks>If <see cref="nextCmdTarget"/> is null, it returns because it shouldn't have a
     /// command in the chain at all.</remarks>
-    protected int ForwardExec(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
+    protected int ExecuteNext(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
     {
         if (nextCmdTarget != null)
             return nextCmdTarget.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
@@ -131,6 +131,11 @@ internal abstract partial class CommandFilterBase : IOleCommandTarget
         return unchecked((OLECMDF)VSConstants.E_FAIL);
     }
 
+    /// <summary>
+    /// Whether the command of the <see cref="CommandSetGuid"/> group is handled by this filter.
+    /// </summary>
+    protected abstract bool IsCommandSupported(uint nCmdID);
+
     #endregion
 
     #region Methods
@@ -145,12 +150,12 @@ internal abstract partial class CommandFilterBase : IOleCommandTarget
         return (ViewFilter)TextViewWrapper.FromTextView(this.textView).filterTarget;
     }
 
-    protected IVsTextView GetTextView()
+    protected IVsTextView TextView
     {
-        return textView;
+        get { return textView; }
     }
 
-    protected CompoundActionScope CreateQuery(string str)
+    protected CompoundActionScope CreateCompoundAction(string str)
     {
         return new CompoundActionScope(textView, str);
     }
@@ -176,15 +181,15 @@ internal abstract partial class CommandFilterBase : IOleCommandTarget
 
     int IOleCommandTarget.Exec(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
     {
-        if (GroupIsSupported(nCmdID) && pguidCmdGroup == GetCommandGroupId())
+        if (IsCommandSupported(nCmdID) && pguidCmdGroup == CommandSetGuid)
         {
             // A result other than S_OK forwards the command instead of reporting failure to the
             // caller.
-            if (ExecCommand(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut) == VSConstants.S_OK)
+            if (ExecuteCommand(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut) == VSConstants.S_OK)
                 return VSConstants.S_OK;
         }
 
-        return ForwardExec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
+        return ExecuteNext(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
     }
 
     int IOleCommandTarget.QueryStatus(ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
@@ -192,7 +197,7 @@ internal abstract partial class CommandFilterBase : IOleCommandTarget
         for (uint i = 0; i < cCmds; ++i)
         {
             OLECMDF support = unchecked((OLECMDF)VSConstants.E_FAIL);
-            if (GroupIsSupported(prgCmds[i].cmdID) && pguidCmdGroup == GetCommandGroupId())
+            if (IsCommandSupported(prgCmds[i].cmdID) && pguidCmdGroup == CommandSetGuid)
                 support = QueryCommandStatus(prgCmds[i].cmdID);
 
             // A non-negative value is a real status flag set. The first negative one hands the

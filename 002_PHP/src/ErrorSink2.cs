@@ -46,10 +46,10 @@ internal sealed class ErrorSink2 : Microsoft.VisualStudio.Package.AuthoringSink
     /// <param name="message">The message.</param>
     /// <param name="span">The span.</param>
     /// <param name="severity">Type of error.</param>
-    public override void AddError(string fileName, string message, Microsoft.VisualStudio.TextManager.Interop.TextSpan span, Microsoft.VisualStudio.Package.Severity severity)
+    public override void AddError(string fileName, string message, Microsoft.VisualStudio.TextManager.Interop.TextSpan span, Microsoft.VisualStudio.Package.Severity severity, Microsoft.VisualStudio.Shell.TaskCategory category)
     {
-        // Forwards to the base sink unchanged, with the same file name, message, span and
-        // severity.
-        base.AddError(fileName, message, span, severity);
+        // Forwards to the base sink unchanged, with the same file name, message, span,
+        // severity and category.
+        base.AddError(fileName, message, span, severity, category);
     }
 }

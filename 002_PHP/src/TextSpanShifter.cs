@@ -95,7 +95,7 @@ internal sealed class TextSpanShifter : SymbolVisitor
     {
         // The body span is converted on every visit, even when the declaration span itself is
         // unchanged.
-        element.SetBodySpan(conversion(element.BodySpan()));
+        element.SetBodySpan(conversion(element.BodySpan));
 
         // The result is discarded; the call is kept only for whatever it does on the class symbol.
         element.HasTraitUses();
@@ -105,14 +105,14 @@ internal sealed class TextSpanShifter : SymbolVisitor
 
     public override void Visit(FunctionSymbol element)
     {
-        element.SetBodySpan(conversion(element.BodySpan()));
+        element.SetBodySpan(conversion(element.BodySpan));
 
         base.Visit(element);
     }
 
     public override void Visit(MethodSymbol element)
     {
-        element.SetBodySpan(conversion(element.BodySpan()));
+        element.SetBodySpan(conversion(element.BodySpan));
 
         base.Visit(element);
     }

@@ -1789,8 +1789,8 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     currentClass = symbol;
                     // Single-line bodies are never outlined. Class bodies always start expanded
                     // (the collapsed flag is false).
-                    if (symbol.BodySpan().iStartLine < symbol.BodySpan().iEndLine)
-                        AuthoringSinkExtensions.AddHiddenTextRegion(sink, false, spanMapper(symbol.BodySpan()), null);
+                    if (symbol.BodySpan.iStartLine < symbol.BodySpan.iEndLine)
+                        AuthoringSinkExtensions.AddHiddenTextRegion(sink, false, spanMapper(symbol.BodySpan), null);
 
                     foreach (MethodSymbol method in symbol.GetMethods())
                         Visit(method);
@@ -1827,16 +1827,16 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
             public override void Visit(FunctionSymbol symbol)
             {
-                if (symbol.BodySpan().iStartLine < symbol.BodySpan().iEndLine)
-                    AuthoringSinkExtensions.AddHiddenTextRegion(sink, source.IsInitialized, spanMapper(symbol.BodySpan()), null);
+                if (symbol.BodySpan.iStartLine < symbol.BodySpan.iEndLine)
+                    AuthoringSinkExtensions.AddHiddenTextRegion(sink, source.IsInitialized, spanMapper(symbol.BodySpan), null);
             }
 
             public override void Visit(MethodSymbol symbol)
             {
                 // Only methods whose parent is the class being visited are outlined. Methods
                 // reached any other way are skipped.
-                if (symbol.GetParent() == currentClass && symbol.BodySpan().iStartLine < symbol.BodySpan().iEndLine)
-                    AuthoringSinkExtensions.AddHiddenTextRegion(sink, source.IsInitialized, spanMapper(symbol.BodySpan()), null);
+                if (symbol.GetParent() == currentClass && symbol.BodySpan.iStartLine < symbol.BodySpan.iEndLine)
+                    AuthoringSinkExtensions.AddHiddenTextRegion(sink, source.IsInitialized, spanMapper(symbol.BodySpan), null);
             }
         }
 
