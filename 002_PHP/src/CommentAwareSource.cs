@@ -6,8 +6,30 @@ using PHP.Core;
 
 internal sealed partial class CommentAwareSource : Source
 {
+	public CommentAwareSource(LanguageService service, IVsTextLines textLines, Colorizer colorizer)
+		: base(service, textLines, colorizer)
+	{
+	}
+
+	internal TokenInfo[] GetLineTokens(int line)
+	{
+		return GetColorizer().GetLineInfo(GetTextLines(), line, ColorState) ?? new TokenInfo[0];
+	}
+
 	private sealed partial class CommentSpanSource
 	{
+		private readonly CommentAwareSource owner;
+
+		public CommentSpanSource(CommentAwareSource owner)
+		{
+			this.owner = owner;
+		}
+
+		private CommentAwareSource GetOwner()
+		{
+			return owner;
+		}
+
 		public IEnumerable<TextSpan> GetCommentSpans()
 		{
 			TokenInfo[] tokens = null;
@@ -15,9 +37,9 @@ internal sealed partial class CommentAwareSource : Source
 			ShortPosition start = ShortPosition.Invalid;
 			int line;
 
-			for (line = 0; line < bfc().GetLineCount(); line++)
+			for (line = 0; line < GetOwner().GetLineCount(); line++)
 			{
-				tokens = bfc().agw(line);
+				tokens = GetOwner().GetLineTokens(line);
 				if (tokens == null)
 				{
 					continue;

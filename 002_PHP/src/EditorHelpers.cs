@@ -489,7 +489,7 @@ internal static class EditorHelpers
 
             // Each segment must appear in order, case-insensitively, and each must be followed by
             // a backslash or by the text end.
-            if (!StringUtilities.IsOrdinalIgnoreCaseSubstring(code, cstr, index))    // no match
+            if (!StringUtilities.MatchesIgnoreCaseAt(code, cstr, index))    // no match
                 return false;
 
             index += cstr.Length;
@@ -504,6 +504,14 @@ internal static class EditorHelpers
 
         next = index;
         return true;
+    }
+
+    /// <summary>
+    /// The name written as a type hint; null without a hint or when the name is not written directly.
+    /// </summary>
+    internal static string GetTypeHintName(TypeRef typeHint)
+    {
+        return typeHint != null && typeHint.QualifiedName.HasValue ? typeHint.QualifiedName.Value.ToString() : null;
     }
 
     internal static string GetLiteralText(Expression arg_expr)

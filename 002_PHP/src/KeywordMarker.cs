@@ -7,4 +7,9 @@ internal sealed class KeywordMarker
     /// Stays null until the creator assigns it.
     /// </summary>
     public string DisplayName;
+
+    /// <summary>
+    /// The keyword the element is marked with.
+    /// </summary>
+    public string Keyword;
 }

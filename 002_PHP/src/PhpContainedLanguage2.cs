@@ -151,7 +151,7 @@ internal sealed class PhpContainedLanguage2 : IVsContainedLanguage
             if (source.languageOptions != null)
             {
                 bar.Attach(IntPtr.Zero, 2, source.languageOptions);
-                source.languageOptions.qr(filter, 0, 0);
+                source.languageOptions.UpdateCaretPosition(filter, 0, 0);
             }
         }
     }

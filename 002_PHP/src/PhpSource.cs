@@ -16,6 +16,7 @@ using VSConstants = Microsoft.VisualStudio.VSConstants;
 using CompletionSet = Microsoft.VisualStudio.Package.CompletionSet;
 using IndentingStyle = Microsoft.VisualStudio.Package.IndentingStyle;
 using TokenType = Microsoft.VisualStudio.Package.TokenType;
+using _GBM = Microsoft.VisualStudio.TextManager.Interop.UpdateCompletionFlags;
 
 sealed partial class PhpSource : Source
 {
@@ -63,7 +64,7 @@ sealed partial class PhpSource : Source
         if (service == null)
             return null;
         else
-            return service.ParseSource(this);
+            return service.Parse(this);
     }
 
     public GlobalCode GetGlobalCode(out PhpLanguage.ICommentSource commentSource)
@@ -73,7 +74,7 @@ sealed partial class PhpSource : Source
         if (service == null)
             return null;
         else
-            return service.ParseSource(this, out commentSource);
+            return service.Parse(this, out commentSource);
     }
 
     public override void Dispose()
@@ -161,6 +162,11 @@ sealed partial class PhpSource : Source
         // The constructor closes any displayed list and queues the work on the thread pool, so
         // this returns before the list is built.
         this.activeCompletion = new CompletionSession(this, textView, line, col, info, reason);
+    }
+
+    private void StartCompletion(IVsTextView textView, TokenInfo info, ParseReason reason)
+    {
+        base.Completion(textView, info, reason);
     }
 
     private void RefreshCompletionAtCaret(IVsTextView textView)
@@ -656,7 +662,7 @@ sealed partial class PhpSource : Source
     private void AddBraceHighlights(int line, int col, List<TextSpan> spans)
     {
         PhpLanguage.BraceMatcher.BraceToken leftMatchInfo, rightMatchInfo;
-        if (PhpLanguage.TryMatchBrace(this, line, col, out leftMatchInfo, out rightMatchInfo))
+        if (PhpLanguage.FindActiveTokens(this, line, col, out leftMatchInfo, out rightMatchInfo))
         {
             PhpLanguage.BraceMatcher.BraceHandler handler;
             // A negative PriorityDelta on the left token or a positive one on the right decides
@@ -810,7 +816,7 @@ sealed partial class PhpSource : Source
         pair = new TextSpan();
 
         PhpLanguage.BraceMatcher.BraceToken leftMatchInfo, rightMatchInfo;
-        if (PhpLanguage.TryMatchBrace(this, line, col, out leftMatchInfo, out rightMatchInfo))
+        if (PhpLanguage.FindActiveTokens(this, line, col, out leftMatchInfo, out rightMatchInfo))
         {
             PhpLanguage.BraceMatcher.BraceHandler selectedInfo;
             bool leftIsPreferred = leftMatchInfo != null && leftMatchInfo.PriorityDelta < 0;
@@ -882,7 +888,7 @@ sealed partial class PhpSource : Source
     /// </summary>
     string BuildPhpDoc(string programText, int lineIndex, string newLine)
     {
-        GlobalCode globalCode = GetPhpLanguage().ParseSourceText(this, programText);
+        GlobalCode globalCode = GetPhpLanguage().Parse(this, programText);
         if (globalCode == null)
             return null;
 
@@ -1384,6 +1390,13 @@ sealed partial class PhpSource : Source
     private sealed partial class ChangeHolder
     {
         public TextLineChange Change;
+
+        public TextSpan ShiftSpan(TextSpan span)
+        {
+            TextSpan result;
+            EditorHelpers.MapSpanAfterChange(Change, span, out result);
+            return result;
+        }
     }
 
     private sealed partial class CompletionSession
@@ -1415,6 +1428,65 @@ sealed partial class PhpSource : Source
 
             ThreadPool.QueueUserWorkItem(new WaitCallback(RunCompletionWork));
         }
+
+        private bool dismissed;
+
+        /// <summary>
+        /// A session is active until dismissed, while its work runs or the list it opened is shown.
+        /// </summary>
+        public bool IsActive()
+        {
+            if (dismissed)
+                return false;
+
+            CompletionSet completionSet = GetCompletionSet();
+            return !completedSignal.IsSet || completionSet != null && completionSet.IsDisplayed;
+        }
+
+        public void Dismiss()
+        {
+            dismissed = true;
+            CompletionSet completionSet = GetCompletionSet();
+            if (completionSet != null)
+                completionSet.Close();
+        }
+
+        /// <summary>
+        /// Runs the completion again for the token now at the caret.
+        /// </summary>
+        public void RunCompletionWork(TokenInfo info, int line)
+        {
+            currentToken = info;
+            completedSignal.Reset();
+            ThreadPool.QueueUserWorkItem(new WaitCallback(RunCompletionWork));
+        }
+
+        private void RunCompletionWork(object state)
+        {
+            // Only the last queued run asks for the list; earlier ones are overtaken by it.
+            int run = Interlocked.Increment(ref sessionCounter);
+            try
+            {
+                DocumentNavigator.InvokeOnUIThread(new Action(() =>
+                {
+                    if (!dismissed && run == sessionCounter)
+                        owner.StartCompletion(textView, currentToken ?? triggerToken, reason);
+                }));
+            }
+            catch (Exception ex)
+            {
+                ActivityLog.LogException(ex);
+            }
+            finally
+            {
+                completedSignal.Set();
+            }
+        }
+
+        private CompletionSet GetCompletionSet()
+        {
+            return owner.CompletionSet;
+        }
     }
 
     /// <summary>
@@ -1429,6 +1501,34 @@ sealed partial class PhpSource : Source
         public LineDeclarationVisitor(int line)
         {
             targetLine = line;
+        }
+
+        public LangElement GetFoundElement()
+        {
+            return foundElement;
+        }
+
+        private void SetFoundElement(LangElement element)
+        {
+            foundElement = element;
+        }
+
+        public List<Expression> GetFoundExpressions()
+        {
+            return foundExpressions;
+        }
+
+        private void SetFoundExpressions(List<Expression> expressions)
+        {
+            foundExpressions = expressions;
+        }
+
+        /// <summary>
+        /// Whether the target line lies on the lines of the position.
+        /// </summary>
+        private bool IsTargetWithin(Position position)
+        {
+            return targetLine >= position.FirstLine - 1 && targetLine <= position.LastLine - 1;
         }
 
         public override void VisitTypeDecl(TypeDecl x)

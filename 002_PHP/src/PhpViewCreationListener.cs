@@ -43,10 +43,10 @@ internal sealed class PhpViewCreationListener : IVsTextViewCreationListener
             UInt32 itemId;
 
             //Check by project
-            if (DocumentNavigator.ahx(pView, out hierarchy, out itemId) && phpLanguage.bif(itemId, hierarchy, true)) return true;
+            if (DocumentNavigator.TryGetFrameInfo(pView, out hierarchy, out itemId) && phpLanguage.OpenedByPhpEditor(itemId, hierarchy, true)) return true;
 
             //Check by document
-            if (phpLanguage.bif(EditorHelpers.GetTextViewContent(pView))) return true;
+            if (phpLanguage.IsAssociatedToPhpLanguage(EditorHelpers.GetTextViewContent(pView))) return true;
         }
         catch
         {

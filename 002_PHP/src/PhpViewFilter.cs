@@ -149,7 +149,7 @@ internal partial class PhpViewFilter : ViewFilter
         // When code completion is turned off, COMPLETEWORD is swallowed as handled so the base
         // filter never starts a completion session.
         if (guidCmdGroup == typeof(VSConstants.VSStd2KCmdID).GUID && nCmdID == (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD &&
-            !PhpLanguage.CheckFeatureSupport(Features.CodeCompletion, false))
+            !PhpLanguage.CheckFeature(Features.CodeCompletion, false))
         {
             return true;
         }
@@ -242,7 +242,7 @@ internal partial class PhpViewFilter : ViewFilter
     private void AddSnippet(bool surroundsWith)
     {
         var exProvider = GetExpansionProvider();
-        if (exProvider != null && TextView != null && PhpLanguage.CheckFeatureSupport(Features.CodeSnippets, false))
+        if (exProvider != null && TextView != null && PhpLanguage.CheckFeature(Features.CodeSnippets, false))
         {
             string[] types = surroundsWith ? new[] { "surroundsWith" } : null;
             var title = surroundsWith ? "Surround With" : ErrorMessages.ResourceText34() + " Code Snippet";
@@ -264,11 +264,11 @@ internal partial class PhpViewFilter : ViewFilter
 
         // check the token under the caret
         if (Source.GetTokenInfoAt(linedata, iCol, ref tokenUnderCaret) != -1)
-            braceToken = PhpLanguage.BraceMatcher.GetClosingTokenInfo(tokenUnderCaret, iLine);
+            braceToken = PhpLanguage.BraceMatcher.CreateToken(tokenUnderCaret, iLine);
 
         // check the token before the caret
         if (braceToken == null && Source.GetTokenInfoAt(linedata, iCol - 1, ref tokenUnderCaret) != -1)
-            braceToken = PhpLanguage.BraceMatcher.GetClosingTokenInfo(tokenUnderCaret, iLine);
+            braceToken = PhpLanguage.BraceMatcher.CreateToken(tokenUnderCaret, iLine);
 
         if (braceToken == null)
             return;
@@ -276,18 +276,18 @@ internal partial class PhpViewFilter : ViewFilter
         var matchingHandler = new PhpLanguage.BraceMatcher.BraceHandler();
         // The search starts one column past the brace token's end index, which behaves as an
         // inclusive last column.
-        if (PhpLanguage.BraceMatcher.FindMatchingBraces(GetSourceBuffer(), matchingHandler, iLine, braceToken.TokenInfo.EndIndex + 1))
+        if (PhpLanguage.BraceMatcher.FindMatch(GetSourceBuffer(), matchingHandler, iLine, braceToken.TokenInfo.EndIndex + 1))
         {
             // we have a matched brace
-            if (matchingHandler.GetClosingBrace().Line != iLine || matchingHandler.GetClosingBrace().TokenInfo.StartIndex != tokenUnderCaret.StartIndex)
+            if (matchingHandler.GetRight().Line != iLine || matchingHandler.GetRight().TokenInfo.StartIndex != tokenUnderCaret.StartIndex)
             {
                 // caret is on an opening brace, move to closing brace
-                TextView.SetCaretPos(matchingHandler.GetClosingBrace().Line, matchingHandler.GetClosingBrace().TokenInfo.StartIndex);
+                TextView.SetCaretPos(matchingHandler.GetRight().Line, matchingHandler.GetRight().TokenInfo.StartIndex);
             }
             else
             {
                 // caret is on a closing brace, move to the char right after the opening brace
-                TextView.SetCaretPos(matchingHandler.GetOpeningBrace().Line, matchingHandler.GetOpeningBrace().TokenInfo.EndIndex + 1);
+                TextView.SetCaretPos(matchingHandler.GetLeft().Line, matchingHandler.GetLeft().TokenInfo.EndIndex + 1);
             }
         }
     }
@@ -368,7 +368,7 @@ internal partial class PhpViewFilter : ViewFilter
     /// </summary>
     private bool IsFormattingSupported()
     {
-        return PhpLanguage.CheckFeatureSupport(Features.CodeFormatting, false) &&
+        return PhpLanguage.CheckFeature(Features.CodeFormatting, false) &&
             this.CanReformat() &&
             this.Source != null;
     }
@@ -597,7 +597,7 @@ internal partial class PhpViewFilter : ViewFilter
     private TextSpan? GetExpressionInformation(int line, int col)
     {
         // get the overall AST
-        GlobalCode ast = this.GetLanguageService().GetGlobalCode(this.GetSourceBuffer());
+        GlobalCode ast = this.GetLanguageService().Parse(this.GetSourceBuffer());
         if (ast == null) return null;
 
         // The visitor keeps the last matching element it visits, so the innermost enclosing
@@ -666,7 +666,7 @@ internal partial class PhpViewFilter : ViewFilter
     /// current location.</returns>
     private bool Command_F1Help()
     {
-        if (!PhpLanguage.CheckFeatureSupport(Features.F1Help, false))
+        if (!PhpLanguage.CheckFeature(Features.F1Help, false))
             return true;    // F1 Help disabled
 
         int line, col;
@@ -758,7 +758,7 @@ internal partial class PhpViewFilter : ViewFilter
         int curIndent;
         // Block style, or smart indent not being available, copies the indent of the nearest
         // non-empty line above.
-        if (style == IndentingStyle.Block || !PhpLanguage.CheckFeatureSupport(Features.SmartIndent, true))
+        if (style == IndentingStyle.Block || !PhpLanguage.CheckFeature(Features.SmartIndent, true))
         {
             curIndent = iCurLine > 0 ? FindFirstNonEmptyLine(textLines, phpLanguage.Preferences.TabSize, iCurLine - 1) : 0;
         }
@@ -1464,6 +1464,16 @@ internal partial class PhpViewFilter : ViewFilter
         {
             get { return foundElement; }
             private set { foundElement = value; }
+        }
+
+        /// <summary>
+        /// Elements whose value the debugger can show without running code: variables, items,
+        /// fields and constants, and the declarations of variables.
+        /// </summary>
+        private static bool IsSearchedElement(LangElement element)
+        {
+            return element is VarLikeConstructUse && !(element is FunctionCall) || element is GlobalConstUse ||
+                element is FormalParam || element is FieldDecl || element is CatchItem;
         }
 
         public override void VisitElement(LangElement element)

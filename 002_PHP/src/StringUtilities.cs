@@ -27,6 +27,12 @@ internal static class StringUtilities {
 		}
 		return true;
 	}
+	/// <summary>
+	/// File paths are compared ignoring case, as the file system of the IDE does.
+	/// </summary>
+	public static bool PathEquals(string path, string other) {
+		return string.Equals(path, other, StringComparison.OrdinalIgnoreCase);
+	}
 	public static char ToUpperAscii(this char c) {
 		if (c>='a' && c<='z') {
 			return (char)(c-32);

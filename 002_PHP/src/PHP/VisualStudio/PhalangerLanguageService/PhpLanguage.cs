@@ -20,6 +20,7 @@ using PHP.Core.AST.Analysis;
 using PHP.Core.Parsers;
 using PHP.Core.Reflection;
 using PHP.VisualStudio.PhalangerLanguageService.Immutable;
+using IndentingStyle = Microsoft.VisualStudio.Package.IndentingStyle;
 
 namespace PHP.VisualStudio.PhalangerLanguageService
 {
@@ -865,7 +866,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 preferences.EnableCommenting = true;
                 preferences.EnableShowMatchingBrace = true;
                 preferences.EnableMatchBracesAtCaret = true;
-                preferences.HighlightMatchingBraceFlags = _HighlightMatchingBraceFlags.HMB_SUPPRESSSTATUSBARUPDATE;
+                preferences.HighlightMatchingBraceFlags = _HighlightMatchingBraceFlags.HMB_SUPPRESS_STATUS_BAR_UPDATE;
                 preferences.LineNumbers = true;
                 preferences.MaxErrorMessages = 100;
                 preferences.AutoOutlining = true;
@@ -1094,11 +1095,11 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             // position just after it.
             if (before != null && before.Direction < 0)
             {
-                BraceMatcher.MatchBraces(source, new BraceMatcher.SinkBraceHandler(sink), line, column);
+                BraceMatcher.FindMatch(source, new BraceMatcher.SinkBraceHandler(sink), line, column);
             }
             if (at != null && at.Direction > 0)
             {
-                BraceMatcher.MatchBraces(source, new BraceMatcher.SinkBraceHandler(sink), line, column + 1);
+                BraceMatcher.FindMatch(source, new BraceMatcher.SinkBraceHandler(sink), line, column + 1);
             }
         }
 
@@ -1161,7 +1162,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             // the parse can map between the primary and secondary buffers.
             if (source.HasBufferCoordinator())
             {
-                return new PhpHiddenRegionsParseRequest(line, idx, info, sourceText, fname, reason, view, sink, isAsync, source);
+                return new ViewParseRequest(line, idx, info, sourceText, fname, reason, view, sink, isAsync, source);
             }
 
             return new ParseRequest(line, idx, info, sourceText, fname, reason, view, sink, isAsync);
@@ -1322,6 +1323,18 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             public AuthoringSink sink;
             public GlobalCodeSymbol symbol;
             public PhpSource source;
+
+            /// <summary>
+            /// Adds the regions of the declarations and of the comments to the sink, and has the
+            /// source take them when the parse completes.
+            /// </summary>
+            public void Apply()
+            {
+                AdvancedOptions options = ((PhpLanguage)source.LanguageService).GetAdvancedOptions();
+                new OutliningVisitor(sink, source, options).Visit(symbol);
+                OutliningHelper.AddRegions(sink, source, symbol, options);
+                sink.ProcessHiddenRegions = true;
+            }
         }
 
         /// <summary>
@@ -1330,6 +1343,11 @@ namespace PHP.VisualStudio.PhalangerLanguageService
         private sealed partial class ProjectionFilter
         {
             public ITextBuffer textBuffer;
+
+            public bool Filter(SnapshotSpan span)
+            {
+                return span.Snapshot.TextBuffer == textBuffer;
+            }
         }
 
         private sealed partial class ProximityEnumerator : IVsEnumBSTR
@@ -1408,6 +1426,37 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             public ParseController(PhpLanguage language)
             {
                 this.language = language;
+            }
+
+            /// <summary>
+            /// How far a parse got.
+            /// </summary>
+            [Flags]
+            internal enum ParseResult
+            {
+                None = 0,
+                /// <summary>A syntax tree was built, perhaps not of the whole text.</summary>
+                PartiallyParsed = 1,
+                /// <summary>The parser went through the whole text; its comments are known.</summary>
+                Parsed = 3
+            }
+
+            /// <summary>
+            /// Parses the text of the file, reporting errors to the sink, and builds its symbols.
+            /// When no tree is built, the previous symbols of the document are kept.
+            /// </summary>
+            internal GlobalCodeSymbol ParseGlobalCode(AuthoringSink sink, string fileName, string text, ProjectWatcher watcher, GlobalCodeSymbol previous, out ParseResult result)
+            {
+                ICommentSource comments;
+                GlobalCode ast = VirtualCompilationUnit.Parse(fileName, text, watcher, sink, out comments);
+                if (ast == null)
+                {
+                    result = ParseResult.None;
+                    return previous;
+                }
+
+                result = comments != null ? ParseResult.Parsed : ParseResult.PartiallyParsed;
+                return globalCode = new GlobalCodeSymbol(ast, comments, fileName, text.GetHashCode(), watcher);
             }
         }
 
@@ -3341,6 +3390,99 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
         internal static partial class BraceMatcher
         {
+            /// <summary>
+            /// A brace token, or null when the token is no brace. Opening braces search forwards
+            /// (Direction 1), closing ones backwards (-1).
+            /// </summary>
+            internal static BraceToken CreateToken(TokenInfo info, int line)
+            {
+                if (info == null || GetPartner(info.Token) == 0)
+                    return null;
+
+                return new BraceToken { Line = line, TokenInfo = info, Token = (Tokens)info.Token, Direction = IsOpening(info.Token) ? 1 : -1 };
+            }
+
+            private static bool IsOpening(int token)
+            {
+                return token == '(' || token == '[' || token == '{' || token == (int)Tokens.T_CURLY_OPEN || token == (int)Tokens.T_DOLLAR_OPEN_CURLY_BRACES;
+            }
+
+            /// <summary>
+            /// The brace closing or opening the given one; 0 for other tokens. The "{" of a
+            /// variable in a string is closed by "}".
+            /// </summary>
+            private static int GetPartner(int token)
+            {
+                switch (token)
+                {
+                    case '(': return ')';
+                    case ')': return '(';
+                    case '[': return ']';
+                    case ']': return '[';
+                    case '{': case (int)Tokens.T_CURLY_OPEN: case (int)Tokens.T_DOLLAR_OPEN_CURLY_BRACES: return '}';
+                    case '}': return '{';
+                }
+                return 0;
+            }
+
+            private static int Kind(int token)
+            {
+                return IsOpening(token) ? token == '(' || token == '[' ? token : '{' : token;
+            }
+
+            /// <summary>
+            /// Finds the brace matching the one that ends just before the column and hands the
+            /// pair, in text order, to the handler.
+            /// </summary>
+            internal static bool FindMatch(PhpSource source, IBraceHandler handler, int line, int col)
+            {
+                if (col < 1)
+                    return false;
+
+                var cursor = new TokenCursor(source, line, col - 1, true);
+                TokenInfo info = cursor.GetToken(0);
+                BraceToken brace = CreateToken(info, line);
+                if (brace == null || cursor.GetLine(0) != line || info.StartIndex > col - 1 || info.EndIndex < col - 1)
+                    return false;
+
+                if (brace.Direction > 0)
+                    cursor = cursor.Slice(line, col - 1, false);
+
+                int index = GetTokenMatchingBracket(cursor, 0);
+                if (index == 0)
+                    return false;
+
+                BraceToken match = CreateToken(cursor.GetToken(index), cursor.GetLine(index));
+                if (brace.Direction > 0)
+                    handler.HandleBraces(brace, match);
+                else
+                    handler.HandleBraces(match, brace);
+                return true;
+            }
+
+            /// <summary>
+            /// The index of the bracket matching the one at the index, walking on in the cursor's
+            /// direction; the index itself when there is none.
+            /// </summary>
+            internal static int GetTokenMatchingBracket(TokenCursor tokens, int index)
+            {
+                TokenInfo start = tokens.GetToken(index);
+                if (start == null || GetPartner(start.Token) == 0)
+                    return index;
+
+                int kind = Kind(start.Token), partner = Kind(GetPartner(start.Token)), depth = 0;
+                TokenInfo token;
+                for (int i = index; (token = tokens.GetToken(i)) != null; i++)
+                {
+                    int current = Kind(token.Token);
+                    if (current == kind)
+                        depth++;
+                    else if (current == partner && --depth == 0)
+                        return i;
+                }
+                return index;
+            }
+
             internal sealed partial class SinkBraceHandler : IBraceHandler
             {
                 private readonly AuthoringSink sink;
@@ -3348,6 +3490,16 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 public SinkBraceHandler(AuthoringSink sink)
                 {
                     this.sink = sink;
+                }
+
+                public void HandleBraces(BraceToken open, BraceToken close, int depth)
+                {
+                    sink.MatchPair(open.GetTextSpan(), close.GetTextSpan(), depth);
+                }
+
+                public void HandleBraces(BraceToken open, BraceToken close)
+                {
+                    HandleBraces(open, close, 0);
                 }
             }
 
@@ -3357,6 +3509,20 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 public TokenInfo TokenInfo;
                 public int Direction;
                 public Tokens Token;
+
+                /// <summary>
+                /// Which side of the caret the brace is matched from: negative for a closing brace,
+                /// positive for an opening one.
+                /// </summary>
+                public int PriorityDelta
+                {
+                    get { return Direction; }
+                }
+
+                public TextSpan GetTextSpan()
+                {
+                    return new TextSpan { iStartLine = Line, iStartIndex = TokenInfo.StartIndex, iEndLine = Line, iEndIndex = TokenInfo.EndIndex + 1 };
+                }
             }
 
             internal sealed partial class BraceHandler : IBraceHandler
@@ -3366,6 +3532,27 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
                 public BraceHandler()
                 {
+                }
+
+                public void HandleBraces(BraceToken open, BraceToken close, int depth)
+                {
+                    this.open = open;
+                    this.close = close;
+                }
+
+                public void HandleBraces(BraceToken open, BraceToken close)
+                {
+                    HandleBraces(open, close, 0);
+                }
+
+                public BraceToken GetLeft()
+                {
+                    return open;
+                }
+
+                public BraceToken GetRight()
+                {
+                    return close;
                 }
             }
 

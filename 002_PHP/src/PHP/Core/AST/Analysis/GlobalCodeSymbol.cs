@@ -560,6 +560,15 @@ namespace PHP.Core.AST.Analysis
             _source = source;
         }
 
+        /// <summary>
+        /// A disposed source is no longer mapped through.
+        /// </summary>
+        internal void OnSourceDisposed(PhpSource source)
+        {
+            if (_source == source)
+                _source = null;
+        }
+
         #region ICommentSource
 
         List<Tuple<PHP.Core.Parsers.Position, PHP.Core.Parsers.Position>> PhpLanguage.ICommentSource.GetOpenTags()
