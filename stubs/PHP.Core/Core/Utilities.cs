@@ -66,7 +66,7 @@ namespace PHP.Core
             FullName = fullName;
         }
 
-        public string FullName { get; }
+        public override string FullName { get; }
     }
 
     [Flags]
