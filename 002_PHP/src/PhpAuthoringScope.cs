@@ -311,7 +311,7 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
         {
             // Looks one column to the right of the given position, and limits the result to
             // functions, methods and types, including static access.
-            return new PhpMethods(GetSymbols(line, column + 1,
+            return new SymbolMethodList(GetSymbols(line, column + 1,
                 new SymbolInfo() { ScopingContext = true, Visibility = BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.AccessStatic },
                 false));
         }
