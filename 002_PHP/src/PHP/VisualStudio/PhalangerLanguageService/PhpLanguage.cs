@@ -1715,6 +1715,11 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 {
                 }
 
+                internal void SetModule(ProjectModule module)
+                {
+                    this.module = module;
+                }
+
                 public override PhpModule GetModule(PhpSourceFile sourceFile)
                 {
                     return module;
