@@ -309,7 +309,14 @@ namespace PHP.Core.Parsers
         /// <summary>Double-quoted, backquoted and heredoc text: literal runs, embedded variables and the end.</summary>
         Tokens Encapsed()
         {
-            bool heredoc = state == LexicalStates.HEREDOC, nowdoc = heredoc && heredocLabel[0] == '\'';
+            bool heredoc = state == LexicalStates.HEREDOC;
+            if (heredoc && heredocLabel == null)
+            {
+                // a heredoc begun inside "{$" of another took the one label: the outer one cannot end, so it is left
+                Pop();
+                return Scan();
+            }
+            bool nowdoc = heredoc && heredocLabel[0] == '\'';
             char close = state == LexicalStates.DOUBLE_QUOTED_STRING ? '"' : state == LexicalStates.BACKQUOTED_STRING ? '`' : '\0';
             var category = heredoc ? TokenCategory.StringCode : TokenCategory.String;
             if (heredoc ? HeredocEnd(pos) : text[pos] == close)
