@@ -100,7 +100,7 @@ namespace PHP.Core.AST
         public PHPDocBlock PHPDoc { get; }
         public QualifiedName QualifiedName { get { return NamespaceDecl.Qualify(Namespace, Name); } }
         public Declaration Declaration { get; }
-        public VersionInfo Version { get; set; }
+        public VersionInfo Version { get { return Declaration.Version; } set { Declaration.Version = value; } }
 
         public override void VisitMe(TreeVisitor visitor) { visitor.VisitTypeDecl(this); }
     }
@@ -168,7 +168,7 @@ namespace PHP.Core.AST
         public PHPDocBlock PHPDoc { get; }
         public QualifiedName QualifiedName { get { return NamespaceDecl.Qualify(Namespace, Name); } }
         public Declaration Declaration { get; }
-        public VersionInfo Version { get; set; }
+        public VersionInfo Version { get { return Declaration.Version; } set { Declaration.Version = value; } }
 
         public override void VisitMe(TreeVisitor visitor) { visitor.VisitFunctionDecl(this); }
     }
@@ -307,7 +307,7 @@ namespace PHP.Core.AST
         public NamespaceDecl Namespace { get; }
         public QualifiedName QualifiedName { get { return NamespaceDecl.Qualify(Namespace, Name); } }
         public Declaration Declaration { get; }
-        public VersionInfo Version { get; set; }
+        public VersionInfo Version { get { return Declaration.Version; } set { Declaration.Version = value; } }
 
         public override void VisitMe(TreeVisitor visitor) { visitor.VisitGlobalConstantDecl(this); }
     }
