@@ -1547,6 +1547,178 @@ sealed partial class PhpSource : Source
         {
             owner = source;
         }
+
+        /// <summary>
+        /// Returns the text with regular spacing between the tokens of a line: one space around binary
+        /// operators, after commas, semicolons and control keywords and inside the braces of a block; none
+        /// inside brackets, before commas and semicolons, after unary operators and around -> and ::.
+        /// Strings, comments, inline HTML, indentation and line breaks are left as they are.
+        /// </summary>
+        public string Format(string text)
+        {
+            var tokenizer = new Tokenizer(new StringReader(text), PhpScanner.LexerFeatures);
+            var result = new StringBuilder(text.Length);
+            var braces = new Stack<bool>();
+            string space = string.Empty;
+            Tokens last = Tokens.EOF, token;
+            bool lastUnary = false, lastBinary = false, lastBlock = false, inString = false;
+            int questions = 0;
+
+            while ((token = tokenizer.GetNextToken()) != Tokens.EOF)
+            {
+                string tokenText = tokenizer.TokenText;
+                if (token == Tokens.T_WHITESPACE || token == Tokens.T_WHITESPACEANDNEWLINE || token == Tokens.T_NEWLINE)
+                {
+                    space += tokenText;
+                    continue;
+                }
+
+                if (inString)
+                {
+                    // The text of a string, up to the quote or label that ends it, is copied as it is.
+                    result.Append(space).Append(tokenText);
+                    space = string.Empty;
+                    if (token == (Tokens)'"' || token == (Tokens)'`' || token == Tokens.T_END_HEREDOC)
+                    {
+                        inString = false;
+                        last = token;
+                        lastUnary = lastBinary = lastBlock = false;
+                    }
+                    continue;
+                }
+
+                // Comments, tags and HTML keep the space before them and reset the spacing context.
+                if (token == Tokens.T_COMMENT || token == Tokens.T_DOC_COMMENT || token == Tokens.T_INLINE_HTML ||
+                    token == Tokens.T_OPEN_TAG || token == Tokens.T_OPEN_TAG_WITH_ECHO || token == Tokens.T_CLOSE_TAG)
+                {
+                    result.Append(space).Append(tokenText);
+                    space = string.Empty;
+                    last = Tokens.EOF;
+                    lastUnary = lastBinary = lastBlock = false;
+                    continue;
+                }
+
+                inString = token == (Tokens)'"' || token == (Tokens)'`' || token == Tokens.T_START_HEREDOC;
+                bool operandBefore = IsOperandEnd(last);
+                bool unary = token == (Tokens)'!' || token == (Tokens)'~' || token == (Tokens)'@' ||
+                    !operandBefore && (token == (Tokens)'-' || token == (Tokens)'+' || token == (Tokens)'&');
+                bool binary = !unary && (IsBinaryOperator(token) || token == (Tokens)'-' || token == (Tokens)'+' || token == (Tokens)'&' ||
+                    token == Tokens.T_QUESTION && operandBefore || token == Tokens.T_COLON && questions > 0);
+                if (token == Tokens.T_QUESTION && binary)
+                    questions++;
+                else if (token == Tokens.T_COLON && binary)
+                    questions--;
+
+                bool block = false;
+                if (token == Tokens.T_LBRACE)
+                    braces.Push(block = last != Tokens.T_VARIABLE && last != Tokens.T_DOLLAR && last != Tokens.T_RBRACKET &&
+                        last != Tokens.T_OBJECT_OPERATOR && last != Tokens.T_DOUBLE_COLON);
+                else if (token == Tokens.T_RBRACE)
+                    block = braces.Count > 0 && braces.Pop();
+
+                // Between two tokens of a line the tokens decide the space; a run of spaces becomes one.
+                string separator = space;
+                if (last != Tokens.EOF && space.IndexOf('\n') < 0 && space.IndexOf('\r') < 0)
+                {
+                    int spacing = GetSpacing(last, lastUnary, lastBinary, lastBlock, token, binary, block);
+                    separator = spacing == 0 || spacing < 0 && space.Length == 0 ? string.Empty : " ";
+                }
+                result.Append(separator).Append(tokenText);
+                space = string.Empty;
+
+                if (token == Tokens.T_SEMI || token == Tokens.T_LBRACE || token == Tokens.T_RBRACE)
+                    questions = 0;
+                last = token;
+                lastUnary = unary;
+                lastBinary = binary;
+                lastBlock = block;
+            }
+
+            return result.Append(space).ToString();
+        }
+
+        /// <summary>
+        /// The space between two tokens on a line: -1 to keep what is written, 0 for none, 1 for one space.
+        /// </summary>
+        private static int GetSpacing(Tokens left, bool leftUnary, bool leftBinary, bool leftBlock, Tokens right, bool rightBinary, bool rightBlock)
+        {
+            if (right == Tokens.T_COMMA || right == Tokens.T_SEMI || left == Tokens.T_LPAREN || left == Tokens.T_LBRACKET ||
+                right == Tokens.T_RPAREN || right == Tokens.T_RBRACKET || left == Tokens.T_NS_SEPARATOR ||
+                right == Tokens.T_NS_SEPARATOR && left == Tokens.T_STRING ||
+                left == Tokens.T_OBJECT_OPERATOR || right == Tokens.T_OBJECT_OPERATOR || left == Tokens.T_DOUBLE_COLON || right == Tokens.T_DOUBLE_COLON ||
+                left == Tokens.T_QUESTION && (right == Tokens.T_COLON || right == Tokens.T_QUESTION) ||
+                left == Tokens.T_IS_SMALLER_OR_EQUAL && right == (Tokens)'>' ||
+                (left == Tokens.T_INC || left == Tokens.T_DEC) && right == Tokens.T_VARIABLE ||
+                (right == Tokens.T_INC || right == Tokens.T_DEC) && IsOperandEnd(left) || leftUnary)
+                return 0;
+
+            if (rightBinary || leftBinary || left == Tokens.T_COMMA || left == Tokens.T_SEMI)
+                return 1;
+
+            switch (right)
+            {
+                case Tokens.T_LPAREN:
+                    switch (left)
+                    {
+                        case Tokens.T_IF: case Tokens.T_ELSEIF: case Tokens.T_WHILE: case Tokens.T_FOR: case Tokens.T_FOREACH:
+                        case Tokens.T_SWITCH: case Tokens.T_CATCH: case Tokens.T_FUNCTION: case Tokens.T_USE:
+                            return 1;
+                        case Tokens.T_STRING: case Tokens.T_VARIABLE: case Tokens.T_RPAREN: case Tokens.T_RBRACKET: case Tokens.T_ARRAY:
+                        case Tokens.T_LIST: case Tokens.T_ISSET: case Tokens.T_EMPTY: case Tokens.T_UNSET: case Tokens.T_EXIT: case Tokens.T_EVAL:
+                            return 0;
+                    }
+                    return -1;
+
+                case Tokens.T_LBRACE:
+                    return rightBlock && (left == Tokens.T_RPAREN || left == Tokens.T_STRING || left == Tokens.T_ELSE ||
+                        left == Tokens.T_TRY || left == Tokens.T_FINALLY || left == Tokens.T_DO) ? 1 : -1;
+
+                case Tokens.T_RBRACE:
+                    return rightBlock && left != Tokens.T_LBRACE ? 1 : -1;
+
+                case Tokens.T_ELSE: case Tokens.T_ELSEIF: case Tokens.T_CATCH: case Tokens.T_FINALLY: case Tokens.T_WHILE:
+                    return left == Tokens.T_RBRACE && leftBlock ? 1 : -1;
+
+                case Tokens.T_USE:
+                    return left == Tokens.T_RPAREN ? 1 : -1;
+            }
+
+            return left == Tokens.T_LBRACE && leftBlock ? 1 : -1;
+        }
+
+        /// <summary>Tokens that end an operand, after which + - and &amp; are binary.</summary>
+        private static bool IsOperandEnd(Tokens token)
+        {
+            switch (token)
+            {
+                case Tokens.T_VARIABLE: case Tokens.T_STRING: case Tokens.T_LNUMBER: case Tokens.T_DNUMBER:
+                case Tokens.T_CONSTANT_ENCAPSED_STRING: case Tokens.T_RPAREN: case Tokens.T_RBRACKET: case (Tokens)'"':
+                case (Tokens)'`': case Tokens.T_END_HEREDOC: case Tokens.T_INC: case Tokens.T_DEC: case Tokens.T_CLASS_C:
+                case Tokens.T_TRAIT_C: case Tokens.T_FUNC_C: case Tokens.T_METHOD_C: case Tokens.T_LINE: case Tokens.T_FILE:
+                case Tokens.T_DIR: case Tokens.T_NS_C:
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>Operators that always take an operand on each side.</summary>
+        private static bool IsBinaryOperator(Tokens token)
+        {
+            switch (token)
+            {
+                case (Tokens)'=': case (Tokens)'<': case (Tokens)'>': case (Tokens)'*': case (Tokens)'/': case (Tokens)'%':
+                case (Tokens)'.': case (Tokens)'|': case (Tokens)'^': case Tokens.T_PLUS_EQUAL: case Tokens.T_MINUS_EQUAL:
+                case Tokens.T_MUL_EQUAL: case Tokens.T_DIV_EQUAL: case Tokens.T_CONCAT_EQUAL: case Tokens.T_MOD_EQUAL:
+                case Tokens.T_AND_EQUAL: case Tokens.T_OR_EQUAL: case Tokens.T_XOR_EQUAL: case Tokens.T_SL_EQUAL:
+                case Tokens.T_SR_EQUAL: case Tokens.T_POW_EQUAL: case Tokens.T_SL: case Tokens.T_SR: case Tokens.T_POW:
+                case Tokens.T_IS_EQUAL: case Tokens.T_IS_NOT_EQUAL: case Tokens.T_IS_IDENTICAL: case Tokens.T_IS_NOT_IDENTICAL:
+                case Tokens.T_IS_SMALLER_OR_EQUAL: case Tokens.T_IS_GREATER_OR_EQUAL: case Tokens.T_BOOLEAN_AND:
+                case Tokens.T_BOOLEAN_OR: case Tokens.T_LOGICAL_AND: case Tokens.T_LOGICAL_OR: case Tokens.T_LOGICAL_XOR:
+                case Tokens.T_DOUBLE_ARROW: case Tokens.T_INSTANCEOF:
+                    return true;
+            }
+            return false;
+        }
     }
 
     private sealed class PhpCompletionSet : CompletionSet
