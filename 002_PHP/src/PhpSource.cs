@@ -281,7 +281,7 @@ sealed partial class PhpSource : Source
                 }
 
                 if (isRightBrace && !LanguageService.IsDebugging
-                    && this.GetPhpLanguage().GetReformatterOptions().GetOptions().AutomaticFormatOnRightBrace)
+                    && this.GetPhpLanguage().GetReformatterOptions().GetGeneralPage().AutomaticFormatOnRightBrace)
                 {
                     // Reformat range runs from column 0 of the heading line found by
                     // ComputeBlockIndent up to the opening brace, then is merged with the closing
@@ -303,7 +303,7 @@ sealed partial class PhpSource : Source
     {
         if (textView == null ||
             this.LanguageService.IsDebugging ||
-            !GetPhpLanguage().GetReformatterOptions().GetOptions().AutomaticFormatOnSemicolon ||
+            !GetPhpLanguage().GetReformatterOptions().GetGeneralPage().AutomaticFormatOnSemicolon ||
             !PhpLanguage.TestFeatureFlag(Features.SmartIndent, true))
             return;
 
@@ -1862,7 +1862,7 @@ sealed partial class PhpSource : Source
 
         public void ApplyTabEdits(EditArray edits, TextSpan span)
         {
-            foreach (Tuple<Position, Position> pair in language.GetTagPositions())
+            foreach (Tuple<Position, Position> pair in language.GetScriptSections())
             {
                 // Tag positions are 1-based; these are converted to 0-based editor coordinates.
                 int startLine = pair.Item1.FirstLine - 1;
@@ -2650,6 +2650,119 @@ sealed partial class PhpSource : Source
             }
 
             protected abstract Position GetElementPosition(AstNode node);
+
+            private string[] lineTexts;
+            private TokenInfo[][] lineTokens;
+
+            protected Formatter GetFormatter()
+            {
+                return owner3;
+            }
+
+            protected int GetDepth()
+            {
+                return depth;
+            }
+
+            /// <summary>The innermost open block, or null outside every block.</summary>
+            protected ScopeState GetScopeState()
+            {
+                return scopeStack.Count > 0 ? scopeStack.Peek() : null;
+            }
+
+            /// <summary>Opens a block: what it holds is indented one level more.</summary>
+            protected void PushBlock(Position block, IndentScope scope)
+            {
+                ScopeState state = new ScopeState();
+                state.scope = scope;
+                state.level = depth++;
+                state.position = block;
+                state.parent = GetScopeState();
+                scopeStack.Push(state);
+            }
+
+            protected ScopeState PopBlock()
+            {
+                ScopeState state = scopeStack.Pop();
+                depth = state.level;
+                return state;
+            }
+
+            /// <summary>An element without a position takes the one of the element visited before it.</summary>
+            protected void AdjustPosition(ref Position position)
+            {
+                if (!position.IsValid)
+                    position = this.position;
+                lastPosition = this.position;
+                this.position = position;
+            }
+
+            public LineFormat[] GetLineFormats()
+            {
+                return lineFormats;
+            }
+
+            /// <summary>Whether the lines of the position overlap the span being formatted.</summary>
+            protected bool IsInSpan(Position position)
+            {
+                TextSpan span = owner3.GetSpan();
+                return !position.IsValid || position.FirstLine - 1 <= span.iEndLine && position.LastLine - 1 >= span.iStartLine;
+            }
+
+            protected string GetLineText(int line)
+            {
+                if (lineTexts == null)
+                    lineTexts = new string[lineFormats.Length];
+                return lineTexts[line] ?? (lineTexts[line] = EditorHelpers.GetLineText(owner3.textLines, line) ?? string.Empty);
+            }
+
+            /// <summary>
+            /// The colorizer's tokens from the 0-based position on, forwards, or before it, backwards, each
+            /// with its line.
+            /// </summary>
+            protected IEnumerable<KeyValuePair<int, TokenInfo>> GetTokens(int line, int column, bool forward)
+            {
+                if (lineTokens == null)
+                    lineTokens = new TokenInfo[lineFormats.Length][];
+                for (; line >= 0 && line < lineFormats.Length; line += forward ? 1 : -1, column = -1)
+                {
+                    TokenInfo[] tokens = lineTokens[line] ?? (lineTokens[line] = owner3.owner.GetLineTokens(line));
+                    for (int i = forward ? 0 : tokens.Length - 1; i >= 0 && i < tokens.Length; i += forward ? 1 : -1)
+                    {
+                        if (column < 0 || (forward ? tokens[i].StartIndex >= column : tokens[i].StartIndex < column))
+                            yield return new KeyValuePair<int, TokenInfo>(line, tokens[i]);
+                    }
+                }
+            }
+
+            /// <summary>The first token of the kind at or after the 1-based position, or Invalid.</summary>
+            protected ShortPosition FindToken(ShortPosition from, Tokens kind)
+            {
+                foreach (KeyValuePair<int, TokenInfo> token in GetTokens(from.Line - 1, from.Column - 1, true))
+                {
+                    if (token.Value.Token == (int)kind)
+                        return new ShortPosition(token.Key + 1, token.Value.StartIndex + 1);
+                }
+                return ShortPosition.Invalid;
+            }
+
+            /// <summary>
+            /// The block from the brace at the 1-based position to the brace that closes it; the fallback
+            /// when there is no brace.
+            /// </summary>
+            protected Position GetBlockAt(ShortPosition open, Position fallback)
+            {
+                int level = 0;
+                foreach (KeyValuePair<int, TokenInfo> token in GetTokens(open.IsValid ? open.Line - 1 : -1, open.Column - 1, true))
+                {
+                    int kind = token.Value.Token;
+                    if (kind == (int)Tokens.T_LBRACE || kind == (int)Tokens.T_CURLY_OPEN || kind == (int)Tokens.T_DOLLAR_OPEN_CURLY_BRACES)
+                        level++;
+                    else if (kind == (int)Tokens.T_RBRACE && --level == 0)
+                        return new Position(open.Line, open.Column, -1, token.Key + 1, token.Value.StartIndex + 1, -1);
+                }
+                return fallback;
+            }
         }
 
         private abstract partial class FormatElementVisitor : FormatVisitorBase
@@ -2672,6 +2785,248 @@ sealed partial class PhpSource : Source
                 BeforeElement(element, position);
                 AdjustPosition(ref position);
                 base.VisitElement(element);
+            }
+
+            private bool? leaveSingleLineBlocks;
+
+            /// <summary>Sets the format of a 0-based line: its indent in levels, how it was found and its scopes.</summary>
+            private void SetLineFormat(int line, int units, LineIndentKind kind)
+            {
+                lineFormats[line].indentUnits = units;
+                lineFormats[line].indentKind = kind;
+                lineFormats[line].scope = scope;
+                lineFormats[line].scopeState = GetScopeState();
+            }
+
+            /// <summary>Gives the 1-based line the indent when the element at the column is the first thing on it.</summary>
+            protected void MarkLine(int line, int column, int units, LineIndentKind kind)
+            {
+                if (--line < 0 || line >= lineFormats.Length)
+                    return;
+                string text = GetLineText(line);
+                for (int i = 0; i < column - 1 && i < text.Length; i++)
+                {
+                    if (!char.IsWhiteSpace(text[i]))
+                        return;
+                }
+                SetLineFormat(line, units, kind);
+            }
+
+            /// <summary>
+            /// Gives the 1-based lines a block or continuation indent; a line keeps the indent an element
+            /// starting on it has given.
+            /// </summary>
+            protected void MarkLines(int first, int last, int units, LineIndentKind kind)
+            {
+                for (int line = Math.Max(first, 1) - 1; line < last && line < lineFormats.Length; line++)
+                {
+                    if (lineFormats[line].indentKind < LineIndentKind.Statement)
+                        SetLineFormat(line, units, kind);
+                }
+            }
+
+            /// <summary>
+            /// Marks the lines of a statement or member before it is visited: the first gets the current
+            /// indent when the element starts it, the others continue the element.
+            /// </summary>
+            private void BeforeElement(LangElement element, Position position)
+            {
+                EchoStmt echo = element as EchoStmt;
+                if (!position.IsValid || element is BlockStmt || echo != null && echo.IsHtmlCode ||
+                    !(element is Statement || element is TypeMemberDecl || element is TraitsUse.TraitAdaptation))
+                    return;
+
+                MarkLine(position.FirstLine, position.FirstColumn, GetDepth(), LineIndentKind.Statement);
+                MarkLines(position.FirstLine + 1, position.LastLine, GetDepth(), LineIndentKind.Continuation);
+            }
+
+            /// <summary>Opens a block without braces, such as the one statement of a loop body.</summary>
+            protected void OpenBlock(Position block)
+            {
+                PushBlock(block, scope);
+            }
+
+            /// <summary>
+            /// Opens the block in braces at the 1-based position: the lines of its braces keep the current
+            /// indent, the lines between get one level more. A block on one line is broken into lines
+            /// unless the options leave it so.
+            /// </summary>
+            protected void BeginBlock(Position block)
+            {
+                int level = GetDepth();
+                if (block.IsValid)
+                {
+                    MarkLine(block.FirstLine, block.FirstColumn, level, LineIndentKind.Brace);
+                    MarkLines(block.FirstLine + 1, block.LastLine - 1, level + 1, LineIndentKind.Block);
+                    if (block.LastLine > block.FirstLine && GetFormatter().IsBlockCloseLine(block.LastLine - 1))
+                        SetLineFormat(block.LastLine - 1, level, LineIndentKind.Brace);
+                    else if (block.LastLine == block.FirstLine)
+                        BreakSingleLineBlock(block, level);
+                }
+                PushBlock(block, scope);
+            }
+
+            /// <summary>
+            /// Breaks the line after the opening brace and before the closing brace of a block with
+            /// statements written on one line, when the wrapping options do not leave such blocks.
+            /// </summary>
+            private void BreakSingleLineBlock(Position block, int level)
+            {
+                if (!leaveSingleLineBlocks.HasValue)
+                {
+                    ReformatterOptions.WrappingPage page = GetFormatter().GetReformatterOptions().GetWrappingPage();
+                    leaveSingleLineBlocks = page == null || page.LeaveSingleLineBlock;
+                }
+
+                if (leaveSingleLineBlocks.Value)
+                    return;
+
+                int line = block.FirstLine - 1, open = -1, close = -1, nesting = 0;
+                var tokens = new List<TokenInfo>();
+                foreach (KeyValuePair<int, TokenInfo> token in GetTokens(line, block.FirstColumn - 1, true))
+                {
+                    int kind = token.Value.Token;
+                    if (token.Key != line)
+                        break;
+                    tokens.Add(token.Value);
+                    if (kind == (int)Tokens.T_LBRACE || kind == (int)Tokens.T_CURLY_OPEN || kind == (int)Tokens.T_DOLLAR_OPEN_CURLY_BRACES)
+                    {
+                        if (nesting++ == 0)
+                            open = tokens.Count - 1;
+                    }
+                    else if (kind == (int)Tokens.T_RBRACE && --nesting == 0)
+                    {
+                        close = tokens.Count - 1;
+                        break;
+                    }
+                }
+
+                // Only a block with something besides whitespace between its braces, and not HTML.
+                int content = open + 1;
+                while (content < close && tokens[content].Type == TokenType.WhiteSpace)
+                    content++;
+                if (close < 0 || content == close || tokens[content].Token == (int)Tokens.T_CLOSE_TAG)
+                    return;
+
+                AddLineBreak(line, tokens[open].EndIndex + 1, level + 1, LineIndentKind.Statement);
+                AddLineBreak(line, tokens[close - 1].Type == TokenType.WhiteSpace ? tokens[close - 1].StartIndex : tokens[close].StartIndex, level, LineIndentKind.Brace);
+            }
+
+            /// <summary>Adds a line break at the offset of the 0-based line, the text after it indented by the units.</summary>
+            private void AddLineBreak(int line, int offset, int units, LineIndentKind kind)
+            {
+                LineFormat format = new LineFormat();
+                format.indentUnits = units;
+                format.indentKind = kind;
+                format.scope = scope;
+                format.scopeState = GetScopeState();
+                if (lineFormats[line].continuationLines == null)
+                    lineFormats[line].continuationLines = new SortedDictionary<int, LineFormat>();
+                if (!lineFormats[line].continuationLines.ContainsKey(offset))
+                    lineFormats[line].continuationLines.Add(offset, format);
+            }
+
+            /// <summary>Closes the innermost block and restores the indent scope of the container it belonged to.</summary>
+            protected void EndBlock()
+            {
+                ScopeState block = PopBlock();
+                if (scopeStack2.Count > 0 && scopeStack2.Peek().parent == block)
+                    scope = scopeStack2.Pop().scope;
+            }
+
+            /// <summary>
+            /// Remembers the indent scope at the container whose block was opened last, so that PHP sections
+            /// inside it do not change the indent after it.
+            /// </summary>
+            protected void PushScope(LangElement container)
+            {
+                ScopeState state = new ScopeState();
+                state.scope = scope;
+                state.level = GetDepth();
+                state.position = GetElementPosition(container);
+                state.parent = GetScopeState();
+                scopeStack2.Push(state);
+            }
+
+            /// <summary>
+            /// Visits statements of a block or of the global code; with inSpanOnly the ones outside the span
+            /// being formatted are passed over. A statement after inline HTML begins a PHP section.
+            /// </summary>
+            protected void VisitStatements(List<Statement> statements, bool inSpanOnly)
+            {
+                if (statements == null)
+                    return;
+
+                foreach (Statement statement in statements)
+                {
+                    if (inSpanOnly && !IsInSpan(GetElementPosition(statement)))
+                        continue;
+
+                    EchoStmt echo = statement as EchoStmt;
+                    if (echo != null && echo.IsHtmlCode)
+                        flag = true;
+                    else if (flag)
+                    {
+                        flag = false;
+                        BeginPhpSection(statement);
+                    }
+
+                    if (statement is BlockStmt)
+                    {
+                        BeginBlock(statement.Position);
+                        VisitElement(statement);
+                        EndBlock();
+                    }
+                    else
+                        VisitElement(statement);
+                }
+            }
+
+            protected void VisitMembers<T>(List<T> members, bool inSpanOnly) where T : LangElement
+            {
+                if (members == null)
+                    return;
+
+                foreach (T member in members)
+                {
+                    if (!inSpanOnly || IsInSpan(GetElementPosition(member)))
+                        VisitElement(member);
+                }
+            }
+
+            /// <summary>
+            /// Visits a block of inline HTML with PHP sections: each section is indented from its open tag,
+            /// and the code after the block goes on in the indent scope it was in.
+            /// </summary>
+            protected void VisitHtmlBlock(BlockStmt x)
+            {
+                IndentScope outer = scope;
+                flag = true;
+                VisitStatements(x.Statements, false);
+                flag = false;
+                scope = outer;
+            }
+
+            /// <summary>
+            /// Begins the indent scope of the PHP section the statement starts: its code is indented from the
+            /// indent of the line with the open tag before it.
+            /// </summary>
+            private void BeginPhpSection(Statement statement)
+            {
+                Position position = GetElementPosition(statement);
+                foreach (KeyValuePair<int, TokenInfo> token in GetTokens(position.FirstLine - 1, position.FirstColumn - 1, false))
+                {
+                    if (token.Value.Token == (int)Tokens.T_OPEN_TAG || token.Value.Token == (int)Tokens.T_OPEN_TAG_WITH_ECHO)
+                    {
+                        int length;
+                        scope = new IndentScope();
+                        scope.baseWidth = GetFormatter().MeasureIndentPrefix(GetLineText(token.Key), out length);
+                        scope.depth = scope.startLevel = GetDepth();
+                        return;
+                    }
+                    if (token.Value.Type != TokenType.WhiteSpace && token.Value.Type != TokenType.Comment && token.Value.Type != TokenType.LineComment)
+                        return;
+                }
             }
         }
 
@@ -2969,6 +3324,235 @@ sealed partial class PhpSource : Source
                 public SwitchItem lastItem;
                 public ShortPosition lastPosition;
             }
+
+            protected override Position GetElementPosition(AstNode node)
+            {
+                Position entire = node is TypeDecl ? ((TypeDecl)node).EntireDeclarationPosition :
+                    node is MethodDecl ? ((MethodDecl)node).EntireDeclarationPosition :
+                    node is FunctionDecl ? ((FunctionDecl)node).EntireDeclarationPosition : Position.Invalid;
+                // Declarations start at their modifiers, before the keyword where their position starts.
+                if (entire.IsValid)
+                    return entire;
+                LangElement element = node as LangElement;
+                return element != null ? element.Position : Position.Invalid;
+            }
+
+            public override void VisitLambdaFunctionExpr(LambdaFunctionExpr x)
+            {
+                BeginBlock(GetBody(x).Position);
+                base.VisitLambdaFunctionExpr(x);
+                EndBlock();
+            }
+
+            /// <summary>
+            /// Marks a heading from its first token to its end: its first line gets the current indent when
+            /// the heading starts it, the lines after continue it.
+            /// </summary>
+            private void MarkHeading(int firstLine, int firstColumn, int lastLine, int lastColumn, LineIndentKind kind)
+            {
+                if (firstLine < 1)
+                    return;
+                MarkLine(firstLine, firstColumn, GetDepth(), kind);
+                MarkLines(firstLine + 1, lastLine, GetDepth(), LineIndentKind.Continuation);
+            }
+
+            private static LineIndentKind GetHeadingKind(AstNode node)
+            {
+                return node is TypeDecl || node is MethodDecl || node is FunctionDecl || node is NamespaceDecl || node is TraitsUse ?
+                    LineIndentKind.Heading : LineIndentKind.Statement;
+            }
+
+            /// <summary>
+            /// Ends a statement, call or initializer: its lines after the first that nothing else has marked
+            /// continue it.
+            /// </summary>
+            private void MarkStatementEnd(Position position)
+            {
+                for (int line = position.FirstLine; line < position.LastLine && line < lineFormats.Length; line++)
+                {
+                    if (lineFormats[line].indentKind == LineIndentKind.None)
+                        MarkLines(line + 1, line + 1, GetDepth(), LineIndentKind.Continuation);
+                }
+                lastPosition = position;
+            }
+
+            /// <summary>Opens the body of a declaration, from its opening brace to the end of the declaration.</summary>
+            private void MarkBody(ShortPosition bodyStart, int lastLine, int lastColumn)
+            {
+                BeginBlock(new Position(bodyStart.Line, bodyStart.Column, -1, lastLine, lastColumn, -1));
+            }
+
+            /// <summary>
+            /// The lines of a simple-syntax namespace: the declaration gets the current indent, the lines
+            /// after it the same or, with indent, one level more.
+            /// </summary>
+            private void MarkSimpleBlock(Position position, bool indent)
+            {
+                MarkLine(position.FirstLine, position.FirstColumn, GetDepth(), LineIndentKind.Heading);
+                MarkLines(position.FirstLine + 1, position.LastLine, GetDepth() + (indent ? 1 : 0), LineIndentKind.Block);
+            }
+
+            /// <summary>
+            /// A block its statement has opened needs nothing more; a block reached otherwise only gets its
+            /// lines indented as the statements around it.
+            /// </summary>
+            private void MarkBlock(BlockStmt x)
+            {
+                ScopeState open = GetScopeState();
+                if (open == null || open.position.FirstLine != x.Position.FirstLine || open.position.FirstColumn != x.Position.FirstColumn)
+                    MarkLines(x.Position.FirstLine, x.Position.LastLine, GetDepth(), LineIndentKind.Block);
+            }
+
+            private static Position GetBodyPosition(ShortPosition bodyStart, Position entire)
+            {
+                return new Position(bodyStart.Line, bodyStart.Column, -1, entire.LastLine, entire.LastColumn, -1);
+            }
+
+            /// <summary>The statements in the first braces after the start of the element, as a block.</summary>
+            private BlockStmt GetBlockAfter(Position start, List<Statement> statements)
+            {
+                return new BlockStmt(GetBlockAt(FindToken((ShortPosition)start, Tokens.T_LBRACE), start), statements);
+            }
+
+            private BlockStmt GetBody(MethodDecl x)
+            {
+                return new BlockStmt(GetBodyPosition(x.DeclarationBodyPosition, x.EntireDeclarationPosition), x.Body);
+            }
+
+            private BlockStmt GetBody(FunctionDecl x)
+            {
+                return new BlockStmt(GetBodyPosition(x.DeclarationBodyPosition, x.EntireDeclarationPosition), x.Body);
+            }
+
+            private BlockStmt GetBody(NamespaceDecl x)
+            {
+                return GetBlockAfter(x.Position, x.Statements);
+            }
+
+            private BlockStmt GetBody(TryStmt x)
+            {
+                return GetBlockAfter(x.Position, x.Statements);
+            }
+
+            private BlockStmt GetBody(FinallyItem x)
+            {
+                return GetBlockAfter(x.Position, x.Statements);
+            }
+
+            private BlockStmt GetBody(LambdaFunctionExpr x)
+            {
+                return GetBlockAfter(x.Position, x.Body);
+            }
+
+            private BlockStmt GetCatchBody(CatchItem x)
+            {
+                return GetBlockAfter(x.Position, x.Statements);
+            }
+
+            private static ShortPosition GetHeadingStart(CatchItem x)
+            {
+                return (ShortPosition)x.Position;
+            }
+
+            /// <summary>The 1-based position just before the given one, at the end of the line above for a first column.</summary>
+            private ShortPosition BeforePosition(ShortPosition position)
+            {
+                if (position.Column > 1 || position.Line < 2)
+                    return new ShortPosition(position.Line, position.Column - 1);
+                return new ShortPosition(position.Line - 1, Math.Max(1, GetLineText(position.Line - 2).Length));
+            }
+
+            /// <summary>The braces of the block of items after the start of the element.</summary>
+            private Position GetBlockPosition<T>(Position position, List<T> items) where T : LangElement
+            {
+                return GetBlockAt(FindToken((ShortPosition)position, Tokens.T_LBRACE), position);
+            }
+
+            /// <summary>The braces of a switch, or the whole switch in the alternative syntax, which has none.</summary>
+            private Position GetSwitchBlockPosition(Position position, List<SwitchItem> items)
+            {
+                ShortPosition open = FindToken((ShortPosition)position, Tokens.T_LBRACE);
+                if (items.Count > 0 && (open.Line > items[0].Position.FirstLine ||
+                    open.Line == items[0].Position.FirstLine && open.Column > items[0].Position.FirstColumn))
+                    open = ShortPosition.Invalid;
+                return GetBlockAt(open, position);
+            }
+
+            /// <summary>
+            /// Marks the heading of a loop unless the caller has, and opens its body; the while of a
+            /// do-while on a line of its own gets the indent of the do.
+            /// </summary>
+            private void BeginStatementBlock(Statement x, bool headingMarked)
+            {
+                WhileStmt loop = x as WhileStmt;
+                Statement body = loop != null ? loop.Body : x is ForStmt ? ((ForStmt)x).Body : ((ForeachStmt)x).Body;
+                Position bodyPosition = body != null ? body.Position : x.Position;
+                if (!headingMarked)
+                {
+                    ShortPosition end = BeforePosition((ShortPosition)bodyPosition);
+                    MarkHeading(x.Position.FirstLine, x.Position.FirstColumn, end.Line, end.Column, GetHeadingKind(x));
+                }
+                if (loop != null && loop.LoopType == WhileStmt.Type.Do)
+                {
+                    ShortPosition keyword = FindToken(new ShortPosition(bodyPosition.LastLine, bodyPosition.LastColumn + 1), Tokens.T_WHILE);
+                    MarkLine(keyword.Line, keyword.Column, GetDepth(), LineIndentKind.Statement);
+                }
+                BeginBody(body);
+            }
+
+            /// <summary>
+            /// Opens the body of a statement: a block in braces, or the one statement that is the body. A
+            /// block whose brace is followed by a close tag holds HTML.
+            /// </summary>
+            private void BeginBody(Statement body)
+            {
+                if (!(body is BlockStmt))
+                {
+                    OpenBlock(body != null ? body.Position : Position.Invalid);
+                    return;
+                }
+
+                BeginBlock(body.Position);
+                foreach (KeyValuePair<int, TokenInfo> token in GetTokens(body.Position.FirstLine - 1, body.Position.FirstColumn, true))
+                {
+                    if (token.Value.Type != TokenType.WhiteSpace && token.Value.Type != TokenType.Comment && token.Value.Type != TokenType.LineComment)
+                    {
+                        inHtmlBlock = token.Value.Token == (int)Tokens.T_CLOSE_TAG;
+                        break;
+                    }
+                }
+            }
+
+            /// <summary>Visits a branch of an if: the heading from its keyword, then its body one level deeper.</summary>
+            private void VisitCondition(ConditionalStmt condition, bool first)
+            {
+                Statement body = condition.Statement;
+                ShortPosition end = body != null ? BeforePosition((ShortPosition)body.Position) : condition.Position;
+                MarkHeading(condition.Position.Line, condition.Position.Column, end.Line, end.Column, first ? LineIndentKind.Statement : LineIndentKind.Heading);
+                VisitElement(condition.Condition);
+                BeginBody(body);
+                VisitElement(body);
+                EndBlock();
+            }
+
+            /// <summary>A case or default label is indented one level into the switch, its statements one more.</summary>
+            private void VisitSwitchItemCore(SwitchStmt switchStmt, SwitchItem item, ref SwitchItem lastItem, ref ShortPosition lastPosition)
+            {
+                MarkLine(item.Position.FirstLine, item.Position.FirstColumn, GetDepth(), LineIndentKind.Heading);
+                OpenBlock(item.Position);
+                MarkLines(item.Position.FirstLine + 1, item.Position.LastLine, GetDepth(), LineIndentKind.Block);
+                VisitStatements(item.Statements, false);
+                EndBlock();
+                lastItem = item;
+                lastPosition = new ShortPosition(item.Position.LastLine, item.Position.LastColumn);
+            }
+
+            /// <summary>Expressions and inline HTML, after which the last block visited is still the last one.</summary>
+            private static bool IsTransparent(LangElement element)
+            {
+                EchoStmt echo = element as EchoStmt;
+                return !(element is Statement || element is TypeMemberDecl) || echo != null && echo.IsHtmlCode;
+            }
         }
 
         protected partial struct LineFormat
@@ -2980,6 +3564,20 @@ sealed partial class PhpSource : Source
             public ScopeState scopeState;
 
             public static readonly LineFormat Empty = default(LineFormat);
+
+            public bool IsContinuation()
+            {
+                return indentKind == LineIndentKind.Continuation;
+            }
+        }
+
+        /// <summary>
+        /// How the indent of a line was found: from a block or statement around it, weakest first, or,
+        /// from Statement on, from an element that starts the line.
+        /// </summary>
+        protected enum LineIndentKind
+        {
+            None, Block, Continuation, Statement, Heading, Brace
         }
     }
 }
