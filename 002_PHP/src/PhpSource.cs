@@ -2426,6 +2426,7 @@ sealed partial class PhpSource : Source
                                 break;
                             case Tokens.T_COMMENT:
                             case Tokens.T_DOC_COMMENT:
+                            case Tokens.T_COMMENT_END:
                                 if (IsDocCommentLine(text))
                                     SetKeepIndent(true);
                                 break;
@@ -2774,6 +2775,7 @@ sealed partial class PhpSource : Source
             public FormatElementVisitor(Formatter owner, int lineCount)
                 : base(owner, lineCount)
             {
+                scope = new IndentScope();
             }
 
             public override void VisitElement(LangElement element)

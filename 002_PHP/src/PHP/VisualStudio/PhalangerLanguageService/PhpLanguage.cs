@@ -1699,6 +1699,32 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 return null;
             }
 
+            /// <summary>
+            /// The name of the class declared around the start of the snippet; no value outside classes.
+            /// </summary>
+            public override string GetDefaultValue()
+            {
+                var source = ExpansionProvider.Source as PhpSource;
+                GlobalCode code = source != null ? source.GetGlobalCode() : null;
+                return code != null ? FindClassName(code.Statements, GetSelection().iStartLine + 1) : null;
+            }
+
+            private static string FindClassName(List<Statement> statements, int line)
+            {
+                foreach (Statement statement in statements)
+                {
+                    var type = statement as TypeDecl;
+                    if (type != null && type.EntireDeclarationPosition.FirstLine <= line && line <= type.EntireDeclarationPosition.LastLine)
+                        return type.Name.Value;
+
+                    var ns = statement as NamespaceDecl;
+                    string name = ns != null ? FindClassName(ns.Statements, line) : null;
+                    if (name != null)
+                        return name;
+                }
+                return null;
+            }
+
             private bool IsMatchingClass(BaseSymbol symbol)
             {
                 // Only exact ClassSymbol instances count: subclasses and interfaces are excluded.
