@@ -1562,7 +1562,10 @@ sealed partial class PhpSource : Source
             string space = string.Empty;
             Tokens last = Tokens.EOF, token;
             bool lastUnary = false, lastBinary = false, lastBlock = false, inString = false;
-            int questions = 0;
+            // Open parentheses, and the depth of the parameter list of a function or use clause, in
+            // which & before a parameter is a reference whatever comes before it.
+            int questions = 0, parentheses = 0, parameters = 0;
+            bool signature = false;
 
             while ((token = tokenizer.GetNextToken()) != Tokens.EOF)
             {
@@ -1601,7 +1604,8 @@ sealed partial class PhpSource : Source
                 inString = token == (Tokens)'"' || token == (Tokens)'`' || token == Tokens.T_START_HEREDOC;
                 bool operandBefore = IsOperandEnd(last);
                 bool unary = token == (Tokens)'!' || token == (Tokens)'~' || token == (Tokens)'@' ||
-                    !operandBefore && (token == (Tokens)'-' || token == (Tokens)'+' || token == (Tokens)'&');
+                    !operandBefore && (token == (Tokens)'-' || token == (Tokens)'+') ||
+                    token == (Tokens)'&' && (!operandBefore || parameters > 0);
                 bool binary = !unary && (IsBinaryOperator(token) || token == (Tokens)'-' || token == (Tokens)'+' || token == (Tokens)'&' ||
                     token == Tokens.T_QUESTION && operandBefore || token == Tokens.T_COLON && questions > 0);
                 if (token == Tokens.T_QUESTION && binary)
@@ -1627,7 +1631,19 @@ sealed partial class PhpSource : Source
                 space = string.Empty;
 
                 if (token == Tokens.T_SEMI || token == Tokens.T_LBRACE || token == Tokens.T_RBRACE)
+                {
                     questions = 0;
+                    signature = false;
+                }
+                else if (token == Tokens.T_FUNCTION || token == Tokens.T_USE)
+                    signature = true;
+                else if (token == Tokens.T_LPAREN && ++parentheses > 0 && signature)
+                {
+                    parameters = parentheses;
+                    signature = false;
+                }
+                else if (token == Tokens.T_RPAREN && parentheses-- == parameters)
+                    parameters = 0;
                 last = token;
                 lastUnary = unary;
                 lastBinary = binary;
