@@ -2714,8 +2714,14 @@ sealed partial class PhpSource : Source
                 this.position = position;
             }
 
+            /// <summary>The formats of all lines; a line no element has marked is in the indent scope of the line above.</summary>
             public LineFormat[] GetLineFormats()
             {
+                for (int i = 0; i < lineFormats.Length; i++)
+                {
+                    if (lineFormats[i].scope == null)
+                        lineFormats[i].scope = FindScopeAt(ref lineFormats, i);
+                }
                 return lineFormats;
             }
 
@@ -2792,6 +2798,8 @@ sealed partial class PhpSource : Source
                 : base(owner, lineCount)
             {
                 scope = new IndentScope();
+                if (lineCount > 0)
+                    lineFormats[0].scope = scope;
             }
 
             public override void VisitElement(LangElement element)
@@ -3040,6 +3048,8 @@ sealed partial class PhpSource : Source
                         scope = new IndentScope();
                         scope.baseWidth = GetFormatter().MeasureIndentPrefix(GetLineText(token.Key), out length);
                         scope.depth = scope.startLevel = GetDepth();
+                        // Comments between the open tag and the statement are in the section too.
+                        MarkLines(token.Key + 2, position.FirstLine - 1, GetDepth(), LineIndentKind.Block);
                         return;
                     }
                     if (token.Value.Type != TokenType.WhiteSpace && token.Value.Type != TokenType.Comment && token.Value.Type != TokenType.LineComment)
