@@ -281,7 +281,7 @@ sealed partial class PhpSource : Source
                 }
 
                 if (isRightBrace && !LanguageService.IsDebugging
-                    && this.GetPhpLanguage().GetReformatterOptions().GetGeneralPage().AutomaticFormatOnRightBrace)
+                    && this.GetPhpLanguage().GetReformatterOptions().GetOptions().AutomaticFormatOnRightBrace)
                 {
                     // Reformat range runs from column 0 of the heading line found by
                     // ComputeBlockIndent up to the opening brace, then is merged with the closing
@@ -303,7 +303,7 @@ sealed partial class PhpSource : Source
     {
         if (textView == null ||
             this.LanguageService.IsDebugging ||
-            !GetPhpLanguage().GetReformatterOptions().GetGeneralPage().AutomaticFormatOnSemicolon ||
+            !GetPhpLanguage().GetReformatterOptions().GetOptions().AutomaticFormatOnSemicolon ||
             !PhpLanguage.TestFeatureFlag(Features.SmartIndent, true))
             return;
 
