@@ -35,8 +35,8 @@ sealed class ExpansionProvider2 : IEnumerable<VsExpansion>
 
     public IEnumerator<VsExpansion> GetEnumerator()
     {
-        // Loading is run on the UI thread through DocumentNavigator.InvokeOnUIThread, which takes
-        // LoadExpansions as a delegate and returns its list.
+        // Loading is run through DocumentNavigator.InvokeOnUIThread, which takes LoadExpansions as a delegate
+        // and returns its list.
         List<VsExpansion> expansions = DocumentNavigator.InvokeOnUIThread<List<VsExpansion>>(LoadExpansions);
         return expansions.GetEnumerator();
     }
