@@ -2864,6 +2864,9 @@ sealed partial class PhpSource : Source
 
                 MarkLine(position.FirstLine, position.FirstColumn, GetDepth(), LineIndentKind.Statement);
                 MarkLines(position.FirstLine + 1, position.LastLine, GetDepth(), LineIndentKind.Continuation);
+                // A last line that starts with a closing brace, else or an end keyword lines up with the start.
+                if (position.LastLine > position.FirstLine && GetFormatter().IsBlockCloseLine(position.LastLine - 1))
+                    SetLineFormat(position.LastLine - 1, GetDepth(), LineIndentKind.Brace);
             }
 
             /// <summary>Opens a block without braces, such as the one statement of a loop body.</summary>
