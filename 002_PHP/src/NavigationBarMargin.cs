@@ -108,7 +108,7 @@ internal sealed class NavigationBarMargin : ITextViewMargin, IWpfTextViewMargin,
     ITextViewMargin ITextViewMargin.GetTextViewMargin(string marginName)
     {
         // Answers only to the dropdown bar container name. Every other name returns null.
-        if (marginName != PredefinedMarginNames.DropDownBarContainer)
+        if (marginName != "DropDownBarContainer")
         {
             return null;
         }

@@ -35,7 +35,7 @@ internal sealed class PhpViewCreationListener : IVsTextViewCreationListener
         {
             // If the HTML support feature is turned off, the check stops here before any project
             // lookup.
-            if (!PhpLanguage.bif(Features.HtmlSupport, true)) return false;
+            if (!PhpLanguage.CheckFeature(Features.HtmlSupport, true)) return false;
 
             PhpLanguage phpLanguage = PhpLanguage.GetInstance();
 

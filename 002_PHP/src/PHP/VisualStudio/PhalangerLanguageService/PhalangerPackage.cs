@@ -39,7 +39,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
     [ProvideLanguageExtension(typeof(PhpLanguage), ".php")]
     [ProvideLanguageExtension(typeof(PhpLanguage), ".phpx")]
     [ProvideService("8925166e-a743-a9e2-9224-dde206545104")]
-    [OptionPages.ProvideLanguageEditorOptionNode("Phalanger", "Formatting", "#203")]
+    [ProvideLanguageEditorOptionNode("Phalanger", "Formatting", "#203")]
     [ProvideObject(typeof(PhpIntellisenseProvider))]
     [ProvideLanguageEditorOptionPage(typeof(ReformatterOptions.WrappingPage), "Phalanger", "Formatting", "Wrapping", "#208")]
     [ProvideLanguageEditorOptionPage(typeof(IntelliSenseOptions.GeneralPage), "Phalanger", null, "IntelliSense", "#210")]

@@ -154,6 +154,14 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             return false;
         }
 
+        // The callers ask the same licence check under these names.
+        internal static bool GetFeature(Features feature, bool silent) { return CheckFeature(feature, silent); }
+        internal static bool CheckIfFeatureEnabled(Features feature, bool silent) { return CheckFeature(feature, silent); }
+        internal static bool TestFeatureFlag(Features feature, bool silent) { return CheckFeature(feature, silent); }
+        internal static bool IsBetaContent(Features feature, bool silent) { return CheckFeature(feature, silent); }
+        internal static bool IntellisenseEnabled(Features feature, bool silent) { return CheckFeature(feature, silent); }
+        internal static bool IsEnabled(Features feature, bool silent) { return CheckFeature(feature, silent); }
+
         /// <summary>
         /// Gets the number of supported colorable items.
         /// </summary>
@@ -865,7 +873,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 preferences.EnableCommenting = true;
                 preferences.EnableShowMatchingBrace = true;
                 preferences.EnableMatchBracesAtCaret = true;
-                preferences.HighlightMatchingBraceFlags = _HighlightMatchingBraceFlags.HMB_SUPPRESSSTATUSBARUPDATE;
+                preferences.HighlightMatchingBraceFlags = _HighlightMatchingBraceFlags.HMB_SUPPRESS_STATUS_BAR_UPDATE;
                 preferences.LineNumbers = true;
                 preferences.MaxErrorMessages = 100;
                 preferences.AutoOutlining = true;
@@ -901,7 +909,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
         internal ReformatterOptions GetReformatterOptions()
         {
-            return m_optionsReformatter ?? (m_optionsReformatter = ReformatterOptions.GetReformatterOptions(this));
+            return m_optionsReformatter ?? (m_optionsReformatter = ReformatterOptions.Create(this));
         }
 
         internal AdvancedOptions GetAdvancedOptions()
@@ -1397,6 +1405,28 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 position += (int)celt;
                 return VSConstants.S_OK;
             }
+
+            /// <summary>
+            /// Adds each variable used on the line once; lines outside the text add nothing.
+            /// </summary>
+            private void AddLine(PhpSource source, int line)
+            {
+                if (line < 0 || line >= source.GetLineCount())
+                    return;
+
+                string text = source.GetLine(line);
+                foreach (TokenInfo token in source.GetLineTokens(line))
+                {
+                    if (token.Token != (int)Tokens.T_VARIABLE)
+                        continue;
+
+                    string name = text.Substring(token.StartIndex, token.EndIndex - token.StartIndex + 1);
+                    if (expressions == null)
+                        expressions = new List<string>();
+                    if (!expressions.Contains(name))
+                        expressions.Add(name);
+                }
+            }
         }
 
         internal sealed partial class ParseController
@@ -1462,6 +1492,41 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 // never chosen through this override.
                 if (x.Expression != null)
                     VisitElement(x.Expression);
+            }
+
+            public LangElement GetVisitedElement()
+            {
+                return visitedElement;
+            }
+
+            private void SetVisitedElement(LangElement element)
+            {
+                visitedElement = element;
+            }
+
+            /// <summary>
+            /// While nothing is chosen every element is a candidate. After that only an element
+            /// holding the position that is no expression is: a nested statement may replace the
+            /// choice, the parts of a chosen statement or expression may not.
+            /// </summary>
+            private bool IsCandidate(LangElement element, bool inside)
+            {
+                return visitedElement == null || (inside && !(element is Expression));
+            }
+
+            /// <summary>
+            /// Statements the debugger stops at as one step; compound statements, declarations and
+            /// inline HTML are not (the conditions of compound statements are, being expressions).
+            /// </summary>
+            private static bool IsBreakpointTarget(LangElement element)
+            {
+                if (!(element is Statement) || element is BlockStmt || element is IfStmt || element is WhileStmt ||
+                    element is ForStmt || element is ForeachStmt || element is SwitchStmt || element is TryStmt ||
+                    element is DeclarationStmt || element is NamespaceDecl)
+                    return false;
+
+                EchoStmt echo = element as EchoStmt;
+                return echo == null || !echo.IsHtmlCode;
             }
         }
 

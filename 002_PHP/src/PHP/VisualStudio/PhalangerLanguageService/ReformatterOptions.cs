@@ -53,6 +53,19 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 			return _generalPage.GetPage(_site);
 		}
 
+		/// <summary>
+		/// The automatic formatting switches (on ';', on '}', on paste) are on the general page.
+		/// </summary>
+		public GeneralPage GetOptions()
+		{
+			return GetGeneralPage();
+		}
+
+		public GeneralPage GetPreferences()
+		{
+			return GetGeneralPage();
+		}
+
 		public IndentationPage GetIndentationPage()
 		{
 			return _indentationPage.GetPage(_site);
