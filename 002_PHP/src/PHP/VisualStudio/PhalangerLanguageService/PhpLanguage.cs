@@ -1505,9 +1505,9 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             }
 
             /// <summary>
-            /// While nothing is chosen every element is a candidate. After that only an element
-            /// holding the position that is no expression is: a nested statement may replace the
-            /// choice, the parts of a chosen statement or expression may not.
+            /// Until something is chosen every element is a candidate; after that only an element
+            /// that holds the position and is no expression, so a nested statement may replace the
+            /// choice but the parts of a chosen statement or expression may not.
             /// </summary>
             private bool IsCandidate(LangElement element, bool inside)
             {
