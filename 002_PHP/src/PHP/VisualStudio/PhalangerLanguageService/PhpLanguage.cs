@@ -1522,7 +1522,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             {
                 if (!(element is Statement) || element is BlockStmt || element is IfStmt || element is WhileStmt ||
                     element is ForStmt || element is ForeachStmt || element is SwitchStmt || element is TryStmt ||
-                    element is DeclarationStmt || element is NamespaceDecl)
+                    element is DeclareStmt || element is LabelStmt || element is DeclarationStmt || element is NamespaceDecl)
                     return false;
 
                 EchoStmt echo = element as EchoStmt;
