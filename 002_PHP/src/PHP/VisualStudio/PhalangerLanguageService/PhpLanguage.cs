@@ -1494,6 +1494,12 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     VisitElement(x.Expression);
             }
 
+            // Default values of parameters and initial values of fields and class constants are
+            // not run as steps of their own, so they are not visited.
+            public override void VisitFormalParam(FormalParam x) { }
+            public override void VisitFieldDeclList(FieldDeclList x) { }
+            public override void VisitConstDeclList(ConstDeclList x) { }
+
             public LangElement GetVisitedElement()
             {
                 return visitedElement;
