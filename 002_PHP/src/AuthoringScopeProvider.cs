@@ -6,7 +6,7 @@ using PHP.Core;
 using PHP.Core.AST;
 using PHP.Core.AST.Analysis;
 
-internal sealed partial class AuthoringScopeProvider : AuthoringScope
+internal abstract partial class AuthoringScopeProvider : AuthoringScope
 {
 	private static IEnumerable<BaseSymbol> FilterSymbols(ISymbolOwner owner, LangElement element, bool listAll)
 	{
@@ -33,7 +33,7 @@ internal sealed partial class AuthoringScopeProvider : AuthoringScope
 			if (name != null)
 			{
 				// Names are compared ordinally, ignoring case.
-				if (symbol.apd().Equals(name, StringComparison.OrdinalIgnoreCase))
+				if (symbol.GetName().Equals(name, StringComparison.OrdinalIgnoreCase))
 				{
 					yield return symbol;
 				}

@@ -12,7 +12,16 @@ internal sealed class ClassInstanceSymbol : BaseSymbol, ClassLookup
 {
     private readonly ClassSymbol symbol;
 
-    public SymbolGroup ResolveClassInstance(DebugTreeTracer analysis, HashSet<object> visited)
+    /// <summary>
+    /// The instance of the class its methods see as $this.
+    /// </summary>
+    public ClassInstanceSymbol(ClassSymbol symbol)
+        : base(VariableName.ThisVariableName.Value, true, default(TextSpan), (int)ClassMemberInfo.Variable, SymbolTypes.Variable, symbol)
+    {
+        this.symbol = symbol;
+    }
+
+    public SymbolGroup LookupMembers(DebugTreeTracer analysis, HashSet<object> visited)
     {
         // The visited set guards against cycles: when this instance is met again during one
         // resolution, the result is empty.
@@ -23,14 +32,14 @@ internal sealed class ClassInstanceSymbol : BaseSymbol, ClassLookup
             {
                 // Members are resolved through the class symbol and flagged as belonging to a
                 // temporary instance.
-                return new SymbolGroup(result, SymbolGroup.ResolveFlags.TemporaryInstance, 32);
+                return new SymbolGroup(result, SymbolGroup.GroupKind.TemporaryInstance, 32);
             }
         }
 
         return SymbolGroup.CreateEmpty();
     }
 
-    public BaseSymbol DeclareField(string name, Position position)
+    public BaseSymbol AddDynamicField(string name, Position position)
     {
         // A field declared on the instance is added to the class symbol itself, so every lookup of
         // that class sees it.
@@ -39,7 +48,7 @@ internal sealed class ClassInstanceSymbol : BaseSymbol, ClassLookup
         return property;
     }
 
-    public void ProcessExpression(Expression expr, BaseSymbol result, NamingContext namingContext)
+    public void RememberExpression(Expression expr, BaseSymbol result, NamingContext namingContext)
     {
     }
 
@@ -48,17 +57,17 @@ internal sealed class ClassInstanceSymbol : BaseSymbol, ClassLookup
         return null;
     }
 
-    public ISet<string> GetAttributeNames()
+    public ISet<string> EnsureArrayKeys()
     {
         return null;
     }
 
-    public bool IsResolved()
+    public bool HasArrayKeys()
     {
         return false;
     }
 
-    public SymbolGroup ResolveAllInstances(DebugTreeTracer analysis, ISet<BaseSymbol> visited)
+    public SymbolGroup LookupArrayMembers(DebugTreeTracer analysis, ISet<BaseSymbol> visited)
     {
         return SymbolGroup.CreateEmpty();
     }

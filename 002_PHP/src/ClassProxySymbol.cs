@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using PHP.Core;
 using PHP.Core.AST;
 using PHP.Core.AST.Analysis;
 using PHP.VisualStudio;
@@ -14,14 +15,23 @@ sealed class ClassProxySymbol : BaseSymbol, IClassDescriptor
 
     public readonly ClassSymbol proxiedClass;
 
-    public SymbolGroup GetMemberResult(DebugTreeTracer context)
+    /// <summary>
+    /// Stands for the class named by <c>self</c> inside it.
+    /// </summary>
+    public ClassProxySymbol(ClassSymbol proxiedClass)
+        : base(Name.SelfClassName.Value, false, default(TextSpan), (int)ClassMemberInfo.Class, SymbolTypes.Type, proxiedClass)
+    {
+        this.proxiedClass = proxiedClass;
+    }
+
+    public SymbolGroup ResolveMembers(DebugTreeTracer context)
     {
         // With no proxied class, returns empty results rather than throwing.
         if (proxiedClass == null)
         {
             return SymbolGroup.CreateEmpty();
         }
-        return proxiedClass.GetMemberResult(context);
+        return proxiedClass.ResolveMembers(context);
     }
 
     public IEnumerable<BaseSymbol> GetProxiedSymbols(DebugTreeTracer context)

@@ -155,7 +155,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
     {
         // The shared empty sentinels are recognised by reference and skipped, so empty results
         // never add another layer of concatenation.
-        if (value != null && !ReferenceEquals(value, BaseSymbol.EmptySymbols) && !ReferenceEquals(value, SymbolGroupList.Empty))
+        if (value != null && !ReferenceEquals(value, BaseSymbol.EmptySymbols) && !ReferenceEquals(value, SymbolSet.Empty))
             SetCurrentSymbols(EnumerableExtensions.Concat(GetCurrentSymbols(), value));
     }
     private void AddSymbol(BaseSymbol value)
@@ -401,10 +401,10 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         var data = ElementDataStore.GetData(node).Get<SymbolInfo>();
 
         // Return whether this element is involved in global item.
-        bool isGlobalItem = (data != null && data.IsGlobalItem) || !checkAccess;
+        bool isGlobalItem = (data != null && data.StartsWithMatch) || !checkAccess;
 
         // Set type.
-        BaseSymbol.SymbolTypes type = data != null ? data.SymbolType : (isGlobalItem ? defaultType : BaseSymbol.SymbolTypes.Any);
+        BaseSymbol.SymbolTypes type = data != null ? data.Type : (isGlobalItem ? defaultType : BaseSymbol.SymbolTypes.Any);
 
         if (node.IsMemberOf == null)
         {
@@ -414,7 +414,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
             if (!isGlobalItem && namingContext != null && SymbolFlags.HasGlobalKind(type)
                 && namingContext.Aliases != null && namingContext.Aliases.Count > 0)
             {
-                AddSymbols(FilterSymbols(program, EnumerateNamespaceSymbols(namingContext, scope.GetGlobalCodeSymbol()),
+                AddSymbols(FilterSymbols(program, EnumerateAliasKeywords(namingContext, scope.GetGlobalCodeSymbol()),
                     isGlobalItem, type, qn, namingContext, false));
                 return;
             }
@@ -442,7 +442,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
     /// </summary>
     private IEnumerable<BaseSymbol> ResolveMemberUse(VarLikeConstructUse node, BaseSymbol.SymbolTypes derivative)
     {
-        SymbolGroupList localResult = SymbolGroupList.Empty;
+        SymbolSet localResult = SymbolSet.Empty;
 
         // Evaluate and cache symbol for analysis scope.
         if (!VariableBindingVisitor.IsAutoGlobalVariable(node))
@@ -460,7 +460,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
 
             while (true)
             {
-                SymbolGroupList deferred = SymbolGroupList.Empty;
+                SymbolSet deferred = SymbolSet.Empty;
                 foreach (BaseSymbol elem in base1)
                 {
                     if ((lookup = elem as ClassLookup) != null)
@@ -471,9 +471,9 @@ internal sealed partial class CompletionVisitor : TreeVisitor
                         if (kind != SymbolGroup.GroupKind.None)
                         {
                             if (kind == SymbolGroup.GroupKind.Deferred)
-                                deferred = deferred.Add(group);
+                                deferred = deferred.KeepBest(group);
                             else
-                                localResult = localResult.Add(group, allowDuplicates);
+                                localResult = localResult.Include(group, allowDuplicates);
                         }
                     }
                 }
@@ -531,10 +531,10 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         var data = ElementDataStore.GetData(node).Get<SymbolInfo>();
 
         // Return whether this element is involved in global item.
-        bool isGlobalItem = (data != null && data.IsGlobalItem) || !checkAccess;
+        bool isGlobalItem = (data != null && data.StartsWithMatch) || !checkAccess;
 
         QualifiedName qn = EditorHelpers.ResolveQualifiedName(node.TypeName.QualifiedName, namingContext, true);
-        SymbolGroupList result = SymbolGroupList.Empty;
+        SymbolSet result = SymbolSet.Empty;
         foreach (var item in ResolveClassMembers(program, scope, true, true, qn, null))
         {
             IClassDescriptor sc = item as IClassDescriptor;
@@ -550,12 +550,12 @@ internal sealed partial class CompletionVisitor : TreeVisitor
                     IEnumerable<BaseSymbol> fields = FilterSymbols(
                         program, descriptor.Symbols,
                         isGlobalItem,
-                        data != null ? data.SymbolType : BaseSymbol.SymbolTypes.AccessStatic,
+                        data != null ? data.Type : BaseSymbol.SymbolTypes.AccessStatic,
                         new QualifiedName(new Name(node.PropertyName.Value)),
                         null,
                         isGlobalItem || specialType);
 
-                    result = result.Add(new SymbolGroup(fields, descriptor.Kind, descriptor.Rank));
+                    result = result.KeepBest(new SymbolGroup(fields, descriptor.Kind, descriptor.Rank));
                 }
             }
         }
@@ -573,10 +573,10 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         var data = ElementDataStore.GetData(node).Get<SymbolInfo>();
 
         // Return whether this element is involved in global item.
-        bool isGlobalItem = (data != null && data.IsGlobalItem) || !checkAccess;
+        bool isGlobalItem = (data != null && data.StartsWithMatch) || !checkAccess;
 
         QualifiedName qn = EditorHelpers.ResolveQualifiedName(node.ClassName.QualifiedName, namingContext, true);
-        SymbolGroupList result = SymbolGroupList.Empty;
+        SymbolSet result = SymbolSet.Empty;
         foreach (var item in ResolveClassMembers(program, scope, true, true, qn, null))
         {
             IClassDescriptor sc = item as IClassDescriptor;
@@ -595,7 +595,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
                         null,
                         isGlobalItem);
 
-                    result = result.Add(new SymbolGroup(mtds, descriptor.Kind, descriptor.Rank));
+                    result = result.KeepBest(new SymbolGroup(mtds, descriptor.Kind, descriptor.Rank));
                 }
             }
         }
@@ -812,7 +812,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         while (resolvedArrayVariables != null && itemDepth-- > 0)
         {
             // There may be several return values when usage statements are ambiguous
-            SymbolGroupList resultSet = SymbolGroupList.Empty;
+            SymbolSet resultSet = SymbolSet.Empty;
             // The duplicate set is fresh for each level, so each level removes duplicates
             // independently.
             HashSet<BaseSymbol> duplicateSet = new HashSet<BaseSymbol>();
@@ -822,7 +822,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
                 ClassLookup itemVar = returnValue as ClassLookup;
                 if (itemVar != null)
                 {
-                    resultSet = resultSet.Add(itemVar.LookupArrayMembers(program, duplicateSet));
+                    resultSet = resultSet.KeepBest(itemVar.LookupArrayMembers(program, duplicateSet));
                 }
             }
             resolvedArrayVariables = resultSet != null ? resultSet.Distinct() : null;
@@ -1087,6 +1087,17 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         public BaseSymbol Scope;
         public bool IsStaticAccess;
         public NamingContext Naming;
+
+        /// <summary>
+        /// Visits the element with a visitor that checks access (matches names partly) when the
+        /// request is a static access, i.e. a completion, and resolves names exactly otherwise.
+        /// </summary>
+        public IEnumerable<BaseSymbol> Evaluate()
+        {
+            var visitor = new CompletionVisitor(Program, Scope, IsStaticAccess, Naming);
+            Element.VisitMe(visitor);
+            return visitor.GetCurrentSymbols() ?? BaseSymbol.EmptySymbols;
+        }
     }
 
     private sealed partial class GlobalConstRequest
@@ -1094,12 +1105,36 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         public GlobalCodeSymbol Symbol;
         public CompletionVisitor Visitor;
         public GlobalConstUse Use;
+
+        /// <summary>
+        /// The constants the files of the symbol see, matched by the used name in the visitor's
+        /// naming context; partly when the visitor checks access.
+        /// </summary>
+        public IEnumerable<BaseSymbol> Evaluate()
+        {
+            var constants = Symbol.LookupMembers(Visitor.program, BaseSymbol.SymbolTypes.Constant);
+            return FilterSymbols(Visitor.program, constants, !Visitor.checkAccess, BaseSymbol.SymbolTypes.Constant, Use.Name, Visitor.namingContext, true).ToArray();
+        }
     }
 
     private sealed partial class MethodCollectionState
     {
         public string Name;
         public ClassSymbol Class;
+
+        /// <summary>
+        /// Methods are matched by the start of their name, ignoring case; no name matches all.
+        /// </summary>
+        public bool MatchesName(BaseSymbol symbol)
+        {
+            return string.IsNullOrEmpty(Name) || GetSourceName(symbol).StartsWith(Name, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+
+    private static string GetSourceName(BaseSymbol symbol)
+    {
+        var item = symbol as FunctionSymbol2;
+        return item != null ? item.GetSourceName() : symbol.GetName();
     }
 
     private sealed partial class FilterRequest
@@ -1109,12 +1144,28 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         public QualifiedName Name;
         public NamingContext Naming;
         public bool RequireStatic;
+
+        public bool Matches(BaseSymbol symbol)
+        {
+            return MatchesSymbol(symbol, Inherited, Types, Name, Naming, RequireStatic);
+        }
     }
 
     private sealed partial class MethodSelection
     {
         public MethodCollectionState Context;
         public Dictionary<string, MethodSymbol> MethodsByName;
+
+        /// <summary>
+        /// A method is offered to be declared unless the class declares it already; private methods
+        /// of other classes are not offered.
+        /// </summary>
+        public bool IsVisible(BaseSymbol symbol)
+        {
+            if (symbol.GetParent() == Context.Class || MethodsByName.ContainsKey(GetSourceName(symbol)))
+                return false;
+            return symbol.GetParent() == null || symbol.GetKind() != ClassMemberInfo.Private;
+        }
     }
 
     private sealed partial class ClassMemberRequest
@@ -1124,6 +1175,16 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         public bool IsMember;
         public QualifiedName Name;
         public NamingContext Naming;
+
+        /// <summary>
+        /// The types the files of the scope (a global code symbol here) see, matched by the exact
+        /// name.
+        /// </summary>
+        public IEnumerable<BaseSymbol> Evaluate()
+        {
+            var types = ((GlobalCodeSymbol)Scope).LookupMembers(Program, BaseSymbol.SymbolTypes.Type);
+            return FilterSymbols(Program, types, true, BaseSymbol.SymbolTypes.Type, Name, Naming, true).ToArray();
+        }
     }
 
     private sealed partial class NameCandidateEnumerator : IEnumerator<string>
@@ -1189,7 +1250,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
                 }
             }
             if (enumerator == null)
-                enumerator = EnumerateNames(startSymbol, namingContextOfEnumerator).GetEnumerator();
+                enumerator = EnumerateQualifiedNames(startSymbol, namingContextOfEnumerator).GetEnumerator();
             if (enumerator.MoveNext())
             {
                 current = enumerator.Current;

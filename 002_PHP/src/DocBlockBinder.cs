@@ -52,7 +52,7 @@ internal sealed class DocBlockBinder : VariableBindingVisitor
         }
 
         var cfile = (ICommentSource)this.CurrentSymbol;
-        _phpdocs = new HashSet<PHPDocBlock>(cfile.GetPHPDocBlocks());
+        _phpdocs = new HashSet<PHPDocBlock>(cfile.GetPhpDocBlocks());
 
         // Declarations remove their doc blocks from the set during the walk, so this must run
         // before the leftovers are examined.
@@ -75,10 +75,10 @@ internal sealed class DocBlockBinder : VariableBindingVisitor
             string varname = null;
             PHPDocBlock.TypeVarDescTag tag = null;
 
-            // The scope is found from the doc block's own start, so a floating block binds to
-            // whatever symbol contains that point.
-            var currentSymbol = SymbolResolver.FindSymbolAt(this.ModuleScope, phpdoc.Position.FirstLine, phpdoc.Position.FirstColumn);
-            var scope = CompletionVisitor.FindEnclosing<SymbolTableEntry>(currentSymbol);
+            // The scope is found from the doc block's own start (zero-based, as the resolver takes
+            // it), so a floating block binds to whatever symbol contains that point.
+            var currentSymbol = SymbolResolver.FindBest(this.ModuleScope, phpdoc.Position.FirstLine - 1, phpdoc.Position.FirstColumn - 1);
+            var scope = CompletionVisitor.Cast<SymbolTableEntry>(currentSymbol);
             if (scope is GlobalCodeSymbol)
             {
                 // global variable

@@ -597,6 +597,35 @@ internal static class EditorHelpers
         return str.ToString();
     }
 
+    /// <summary>
+    /// The type hint as written: the class name of a direct type reference; null for none.
+    /// </summary>
+    internal static string ToStringTypeName(TypeRef typeHint)
+    {
+        var direct = typeHint as DirectTypeRef;
+        return direct != null ? direct.ClassName.ToString() : null;
+    }
+
+    /// <summary>
+    /// The PHP name of a CLR type: the scalar names, array, mixed for object and references, else
+    /// the type's own name; null for none.
+    /// </summary>
+    internal static string ToStringTypeName(Type type)
+    {
+        if (type == null) return null;
+        if (type.IsByRef) type = type.GetElementType();
+        switch (Type.GetTypeCode(type))
+        {
+            case TypeCode.Boolean: return "bool";
+            case TypeCode.Single: case TypeCode.Double: case TypeCode.Decimal: return "float";
+            case TypeCode.String: case TypeCode.Char: return "string";
+            case TypeCode.SByte: case TypeCode.Byte: case TypeCode.Int16: case TypeCode.UInt16:
+            case TypeCode.Int32: case TypeCode.UInt32: case TypeCode.Int64: case TypeCode.UInt64: return "int";
+        }
+        if (type.IsArray || typeof(System.Collections.IDictionary).IsAssignableFrom(type)) return "array";
+        return type == typeof(object) || type == typeof(PhpReference) ? "mixed" : type.Name;
+    }
+
     #endregion
 
     #region Temp files and whitespace

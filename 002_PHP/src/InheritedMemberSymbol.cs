@@ -15,7 +15,17 @@ using Microsoft.VisualStudio.TextManager.Interop;
 sealed class InheritedMemberSymbol : BaseSymbol, IClassDescriptor
 {
     readonly ClassSymbol classSymbol;
-    public SymbolGroup GetInheritedResult(DebugTreeTracer context)
+
+    /// <summary>
+    /// Stands for the base classes named by <c>parent</c> inside the class.
+    /// </summary>
+    public InheritedMemberSymbol(ClassSymbol classSymbol)
+        : base(Name.ParentClassName.Value, false, default(TextSpan), (int)ClassMemberInfo.Class, SymbolTypes.Type, classSymbol)
+    {
+        this.classSymbol = classSymbol;
+    }
+
+    public SymbolGroup ResolveMembers(DebugTreeTracer context)
     {
         IEnumerable<BaseSymbol> members = null;
         // The class itself is skipped even when it appears in its own base list, so its own

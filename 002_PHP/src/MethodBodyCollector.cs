@@ -46,7 +46,7 @@ internal sealed class MethodBodyCollector : VariableBindingVisitor
         {
             // Each return expression is resolved with the naming context at the statement's start,
             // as for plain functions.
-            MethodSymbol.GetReturnVariable().ProcessExpression(node.Expression, CurrentSymbol, ModuleSymbol.GetNamingContextAt(node.Position.FirstLine, node.Position.FirstColumn));
+            MethodSymbol.EnsureReturnVariable().RememberExpression(node.Expression, CurrentSymbol, ModuleSymbol.GetNamingContextAt(node.Position.FirstLine, node.Position.FirstColumn));
         }
         base.VisitJumpStmt(node);
     }

@@ -21,4 +21,12 @@ internal sealed partial class NameSegmentSource
 			}
 		}
 	}
+
+	/// <summary>
+	/// The namespace symbol of a name segment.
+	/// </summary>
+	private static BaseSymbol ns(string segment)
+	{
+		return new BaseSymbol(segment, true, default(Microsoft.VisualStudio.TextManager.Interop.TextSpan), 90, BaseSymbol.SymbolTypes.Namespace, null);
+	}
 }

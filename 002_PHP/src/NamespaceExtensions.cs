@@ -78,7 +78,7 @@ internal static class NamespaceExtensions
 
         // Only functions, methods, types and constants have a namespace. Everything else gives an
         // empty string.
-        if (SymbolFlags.aka(value.GetSymbolTypes(), BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Constant))
+        if (SymbolFlags.HasAnyOf(value.GetSymbolTypes(), BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Constant))
         {
             string name = value.GetName();
             int lastBackSlashIndex = name.LastIndexOf('\\');

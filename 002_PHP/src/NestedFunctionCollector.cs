@@ -50,7 +50,7 @@ internal sealed class NestedFunctionCollector : VariableBindingVisitor
             // Each return expression is fed to the return variable together with the naming
             // context at the statement's first line and column, so names in it resolve as at that
             // point.
-            FunctionSymbol.GetReturnVariable().ProcessExpression(node.Expression, CurrentSymbol, ModuleSymbol.GetNamingContextAt(node.Position.FirstLine, node.Position.FirstColumn));
+            FunctionSymbol.EnsureReturnVariable().RememberExpression(node.Expression, CurrentSymbol, ModuleSymbol.GetNamingContextAt(node.Position.FirstLine, node.Position.FirstColumn));
         }
         // The base walk still runs so that returns inside nested statements are reached.
         base.VisitJumpStmt(node);

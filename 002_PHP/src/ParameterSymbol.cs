@@ -14,7 +14,7 @@ sealed class ParameterSymbol : BaseObjectInstanceSymbol
     ClassLookup typeLookup;
     readonly BaseFunctionSymbol.Signature.Parameter parameter;
     public ParameterSymbol(FormalParam param, BaseFunctionSymbol owner)
-      : base(param.Name.Value, true, EditorHelpers.ToTextSpan(param.Position), AccessFlagUtils.GetFlags(param), SymbolTypes.Variable, owner)
+      : base(param.Name.Value, true, EditorHelpers.ToTextSpan(param.Position), AccessFlagUtils.ParameterOrder(param), SymbolTypes.Variable, owner)
     {
         this.parameter = new BaseFunctionSymbol.Signature.Parameter(param);
         ResolveType(param);
@@ -36,7 +36,7 @@ sealed class ParameterSymbol : BaseObjectInstanceSymbol
     }
     bool ResolveType(FormalParam param)
     {
-        string typeName = EditorHelpers.GetTypeHintName(param.TypeHint);
+        string typeName = EditorHelpers.ToStringTypeName(param.TypeHint);
         // With no type hint in the signature, falls back to the hint held by the owning function.
         if (typeName == null)
         {

@@ -11,6 +11,17 @@ using PHP.Core.AST.Analysis;
 internal sealed partial class PhpAuthoringScope : AuthoringScope
 {
     /// <summary>
+    /// The symbols the element's incomplete expression holds already: all of them when listing,
+    /// else those named as the element.
+    /// </summary>
+    private IEnumerable<BaseSymbol> GetReflectionReferenceSymbols(SymbolResult incompleteExpression, LangElement element, bool listAll)
+    {
+        if (incompleteExpression == null || incompleteExpression.Symbols == null)
+            return BaseSymbol.EmptySymbols;
+        return listAll ? incompleteExpression.Symbols : FilterByName(incompleteExpression.Symbols, element as VariableUse);
+    }
+
+    /// <summary>
     /// Lazy: nothing is checked until the result is enumerated. Null symbols yield an empty
     /// sequence.
     /// </summary>

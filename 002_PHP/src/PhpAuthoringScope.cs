@@ -73,7 +73,7 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
         // An element marked with EmptyNodeList, or no element at all, yields no symbols.
         if (element != null && ElementDataStore.GetData(element).Get<EmptyNodeList>() == null)
         {
-            BaseSymbol scope = SymbolResolver.FindSymbolAt(globalScope, line, column);
+            BaseSymbol scope = SymbolResolver.FindBest(globalScope, line, column);
 
             SymbolResult incompleteExpression = ElementDataStore.GetData(element).Get<SymbolResult>();
             IEnumerable<BaseSymbol> symbols = GetReflectionReferenceSymbols(incompleteExpression, element, isMemberReference);
@@ -93,15 +93,15 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
                     // Merges the caller's filter with the element's own filter. Scoping context is
                     // ORed in, visibility is intersected, and the static access flag is kept if
                     // the element has it.
-                    matchReference.ScopingContext |= matchScopeInfo.ScopingContext;
-                    matchReference.Visibility &= matchScopeInfo.Visibility;
-                    matchReference.Visibility |= (matchScopeInfo.Visibility & BaseSymbol.SymbolTypes.AccessStatic);
+                    matchReference.StartsWithMatch |= matchScopeInfo.StartsWithMatch;
+                    matchReference.Type &= matchScopeInfo.Type;
+                    matchReference.Type |= (matchScopeInfo.Type & BaseSymbol.SymbolTypes.AccessStatic);
 
                     // When the scoping context comes only from the caller and the element allows
                     // any kind, variables are dropped from the result.
-                    if (matchReference.ScopingContext && !matchScopeInfo.ScopingContext &&
-                        matchScopeInfo.Visibility == BaseSymbol.SymbolTypes.Any)
-                        matchReference.Visibility &= ~(BaseSymbol.SymbolTypes.Variable);
+                    if (matchReference.StartsWithMatch && !matchScopeInfo.StartsWithMatch &&
+                        matchScopeInfo.Type == BaseSymbol.SymbolTypes.Any)
+                        matchReference.Type &= ~(BaseSymbol.SymbolTypes.Variable);
                 }
 
                 // Stores the merged filter on the element so CompletionVisitor sees it.
@@ -181,9 +181,9 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
             if (keywordMarker != null)
             {
                 result = result.OfType<ClassLookup>()
-                    .Where(lookup => lookup.HasNames())
+                    .Where(lookup => lookup.HasArrayKeys())
                     .Distinct()
-                    .SelectMany(lookup => lookup.GetNames() ?? ArrayUtils.EmptyStrings)
+                    .SelectMany(lookup => (IEnumerable<string>)lookup.EnsureArrayKeys() ?? ArrayUtils.EmptyStrings)
                     .Distinct()
                     .Select(name => new KeywordSymbol2(name));
             }
@@ -289,7 +289,7 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
 
             NamingContext namingContext = inScopeContext ? globalScope.GetGlobalNamingContext() : globalScope.GetNamingContextAt(line, column);
 
-            return new PhpCompletionDeclarations(language, symbols, scopingContext != null ? scopingContext.Context : null,
+            return new PhpCompletionDeclarations(language, symbols, scopingContext != null ? scopingContext.Keyword : null,
                 new TextSpan() { iStartLine = line, iEndLine = line, iStartIndex = info.StartIndex, iEndIndex = info.EndIndex }, namingContext);
         }
         catch (Exception e)
@@ -312,7 +312,7 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
             // Looks one column to the right of the given position, and limits the result to
             // functions, methods and types, including static access.
             return new SymbolMethodList(GetSymbols(line, column + 1,
-                new SymbolInfo() { ScopingContext = true, Visibility = BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.AccessStatic },
+                new SymbolInfo() { StartsWithMatch = true, Type = BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.AccessStatic },
                 false));
         }
         catch (Exception e)
@@ -344,8 +344,8 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
             {
                 foreach (BaseSymbol symbol in GetSymbols(line, col, new SymbolInfo()
                 {
-                    ScopingContext = true,
-                    Visibility = BaseSymbol.SymbolTypes.Variable | BaseSymbol.SymbolTypes.FunctionOrMethod |
+                    StartsWithMatch = true,
+                    Type = BaseSymbol.SymbolTypes.Variable | BaseSymbol.SymbolTypes.FunctionOrMethod |
                         BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Field | BaseSymbol.SymbolTypes.Constant |
                         BaseSymbol.SymbolTypes.AccessStatic
                 }, false, out element))
@@ -428,8 +428,8 @@ This command (id = {0}) is not implemented yet.", cmd));
         {
             foreach (BaseSymbol symbol in GetSymbols(line, column, new SymbolInfo()
             {
-                ScopingContext = true,
-                Visibility = TYPES | BaseSymbol.SymbolTypes.AccessStatic
+                StartsWithMatch = true,
+                Type = TYPES | BaseSymbol.SymbolTypes.AccessStatic
             },
                 false))
             {

@@ -143,8 +143,8 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
 
         foreach (BaseSymbol symbol in symbols)
         {
-            // Symbols for which GetDisplayName returns true are never listed.
-            if (symbol.GetDisplayName())
+            // Symbols without a name are never listed.
+            if (string.IsNullOrEmpty(symbol.GetName()))
                 continue;
 
             // Only the first of several equal symbols is listed. A later duplicate that is a
@@ -702,7 +702,7 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
 
         IStringProvider provider = candidate.Symbol as IStringProvider;
         if (provider != null)
-            name = provider.GetString();
+            name = provider.GetText();
 
         return name ?? candidate.DisplayText;
     }
@@ -854,6 +854,15 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
     private sealed partial class SearchKey
     {
         public string LookupName;
+
+        /// <summary>
+        /// A candidate matches when its text contains the name, ignoring case, as the list is
+        /// filtered when it is built.
+        /// </summary>
+        public bool Matches(Candidate candidate)
+        {
+            return CultureInfo.InvariantCulture.CompareInfo.IndexOf(candidate.DisplayText, LookupName, CompareOptions.IgnoreCase) != -1;
+        }
     }
 
     /// <summary>

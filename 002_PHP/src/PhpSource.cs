@@ -1690,7 +1690,7 @@ sealed partial class PhpSource : Source
 
         public void ApplyTabEdits(EditArray edits, TextSpan span)
         {
-            foreach (Tuple<Position, Position> pair in language.GetTagPositions())
+            foreach (Tuple<Position, Position> pair in language.GetScriptSections())
             {
                 // Tag positions are 1-based; these are converted to 0-based editor coordinates.
                 int startLine = pair.Item1.FirstLine - 1;

@@ -18,21 +18,45 @@ internal sealed partial class SymbolCompletionVisitor : TreeVisitor
 		{
 			foreach (KeyValuePair<string, QualifiedName> alias in naming.Aliases)
 			{
-				yield return new BaseSymbol(alias.Key, true, default(TextSpan), 90, BaseSymbol.SymbolTypes.Keyword, owner);
+				yield return new BaseSymbol(alias.Key, true, default(TextSpan), 90, BaseSymbol.SymbolTypes.Keyword, (BaseSymbol)owner);
 			}
 		}
 	}
 
 	private sealed partial class NamespaceAliasScanner : IEnumerator<string>, IEnumerator, IDisposable
 	{
+		private readonly BaseSymbol symbol;
+		private readonly NamingContext naming;
+		private IEnumerator<string> names;
+
+		/// <summary>
+		/// Enumerates the names the symbol can be written with in the naming context.
+		/// </summary>
+		public NamespaceAliasScanner(BaseSymbol symbol, NamingContext naming)
+		{
+			this.symbol = symbol;
+			this.naming = naming;
+			Reset();
+		}
+
+		public string Current { get { return names.Current; } }
+
+		object IEnumerator.Current { get { return Current; } }
+
+		public bool MoveNext() { return names.MoveNext(); }
+
+		public void Reset() { names = GetAccessibleNames(symbol, naming).GetEnumerator(); }
+
+		public void Dispose() { names.Dispose(); }
+
 		public static IEnumerable<string> GetAccessibleNames(BaseSymbol symbol, NamingContext naming)
 		{
 			bool applicable;
 			// Only functions, types, constants and namespaces whose owner is not a ClassSymbol
 			// qualify, and names listed in SymbolTable.ls are excluded.
-			if ((symbol.bga() & (BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Constant | BaseSymbol.SymbolTypes.Namespace)) != 0 && symbol.bgb() != null && symbol.bgb().GetType() != typeof(ClassSymbol))
+			if ((symbol.GetSymbolTypes() & (BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Constant | BaseSymbol.SymbolTypes.Namespace)) != 0 && symbol.GetParent() != null && symbol.GetParent().GetType() != typeof(ClassSymbol))
 			{
-				applicable = !SymbolTable.ls.Contains(symbol.ape());
+				applicable = !EditorHelpers.ReservedClassNames.Contains(symbol.GetLowerName());
 			}
 			else
 			{
@@ -43,7 +67,7 @@ internal sealed partial class SymbolCompletionVisitor : TreeVisitor
 			{
 				// The fully qualified form comes first, before any shorter form relative to the
 				// namespace or an alias.
-				yield return string.Concat(ResourceStrings.om(-2146568588), symbol.ape());
+				yield return string.Concat(ResourceStrings.om(-2146568588), symbol.GetLowerName());
 			}
 
 			if (!applicable || naming == null)
@@ -56,9 +80,9 @@ internal sealed partial class SymbolCompletionVisitor : TreeVisitor
 				int index;
 				// The shortened name is offered only when a non-empty remainder is left after the
 				// current namespace.
-				if (SymbolTable.lv(symbol.ape(), naming.CurrentNamespace.Value.Namespaces, out index) && index < symbol.ape().Length)
+				if (EditorHelpers.MatchNamespacePrefix(symbol.GetLowerName(), naming.CurrentNamespace.Value.Namespaces, out index) && index < symbol.GetLowerName().Length)
 				{
-					yield return symbol.ape().Substring(index);
+					yield return symbol.GetLowerName().Substring(index);
 				}
 			}
 
@@ -71,24 +95,24 @@ internal sealed partial class SymbolCompletionVisitor : TreeVisitor
 			{
 				string target = alias.Value.ToString();
 				// Alias targets are compared ignoring case.
-				if (!symbol.ape().StartsWith(target, StringComparison.InvariantCultureIgnoreCase))
+				if (!symbol.GetLowerName().StartsWith(target, StringComparison.InvariantCultureIgnoreCase))
 				{
 					continue;
 				}
 
 				// An exact match yields the bare alias only for types; a longer match must
 				// continue at a backslash so that a target of A\B does not match A\BC.
-				if (symbol.ape().Length == target.Length)
+				if (symbol.GetLowerName().Length == target.Length)
 				{
-					if (symbol.bga() == BaseSymbol.SymbolTypes.Type)
+					if (symbol.GetSymbolTypes() == BaseSymbol.SymbolTypes.Type)
 					{
 						yield return alias.Key;
 					}
 				}
-				else if (symbol.ape()[target.Length] == '\\')
+				else if (symbol.GetLowerName()[target.Length] == '\\')
 				{
 					// For example alias X for A\B turns A\B\f into X\f.
-					yield return string.Concat(alias.Key, symbol.ape().Substring(target.Length));
+					yield return string.Concat(alias.Key, symbol.GetLowerName().Substring(target.Length));
 				}
 			}
 		}

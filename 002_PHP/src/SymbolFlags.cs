@@ -67,4 +67,22 @@ internal static class SymbolFlags
     {
         return HasAnyOf(types, BaseSymbol.SymbolTypes.IsMetaSymbol);
     }
+
+    /// <summary>
+    /// True for the kinds that are declared globally and can be namespaced or aliased: functions,
+    /// types, constants and namespaces.
+    /// </summary>
+    public static bool HasGlobalKind(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Constant | BaseSymbol.SymbolTypes.Namespace);
+    }
+
+    /// <summary>
+    /// True when no kind is asked for, e.g. the global kinds masked out of a local variable lookup;
+    /// only the built-in symbols (auto-globals and the inclusion keywords) apply then.
+    /// </summary>
+    public static bool IsBuiltInOnly(this BaseSymbol.SymbolTypes types)
+    {
+        return !HasAnyOf(types, BaseSymbol.SymbolTypes.Any);
+    }
 }

@@ -7,11 +7,11 @@ internal partial struct SymbolGroup : IComparable<SymbolGroup>, IEquatable<Symbo
 {
     public readonly IEnumerable<BaseSymbol> Symbols;
 
-    public Type Kind;
+    public GroupKind Kind;
     
     public readonly byte Rank;
 
-    public SymbolGroup(IEnumerable<BaseSymbol> symbols, Type type, byte priority)
+    public SymbolGroup(IEnumerable<BaseSymbol> symbols, GroupKind type, byte priority)
     {
         // The sequence is kept by reference, so later changes to it show through this group.
         this.Symbols          = symbols; // there is no reason to copy symbols
@@ -21,7 +21,7 @@ internal partial struct SymbolGroup : IComparable<SymbolGroup>, IEquatable<Symbo
 
     public static SymbolGroup CreateEmpty()
     {
-        return new SymbolGroup(BaseSymbol.EmptySymbols, Type.Unidentified, 0);
+        return new SymbolGroup(BaseSymbol.EmptySymbols, GroupKind.Unidentified, 0);
     }
 
     /// <summary>
@@ -39,5 +39,15 @@ internal partial struct SymbolGroup : IComparable<SymbolGroup>, IEquatable<Symbo
     public bool Equals(SymbolGroup other)
     {
         return object.ReferenceEquals(this.Symbols, other.Symbols);
+    }
+
+    /// <summary>
+    /// Where the symbols of a group come from. An empty or invalid group is None; a Deferred group
+    /// holds symbols whose members are to be resolved in a further round.
+    /// </summary>
+    public enum GroupKind : byte
+    {
+        None = 0, Unidentified = None, Invalid = None,
+        Deferred, List, CachedMembers, CachedArrayAccess, Local, Merger, TemporaryInstance, ClassMembers, Object
     }
 }

@@ -14,31 +14,49 @@ internal interface IClassMetadata
 
 internal interface IClassLookup
 {
-    IEnumerable<BaseSymbol> SearchSymbols(DebugTreeTracer tracer, BaseSymbol.SymbolTypes symbolTypes);
+    IEnumerable<BaseSymbol> FindSymbols(DebugTreeTracer tracer, BaseSymbol.SymbolTypes symbolTypes);
 }
 
 internal interface ClassLookup
 {
     /// <summary>
-    /// The overloads differ only in the type of the visited set. A HashSet&lt;BaseSymbol&gt;
+    /// The member lookups differ only in the type of the visited set. A HashSet&lt;BaseSymbol&gt;
     /// argument cannot convert to HashSet&lt;object&gt;, so it selects the ISet&lt;BaseSymbol&gt;
-    /// overload below.
+    /// lookup of array members below.
     /// </summary>
-    SymbolGroup CollectSymbols(DebugTreeTracer tracer, HashSet<object> visited);
-    BaseSymbol FindSymbol(string name, Position position);
-    void BindSymbol(Expression expression, BaseSymbol symbol, NamingContext namingContext);
-    SymbolGroup CollectSymbols(DebugTreeTracer tracer, ISet<BaseSymbol> visited);
+    SymbolGroup LookupMembers(DebugTreeTracer tracer, HashSet<object> visited);
+    BaseSymbol AddDynamicField(string name, Position position);
+    void RememberExpression(Expression expression, BaseSymbol symbol, NamingContext namingContext);
+    SymbolGroup LookupArrayMembers(DebugTreeTracer tracer, ISet<BaseSymbol> visited);
+    ClassLookup GetOwner();
+    ISet<string> EnsureArrayKeys();
+    bool HasArrayKeys();
 }
 
 internal interface SymbolTableEntry
 {
-    List<BaseSymbol> GetSymbols();
-    void AddSymbol(BaseSymbol symbol);
+    List<BaseSymbol> GetVariables();
+    void AddVariable(BaseSymbol symbol);
 }
 
 internal interface IClassDescriptor
 {
-    SymbolGroup FindChildren(DebugTreeTracer tracer);
+    SymbolGroup ResolveMembers(DebugTreeTracer tracer);
+}
+
+/// <summary>
+/// Marks the symbols that own a region of code: the file, its classes and functions.
+/// </summary>
+internal interface IClassReference
+{
+}
+
+/// <summary>
+/// A symbol owning the symbols listed in <see cref="li"/>.
+/// </summary>
+internal interface ISymbolOwner
+{
+    IEnumerable<BaseSymbol> li { get; }
 }
 
 internal interface IStringProvider

@@ -14,4 +14,21 @@ sealed class TypeValueCache
     /// Keyed by runtime type, so every type has at most one cached value.
     /// </summary>
     Dictionary<System.Type, object> cache;
+
+    /// <summary>
+    /// The value stored for <typeparamref name="T"/>, or null.
+    /// </summary>
+    public T Get<T>() where T : class
+    {
+        object value;
+        return cache != null && cache.TryGetValue(typeof(T), out value) ? (T)value : null;
+    }
+
+    /// <summary>
+    /// Stores the value for <typeparamref name="T"/>, replacing the one stored before.
+    /// </summary>
+    public void Set<T>(T value) where T : class
+    {
+        (cache ?? (cache = new Dictionary<System.Type, object>()))[typeof(T)] = value;
+    }
 }

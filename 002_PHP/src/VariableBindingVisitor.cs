@@ -21,7 +21,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
         if (var == null || parent == null)
             return null;
 
-        SymbolTableEntry tmp = CompletionVisitor.xs<SymbolTableEntry>(parent);
+        SymbolTableEntry tmp = CompletionVisitor.Cast<SymbolTableEntry>(parent);
         if (tmp != null)
             tmp.AddVariable(var);
 
@@ -51,7 +51,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
         QualifiedName name = ((StaticFieldUse)node).TypeName.QualifiedName;
         if (name.IsSelfClassName || name.IsParentClassName || name.IsStaticClassName)
         {
-            ClassSymbol current_type = CompletionVisitor.xs<ClassSymbol>(this.CurrentSymbol);
+            ClassSymbol current_type = CompletionVisitor.Cast<ClassSymbol>(this.CurrentSymbol);
             if (current_type != null)
             {
                 FieldSymbol field_symbol = new FieldSymbol(node.PropertyName.Value, node.Position, false, current_type);
@@ -144,7 +144,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
             string key = GetIndexKeyValue(indexes.Pop());
             if (key != null)
             {
-                var keys = varSymbol.GetAttributeNames();
+                var keys = varSymbol.EnsureArrayKeys();
                 if (keys != null)
                     keys.Add(key);
             }
@@ -283,7 +283,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
         if (node.LValue == null || value == null)
             return;
 
-        var variable = EvalExternalSuperType((VarLikeConstructUse)node.LValue, value, CompletionVisitor.xs<SymbolTableEntry>(this.CurrentSymbol));
+        var variable = EvalExternalSuperType((VarLikeConstructUse)node.LValue, value, CompletionVisitor.Cast<SymbolTableEntry>(this.CurrentSymbol));
         // Array literals are broken into their items rather than remembered as one expression.
         if (variable != null && value != null)
         {
@@ -415,7 +415,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
 
     public override void VisitForeachStmt(ForeachStmt node)
     {
-        SymbolTableEntry node_cont = CompletionVisitor.xs<SymbolTableEntry>(this.CurrentSymbol);
+        SymbolTableEntry node_cont = CompletionVisitor.Cast<SymbolTableEntry>(this.CurrentSymbol);
 
         VariableUse keyVariable;
         if (node.KeyVariable != null)
@@ -452,7 +452,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
 
     public override void VisitGlobalStmt(GlobalStmt node)
     {
-        SymbolTableEntry node_cont = CompletionVisitor.xs<SymbolTableEntry>(this.CurrentSymbol);
+        SymbolTableEntry node_cont = CompletionVisitor.Cast<SymbolTableEntry>(this.CurrentSymbol);
         GlobalCodeSymbol node_gscope = this.CurrentSymbol.GetGlobalCodeSymbol();
         
         foreach (SimpleVarUse var in node.VarList)
@@ -473,7 +473,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
     {
         if (node.Variable != null)
         {
-            SymbolTableEntry node_cont = CompletionVisitor.xs<SymbolTableEntry>(this.CurrentSymbol);
+            SymbolTableEntry node_cont = CompletionVisitor.Cast<SymbolTableEntry>(this.CurrentSymbol);
             var v = EvalExternalSuperType(node.Variable, null, node_cont);
             if (v != null)
             {

@@ -27,7 +27,7 @@ internal sealed class SymbolSet : IEnumerable<BaseSymbol>
 	/// </summary>
 	public SymbolSet KeepBest(SymbolGroup candidate)
 	{
-		if (candidate.Kind == SymbolGroup.ResolveFlags.Invalid) return this;
+		if (candidate.Kind == SymbolGroup.GroupKind.Invalid) return this;
 		if (consistentCandidates == null)
 		{
 			return new SymbolSet() { consistentCandidates = new List<SymbolGroup> { candidate } };
@@ -48,7 +48,7 @@ internal sealed class SymbolSet : IEnumerable<BaseSymbol>
 
 	public SymbolSet Append(SymbolGroup candidate)
 	{
-		if (candidate.Kind == SymbolGroup.ResolveFlags.Invalid) return this;
+		if (candidate.Kind == SymbolGroup.GroupKind.Invalid) return this;
 		if (consistentCandidates == null)
 		{
 			return new SymbolSet() { consistentCandidates = new List<SymbolGroup> { candidate } };
@@ -124,7 +124,7 @@ internal sealed class SymbolResolver : SymbolVisitor
 		// The first class reference is taken unconditionally; later ones must pass the caret check
 		// and either replace global code or fall within the current best span. Visiting children
 		// afterwards lets nested spans win.
-		if (GetBest() == null || EditorHelpers.IsOffsetInPosition(caretPos, wordStart, item.GetSpan()) && (GetBest() is GlobalCodeSymbol || EditorHelpers.IsWithinRange(item.GetSpan(), GetBest().GetSpan())))
+		if (GetBest() == null || EditorHelpers.IsOffsetInPosition(caretPos, wordStart, item.GetSpan().ToPosition()) && (GetBest() is GlobalCodeSymbol || EditorHelpers.IsWithinRange(item.GetSpan().ToPosition(), GetBest().GetSpan().ToPosition())))
 		{
 			SetCandidate(item);
 			base.Visit(item);
@@ -132,9 +132,13 @@ internal sealed class SymbolResolver : SymbolVisitor
 	}
 }
 
+/// <summary>
+/// What a lookup at an element looks for: the kinds of symbols (Type), the text typed (Keyword), and
+/// whether names must match exactly (StartsWithMatch) rather than contain the typed text.
+/// </summary>
 internal sealed class SymbolInfo
 {
-	public string Name;
-	public bool Enabled = true;
-	public BaseSymbol.SymbolTypes Kind = BaseSymbol.SymbolTypes.Any;
+	public string Keyword;
+	public bool StartsWithMatch = true;
+	public BaseSymbol.SymbolTypes Type = BaseSymbol.SymbolTypes.Any;
 }

@@ -50,7 +50,7 @@ namespace PHP.Core.AST.Analysis {
 				// The capacity comes from the declared parameter count, because doc comments
 				// usually document each parameter once.
 				doc_param_type_and_summary = new Dictionary<string, Tuple<string, string>>(def.Parameters != null ? def.Parameters.Length : 0);
-				documentation.MapRelated(
+				documentation.ReadDocumentation(
 					(summary) => { doc_summary = summary; },
 					(typehint, summary) => { doc_return_typehint = typehint; },
 					(paramName, typehint, summary) => { doc_param_type_and_summary[paramName] = new Tuple<string, string>(typehint, summary); }
@@ -119,10 +119,10 @@ namespace PHP.Core.AST.Analysis {
 		public virtual IEnumerable<BaseSymbol> FindSymbols(DebugTreeTracer options, SymbolTypes types) {
 			Touch();
 			IEnumerable<BaseSymbol> symbols = null;
-			if (HasVariables() && SymbolFlags.IncludesVariables(types)) {
+			if (HasVariables() && SymbolFlags.HasVariable(types)) {
 				symbols = EnumerableExtensions.ConcatList(symbols, GetVariables());
 			}
-			if (SymbolFlags.IncludesConstants(types)) {
+			if (SymbolFlags.HasConstant(types)) {
 				symbols = EnumerableExtensions.Concat(symbols, new BaseSymbol[] { GetFunctionConstant() });
 			}
 			// Global symbols are always added, but only of the kinds in the mask. The range filter
@@ -136,7 +136,7 @@ namespace PHP.Core.AST.Analysis {
 		}
 		public TextSpan BodySpan {
 			get {
-				return _bodyspan.TextBody();
+				return _bodyspan.ToTextSpan();
 			}
 		}
 		public void SetBodySpan(TextSpan bodyspan) {
@@ -170,6 +170,9 @@ namespace PHP.Core.AST.Analysis {
 		}
 		public override string GetDisplayName() {
 			return doc_summary;
+		}
+		public override string GetSignatureKey() {
+			return BuildSignatureText(false, false, true, true, false);
 		}
 		public override string GetFormattedHelp() {
 			// The summary goes after a blank line. When there is no summary, the null description

@@ -5,33 +5,35 @@ namespace PHP.Core.AST.Analysis
 {
 	internal partial class BaseObjectInstanceSymbol : BaseSymbol, ISymbolOwner
 	{
-		public IEnumerable<BaseSymbol> GetRememberedSymbols(SymbolResolver resolver, bool includeVariables)
+		/// <summary>
+		/// The fields added to the object dynamically.
+		/// </summary>
+		public IEnumerable<BaseSymbol> li { get { return (IEnumerable<BaseSymbol>)_dynamicMembers ?? EmptySymbols; } }
+
+		public IEnumerable<BaseSymbol> GetRememberedSymbols(DebugTreeTracer resolver, bool includeVariables)
 		{
-			// Nothing is yielded, and bca is not called, unless both checks pass first.
-			if (!bfw() || !resolver.bbz())
+			// Nothing is yielded, and Leave is not called, unless both checks pass first.
+			if (!HasRememberedExpressions() || !resolver.TryEnter())
 			{
 				yield break;
 			}
 
-			var expressions = _rememberedExpressions;
-			// The count is read once, so expressions added during enumeration are not visited.
-			int count = expressions.Count;
-			for (int i = 0; i < count; i++)
+			// The head is read once, so expressions added during enumeration are not visited.
+			for (var remembered = _rememberedExpressions; remembered != null; remembered = remembered.next)
 			{
-				var remembered = expressions[i];
 				// With includeVariables false, variable-like expressions are left out.
-				if (!includeVariables && VariableUseHelper.kj((object)remembered.expression as VarLikeConstructUse))
+				if (!includeVariables && VariableBindingVisitor.IsAutoGlobalVariable((object)remembered.expression as VarLikeConstructUse))
 				{
 					continue;
 				}
-				foreach (BaseSymbol symbol in SymbolCompletionVisitor.nh(resolver, (LangElement)remembered.expression, remembered.expressionScope, false, remembered.naming))
+				foreach (BaseSymbol symbol in CompletionVisitor.FindSymbols(resolver, (LangElement)remembered.expression, remembered.expressionScope, false, remembered.naming))
 				{
 					yield return symbol;
 				}
 			}
 
 			// This runs only when the caller enumerates to the end; stopping early skips it.
-			resolver.bca();
+			resolver.Leave();
 		}
 	}
 }

@@ -26,13 +26,13 @@ namespace PHP.Core.AST.Analysis {
 					// Once any dynamic field exists, only those fields are returned, and
 					// remembered expressions are not consulted.
 					if (_dynamicMembers != null) {
-						return new SymbolGroup(this._dynamicMembers, SymbolGroup.Origin.List, 16);
+						return new SymbolGroup(this._dynamicMembers, SymbolGroup.GroupKind.List, 16);
 					} else {
 						var db = options;
 						// The cache key combines the name and the hash code as 8 hex digits, so
 						// distinct instances with the same name get separate cache entries.
 						string key = "<BaseObjectInstanceSymbol:" + GetName() + GetHashCode().ToString("x8");
-						return new SymbolGroup(db.GetOrCompute(key, getter ?? (getter = () => EnumerateMembers(options, recursion, true))), SymbolGroup.Origin.CachedMembers, 16);
+						return new SymbolGroup(db.GetOrCompute(key, getter ?? (getter = () => EnumerateMembers(options, recursion, true))), SymbolGroup.GroupKind.CachedMembers, 16);
 					}
 				} finally {
 					this.inObjectMembers = false;
@@ -43,7 +43,7 @@ namespace PHP.Core.AST.Analysis {
 		}
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		private IEnumerable<BaseSymbol> EnumerateMembers(DebugTreeTracer options, HashSet<object> recursion, bool deduce) {
-			EnumerableSymbols list = EnumerableSymbols.Empty;
+			SymbolSet list = SymbolSet.Empty;
 			#region Dynamic members
 			if (deduce) {
 				// TryEnter limits how deeply deduction can nest. Leave is called only when
@@ -56,7 +56,7 @@ namespace PHP.Core.AST.Analysis {
 							foreach (var s in symbols) {
 								if (s is ClassLookup) {
 									var elements = ((ClassLookup)s).LookupMembers(options, recursion);
-									list = list.Concat(elements);
+									list = list.Append(elements);
 								}
 							}
 						}
@@ -121,14 +121,14 @@ namespace PHP.Core.AST.Analysis {
 			// This uses the same key format as LookupMembers. Member and array lookups on one
 			// instance therefore share a key in the tracer cache.
 			string key = "<BaseObjectInstanceSymbol:" + GetName() + GetHashCode().ToString("x8");
-			return new SymbolGroup(options.GetOrCompute(key, () => EnumerateArrayMembers(options, classSeenBefore)), SymbolGroup.Origin.CachedArrayAccess, 16);
+			return new SymbolGroup(options.GetOrCompute(key, () => EnumerateArrayMembers(options, classSeenBefore)), SymbolGroup.GroupKind.CachedArrayAccess, 16);
 		}
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		private IEnumerable<BaseSymbol> EnumerateArrayMembers(DebugTreeTracer options, ISet<BaseSymbol> classSeenBefore) {
-			EnumerableSymbols list = EnumerableSymbols.Empty;
+			SymbolSet list = SymbolSet.Empty;
 			#region ArrayAccess
 			if (HasDynamicData(arrayAccessObject)) {
-				list = list.Concat(new SymbolGroup(new BaseSymbol[] { (BaseSymbol)arrayAccessObject }, SymbolGroup.Origin.List, 16));
+				list = list.Append(new SymbolGroup(new BaseSymbol[] { (BaseSymbol)arrayAccessObject }, SymbolGroup.GroupKind.List, 16));
 			}
 			if (HasRememberedExpressions() && options.TryEnter()) {
 				var ee = _rememberedExpressions;
@@ -139,7 +139,7 @@ namespace PHP.Core.AST.Analysis {
 							var vhv = s as ClassLookup;
 							if (vhv != null) {
 								var indexedObject = vhv.LookupArrayMembers(options, classSeenBefore);
-								list = list.Concat(indexedObject);
+								list = list.Append(indexedObject);
 							}
 						}
 					}

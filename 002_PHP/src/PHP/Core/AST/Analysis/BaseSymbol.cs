@@ -204,7 +204,7 @@ namespace PHP.Core.AST.Analysis
         }
         public int GetTokenKind() { return this.semanticHash; }
         protected void SetTokenKind(int value) { this.semanticHash = value; }
-        public ClassMemberInfo GetKind() { return AccessFlagUtils.FromFlags((ClassMemberInfo)this.GetTokenKind()); }
+        public ClassMemberInfo GetKind() { return AccessFlagUtils.ReduceToCategory((ClassMemberInfo)this.GetTokenKind()); }
 
         /// <summary>
         /// Value is complex of flags
@@ -227,7 +227,7 @@ namespace PHP.Core.AST.Analysis
                 this.SetSymbolTypes(this.GetSymbolTypes() & ~SymbolTypes.AccessStatic);
         }
 
-        public virtual bool IsMetaSymbol() { return SymbolFlags.IsMetaSymbol(this.GetSymbolTypes()); }
+        public virtual bool IsMetaSymbol() { return SymbolFlags.HasMetaSymbol(this.GetSymbolTypes()); }
         public virtual void SetMetaSymbol(bool v)
         {
             if (v)
@@ -235,13 +235,78 @@ namespace PHP.Core.AST.Analysis
             else
                 this.SetSymbolTypes(this.GetSymbolTypes() & ~SymbolTypes.IsMetaSymbol);
         }
+        public virtual bool GetMetaSymbol() { return IsMetaSymbol(); }
         public virtual bool IsInterface() { return false; }
+        public virtual bool IsParameter() { return false; }
+        public virtual bool IsWritable() { return true; }
+        public virtual bool IsDeclaration { get { return true; } }
+        public virtual bool IsDeclarationSymbol { get { return true; } }
+        public bool IsPublic() { return this.GetKind() == ClassMemberInfo.Public; }
 
         public virtual bool IsVisible() { return true; }
 
         public virtual string GetDisplayName() { return null; }
 
         public virtual string GetTypeName() { return this.GetDisplayName(); }
+
+        #region Descriptions
+
+        /// <summary>
+        /// The text of the quick info: the tool tip when the symbol has one.
+        /// </summary>
+        public virtual string GetDescription() { return this.HasToolTip() ? this.GetToolTip() : null; }
+
+        public virtual bool HasToolTip() { return this.DocMemberIsNotFmt() || this.GetDocumentationString() != null; }
+
+        /// <summary>
+        /// Symbols with unformatted documentation (functions) show their formatted help: the
+        /// signature followed by the summary.
+        /// </summary>
+        public virtual string GetToolTip() { return this.DocMemberIsNotFmt() ? this.GetFormattedHelp() : this.GetDocumentationString(); }
+
+        public virtual bool DocMemberIsNotFmt() { return false; }
+
+        public virtual string GetFormattedHelp() { return this.GetDocumentationString(); }
+
+        public virtual string GetDocumentationString() { return this.GetDisplayName(); }
+
+        /// <summary>
+        /// The description shown in a completion list.
+        /// </summary>
+        internal string GetListingDescription(NamingContext naming)
+        {
+            string description = this.GetDescription();
+            // Names in the current namespace are shown relative to it.
+            if (description == null || naming == null || !naming.CurrentNamespace.HasValue) return description;
+            return description.Replace(naming.CurrentNamespace.Value.NamespacePhpName + "\\", string.Empty);
+        }
+
+        public bool HasSignature() { return !string.IsNullOrEmpty(this.GetDisplayName()); }
+
+        /// <summary>
+        /// Identifies the signature of the symbol among the overloads of one name; null when it has
+        /// none.
+        /// </summary>
+        public virtual string GetSignatureKey() { return null; }
+
+        /// <summary>
+        /// The name the symbol is shown and looked up in help with; subclasses qualify it.
+        /// </summary>
+        public virtual string VariableString { get { return this.GetName(); } }
+
+        public string GetQualifiedName() { return this.VariableString; }
+
+        public virtual string GetScopeName() { return this.GetParent() != null ? this.GetParent().GetName() : null; }
+
+        public virtual string GetClassificationTypeName() { return null; }
+
+        internal virtual string GetNavigationKindAttribute() { return null; }
+
+        internal virtual string GetDocIdString() { return null; }
+
+        internal virtual string GetClassForDoc() { return this.GetName(); }
+
+        #endregion
 
         /// <summary>
         /// Parent symbol.

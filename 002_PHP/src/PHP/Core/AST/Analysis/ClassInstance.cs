@@ -84,7 +84,7 @@ namespace PHP.Core.AST.Analysis
         /// <summary>
         /// Discovers members of object type.
         /// </summary>
-        public SymbolGroup ResolveMembers(DebugTreeTracer composition, HashSet<object> history)
+        public SymbolGroup LookupMembers(DebugTreeTracer composition, HashSet<object> history)
         {
             // The history set stops cycles: an instance already visited adds no members again.
             if (this.typeSelector != null && history.Add(this))
@@ -94,7 +94,7 @@ namespace PHP.Core.AST.Analysis
                 // computed member list.
                 var key = "InstanceOf" + this.GetName() + this.GetHashCode().ToString();
                 Func<IEnumerable<BaseSymbol>> eval = () => this.GetCandidates(comp);
-                return new SymbolGroup(comp.GetOrCompute(key, eval), SymbolGroup.MergeIterate.Local, 16);
+                return new SymbolGroup(comp.GetOrCompute(key, eval), SymbolGroup.GroupKind.Local, 16);
             }
             return SymbolGroup.CreateEmpty();
         }
@@ -112,6 +112,23 @@ namespace PHP.Core.AST.Analysis
 
             // Returns the shared empty array instead of null when no class was found.
             return (IEnumerable<BaseSymbol>)result ?? BaseSymbol.EmptySymbols;
+        }
+
+        /// <summary>
+        /// The classes the selector stands for: the known class itself, or the classes its
+        /// candidate names resolve to.
+        /// </summary>
+        private static IEnumerable<BaseSymbol> CreateCandidates(DebugTreeTracer cp, object typeSelector)
+        {
+            if (typeSelector is ClassSymbol)
+            {
+                yield return (ClassSymbol)typeSelector;
+                yield break;
+            }
+            var names = typeSelector as CandidateNames;
+            if (names == null) yield break;
+            var enumerator = names.EnumerateParents(cp);
+            while (enumerator.MoveNext()) yield return enumerator.Current;
         }
 
         private static void AddCandidates(DebugTreeTracer cp, ClassSymbol knowClass, object node, ref List<BaseSymbol> result)
@@ -137,12 +154,12 @@ namespace PHP.Core.AST.Analysis
             return knowClass.EnumerateTraitSymbols(cp, false);
         }
 
-        public BaseSymbol FindSymbol(string depth, Position position)
+        public BaseSymbol AddDynamicField(string depth, Position position)
         {
             return null; // current object type is defined - can't provide better information about it
         }
 
-        public void BindExpression(Expression expression, BaseSymbol scope, NamingContext context)
+        public void RememberExpression(Expression expression, BaseSymbol scope, NamingContext context)
         {
         }
 
@@ -151,17 +168,17 @@ namespace PHP.Core.AST.Analysis
             return null;
         }
 
-        public ISet<string> GetAttributeNames()
+        public ISet<string> EnsureArrayKeys()
         {
             return null;
         }
 
-        public bool HasDynamicFields()
+        public bool HasArrayKeys()
         {
             return false;
         }
 
-        public SymbolGroup ResolveBaseSymbols(DebugTreeTracer cp, ISet<BaseSymbol> passedTypes)
+        public SymbolGroup LookupArrayMembers(DebugTreeTracer cp, ISet<BaseSymbol> passedTypes)
         {
             List<BaseSymbol> lc = null;
             foreach (var node in ClassInstance.CreateCandidates(cp, this.typeSelector))
@@ -181,7 +198,7 @@ namespace PHP.Core.AST.Analysis
                 }
             }
             if (lc != null && lc.Count > 0)
-                return new SymbolGroup(lc, SymbolGroup.MergeIterate.Merger, 32);
+                return new SymbolGroup(lc, SymbolGroup.GroupKind.Merger, 32);
             return SymbolGroup.CreateEmpty();
         }
 
@@ -202,6 +219,21 @@ namespace PHP.Core.AST.Analysis
             IEnumerator IEnumerable.GetEnumerator()
             {
                 return this.GetEnumerator();
+            }
+
+            internal IEnumerator<BaseSymbol> EnumerateParents(DebugTreeTracer resolutionContext)
+            {
+                return EnumerateCandidates(resolutionContext, candidateText, scopeSymbol, namingContext);
+            }
+
+            /// <summary>
+            /// A class name resolves as written at the scope: through the aliases and the namespace
+            /// of the naming context, then among the types the scope's files see.
+            /// </summary>
+            private static IEnumerable<BaseSymbol> ResolveCandidate(DebugTreeTracer resolutionContext, string name, BaseSymbol scope, NamingContext naming)
+            {
+                var qn = EditorHelpers.ResolveQualifiedName(EditorHelpers.ParseQualifiedName(name, false), naming, true);
+                return CompletionVisitor.ResolveClassMembers(resolutionContext, scope, true, true, qn, null);
             }
 
             internal static IEnumerator<BaseSymbol> EnumerateCandidates(DebugTreeTracer resolutionContext, string candidateList, BaseSymbol scope, NamingContext naming)

@@ -145,7 +145,7 @@ namespace PHP.Core.AST.Analysis
         /// <param name="typeDecl">Node containing the type declaration.</param>
         /// <param name="parent">Parent element - root file symbol.</param>
         public ClassSymbol(TypeDecl/*!*/typeDecl, GlobalCodeSymbol/*!*/parent)
-			: base(BaseSymbol.QualifyName(typeDecl.Namespace, typeDecl.Name), false, EditorHelpers.ToTextSpan(typeDecl.EntireDeclarationPosition), AccessFlagUtils.ComputeTokenKind(typeDecl), SymbolTypes.Type, parent)
+			: base(BaseSymbol.QualifyName(typeDecl.Namespace, typeDecl.Name), false, EditorHelpers.ToTextSpan(typeDecl.EntireDeclarationPosition), AccessFlagUtils.TypeOrder(typeDecl), SymbolTypes.Type, parent)
         {
 			// The body span starts at the end of the heading, not at the declaration start, so it
 			// covers only the class body.
@@ -174,7 +174,7 @@ namespace PHP.Core.AST.Analysis
         /// <param name="t">The type description.</param>
         /// <param name="parent">The parent element.</param>
         private ClassSymbol(string/*!*/name, PHP.Core.Reflection.DTypeDesc/*!*/t, BaseSymbol parent)
-			: base(name, false, EditorHelpers.InvalidSpan, AccessFlagUtils.ComputeTokenKind(t), SymbolTypes.Type, parent)
+			: base(name, false, EditorHelpers.InvalidSpan, AccessFlagUtils.TypeDescOrder(t), SymbolTypes.Type, parent)
         {
 			// Library types have no source position, so both spans are invalid.
 			SetBodySpan(EditorHelpers.ToTextSpan(PHP.Core.Parsers.Position.Invalid));
@@ -201,11 +201,54 @@ namespace PHP.Core.AST.Analysis
             return true;
         }
 
-        public SymbolGroup GetMemberResult(DebugTreeTracer tr)
+        public SymbolGroup ResolveMembers(DebugTreeTracer tr)
         {
-            // Gathers trait members with adaptations applied. The declared members of this class
-            // are not included here.
+            // Gathers the members of the class with the trait members adapted by the trait uses.
             return new SymbolGroup(this.EnumerateTraitSymbols(tr, true), SymbolGroup.GroupKind.ClassMembers, 32);
+        }
+
+        /// <summary>
+        /// Members of the class: its own fields and methods, those its traits append (adapted by the
+        /// trait uses) and those inherited from its ancestors, each name and kind once, the nearest
+        /// first. getAppendedAndTrait is handed on to the listings of the used traits.
+        /// </summary>
+        internal IEnumerable<BaseSymbol> EnumerateTraitSymbols(DebugTreeTracer tr, bool getAppendedAndTrait)
+        {
+            Touch();
+
+            var seen = new HashSet<string>(StringComparer.Ordinal);
+            var members = new List<BaseSymbol>();
+            var classes = new List<ClassSymbol> { this };
+            classes.AddRange(ResolveBaseClasses(tr));
+            foreach (var cls in classes)
+            {
+                AddNewMembers(members, seen, cls.GetFields());
+                AddNewMembers(members, seen, cls.GetMethods());
+                AddNewMembers(members, seen, cls.CollectTraitSymbols(tr, getAppendedAndTrait));
+            }
+            return members;
+        }
+
+        private static void AddNewMembers(List<BaseSymbol> members, HashSet<string> seen, IEnumerable<BaseSymbol> candidates)
+        {
+            foreach (var member in candidates)
+                if (seen.Add((int)(member.GetSymbolTypes() & SymbolTypes.Any) + ":" + member.GetLowerName()))
+                    members.Add(member);
+        }
+
+        internal IEnumerable<MethodSymbol> EnumerateMethods(DebugTreeTracer tr) => EnumerateTraitSymbols(tr, false).OfType<MethodSymbol>();
+
+        internal IEnumerable<BaseSymbol> EnumerateFields(DebugTreeTracer tr) => EnumerateTraitSymbols(tr, false).Where(member => !(member is MethodSymbol));
+
+        /// <summary>
+        /// Inside the class body, outside its methods, the global kinds of the files and the pseudo
+        /// members of the class are seen.
+        /// </summary>
+        public IEnumerable<BaseSymbol> FindSymbols(DebugTreeTracer tracer, SymbolTypes types)
+        {
+            var global = GetGlobalCodeSymbol();
+            var symbols = global != null ? global.LookupMembers(tracer, types & (SymbolTypes.FunctionOrMethod | SymbolTypes.Type | SymbolTypes.Keyword | SymbolTypes.Constant | SymbolTypes.Namespace)) : null;
+            return EnumerableExtensions.Concat(symbols, GetPseudoMembers());
         }
 
         private IEnumerable<BaseSymbol> CollectTraitSymbols(DebugTreeTracer tr, bool getAppendedAndTrait)
@@ -288,7 +331,7 @@ namespace PHP.Core.AST.Analysis
         						{ // overwrite symbol with the specific modifier
         							// The new modifier is combined with the existing token kind,
         							// so a bare visibility change keeps the other flags.
-        							access = AccessFlagUtils.ComputeTokenKind((ClassMemberInfo)traitMemberSymbol.GetTokenKind(), aliasAdaptation.NewModifier.Value);
+        							access = AccessFlagUtils.WithAccessOrder((ClassMemberInfo)traitMemberSymbol.GetTokenKind(), aliasAdaptation.NewModifier.Value);
         						}
         						// Clones rather than mutates, because the original trait member is
         						// shared by every class that uses the trait.
@@ -443,7 +486,7 @@ namespace PHP.Core.AST.Analysis
         public TextSpan BodySpan
         {
             // Computed from the stored span on each read.
-            get { return _bodyspan.GetSpan(); }
+            get { return _bodyspan.ToTextSpan(); }
         }
 
         /// <summary>
@@ -573,8 +616,10 @@ namespace PHP.Core.AST.Analysis
             // search through base classes
             if (searchBases)
             {
-                // Any caller passing true for searchBases gets NotImplementedException.
-                throw new NotImplementedException();
+                // The names listed by the ancestors count too.
+                foreach (var ancestor in ResolveBaseClasses(context))
+                    if (ancestor.ImplementsInterface(context, interfacename, false))
+                        return true;
             }
 
             return false;
@@ -902,7 +947,7 @@ namespace PHP.Core.AST.Analysis
 				// The result is offsetGet's return variable, which gives the element type for
 				// indexer access.
 				if (allowconst && constructor != null)
-					return constructor.GetReturnVariable() as BaseSymbol;
+					return constructor.EnsureReturnVariable() as BaseSymbol;
 
 				// use another base class
 				scope = scope.GetBaseClasses(tr).FirstOrDefault();

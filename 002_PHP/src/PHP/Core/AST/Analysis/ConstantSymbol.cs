@@ -22,7 +22,7 @@ namespace PHP.Core.AST.Analysis
         #region Constructors
 
         public ConstantSymbol(ConstDeclList declList, ClassConstantDecl constDecl, BaseSymbol parent)
-			: base(constDecl.Name.Value, true, EditorHelpers.ToTextSpan(constDecl.Position), AccessFlagUtils.ComputeTokenKind(declList),
+			: base(constDecl.Name.Value, true, EditorHelpers.ToTextSpan(constDecl.Position), AccessFlagUtils.ConstantOrder(declList),
 				  SymbolTypes.Constant | SymbolTypes.AccessStatic, parent)
         {
 			// The stored value is source text for display, not an evaluated value.

@@ -39,7 +39,7 @@ namespace PHP.Core.AST.Analysis
         /// <exception cref="ArgumentNullException">One of parameters is <B>null</B>.</exception>
         public FieldSymbol(FieldDeclList dl, FieldDecl field, ClassSymbol parent)
             : base(field.Name.Value, false,
-            EditorHelpers.ToTextSpan(field.Position), AccessFlagUtils.GetFlags(dl), BaseSymbol.SymbolTypes.Field, parent)
+            EditorHelpers.ToTextSpan(field.Position), AccessFlagUtils.FieldOrder(dl), BaseSymbol.SymbolTypes.Field, parent)
         {
             // The initializer is remembered with the naming context at the field's own position,
             // so relative names resolve as in the declaring namespace.
@@ -149,7 +149,7 @@ namespace PHP.Core.AST.Analysis
         /// <exception cref="ArgumentNullException">One of parameters is <B>null</B>.</exception>
         public FieldSymbol(XmlNode node, ClassSymbol parent)
             : base(node.Attributes[XmlData.Name].Value, true,
-            EditorHelpers.InvalidSpan, AccessFlagUtils.ReadFlags(node), BaseSymbol.SymbolTypes.Field, parent)
+            EditorHelpers.InvalidSpan, AccessFlagUtils.FieldNodeOrder(node), BaseSymbol.SymbolTypes.Field, parent)
         {
             // Only the first summary element is used.
             foreach (XmlNode n in node.ChildNodes)

@@ -25,7 +25,7 @@ namespace PHP.Core.AST.Analysis
              EditorHelpers.ToTextSpan(new Position(declaration.HeadingEndPosition.Line,
                  declaration.HeadingEndPosition.Column, 0, declaration.EntireDeclarationPosition.LastLine, declaration.EntireDeclarationPosition.LastColumn, 0)),
              new BaseFunctionSymbol.Signature(declaration.Signature),
-             AccessFlagUtils.GetFlags(declaration), fileParent, new PhpDocCommentReader(declaration))
+             AccessFlagUtils.FunctionOrder(declaration), fileParent, new PhpDocCommentReader(declaration))
         {
             // Nested functions are collected at construction so they exist before any lookup.
             NestedFunctionCollector.Collect(this, declaration);
@@ -35,7 +35,7 @@ namespace PHP.Core.AST.Analysis
 
         public FunctionSymbol(string name, DRoutineDesc desc, BaseSymbol parent, Dictionary<string, ClassSymbol>/*!*/ cache)
             : base(name, EditorHelpers.ToTextSpan(Position.Invalid), EditorHelpers.ToTextSpan(Position.Invalid), default(BaseFunctionSymbol.Signature),
-            AccessFlagUtils.GetFlags(desc), parent, null)
+            AccessFlagUtils.RoutineOrder(desc), parent, null)
         {
             FunctionSignature = SignatureFromDescriptor(desc, cache);
             isClassLibraryFunction = true;
@@ -70,7 +70,7 @@ namespace PHP.Core.AST.Analysis
         {
             var paramList = new Signature.Parameter[param.Length];
             for (int i = 0; i < paramList.Length; i++)
-                paramList[i] = new Signature.Parameter(param[i].Item1, EditorHelpers.ToTypeHint(param[i].Item2), null, false, false);
+                paramList[i] = new Signature.Parameter(param[i].Item1, EditorHelpers.ToStringTypeName(param[i].Item2 as Type), null, false, false);
 
             return new Signature(false, paramList);
         }

@@ -68,10 +68,10 @@ namespace PHP.Core.AST.Analysis
 
             if (file != null)
             {
-                _phpDocBlocks = file.GetDocBlocks();
+                _phpDocBlocks = file.GetPhpDocBlocks();
                 _phpLineComments = file.GetLineComments();
                 _phpBlockComments = file.GetBlockComments();
-                _phpOpenTags = file.GetOpenTags();
+                _phpOpenTags = file.GetScriptSections();
             }
 
             // Must run after the comment lists are copied, since it reads the open tags through
@@ -120,7 +120,7 @@ namespace PHP.Core.AST.Analysis
                 return new[] { this };
             }
 
-            return _processingPass.GetGlobalCodeFiles();
+            return _processingPass.GetFileSymbols();
         }
         #endregion
 
@@ -160,13 +160,13 @@ namespace PHP.Core.AST.Analysis
             Touch();
 
             // add stuff in this context
-            if (SymbolFlags.IncludesClasses(types) && HasClasses())
+            if (SymbolFlags.HasType(types) && HasClasses())
                 enumerable = EnumerableExtensions.Concat<BaseSymbol>(enumerable, GetClasses());
 
-            if (SymbolFlags.IncludesFunctions(types) && HasFunctions())
+            if (SymbolFlags.HasFunctionOrMethod(types) && HasFunctions())
                 enumerable = EnumerableExtensions.Concat<BaseSymbol>(enumerable, GetFunctions());
 
-            if (SymbolFlags.IncludesVariables(types) && HasVariables())
+            if (SymbolFlags.HasVariable(types) && HasVariables())
             {
                 // When walking every global code file, only variables valid across files are taken
                 // if the filtered copy exists; with no same-file-only variable ever added, all
@@ -179,10 +179,10 @@ namespace PHP.Core.AST.Analysis
                     enumerable = EnumerableExtensions.ConcatList<BaseSymbol>(enumerable, GetVariables());
             }
 
-            if (SymbolFlags.IncludesConstants(types) && HasConstants())
+            if (SymbolFlags.HasConstant(types) && HasConstants())
                 enumerable = EnumerableExtensions.Concat<BaseSymbol>(enumerable, GetConstants());
 
-            if (SymbolFlags.IncludesNamespaces(types))
+            if (SymbolFlags.HasNamespace(types))
                 enumerable = EnumerableExtensions.Concat<BaseSymbol>(enumerable, GetNamespaceSymbols());
 
             // Returns the empty symbol array rather than null when nothing was added.
@@ -202,7 +202,7 @@ namespace PHP.Core.AST.Analysis
 
         public void AddVariable(BaseSymbol symbol)
         {
-            if (SymbolFlags.IsSameFileOnly(symbol.GetSymbolTypes()))
+            if (SymbolFlags.HasTheSameFileOnly(symbol.GetSymbolTypes()))
             {
                 if (variablesNotHaveSameFileOnlyFlag == null)
                 {
@@ -267,7 +267,7 @@ namespace PHP.Core.AST.Analysis
 
             if (_processingPass != null)
             {
-                queryResult = EnumerableExtensions.Concat<BaseSymbol>(queryResult, _processingPass.GetPredefinedSymbols(type));
+                queryResult = EnumerableExtensions.Concat<BaseSymbol>(queryResult, _processingPass.GetSymbols(type));
             }
 
             return queryResult;
@@ -309,7 +309,7 @@ namespace PHP.Core.AST.Analysis
             // The cache key is per file for temporary files or when no project watcher exists,
             // otherwise per project directory and watcher instance, so every file in one project
             // shares the cached result.
-            string key = "Symbol::GetMembers:" + types + ":" + (isTempFile || _processingPass == null ? GetFilePath() : _processingPass.DirectoryFullPath + ":" + _processingPass.GetHashCode().ToString("X"));
+            string key = "Symbol::GetMembers:" + types + ":" + (isTempFile || _processingPass == null ? GetFilePath() : _processingPass.GetProjectDirectory() + ":" + _processingPass.GetHashCode().ToString("X"));
 
             IEnumerable<BaseSymbol> queryResult = context.GetOrCompute(key, () =>
                 {
@@ -319,7 +319,7 @@ namespace PHP.Core.AST.Analysis
             // Line, file and directory constants are appended after the cached part, because they
             // depend on the document location and must not be stored under a key shared by several
             // files.
-            if (SymbolFlags.IncludesConstants(types))
+            if (SymbolFlags.HasConstant(types))
             {
                 queryResult = EnumerableExtensions.Concat<BaseSymbol>(queryResult, new BaseSymbol[]
                 {
@@ -331,7 +331,7 @@ namespace PHP.Core.AST.Analysis
 
             // Same-file-only variables are left out of the cached, cross-file result, so they are
             // added back here from this file alone.
-            if (SymbolFlags.IncludesVariables(types) && IsSameFileOnlyTracked())
+            if (SymbolFlags.HasVariable(types) && IsSameFileOnlyTracked())
             {
                 queryResult =
                     EnumerableExtensions.Concat<BaseSymbol>(queryResult,
@@ -341,6 +341,11 @@ namespace PHP.Core.AST.Analysis
             }
 
             return queryResult;
+        }
+
+        IEnumerable<BaseSymbol> IClassLookup.FindSymbols(DebugTreeTracer tracer, BaseSymbol.SymbolTypes types)
+        {
+            return LookupMembers(tracer, types);
         }
 
         #endregion
@@ -523,9 +528,9 @@ namespace PHP.Core.AST.Analysis
             // the last open tag.
             PHP.Core.Parsers.Position p0 = new PHP.Core.Parsers.Position(1, 1, 0, 1, 1, 0);
 
-            if (p.GetOpenTags() != null)
+            if (p.GetScriptSections() != null)
             {
-                var lastToken = ListExtensions.LastItemOrDefault(p.GetOpenTags());
+                var lastToken = ListExtensions.LastItemOrDefault(p.GetScriptSections());
 
                 if (lastToken != null)
                 {
@@ -562,12 +567,12 @@ namespace PHP.Core.AST.Analysis
 
         #region ICommentSource
 
-        List<Tuple<PHP.Core.Parsers.Position, PHP.Core.Parsers.Position>> PhpLanguage.ICommentSource.GetOpenTags()
+        List<Tuple<PHP.Core.Parsers.Position, PHP.Core.Parsers.Position>> PhpLanguage.ICommentSource.GetScriptSections()
         {
             return _phpOpenTags;
         }
 
-        List<PHPDocBlock> PhpLanguage.ICommentSource.GetDocBlocks()
+        List<PHPDocBlock> PhpLanguage.ICommentSource.GetPhpDocBlocks()
         {
             return _phpDocBlocks;
         }
@@ -586,7 +591,7 @@ namespace PHP.Core.AST.Analysis
 
         private static bool IsSameFileOnlySymbol(BaseSymbol b)
         {
-            return SymbolFlags.IsSameFileOnly(b.GetSymbolTypes());
+            return SymbolFlags.HasTheSameFileOnly(b.GetSymbolTypes());
         }
 
         private BaseSymbol CreateNamespaceSymbol(string s)
@@ -620,7 +625,7 @@ namespace PHP.Core.AST.Analysis
     /// <summary>
     /// Provides symbols for language keywords.
     /// </summary>
-    internal sealed class Keywords
+    internal sealed partial class Keywords
     {
         /// <summary>
         /// Cache of keyword symbols by their name.
@@ -847,6 +852,11 @@ namespace PHP.Core.AST.Analysis
         /// </summary>
         internal readonly string XmlDocFileName;
 
+        /// <summary>
+        /// Name of the library the symbols without a parent belong to.
+        /// </summary>
+        internal static readonly string DefaultLibraryName = LibraryLoader.LibraryNames[0];
+
         public LibraryDataRoot(string name, string xmlDocFileName, System.DateTime lastWriteTimeOfXmlDoc)
             : base(null, null, name, 0, null)
         {
@@ -872,7 +882,7 @@ namespace PHP.Core.AST.Analysis
             enumerable = base.FilterSymbols(types, enumerable, visitedGlobalCodemember);
 
             // Keywords are added only here; the base class never returns them.
-            if (SymbolFlags.IncludesKeywords(types) && HasKeywords())
+            if (SymbolFlags.HasKeyword(types) && HasKeywords())
                 enumerable = EnumerableExtensions.Concat<BaseSymbol>(enumerable, GetKeywords());
 
             return enumerable;

@@ -1,14 +1,13 @@
 using System.Collections;
 using System.Collections.Generic;
 using PHP.Core;
-using PHP.Core.AST.Typing;
 
 namespace PHP.Core.AST.Analysis
 {
     /// <summary>
     /// PHP keywords aggregation.
     /// </summary>
-    internal sealed class Keywords
+    internal sealed partial class Keywords
     {
         /// <summary>
         /// List of keywords.
@@ -50,6 +49,16 @@ namespace PHP.Core.AST.Analysis
                     keywords = null; // free
                 }
             }
+        }
+
+        private static readonly System.Lazy<BaseSymbol[]> localizedKeywords = new System.Lazy<BaseSymbol[]>(() => System.Linq.Enumerable.ToArray(LocalizedSymbols));
+
+        /// <summary>
+        /// The keyword symbols of <see cref="LocalizedSymbols"/>, kept from its one pass.
+        /// </summary>
+        public static BaseSymbol[] GetLocalizedKeywords()
+        {
+            return localizedKeywords.Value;
         }
     }
 }

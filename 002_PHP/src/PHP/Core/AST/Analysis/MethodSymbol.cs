@@ -28,7 +28,7 @@ namespace PHP.Core.AST.Analysis
                 EditorHelpers.ToTextSpan(new Position(method.HeadingEndPosition.Line, method.HeadingEndPosition.Column, 0,
                      method.EntireDeclarationPosition.LastLine, method.EntireDeclarationPosition.LastColumn, 0)),
                 new BaseFunctionSymbol.Signature(method.Signature),
-                AccessFlagUtils.FromModifiers(method), containingClass, new PhpDocCommentReader(method))
+                AccessFlagUtils.MethodOrder(method), containingClass, new PhpDocCommentReader(method))
         {
             if ((method.Modifiers & PhpMemberAttributes.Static) != 0)
                 SetStatic(true);
@@ -50,7 +50,7 @@ namespace PHP.Core.AST.Analysis
         /// comment reader is null.
         /// </summary>
         public MethodSymbol(string name, DRoutineDesc/*!*/routine, BaseSymbol/*!*/ parent, Dictionary<string, ClassSymbol>/*!*/ scope)
-            : base(name, EditorHelpers.ToTextSpan(Position.Invalid), EditorHelpers.ToTextSpan(Position.Invalid), default(Signature), AccessFlagUtils.FromModifiers(routine), parent, null)
+            : base(name, EditorHelpers.ToTextSpan(Position.Invalid), EditorHelpers.ToTextSpan(Position.Invalid), default(Signature), AccessFlagUtils.RoutineOrder(routine), parent, null)
         {
             // The signature is resolved here rather than in the base call because resolving it
             // needs the class scope.
@@ -70,7 +70,7 @@ namespace PHP.Core.AST.Analysis
             EditorHelpers.InvalidSpan,
             EditorHelpers.InvalidSpan,
             BaseFunctionSymbol.SignatureFromXml(node),
-            AccessFlagUtils.FromModifiers(node),
+            AccessFlagUtils.NodeOrder(node),
             containingClass, new XmlDocCommentReader(node))
         {
             var vis = node.Attributes["visibility"];
@@ -83,7 +83,7 @@ namespace PHP.Core.AST.Analysis
             : base(tag.MethodName, EditorHelpers.ToTextSpan(new Position(tag.StartPosition.Line, tag.StartPosition.Column, -1, tag.EndPosition.Line, tag.EndPosition.Column, -1)),
             EditorHelpers.InvalidSpan,
             new Signature(new Core.AST.Signature(false, tag.Parameters.ToList<FormalParam>())),
-            PhpMemberAttributes.Static | PhpMemberAttributes.Public,
+            (int)(PhpMemberAttributes.Static | PhpMemberAttributes.Public),
             containingClass, null)
         {
             this.doc_return_typehint = tag.TypeNames;
@@ -123,13 +123,13 @@ namespace PHP.Core.AST.Analysis
         {
             var members = base.FindSymbols(module, types);
 
-            if (SymbolFlags.IsFunction(types))   // interesting to access parent's __METHOD__ const
+            if (SymbolFlags.HasFunctionOrMethod(types))   // interesting to access parent's __METHOD__ const
                 members = EnumerableExtensions.Concat(members, new BaseSymbol[] { GetConstant() });
 
             members = EnumerableExtensions.Concat(members, ((ClassSymbol)GetParent()).GetPseudoMembers());
 
             // $this is offered only for variable lookups inside instance methods.
-            if (SymbolFlags.IsVariable(types) && !IsStatic())
+            if (SymbolFlags.HasVariable(types) && !IsStatic())
                 members = EnumerableExtensions.Concat(members, new BaseSymbol[] { ((ClassSymbol)GetParent()).GetThisSymbol() });
 
             return members;

@@ -91,12 +91,12 @@ namespace PHP.Core.AST.Analysis
             if (GetName() == TraversableInterfaceName)
             {
                 MethodSymbol method = this.FindMethod(module, SpecialMethods.GetCurrentName, false, false);
-                if (method != null) return method.GetReturnVariable() as BaseSymbol;
+                if (method != null) return method.EnsureReturnVariable() as BaseSymbol;
             }
             else if (GetName() == "Iterator")
             {
                 MethodSymbol method = this.FindMethod(module, SpecialMethods.CurrentName, false, false);
-                if (method != null) return method.GetReturnVariable() as BaseSymbol;
+                if (method != null) return method.EnsureReturnVariable() as BaseSymbol;
             }
             else if (GetName() == "ArrayAccess" && args != null && args.Count > 0 && activeBlock != null) // an instance of the class is reached in the first argument
             {

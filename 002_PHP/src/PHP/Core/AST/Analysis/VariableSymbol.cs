@@ -16,8 +16,13 @@ namespace PHP.Core.AST.Analysis
     {
         protected bool isDeclarationSymbol;
 
+        /// <summary>
+        /// Variables are shown with the PHP variable prefix.
+        /// </summary>
+        const string m_moniker_prefix = Strings.VariableNamePrefix;
+
         public VariableSymbol(DirectVarUse/*!*/varUse, BaseSymbol/*!*/parent)
-            : base(varUse.VarName.Value, true, EditorHelpers.ToTextSpan(varUse.Position), AccessFlagUtils.FromModifiers(varUse), SymbolTypes.Variable, parent)
+            : base(varUse.VarName.Value, true, EditorHelpers.ToTextSpan(varUse.Position), AccessFlagUtils.VariableUseOrder(varUse), SymbolTypes.Variable, parent)
         {
         }
 
@@ -25,7 +30,7 @@ namespace PHP.Core.AST.Analysis
         /// Variables created from a name are public and static.
         /// </summary>
         public VariableSymbol(string/*!*/name, Position position, BaseSymbol/*!*/parent)
-            : base(name, true, EditorHelpers.ToTextSpan(position), PhpMemberAttributes.Static | PhpMemberAttributes.Public, SymbolTypes.Variable, parent)
+            : base(name, true, EditorHelpers.ToTextSpan(position), (int)(PhpMemberAttributes.Static | PhpMemberAttributes.Public), SymbolTypes.Variable, parent)
         {
         }
 
@@ -45,7 +50,7 @@ namespace PHP.Core.AST.Analysis
 
         internal bool IsSameFileOnly()
         {
-            return SymbolFlags.IsSameFileOnly(GetSymbolTypes());
+            return SymbolFlags.HasTheSameFileOnly(GetSymbolTypes());
         }
 
         internal void SetSameFileOnly(bool value)
