@@ -83,7 +83,7 @@ static partial class HtmlCompletionHelper
 				ElementNote.Attach(element, name);
 				return element;
 			}
-			if (scope != ScopeHolder.ScopeData.None || keyword == "instanceof" || EndsWith(text, next + 2, "::") || next < text.Length && text[next] == '$')
+			if (scope != ScopeHolder.ScopeData.None || EndsWith(text, next + 2, "::") || next < text.Length && text[next] == '$')
 			{
 				// a type name: after new, extends, implements, instanceof or use, before :: or a parameter
 				info.Type = BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Namespace;
@@ -173,6 +173,7 @@ static partial class HtmlCompletionHelper
 			case "new": return ScopeHolder.ScopeData.New;
 			case "extends": return ScopeHolder.ScopeData.ClassExtends;
 			case "implements": return ScopeHolder.ScopeData.Implements;
+			case "instanceof": return ScopeHolder.ScopeData.InstanceOf;
 			case "use": return ScopeHolder.ScopeData.TraitUse;
 			default: return ScopeHolder.ScopeData.None;
 		}
