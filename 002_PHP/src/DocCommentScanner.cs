@@ -4,7 +4,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using System.CodeDom.Compiler;
 using static PHP.VisualStudio.PhalangerLanguageService.PhpScanner;
 
-sealed class DocCommentScanner : kn
+sealed class DocCommentScanner : IScannerControl
 {
     int offset;
     int position;

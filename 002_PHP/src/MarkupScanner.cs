@@ -8,7 +8,7 @@ using static PHP.VisualStudio.PhalangerLanguageService.PhpScanner;
 /// Line scanner for HTML markup; the scan state survives between lines by being packed into the
 /// high bits of the editor's per-line state integer.
 /// </summary>
-sealed class MarkupScanner : kn
+sealed class MarkupScanner : IScannerControl
 {
 	internal enum ScanState
 	{
@@ -149,6 +149,11 @@ sealed class MarkupScanner : kn
 		if (v == -1 || v == 0x0D || v == 0x0A)
 			return false;
 		return true;
+	}
+
+	public bool HasMoreTokens()
+	{
+		return CanContinueLine();
 	}
 
 	/// <summary>
@@ -433,7 +438,7 @@ sealed class MarkupScanner : kn
 
 	TokenKind ScanAttributeName()
 	{
-		if (Match('>'))
+		if (Match('>') || Match("/>"))
 		{
 			state = ScanState.Text;
 			return TokenKind.TagClose;
@@ -546,7 +551,7 @@ sealed class MarkupScanner : kn
 			if (i == -1)
 				return TokenKind.AttributeValue;
 		}
-		while (!Char.IsWhiteSpace((char)i));
+		while (!Char.IsWhiteSpace((char)i) && i != '>');
 
 		state = ScanState.AttributeName;
 		Back();

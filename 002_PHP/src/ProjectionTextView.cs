@@ -67,7 +67,7 @@ internal sealed class ProjectionTextView : PhpViewFilter
         // Every exception during disposal is swallowed, so Dispose never throws.
         try
         {
-            GetLanguageService().ReleaseProvider(this.Source.GetTextLines());
+            GetLanguageService().RemoveColorizer(this.Source.GetTextLines());
 
             // Reads the base type's private "viewWrapper" field by reflection. If the field is
             // absent, this step is skipped. The view is closed only when it is a TextViewFilter,

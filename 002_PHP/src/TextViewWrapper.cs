@@ -475,7 +475,7 @@ internal sealed class TextViewWrapper :
     #endregion
 
     #region ISpanMapper Members
-    TextSpan ISpanMapper.__nbe06d26eb1bd7fd3bacbf324(TextSpan span)
+    TextSpan ISpanMapper.MapSpan(TextSpan span)
     {
         // Maps a span from secondary to primary coordinates; it throws if the span cannot be
         // mapped.

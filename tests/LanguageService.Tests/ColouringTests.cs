@@ -5,7 +5,7 @@ using Xunit;
 
 public class ColouringTests
 {
-    static readonly TokenColor Html = (TokenColor)7, Variable = (TokenColor)16;
+    static readonly TokenColor TagName = (TokenColor)10, Variable = (TokenColor)16;
 
     // Colours lines as the editor's colorizer does: SetSource for each line, then tokens until none
     // is left, the state handed from each line to the next.
@@ -32,7 +32,8 @@ public class ColouringTests
             "/* a comment",
             "on two lines */ $y = 1.5;");
 
-        Assert.Contains(("<p>Hi</p>", TokenType.Text, Html), tokens);
+        Assert.Contains(("p", TokenType.Identifier, TagName), tokens);
+        Assert.Contains(("Hi", TokenType.Text, TokenColor.Text), tokens);
         Assert.Contains(("if", TokenType.Keyword, TokenColor.Keyword), tokens);
         Assert.Contains(("$x", TokenType.Identifier, Variable), tokens);
         Assert.Contains(("0x1F", TokenType.Literal, TokenColor.Number), tokens);
@@ -57,6 +58,6 @@ public class ColouringTests
             Colour(scanner, ref inString, "two\";"));
         Assert.Equal(inCode, inString);
         // the same line at the start of a file is HTML
-        Assert.Equal(new[] { ("two\";", TokenType.Text, Html) }, Colour(scanner, ref fresh, "two\";"));
+        Assert.Equal(new[] { ("two\";", TokenType.Text, TokenColor.Text) }, Colour(scanner, ref fresh, "two\";"));
     }
 }

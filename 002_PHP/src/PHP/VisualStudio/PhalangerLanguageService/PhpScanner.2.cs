@@ -14,6 +14,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 	{
 		private readonly Tokenizer lexer = new Tokenizer(System.IO.TextReader.Null, LexerFeatures);
 		private readonly AdditionalScanningInfo constantStringScanning = new AdditionalScanningInfo();
+		private readonly MarkupScanner markup = new MarkupScanner();
 
 		/// <summary>
 		/// The position after a token of the given text, kept within the buffer.
@@ -96,6 +97,19 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
 					// Stop if there is no token to report
 					if (type == Tokens.AT_STATE) continue;
+				}
+
+				// Inline HTML is handed to the markup scanner, which colours its tags and attributes.
+				if (type == Tokens.T_INLINE_HTML)
+				{
+					markup.SetSource(lexer.TokenText, previousTokenEndPosition);
+					for (int markupState = 0; markup.HasMoreTokens(); )
+					{
+						markup.ScanToken(tokenInfo, ref markupState);
+						yield return tokenInfo;
+					}
+					previousTokenEndPosition = GetBufferPosition(previousTokenEndPosition, reader.GetReadBuffer().Length, lexer.TokenText);
+					continue;
 				}
 
 				AdditionalScanningInfo additionalScanningInfo = null;

@@ -90,10 +90,12 @@ namespace PHP.VisualStudio.PhalangerLanguageService
         {
             // ScanTokensFromState reads and updates currentState, so the state handed back is the one
             // after this token.
-            currentState = state;
+            // The markup scanner keeps its state in the high bits; the rest is the lexer's state index.
+            markup.DecodeState(state);
+            currentState = MarkupScanner.StripStateBits(state);
             if (enumerator.MoveNext())
             {
-                state = currentState;
+                state = markup.EncodeState(currentState);
 
                 // The editor owns the TokenInfo object, so its fields are filled in rather than
                 // the object being replaced.
@@ -109,7 +111,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             }
             
             // False tells the editor that no tokens are left for this source.
-            state = currentState;
+            state = markup.EncodeState(currentState);
             return false;
         }
 
@@ -375,11 +377,38 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             return false;
         }
 
+        /// <summary>
+        /// Tokens that name something: identifiers and variables.
+        /// </summary>
+        internal static bool IsNameToken(Tokens token)
+        {
+            return token == Tokens.T_STRING || token == Tokens.T_VARIABLE;
+        }
+
+        /// <summary>
+        /// Tokens that can stand before the "(" of a call: names and the constructs written like calls.
+        /// </summary>
+        internal static bool IsValidTokenForMethodName(Tokens token)
+        {
+            switch (token)
+            {
+                case Tokens.T_ISSET:
+                case Tokens.T_EMPTY:
+                case Tokens.T_UNSET:
+                case Tokens.T_EVAL:
+                case Tokens.T_EXIT:
+                case Tokens.T_ARRAY:
+                case Tokens.T_LIST:
+                    return true;
+            }
+            return IsNameToken(token);
+        }
+
         internal interface IScannerControl
         {
-            void Reset(string source, int offset);
-            bool HasNext();
-            bool Read(TokenInfo tokenInfo, ref int state);
+            void SetSource(string source, int offset);
+            bool HasMoreTokens();
+            bool ScanToken(TokenInfo tokenInfo, ref int state);
         }
     
 	}
