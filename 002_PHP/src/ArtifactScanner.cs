@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.IO;
 using HtmlAgilityPack.Artifacts;
 using PHP.Core.Parsers;
+using PHP.VisualStudio.PhalangerLanguageService;
 
 internal sealed partial class ArtifactScanner
 {
@@ -20,5 +22,43 @@ internal sealed partial class ArtifactScanner
                 yield return ScanArtifact();
         }
         while (!AtEnd());
+    }
+
+    private readonly Tokenizer tokenizer;
+    private Tokens current;
+
+    public ArtifactScanner(string text)
+    {
+        tokenizer = new Tokenizer(new StringReader(text), PhpScanner.LexerFeatures);
+    }
+
+    private Tokens Advance()
+    {
+        return current = tokenizer.GetNextToken();
+    }
+
+    private bool AtEnd()
+    {
+        return current == Tokens.EOF;
+    }
+
+    private IArtifact ScanArtifact()
+    {
+        return new Artifact(tokenizer.TokenPosition, tokenizer.TokenText);
+    }
+
+    /// <summary>
+    /// A comment of the text: where it is and what it says.
+    /// </summary>
+    internal sealed class Artifact : IArtifact
+    {
+        public readonly Position Position;
+        public readonly string Text;
+
+        public Artifact(Position position, string text)
+        {
+            Position = position;
+            Text = text;
+        }
     }
 }

@@ -165,6 +165,51 @@ static partial class HtmlCompletionHelper
         }
 
         /// <summary>
+        /// Check if the token is the name that follows a tag's opening delimiter.
+        /// </summary>
+        internal static bool IsTagOpen(TokenInfo token)
+        {
+            return IsAttributeName(token);
+        }
+
+        /// <summary>
+        /// Check if the token is a tag delimiter.
+        /// </summary>
+        internal static bool IsTagClose(TokenInfo token)
+        {
+            return IsTagName(token);
+        }
+
+        /// <summary>
+        /// Check if the token is a PHP block or doc comment (not a line comment, not HTML).
+        /// </summary>
+        internal static bool IsBlockComment(TokenInfo token)
+        {
+            return token != null && token.Type == TokenType.Comment && token.Token != TokenInlineHtml;
+        }
+
+        internal static bool IsDocComment(TokenInfo token)
+        {
+            return token != null && token.Token == (int)Tokens.T_DOC_COMMENT;
+        }
+
+        /// <summary>
+        /// Check if the token is whitespace inside a tag.
+        /// </summary>
+        private static bool IsTagWhiteSpace(TokenInfo token)
+        {
+            return IsAttribute(token) && token.Type == TokenType.Text && (token.Trigger & TokenTriggers.MemberSelect) != 0;
+        }
+
+        /// <summary>
+        /// Check if the symbol's name starts with the typed text, ignoring case.
+        /// </summary>
+        private static bool NameStartsWith(BaseSymbol symbol, string text)
+        {
+            return symbol.GetName().StartsWith(text.Trim(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
         /// Returns a completion for the given set of symbols.
         /// </summary>
         static object CreateSymbolsCompletion(string match, IEnumerable<BaseSymbol> symbols)
@@ -361,7 +406,7 @@ static partial class HtmlCompletionHelper
 			{
 				if (VSUtils.HtmlAutoListMembers)
 				{
-					return GetHtmlRules().TryMatch(StringTable.GetString(1632535844), cursor) as LangElement;
+					return (GetHtmlRules().TryMatch(StringTable.GetString(1632535844), cursor) ?? MatchMarkup(cursor)) as LangElement;
 				}
 				return null;
 			}
@@ -412,6 +457,59 @@ static partial class HtmlCompletionHelper
 		rules.AddRule(StringTable.GetString(1632535844), StringTable.GetString(1632535939), CompleteAttributeValue);
 		rules.AddRule(StringTable.GetString(1632535844), StringTable.GetString(1632536019), CompleteAttribute);
 		return rules;
+	}
+
+	/// <summary>
+	/// Reads the tag at the cursor straight from the markup's tokens when no rule matches: after "&lt;" or
+	/// "&lt;/" and in a tag's name, the tags; after the name, the attributes; at "=" or in a value, the values.
+	/// </summary>
+	private static object MatchMarkup(TokenCursor cursor)
+	{
+		RuleTable rules = GetHtmlRules();
+		TokenInfo token = cursor.GetToken(0);
+		int index = 0, next = 0;
+		if (IsTagName(token) || IsAttributeName(token))
+		{
+			string match = IsTagName(token) ? string.Empty : cursor.GetText(index++);
+			string open = cursor.GetText(index);
+			if (!IsTagName(cursor.GetToken(index++)) || open != "<" && open != "</")
+			{
+				return null;
+			}
+			object[] tag = { TokenSource.Create(cursor, ref index), open, match, ReadTagDelimiter(rules, cursor, ref next) };
+			return open == "<" ? CompleteTag(tag) : CompleteNames(tag);
+		}
+
+		string attribute = string.Empty, value = null;
+		if (token.Type == TokenType.Operator || IsWhiteSpace(token))
+		{
+			value = IsWhiteSpace(token) ? cursor.GetText(index++) : string.Empty;
+			if (IsAttribute(cursor.GetToken(index)) && cursor.GetToken(index).Type == TokenType.Operator)
+			{
+				index++;
+			}
+			attribute = ReadAttributeValue(rules, cursor, ref index) as string;
+		}
+		else if (IsAttributeValue(token))
+		{
+			attribute = cursor.GetText(index++);
+		}
+		else if (!IsTagWhiteSpace(token))
+		{
+			return null;
+		}
+
+		if (attribute == null || SkipToAttributeName(rules, cursor, ref index) == null)
+		{
+			return null;
+		}
+		string tagName = ReadAttributeName(rules, cursor, ref index) as string;
+		if (tagName == null || cursor.GetText(index++) != "<")
+		{
+			return null;
+		}
+		object[] values = { TokenSource.Create(cursor, ref index), "<", tagName, null, null, attribute, null, value };
+		return value == null ? CompleteAttribute(values) : CompleteAttributeValue(values);
 	}
 
 	/// <summary>
@@ -1519,31 +1617,67 @@ static partial class HtmlCompletionHelper
 	private sealed partial class ArgumentState
 	{
 		public bool isQuoted;
+
+		/// <summary>
+		/// A symbol closing the named open tag, its closing delimiter added unless one follows.
+		/// </summary>
+		public HtmlSymbol CreateSymbol(string name)
+		{
+			return new HtmlSymbol("/" + name + (isQuoted ? null : StringTable.GetString(1632535443)));
+		}
 	}
 
 	private sealed partial class KeywordState
 	{
 		public string keyword;
+
+		public bool Matches(BaseSymbol symbol)
+		{
+			return NameStartsWith(symbol, keyword);
+		}
 	}
 
 	private sealed partial class KeywordState2
 	{
 		public string keyword;
+
+		public bool Matches(BaseSymbol symbol)
+		{
+			return NameStartsWith(symbol, keyword);
+		}
 	}
 
 	private sealed partial class AtKeywordState
 	{
 		public string atKeyword;
+
+		/// <summary>
+		/// The typed text starts with '@'; the keyword's name may be written with it or without.
+		/// </summary>
+		public bool Matches(BaseSymbol symbol)
+		{
+			return ("@" + symbol.GetName().TrimStart('@')).StartsWith(atKeyword, StringComparison.OrdinalIgnoreCase);
+		}
 	}
 
 	private sealed partial class VariableState
 	{
 		public string variableName;
+
+		public bool Matches(BaseSymbol symbol)
+		{
+			return NameStartsWith(symbol, variableName ?? string.Empty);
+		}
 	}
 
 	private sealed partial class NameState
 	{
 		public string name;
+
+		public bool Matches(BaseSymbol symbol)
+		{
+			return NameStartsWith(symbol, name);
+		}
 	}
 
 	/// <summary>
@@ -1578,6 +1712,129 @@ static partial class HtmlCompletionHelper
 			this.SetTextLines(textLines);
 			this.SetStartLine(startLine);
 			SetEndLine(endLine);
+		}
+
+		/// <summary>
+		/// Reads the tags from the index back to the start of the text; the elements still open there,
+		/// outermost first, make the path. The index ends past the start of the text.
+		/// </summary>
+		public static TokenSource Create(TokenCursor cursor, ref int index)
+		{
+			var open = new List<string>();
+			var closed = new List<string>();
+			bool selfClosed = false;
+			for (TokenInfo token; (token = cursor.GetToken(index)) != null; index++)
+			{
+				if (!IsTagName(token))
+				{
+					continue;
+				}
+				string text = cursor.GetText(index), name = IsAttributeName(cursor.GetToken(index - 1)) ? cursor.GetText(index - 1) : null;
+				if (text == "/>" || text == ">")
+				{
+					selfClosed = text == "/>";
+				}
+				else if (text == "</" && name != null)
+				{
+					closed.Add(name);
+				}
+				else if (text == "<" && name != null && !selfClosed && !Helpers.IsEmptyHtmlElement(name))
+				{
+					// the end tag met last is the nearest one after the start tag
+					int i = LastIndexOf(closed, name);
+					if (i < 0)
+					{
+						open.Insert(0, name);
+					}
+					else
+					{
+						closed.RemoveRange(i, closed.Count - i);
+					}
+				}
+			}
+			return new TokenSource(open.ToArray(), cursor);
+		}
+
+		public string[] GetPath()
+		{
+			return path;
+		}
+
+		/// <summary>
+		/// The path less the elements that end tags in the text after the position close.
+		/// </summary>
+		public string[] GetOpenTags()
+		{
+			var open = new List<string>(path);
+			var inner = new List<string>();
+			var cursor = new TokenCursor(textLines, startLine, endLine, false);
+			string tag = null;
+			for (int index = 0; cursor.GetToken(index) != null; index++)
+			{
+				if (!IsTagName(cursor.GetToken(index)))
+				{
+					continue;
+				}
+				string text = cursor.GetText(index), name = IsAttributeName(cursor.GetToken(index + 1)) ? cursor.GetText(index + 1) : null;
+				if (text == "<" && name != null && !Helpers.IsEmptyHtmlElement(name))
+				{
+					inner.Add(tag = name);
+				}
+				else if (text == "/>" && tag != null)
+				{
+					inner.RemoveAt(inner.Count - 1);
+				}
+				else if (text == "</" && name != null)
+				{
+					int i = LastIndexOf(inner, name);
+					if (i >= 0)
+					{
+						inner.RemoveRange(i, inner.Count - i);
+					}
+					else if ((i = LastIndexOf(open, name)) >= 0)
+					{
+						open.RemoveAt(i);
+					}
+				}
+				if (text != "<")
+				{
+					tag = null;
+				}
+			}
+			return open.ToArray();
+		}
+
+		/// <summary>
+		/// The names of the tags open at the position, innermost first: the ones to close.
+		/// </summary>
+		public string[] GetNames()
+		{
+			return Enumerable.Reverse(GetOpenTags()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+		}
+
+		private static int LastIndexOf(List<string> names, string name)
+		{
+			return names.FindLastIndex(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+		}
+
+		private void SetPath(string[] value)
+		{
+			path = value;
+		}
+
+		private void SetTextLines(IVsTextLines value)
+		{
+			textLines = value;
+		}
+
+		private void SetStartLine(int value)
+		{
+			startLine = value;
+		}
+
+		private void SetEndLine(int value)
+		{
+			endLine = value;
 		}
 	}
 

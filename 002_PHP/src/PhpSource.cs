@@ -480,7 +480,7 @@ sealed partial class PhpSource : Source
             }
 
             int line_index = 1;
-            var tag_source = HtmlCompletionHelper.TokenSource.FromCursor(cursor, ref line_index);
+            var tag_source = HtmlCompletionHelper.TokenSource.Create(cursor, ref line_index);
             string[] tag_stack = tag_source.GetOpenTags();
 
             // A closing tag is inserted only when this element is the innermost still-open tag, so

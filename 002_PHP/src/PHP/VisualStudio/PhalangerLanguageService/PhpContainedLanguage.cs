@@ -69,6 +69,26 @@ namespace PHP.VisualStudio.PhalangerLanguageService
         _dispDocumentEvents_DocumentClosingEventHandler documentClosingEvent;
 
         CodeWindowManager codeWindowManager;
+
+        /// <summary>
+        /// The project item is the item's extensibility object in the hierarchy, if it has one.
+        /// </summary>
+        public PhpContainedLanguage(IVsTextBufferCoordinator bufferCoordinator, PhpIntellisenseProvider provider, uint itemId, IVsHierarchy hierarchy)
+        {
+            this.bufferCoordinator = bufferCoordinator;
+            this.itemEngineProvider = provider;
+            this.itemId = itemId;
+            this.hierarchy = hierarchy;
+
+            object extObject;
+            if (hierarchy != null && ErrorHandler.Succeeded(hierarchy.GetProperty(itemId, (int)__VSHPROPID.VSHPROPID_ExtObject, out extObject)))
+            {
+                projectItem = extObject as EnvDTE.ProjectItem;
+                if (projectItem != null)
+                    projectItemFileName = projectItem.get_FileNames(1);
+            }
+        }
+
         #region IVsContainedLanguageCodeSupport Members
 
         public int CreateUniqueEventName(string pszClassName, string pszObjectName, string pszNameOfEvent, out string pbstrEventHandlerName)
