@@ -100,22 +100,6 @@ internal static class DocumentNavigator {
 		return null;
 	}
 	/// <summary>
-	/// A machine-wide value kept under the key by the product's installer; where it wrote none (a package
-	/// not installed by it), the folder the package was loaded from.
-	/// </summary>
-	public static object GetGlobalProperty(string subKey, string name) {
-		try {
-			using (RegistryKey key=Registry.LocalMachine.OpenSubKey(subKey)) {
-				object value=key!=null ? key.GetValue(name) : null;
-				if (value!=null) {
-					return value;
-				}
-			}
-		} catch {
-		}
-		return System.IO.Path.GetDirectoryName(typeof(DocumentNavigator).Assembly.Location);
-	}
-	/// <summary>
 	/// On failure hierarchy stays null and itemId stays uint.MaxValue, the nil item id.
 	/// </summary>
 	public static bool TryGetFrameInfo(IVsTextView view, out IVsHierarchy hierarchy, out uint itemId) {

@@ -90,7 +90,8 @@ static partial class HtmlCompletionHelper
 
 	static string GetXmlFolderPath()
 	{
-		string phalangerPath = (string)DocumentNavigator.GetGlobalProperty(@"Software\Wow6432Node\Devsense\Phalanger", @"InstallDir");
+		// A package installed without the installer's registry entry keeps its data beside its assembly.
+		string phalangerPath = (string)DocumentNavigator.GetGlobalProperty(@"Software\Wow6432Node\Devsense\Phalanger", @"InstallDir") ?? System.IO.Path.GetDirectoryName(typeof(HtmlCompletionHelper).Assembly.Location);
 		string xmlPath = System.IO.Path.Combine(phalangerPath, "Data", "Schemas");
 		// A missing folder is only logged. The path is still returned, and the later GetSchema
 		// failure is caught in GetHtmlSchema.
