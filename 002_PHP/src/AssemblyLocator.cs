@@ -117,3 +117,15 @@ static partial class AssemblyLocator
         return dir;
     }
 }
+
+/// <summary>
+/// Runtime versions told apart by an assembly's image runtime version.
+/// </summary>
+enum RuntimeVersion
+{
+    v1,
+    v1X0,
+    v2,
+    v4,
+    v40X60
+}

@@ -44,7 +44,7 @@ internal sealed class BackgroundWorkQueue
         {
             // Work for the file that is running right now is dropped, not queued. This is what
             // keeps the same file from being analysed twice at once.
-            if (StringUtilities.aic(key, currentKey))
+            if (StringUtilities.EqualsIgnoreCase(key, currentKey))
                 return;
 
             pending[key] = action;

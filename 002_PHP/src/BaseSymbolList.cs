@@ -258,7 +258,7 @@ internal sealed class BaseSymbolList : PhpSimpleObjectList, IVsNavInfo, NavInfo
         {
             extra = ErrorMessages.ResourceText42();
         }
-        else if (SymbolFlags.IsVariable(symbolType))
+        else if (SymbolFlags.HasVariable(symbolType))
         {
             extra = ErrorMessages.ResourceText45();
         }
@@ -278,6 +278,10 @@ internal sealed class BaseSymbolList : PhpSimpleObjectList, IVsNavInfo, NavInfo
     public IVsSimpleObjectList2 GetObjectList()
     {
         return this;
+    }
+    IVsSimpleObjectList2 NavInfo.CreateObjectList()
+    {
+        return GetObjectList();
     }
     public int EnumCanonicalNodes(out IVsEnumNavInfoNodes ppEnum)
     {

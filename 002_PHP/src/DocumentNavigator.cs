@@ -85,6 +85,36 @@ internal static class DocumentNavigator {
 		return dte;
 	}
 	/// <summary>
+	/// Falls back to the IDE's SDTE service when the DTE is not offered under its own type.
+	/// </summary>
+	public static DTE ForceGetDTE() {
+		return GetDte()??Package.GetGlobalService(typeof(SDTE)) as DTE;
+	}
+	/// <summary>
+	/// Shows an information box through the IDE's shell; without a shell nothing is shown.
+	/// </summary>
+	public static void ShowMessage(string message) {
+		IVsUIShell shell=Package.GetGlobalService(typeof(SVsUIShell)) as IVsUIShell;
+		if (shell!=null) {
+			Guid clsid=Guid.Empty;
+			int result;
+			shell.ShowMessageBox(0, ref clsid, null, message, null, 0, OLEMSGBUTTON.OLEMSGBUTTON_OK, OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST, OLEMSGICON.OLEMSGICON_INFO, 0, out result);
+		}
+	}
+	/// <summary>
+	/// Reads a machine-wide value (HKEY_LOCAL_MACHINE); a missing key or value, or any failure,
+	/// gives null.
+	/// </summary>
+	public static object GetGlobalProperty(string subKey, string name) {
+		try {
+			using (RegistryKey key=Registry.LocalMachine.OpenSubKey(subKey)) {
+				return key!=null ? key.GetValue(name) : null;
+			}
+		} catch {
+			return null;
+		}
+	}
+	/// <summary>
 	/// Missing key, missing value or any exception all yield null.
 	/// </summary>
 	public static object ReadRegistryValue(string subKey, string name) {

@@ -200,3 +200,14 @@ static class DocumentationLoader
         }
     }
 }
+
+/// <summary>
+/// Element and attribute names of .NET XML documentation files.
+/// </summary>
+static class Literals
+{
+    public const string api_member = "/doc/members/member";
+    public const string name = "name";
+    public const string param = "param";
+    public const string ctor = "#ctor";
+}

@@ -35,9 +35,9 @@ sealed class ExpansionProvider2 : IEnumerable<VsExpansion>
 
     public IEnumerator<VsExpansion> GetEnumerator()
     {
-        // Loading is run through DocumentNavigator.ahx, which takes LoadExpansions as a delegate
+        // Loading is run through DocumentNavigator.InvokeOnUIThread, which takes LoadExpansions as a delegate
         // and returns its list.
-        List<VsExpansion> expansions = DocumentNavigator.ahx<List<VsExpansion>>(LoadExpansions);
+        List<VsExpansion> expansions = DocumentNavigator.InvokeOnUIThread<List<VsExpansion>>(LoadExpansions);
         return expansions.GetEnumerator();
     }
 

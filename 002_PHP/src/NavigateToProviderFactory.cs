@@ -146,6 +146,18 @@ internal sealed partial class NavigateToProviderFactory : INavigateToItemProvide
                 this.item = item;
             }
 
+            private PhpLanguage GetLanguage()
+            {
+                return PhpLanguage.GetInstance();
+            }
+
+            private static DescriptionItem CreateSimpleItem(string category, string details)
+            {
+                return new DescriptionItem(
+                    new ReadOnlyCollection<DescriptionRun>(new[] { new DescriptionRun(category, true) }),
+                    new ReadOnlyCollection<DescriptionRun>(new[] { new DescriptionRun(details) }));
+            }
+
             /// <summary>
             /// Gets a single line of additional information for the item.
             /// </summary>
@@ -157,16 +169,16 @@ internal sealed partial class NavigateToProviderFactory : INavigateToItemProvide
                     // Everything else, including namespace-level symbols, is shown with the file
                     // name only.
                     if (item.GetParent() is ClassSymbol)
-                        return string.Format(ErrorMessages.ResourceText29(), item.GetParent().GetName(), item.GetGlobalCodeSymbol().GetLanguage().GetFileName());
+                        return string.Format(ErrorMessages.ResourceText29(), item.GetParent().GetName(), item.GetGlobalCodeSymbol().GetLanguage().GetProjectName());
 
-                    return string.Format(ErrorMessages.ResourceText28(), item.GetGlobalCodeSymbol().GetLanguage().GetFileName());
+                    return string.Format(ErrorMessages.ResourceText28(), item.GetGlobalCodeSymbol().GetLanguage().GetProjectName());
                 }
             }
 
             /// <summary>
             /// Gets the item description used for the tooltip in the left nav bar of the preview.
             /// </summary>
-            public string Description { get { return item.ToString_Description(); } }
+            public string Description { get { return item.GetDisplayName(); } }
 
             /// <summary>
             /// Gets a read only list of <see cref="DescriptionItem"/>s used to describe the navigable
@@ -185,7 +197,7 @@ internal sealed partial class NavigateToProviderFactory : INavigateToItemProvide
                     // plus an optional display name.
                     List<DescriptionItem> items = new List<DescriptionItem>(4);
 
-                    items.Add(CreateSimpleItem(ErrorMessages.ResourceText32(), item.GetGlobalCodeSymbol().GetLanguage().GetFileName()));
+                    items.Add(CreateSimpleItem(ErrorMessages.ResourceText32(), item.GetGlobalCodeSymbol().GetLanguage().GetProjectName()));
                     items.Add(CreateSimpleItem(ErrorMessages.ResourceText30(), item.GetFilePath()));
                     // The start line is shown as stored in the span, with no adjustment. Whether
                     // that value counts from zero depends on how the span was filled.
@@ -235,7 +247,7 @@ internal sealed partial class NavigateToProviderFactory : INavigateToItemProvide
                     // The span is filled through the out parameter before Navigate uses its start
                     // line and column.
                     string filename = item.GetCacheFilePath(out span);
-                    DocumentNavigator.Navigate(this.GetLanguage().Site, filename, span.iStartLine, span.iStartIndex);
+                    DocumentNavigator.OpenDocumentAtLine(this.GetLanguage().Site, filename, span.iStartLine, span.iStartIndex);
                 }
                 catch (Exception ex)
                 {

@@ -87,6 +87,11 @@ sealed internal class PhpLibraryService : SLibraryService, IVsSimpleLibrary2, IP
             this._partial.OnItemSymbolChanged(context, symbol, filename);
     }
 
+    void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher) { AddSymbols(watcher); }
+    void IPhpLibraryService.Unregister(PhpLanguage.ProjectWatcher watcher) { RemoveSymbols(watcher); }
+    void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher, string fileName) { AddSymbols(watcher, fileName); }
+    void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher, GlobalCodeSymbol globalCode, string fileName) { AddSymbols(watcher, globalCode, fileName); }
+
     // Methods implementing IVsSimpleLibrary2 interface
 
     /// <summary>
@@ -169,7 +174,7 @@ sealed internal class PhpLibraryService : SLibraryService, IVsSimpleLibrary2, IP
                 // to the E_FAIL at the end.
                 if (listType == (uint)_LIB_LISTTYPE.LLT_MEMBERS)
                 {
-                    ppIVsSimpleObjectList2 = navInfo.GetObjectList();
+                    ppIVsSimpleObjectList2 = navInfo.CreateObjectList();
 
                     return VSConstants.S_OK;
                 }
@@ -186,7 +191,7 @@ sealed internal class PhpLibraryService : SLibraryService, IVsSimpleLibrary2, IP
             {
                 // text typed to "search" input field
 
-                var tables = _phpLanguage.parseController.GetIndex().Projects;
+                var tables = _phpLanguage.parseController.GetSolutionListener().projectWatchers;
 
                 PhpLanguage.ProjectWatcher[] array;
 
@@ -224,7 +229,7 @@ sealed internal class PhpLibraryService : SLibraryService, IVsSimpleLibrary2, IP
             // The root list is built once and then reused. The Add/Remove notifications keep this
             // same instance current.
             if (_partial == null)
-                _partial = new ProjectList(_phpLanguage.parseController.GetIndex());
+                _partial = new ProjectList(_phpLanguage.parseController.GetSolutionListener());
 
             ppIVsSimpleObjectList2 = _partial;
             return VSConstants.S_OK;
@@ -290,7 +295,7 @@ sealed internal class PhpLibraryService : SLibraryService, IVsSimpleLibrary2, IP
     /// </summary>
     static IEnumerable<GlobalCodeSymbol> GetGlobalCodeSymbols(PhpLanguage.ProjectWatcher context)
     {
-        return context.GetGlobalCodeSymbols();
+        return context.GetFileSymbols();
     }
 
     /// <summary>

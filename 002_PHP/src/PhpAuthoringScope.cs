@@ -383,7 +383,7 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
                 string declarationFile = publicSymbols[0].GetCacheFilePath(out span);
                 if (declarationFile != null)
                 {
-                    DocumentNavigator.OpenDocument(language.Site, declarationFile, span.iStartLine, span.iStartIndex);
+                    DocumentNavigator.OpenDocumentAtLine(language.Site, declarationFile, span.iStartLine, span.iStartIndex);
                 }
 
                 return null;

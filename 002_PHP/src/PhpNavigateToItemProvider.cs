@@ -77,7 +77,7 @@ sealed class PhpNavigateToItemProvider : INavigateToItemProvider, IDisposable
 		var isPascalCase = searchValue.Any(IsAllUpper);
 		var keywords = searchValue.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-		var projectWatchers = languageService.parseController.GetProjectManager().ProjectWatchers;
+		var projectWatchers = languageService.parseController.GetSolutionListener().projectWatchers;
 		PhpLanguage.ProjectWatcher[] projects;
 
 		// The watchers are copied under the lock, so searching does not hold it and later changes
@@ -101,7 +101,7 @@ sealed class PhpNavigateToItemProvider : INavigateToItemProvider, IDisposable
 
 		if (!IsSearching) return;
 
-		var containers = pi.GetGlobals();
+		var containers = pi.GetFileSymbols();
 
 		for (int i = 0; i < containers.Length; i++)
 		{
@@ -194,5 +194,19 @@ sealed class PhpNavigateToItemProvider : INavigateToItemProvider, IDisposable
 	private static IEnumerable<BaseSymbol> GetClassFields(ClassSymbol classSymbol)
 	{
 		return classSymbol.GetFields().Where(c => c.IsDefined() && ((c.GetSymbolTypes() & BaseSymbol.SymbolTypes.Field) != 0));
+	}
+
+	/// <summary>
+	/// The kinds of the found items, from PhpNavigateToItemProvider.resx.
+	/// </summary>
+	static class Resources
+	{
+		static readonly System.Resources.ResourceManager manager = new System.Resources.ResourceManager("PhpNavigateToItemProvider", typeof(Resources).Assembly);
+
+		internal static string ClassString { get { return manager.GetString("ClassString"); } }
+		internal static string ConstantString { get { return manager.GetString("ConstantString"); } }
+		internal static string FieldString { get { return manager.GetString("FieldString"); } }
+		internal static string FunctionString { get { return manager.GetString("FunctionString"); } }
+		internal static string VariableString { get { return manager.GetString("VariableString"); } }
 	}
 }

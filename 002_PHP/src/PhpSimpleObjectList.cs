@@ -108,6 +108,47 @@ internal abstract partial class PhpSimpleObjectList : IVsSimpleObjectList2
 	}
 
 	/// <summary>
+	/// Gets an indicator of whether item at given index can be expanded in the object browser.
+	/// </summary>
+	protected virtual bool IsExpandable(int index)
+	{
+		return CanExpand(index);
+	}
+
+	/// <summary>
+	/// Gets the text of the item at given index.
+	/// </summary>
+	protected virtual string GetText(int index)
+	{
+		return null;
+	}
+
+	/// <summary>
+	/// Gets the fully qualified name of the item at given index; by default its text.
+	/// </summary>
+	protected virtual string GetFullName(int index)
+	{
+		return GetText(index);
+	}
+
+	/// <summary>
+	/// Gets the glyph of the item at given index; by default its symbol flags, which index the
+	/// glyphs.
+	/// </summary>
+	protected virtual int GetImageIndex(int index)
+	{
+		return GetFlags(index);
+	}
+
+	/// <summary>
+	/// Gets the symbol flags of the item at given index.
+	/// </summary>
+	protected virtual int GetFlags(int index)
+	{
+		return 0;
+	}
+
+	/// <summary>
 	/// Gets a value indicating whether the item can be navigated to its source code.
 	/// </summary>
 	/// <param name="index">The index of a list item.</param>
@@ -413,7 +454,7 @@ internal abstract partial class PhpSimpleObjectList : IVsSimpleObjectList2
 	/// <returns>If the method succeeds, it returns S_OK. If it fails, it returns an error code.</returns>
 	public int GetExpandableState(uint uIndex, out int fExpandable)
 	{
-		fExpandable = CanExpand((int)uIndex) ? 1 : 0;
+		fExpandable = IsExpandable((int)uIndex) ? 1 : 0;
 		return VSConstants.S_OK;
 	}
 
@@ -619,7 +660,7 @@ internal abstract partial class PhpSimpleObjectList : IVsSimpleObjectList2
 		// and the -1 bounds are passed on.
 		if (fileName == null) return VSConstants.S_FALSE;
 
-		DocumentNavigator.OpenEditorAndGoTo(this.Language.Site, fileName, startIndex, endIndex);
+		DocumentNavigator.OpenDocumentAtLine(this.Language.Site, fileName, startIndex, endIndex);
 		return VSConstants.S_OK;
 	}
 
@@ -724,7 +765,7 @@ internal abstract partial class PhpSimpleObjectList : IVsSimpleObjectList2
 		// are kept.
 		return classSymbol.GetMethods()
 			.Concat(classSymbol.GetFields())
-			.Where(f => f.IsDefined() && !f.IsVirtual())
+			.Where(f => f.IsDefined() && !f.IsMetaSymbol())
 			.ToArray();
 	}
 

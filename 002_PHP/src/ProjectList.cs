@@ -41,7 +41,7 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
             }
             // The filter runs on the snapshot, so GetItemCount and IsOpen are not called while the
             // watcher lock is held.
-            this.projects = all.Where(p => p.GetItemCount() > 0 || p.IsOpen()).ToArray();
+            this.projects = all.Where(p => p.GetFileCount() > 0 || p.IsOpen()).ToArray();
             this.lists = new SymbolBrowserList[this.projects.Length];
         }
         return this.projects;
@@ -53,7 +53,7 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
 
     protected override bool IsExpandable(int index)
     {
-        return GetProjects()[index].GetItemCount() > 0;
+        return GetProjects()[index].GetFileCount() > 0;
     }
 
     protected override int CountItems()
@@ -65,7 +65,7 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
     {
         var p = GetProjects()[index];
 
-        string name = p.GetName();
+        string name = p.GetProjectName();
 
         if (p.IsOpen())
         {
@@ -179,7 +179,7 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
         var p = this.GetProjects()[index];
 
         pobDesc.AddDescriptionText3(ErrorMessages.ResourceText46() + StringTable.GetString(1632535116), VSOBDESCRIPTIONSECTION.OBDS_MISC, null);
-        pobDesc.AddDescriptionText3(p.GetName(), VSOBDESCRIPTIONSECTION.OBDS_NAME, null);
+        pobDesc.AddDescriptionText3(p.GetProjectName(), VSOBDESCRIPTIONSECTION.OBDS_NAME, null);
         pobDesc.AddDescriptionText3(string.Format(StringTable.GetString(1632538361), p.IsOpen() ? ErrorMessages.ResourceText37() : ErrorMessages.ResourceText27()), VSOBDESCRIPTIONSECTION.OBDS_MISC, null);
 
         return VSConstants.S_OK;
@@ -259,7 +259,21 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
         }
     }
 
+    void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher) { OnItemChanged(watcher); }
+    void IPhpLibraryService.Unregister(PhpLanguage.ProjectWatcher watcher) { OnItemRemoved(watcher); }
+    void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher, string fileName) { OnItemRenamed(watcher, fileName); }
+    void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher, GlobalCodeSymbol globalCode, string fileName) { OnItemSymbolChanged(watcher, globalCode, fileName); }
+
     #endregion
 
     #endregion
+}
+
+/// <summary>
+/// Library categories that LIB_CATEGORY lacks, with the shell's values.
+/// </summary>
+internal enum LIB_CATEGORY2
+{
+    LC_HIERARCHYTYPE = _LIB_CATEGORY2.LC_HIERARCHYTYPE,
+    LC_MEMBERINHERITANCE = _LIB_CATEGORY2.LC_MEMBERINHERITANCE,
 }

@@ -57,7 +57,7 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 	#region Construction
 
 	public SymbolBrowserList(ProjectWatcher phpService, _LIB_LISTTYPE listType, string libraryNamespace)
-		: base(phpService.GetService().Source, _LIB_LISTTYPE.LLT_NAMESPACES | _LIB_LISTTYPE.LLT_CLASSES | _LIB_LISTTYPE.LLT_MEMBERS)
+		: base(phpService.GetLanguageService(), _LIB_LISTTYPE.LLT_NAMESPACES | _LIB_LISTTYPE.LLT_CLASSES | _LIB_LISTTYPE.LLT_MEMBERS)
 	{
 		this.Language2 = phpService;
 		this.ListType = listType;
@@ -193,7 +193,7 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 							break;
 					}
 
-					var symbols = this.Language2.GetAllCompilationUnits()
+					var symbols = this.Language2.GetFileSymbols()
 						.SelectMany(x => x.FilterSymbols(type, null, false))
 						.Where(IsMemberOf)
 						.ToList();
@@ -354,7 +354,7 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 				: cl.GetName() + QualifiedName.Separator;
 
 			// get functions and constants of the namespace
-			result = this.Language2.GetAllCompilationUnits()
+			result = this.Language2.GetFileSymbols()
 				.SelectMany(symbols => GetGlobalCodeTypes(symbols))
 				.Where(x => IsMemberOf(x.GetName(), nsPrefix))
 				.ToArray();
@@ -498,6 +498,11 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 		UpdateArrayEntries(this.indirectMembers, source, contextName);
 	}
 
+	void IPhpLibraryService.Register(ProjectWatcher watcher) { CleanEmpty(); }
+	void IPhpLibraryService.Unregister(ProjectWatcher watcher) { CleanEmpty(); }
+	void IPhpLibraryService.Register(ProjectWatcher watcher, string fileName) { RemoveByName(watcher, fileName); }
+	void IPhpLibraryService.Register(ProjectWatcher watcher, GlobalCodeSymbol globalCode, string fileName) { UpdateFromCodeSymbol(watcher, globalCode, fileName); }
+
 	/// <summary>
 	/// Calls update on possibly <c>null</c> collection.
 	/// </summary>
@@ -510,7 +515,7 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 				T child = updateableCollection[i];
 				if (child != null)
 				{
-					child.RemoveByName(source, contextName);
+					child.Register(source, contextName);
 				}
 			}
 		}
@@ -824,11 +829,11 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 	}
 	private static bool IsTypeSymbol(BaseSymbol x)
 	{
-		return SymbolFlags.IsType(x.GetSymbolTypes());
+		return SymbolFlags.HasType(x.GetSymbolTypes());
 	}
 	private static bool IsFunctionOrConstant(BaseSymbol x)
 	{
-		return SymbolFlags.HasAny(x.GetSymbolTypes(), BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Constant);
+		return SymbolFlags.HasAnyOf(x.GetSymbolTypes(), BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Constant);
 	}
 	#endregion
 

@@ -50,6 +50,23 @@ internal static class SymbolFlags
     }
 
     /// <summary>
+    /// Types and functions (methods): the kinds declared with a body.
+    /// </summary>
+    public static bool IsDefinition(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.FunctionOrMethod);
+    }
+
+    /// <summary>
+    /// Fields, constants, keywords and namespaces: named symbols of a known kind that are not
+    /// definitions.
+    /// </summary>
+    public static bool IsDeterminidedSymbol(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.Field | BaseSymbol.SymbolTypes.Constant | BaseSymbol.SymbolTypes.Keyword | BaseSymbol.SymbolTypes.Namespace);
+    }
+
+    /// <summary>
     /// This is exact equality, not a bit test, so a value with any other bit set alongside is not
     /// reported as unknown.
     /// </summary>

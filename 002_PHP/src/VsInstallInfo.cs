@@ -8,7 +8,7 @@ internal static class VsInstallInfo
     /// </summary>
     internal static string GetInstallDirectory()
     {
-        DTE dte = DocumentNavigator.ahx();
+        DTE dte = DocumentNavigator.GetDte();
 
         using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(((_DTE)dte).RegistryRoot + "\\General"))
         {

@@ -822,7 +822,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             {
                 if (images == null)
                 {
-                    EnvDTE.DTE dte = DocumentNavigator.GetDTE();
+                    EnvDTE.DTE dte = DocumentNavigator.GetDte();
                     // The image resource assembly name is formatted with the running IDE version,
                     // so the lookup follows the installed IDE.
                     string assemblyName = String.Format(StringTable.GetString(1632550729), dte.Version);
@@ -1987,6 +1987,16 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             private readonly Dictionary<string, GlobalCodeSymbol> files = new Dictionary<string, GlobalCodeSymbol>(StringComparer.InvariantCultureIgnoreCase);
             private GlobalCodeSymbol[] cachedSymbols = GlobalCodeSymbol.EmptyGlobalSymbols;
 
+            /// <summary>
+            /// How folders that the hierarchy does not enumerate are scanned.
+            /// </summary>
+            internal enum FolderScanMode
+            {
+                Hierarchy,
+                FileSystem,
+                IncludeAll
+            }
+
             public ProjectWatcher(SolutionListener listener, IVsHierarchy hierarchy)
             {
                 ActivityLog.WriteActivityLog(false, StringTable.GetString(1632549173));
@@ -2014,7 +2024,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 return hierarchy;
             }
 
-            private PhpLanguage GetLanguageService()
+            internal PhpLanguage GetLanguageService()
             {
                 return listener.languageService;
             }
@@ -2027,6 +2037,33 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             internal int GetFileCount()
             {
                 return files.Count;
+            }
+
+            /// <summary>
+            /// A watcher is open until it is disposed, when its project closes.
+            /// </summary>
+            internal bool IsOpen()
+            {
+                return hierarchyEventsCookie != 0;
+            }
+
+            /// <summary>
+            /// The project file's path, as the hierarchy names its root.
+            /// </summary>
+            internal string GetFullName()
+            {
+                string name;
+                hierarchy.GetCanonicalName(VSConstants.VSITEMID_ROOT, out name);
+                return name;
+            }
+
+            /// <summary>
+            /// Shows the reason of a long operation (e.g. loading a library's documentation) in the
+            /// status bar; null clears it.
+            /// </summary>
+            internal void FeedbackSetDoomedReason(string reason)
+            {
+                SetStatusBarText(reason ?? string.Empty);
             }
 
             internal GlobalCodeSymbol[] GetFileSymbols()
@@ -2074,7 +2111,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
             public bool IsPhpProject()
             {
-                return IsPhpProject(DocumentNavigator.GetProject(hierarchy));
+                return IsPhpProject(DocumentNavigator.GetProjectFromHierarchy(hierarchy));
             }
 
             public IEnumerable<BaseSymbol> GetSymbols(BaseSymbol.SymbolTypes types)
@@ -2336,7 +2373,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
             private List<object> GetReferences()
             {
-                EnvDTE.Project project = DocumentNavigator.GetProject(hierarchy);
+                EnvDTE.Project project = DocumentNavigator.GetProjectFromHierarchy(hierarchy);
                 bool isPhpProject = IsPhpProject(project);
                 bool hasReferences = isPhpProject || IsPhpWebProject(project);
                 bool changed = false;
@@ -2436,7 +2473,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
             private void LoadProjectSettings()
             {
-                EnvDTE.Project project = DocumentNavigator.GetProject(hierarchy);
+                EnvDTE.Project project = DocumentNavigator.GetProjectFromHierarchy(hierarchy);
                 if (project == null)
                     return;
 
@@ -2495,7 +2532,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     // count only when their path ends with the suffix from the string table.
                     if (IsPhpProject(reference.SourceProject) || IsPhpWebProject(reference.SourceProject))
                     {
-                        ProjectWatcher watcher = listener.GetProjectWatcher(DocumentNavigator.GetHierarchy(listener.solution, reference.SourceProject));
+                        ProjectWatcher watcher = listener.GetProjectWatcher(DocumentNavigator.GetHierarchyForProject(listener.solution, reference.SourceProject));
                         if (watcher != null)
                             references.Add(watcher);
                     }
@@ -2519,7 +2556,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
             internal bool IsSupportedProject()
             {
-                EnvDTE.Project project = DocumentNavigator.GetProject(hierarchy);
+                EnvDTE.Project project = DocumentNavigator.GetProjectFromHierarchy(hierarchy);
                 return project != null && (IsPhpWebProject(project) || IsPhpProject(project));
             }
 
@@ -2760,17 +2797,54 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             {
                 public ProjectWatcher watcher;
                 public string path;
+
+                /// <summary>
+                /// Parses the file from disk into the project's index and reports the indexing
+                /// progress. A file that does not parse to a tree keeps its previous symbol.
+                /// </summary>
+                public void Update()
+                {
+                    string code = File.ReadAllText(path);
+                    ICommentSource comments;
+                    GlobalCode ast = VirtualCompilationUnit.Parse(path, code, watcher, null, out comments);
+                    if (ast != null)
+                        watcher.SetFileSymbol(path, new GlobalCodeSymbol(ast, comments, path, code.GetHashCode(), watcher));
+                    watcher.GetLanguageService().SetProgress(watcher);
+                }
             }
 
             internal sealed partial class RemovalContext
             {
                 public string path;
+
+                public bool Matches(FileWatcher fileWatcher)
+                {
+                    return StringUtilities.PathEquals(path, fileWatcher.path);
+                }
             }
 
             internal sealed partial class RefreshContext
             {
                 public Dictionary<string, GlobalCodeSymbol> cache;
                 public ProjectWatcher watcher;
+
+                /// <summary>
+                /// Walks the project's items from its root, then tells the registry that the
+                /// project's file set may have changed. Runs on a thread pool thread, so a failure is
+                /// logged rather than thrown.
+                /// </summary>
+                public void Refresh(object state)
+                {
+                    try
+                    {
+                        watcher.AddItems(VSConstants.VSITEMID_ROOT, cache);
+                        watcher.GetLanguageService().GetProjectRegistry().AddSymbols(watcher);
+                    }
+                    catch (Exception ex)
+                    {
+                        ActivityLog.LogException(ex);
+                    }
+                }
             }
 
             internal sealed partial class FileWatcher : IDisposable
@@ -2800,6 +2874,61 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     }
                 }
 
+                /// <summary>
+                /// The project's settings are the XML configuration files (*.config) in the
+                /// project directory itself.
+                /// </summary>
+                internal static bool IsWatchedFile(string projectDirectory, string path)
+                {
+                    return projectDirectory != null && path != null &&
+                        StringUtils.EqualsOrdinalIgnoreCase(Path.GetExtension(path), ".config") &&
+                        StringUtilities.PathEquals(Path.GetDirectoryName(path), projectDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                }
+
+                /// <summary>
+                /// Applies the settings in file order; true when they changed the features or added
+                /// references.
+                /// </summary>
+                internal bool ApplyTo(ref LanguageFeatures features, List<object> references)
+                {
+                    LanguageFeatures previous = features;
+                    int count = references.Count;
+                    foreach (IFeatureEntry entry in entries)
+                        entry.Apply(ref features, references);
+                    return features != previous || references.Count != count;
+                }
+
+                private void OnFileChanged(object sender, FileSystemEventArgs e)
+                {
+                    Load(path);
+                }
+
+                /// <summary>
+                /// Reads the settings in the file's "php" elements: a "library" element's path
+                /// (relative to the file) references a class library, a "languageFeatures"
+                /// attribute sets the features by name, and a "languageFeatures" element switches
+                /// single features on or off by its attributes (e.g. AspTags="true").
+                /// </summary>
+                private void Load(string path)
+                {
+                    var loaded = new List<IFeatureEntry>();
+                    System.Xml.XmlDocument document = EditorHelpers.LoadXmlDocument(path);
+                    if (document != null)
+                    {
+                        foreach (System.Xml.XmlElement element in document.SelectNodes("//php/descendant-or-self::*"))
+                        {
+                            if (element.LocalName == "library" && element.HasAttribute("path"))
+                                loaded.Add(new PathEntry(Path.Combine(Path.GetDirectoryName(path), element.GetAttribute("path"))));
+                            else if (element.LocalName == "languageFeatures")
+                                loaded.Add(new XmlNodeEntry(element));
+                            if (element.HasAttribute("languageFeatures"))
+                                loaded.Add(new StringEntry(element.GetAttribute("languageFeatures")));
+                        }
+                    }
+                    // A file that cannot be read or holds no settings has no effect.
+                    entries = loaded.Count != 0 ? loaded.ToArray() : new IFeatureEntry[] { new EmptyEntry() };
+                }
+
                 internal sealed partial class PathEntry : IFeatureEntry
                 {
                     private readonly string path;
@@ -2808,11 +2937,20 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     {
                         this.path = path;
                     }
+
+                    public void Apply(ref LanguageFeatures features, List<object> references)
+                    {
+                        references.Add(path);
+                    }
                 }
 
                 internal sealed partial class EmptyEntry : IFeatureEntry
                 {
                     public EmptyEntry()
+                    {
+                    }
+
+                    public void Apply(ref LanguageFeatures features, List<object> references)
                     {
                     }
                 }
@@ -2825,6 +2963,17 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     {
                         this.node = node;
                     }
+
+                    public void Apply(ref LanguageFeatures features, List<object> references)
+                    {
+                        LanguageFeatures feature;
+                        bool on;
+                        foreach (System.Xml.XmlAttribute attribute in node.Attributes)
+                        {
+                            if (Enum.TryParse(attribute.Name, true, out feature) && bool.TryParse(attribute.Value, out on))
+                                features = on ? features | feature : features & ~feature;
+                        }
+                    }
                 }
 
                 internal sealed partial class StringEntry : IFeatureEntry
@@ -2834,6 +2983,13 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     public StringEntry(string value)
                     {
                         this.value = value;
+                    }
+
+                    public void Apply(ref LanguageFeatures features, List<object> references)
+                    {
+                        LanguageFeatures parsed;
+                        if (Enum.TryParse(value, true, out parsed))
+                            features = parsed;
                     }
                 }
 
@@ -3102,6 +3258,30 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             }
         }
 
+        internal sealed partial class ParseController
+        {
+            /// <summary>
+            /// The listener is made on first use; it loads the solution's projects and follows its
+            /// events. Without a solution service it only serves the watchers made on demand.
+            /// </summary>
+            internal SolutionListener GetSolutionListener()
+            {
+                if (solutionListener == null)
+                {
+                    lock (this)
+                    {
+                        if (solutionListener == null)
+                        {
+                            var listener = solutionListener = new SolutionListener(language, language.GetService(typeof(SVsSolution)) as IVsSolution);
+                            if (listener.solution != null)
+                                listener.Initialize();
+                        }
+                    }
+                }
+                return solutionListener;
+            }
+        }
+
         internal sealed class SolutionListener : IVsSolutionEvents
         {
             internal readonly PhpLanguage languageService;
@@ -3275,7 +3455,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 {
                     IVsHierarchy hierarchy;
                     uint itemId;
-                    if (DocumentNavigator.TryGetHierarchy(view, out hierarchy, out itemId))
+                    if (DocumentNavigator.TryGetFrameInfo(view, out hierarchy, out itemId))
                     {
                         lock (projectWatchers)
                         {
@@ -3283,6 +3463,10 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                             if (projectWatchers.TryGetValue(hierarchy, out watcher))
                                 return watcher;
                         }
+                        // A document outside the solution's projects (the IDE keeps it in its
+                        // miscellaneous files project) gets a watcher for its own hierarchy.
+                        AddProject(hierarchy);
+                        return GetProjectWatcher(hierarchy);
                     }
                 }
                 catch (Exception ex)

@@ -438,7 +438,7 @@ namespace PHP.Core.AST.Analysis {
 								if (ret.IsArray) {
 									this._returnVariable = null;
 								} else {
-									ClassSymbol type = LibraryLoader.FromLibrary(ret, GetGlobalCodeSymbol() as LibraryDataRoot, cache);
+									ClassSymbol type = LibraryLoader.GetClassSymbol(ret, GetGlobalCodeSymbol() as LibraryDataRoot, cache);
 									if (type != null) {
 										this._returnVariable = new ClassInstance(type, null, null);
 									}

@@ -442,6 +442,14 @@ namespace PHP.Core.AST.Analysis
             return true;
         }
 
+        /// <summary>
+        /// A member of a class or function, as opposed to a declaration of its file or namespace.
+        /// </summary>
+        internal bool IsNestedMember()
+        {
+            return parent != null && !(parent is GlobalCodeSymbol);
+        }
+
         protected void Touch()
         {
         }

@@ -51,7 +51,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService.Orcas_lists
         {
             // A null file name is shown as "!null!" so that missing names are visible in the
             // output.
-            return watcher.GetFileName() ?? "!null!";
+            return watcher.GetProjectName() ?? "!null!";
         }
 
         /// <summary>
