@@ -50,6 +50,23 @@ internal static class SymbolFlags
     }
 
     /// <summary>
+    /// Types and functions (methods): the kinds declared with a body.
+    /// </summary>
+    public static bool IsDefinition(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.FunctionOrMethod);
+    }
+
+    /// <summary>
+    /// Fields, constants, keywords and namespaces: named symbols of a known kind that are not
+    /// definitions.
+    /// </summary>
+    public static bool IsDeterminidedSymbol(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.Field | BaseSymbol.SymbolTypes.Constant | BaseSymbol.SymbolTypes.Keyword | BaseSymbol.SymbolTypes.Namespace);
+    }
+
+    /// <summary>
     /// This is exact equality, not a bit test, so a value with any other bit set alongside is not
     /// reported as unknown.
     /// </summary>
@@ -66,5 +83,23 @@ internal static class SymbolFlags
     public static bool HasMetaSymbol(this BaseSymbol.SymbolTypes types)
     {
         return HasAnyOf(types, BaseSymbol.SymbolTypes.IsMetaSymbol);
+    }
+
+    /// <summary>
+    /// True for the kinds that are declared globally and can be namespaced or aliased: functions,
+    /// types, constants and namespaces.
+    /// </summary>
+    public static bool HasGlobalKind(this BaseSymbol.SymbolTypes types)
+    {
+        return HasAnyOf(types, BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Constant | BaseSymbol.SymbolTypes.Namespace);
+    }
+
+    /// <summary>
+    /// True when no kind is asked for, e.g. the global kinds masked out of a local variable lookup;
+    /// only the built-in symbols (auto-globals and the inclusion keywords) apply then.
+    /// </summary>
+    public static bool IsBuiltInOnly(this BaseSymbol.SymbolTypes types)
+    {
+        return !HasAnyOf(types, BaseSymbol.SymbolTypes.Any);
     }
 }
