@@ -1463,7 +1463,7 @@ sealed partial class PhpSource : Source
 
         private void RunCompletionWork(object state)
         {
-            // Only the last queued run asks for the list; earlier ones are overtaken by it.
+            // Of runs that overlap, only the one started last asks for the list.
             int run = Interlocked.Increment(ref sessionCounter);
             try
             {
