@@ -1,0 +1,29 @@
+// Stands in for the IDE's document window frame: the document's hierarchy and item, its moniker, doc data and doc view.
+using System;
+using System.Runtime.InteropServices;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Shell.Interop;
+
+public class FakeWindowFrame : WindowFrameStub
+{
+    public IVsHierarchy Hierarchy; public uint ItemId; public string Moniker; public object DocData, DocView;
+    public override int GetProperty(int propid, out object pvar)
+    {
+        Log("IVsWindowFrame.GetProperty " + (__VSFPROPID)propid);
+        switch ((__VSFPROPID)propid)
+        {
+            case __VSFPROPID.VSFPROPID_Hierarchy: pvar = Hierarchy; return 0;
+            case __VSFPROPID.VSFPROPID_ItemID: pvar = unchecked((int)ItemId); return 0;
+            case __VSFPROPID.VSFPROPID_pszMkDocument: pvar = Moniker; return 0;
+            case __VSFPROPID.VSFPROPID_DocData: pvar = DocData; return 0;
+            case __VSFPROPID.VSFPROPID_DocView: pvar = DocView; return 0;
+        }
+        pvar = null; return VSConstants.E_INVALIDARG;
+    }
+    public override int QueryViewInterface(ref Guid riid, out IntPtr ppv)
+    {
+        Log("IVsWindowFrame.QueryViewInterface");
+        // The IUnknown of the doc view whatever riid asks for (see FakeServiceProvider.QueryService).
+        ppv = Marshal.GetIUnknownForObject(DocView); return 0;
+    }
+}

@@ -1,0 +1,82 @@
+// Stands in for what the IDE does when the user starts it with a package, opens a folder's solution or opens a file.
+using System;
+using System.IO;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Package;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.TextManager.Interop;
+
+public static class Ide
+{
+    /// Sites the package with the IDE's services, as the IDE loads a package; its promoted services become global.
+    public static T LoadPackage<T>(T package) where T : IVsPackage
+    {
+        MiniShell.Init();
+        ErrorHandler.ThrowOnFailure(package.SetSite(MiniShell.Services));
+        return package;
+    }
+
+    /// A global service, as any package gets it.
+    public static object GetService(Type serviceType) => MiniShell.Services.GetService(serviceType);
+
+    /// Opens a solution with one project holding the files of the folder.
+    public static FakeHierarchy OpenSolution(string folder) => MiniShell.Solution.Open(FakeHierarchy.FromFolder(folder));
+
+    /// Opens the file (its text given, or read from disk) in a code window of the language service,
+    /// and runs the message loop until the language service has parsed it once.
+    public static DocumentWindow OpenDocument(Type languageService, string path, string text = null, int timeoutMs = 20000)
+    {
+        var window = new DocumentWindow(languageService.GUID, path, text);
+        if (!RunUntil(() => window.Source.CompletedFirstParse, timeoutMs)) throw new TimeoutException("no parse of " + window.Path);
+        return window;
+    }
+
+    public static bool RunUntil(Func<bool> done, int timeoutMs = 10000) => MiniShell.RunUntil(done, timeoutMs);
+}
+
+/// A document window as the IDE makes it for a file: buffer with its moniker, registered in the running
+/// document table, a code window with its view in a window frame that knows the document's project item,
+/// the language service's colorizer and code window manager, and the focus.
+public class DocumentWindow : IDisposable
+{
+    public readonly string Path;
+    public readonly StringTextLines Buffer;
+    public readonly FakeTextView View;
+    public readonly FakeCodeWindow CodeWindow;
+    public readonly FakeWindowFrame Frame;
+    public readonly IVsLanguageInfo Language;
+    public readonly IVsCodeWindowManager Manager;
+
+    public DocumentWindow(Guid languageService, string path, string text = null)
+    {
+        Path = System.IO.Path.GetFullPath(path);
+        Language = MiniShell.Services.GetService(languageService) as IVsLanguageInfo ?? throw new InvalidOperationException("no language service " + languageService);
+        Buffer = new StringTextLines(text ?? File.ReadAllText(Path)) { FilePath = Path };
+        IVsHierarchy hierarchy = MiniShell.MiscFiles;
+        FakeHierarchy.Item item = null;
+        foreach (var project in MiniShell.Solution.Projects)
+            if ((item = project.Find(Path)) != null) { hierarchy = project; break; }
+        item = item ?? MiniShell.MiscFiles.Find(Path) ?? MiniShell.MiscFiles.AddFile(Path);
+        View = new FakeTextView(Buffer);
+        CodeWindow = new FakeCodeWindow { Buffer = Buffer, Primary = View };
+        Frame = View.Frame = new FakeWindowFrame { Hierarchy = hierarchy, ItemId = item.Id, Moniker = Path, DocData = Buffer, DocView = CodeWindow };
+        MiniShell.RunningDocumentTable.Register(Path, Buffer, hierarchy, item.Id);
+        ErrorHandler.ThrowOnFailure(Language.GetColorizer(Buffer, out Buffer.Colorizer));
+        ErrorHandler.ThrowOnFailure(Language.GetCodeWindowManager(CodeWindow, out Manager));
+        ErrorHandler.ThrowOnFailure(Manager.AddAdornments());
+        Activate();
+    }
+
+    /// The language service's document (MPF's Source) behind the code window manager.
+    public Source Source => ((CodeWindowManager)Manager).Source;
+
+    /// The window gets the focus: its view tells the listeners that the code window manager advised.
+    public void Activate() { foreach (var sink in View.ViewEvents.Sinks) sink.OnSetFocus(View); }
+
+    public void Dispose()
+    {
+        foreach (var sink in View.ViewEvents.Sinks) sink.OnKillFocus(View);
+        Manager.RemoveAdornments();
+        MiniShell.RunningDocumentTable.Docs.Remove(Path);
+    }
+}

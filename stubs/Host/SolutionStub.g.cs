@@ -1,0 +1,39 @@
+// Stands in for the IDE's solution (IVsSolution), generated: each member reports itself through StubBase.Hit until a subclass implements it.
+public abstract class SolutionStub : StubBase, global::Microsoft.VisualStudio.Shell.Interop.IVsSolution {
+  public virtual int GetProjectEnum(uint @grfEnumFlags, ref global::System.Guid @rguidEnumOnlyThisType, out global::Microsoft.VisualStudio.Shell.Interop.IEnumHierarchies @ppenum) { @ppenum = default; return Hit("IVsSolution.GetProjectEnum"); }
+  public virtual int CreateProject(ref global::System.Guid @rguidProjectType, string @lpszMoniker, string @lpszLocation, string @lpszName, uint @grfCreateFlags, ref global::System.Guid @iidProject, out global::System.IntPtr @ppProject) { @ppProject = default; return Hit("IVsSolution.CreateProject"); }
+  public virtual int GenerateUniqueProjectName(string @lpszRoot, out string @pbstrProjectName) { @pbstrProjectName = default; return Hit("IVsSolution.GenerateUniqueProjectName"); }
+  public virtual int GetProjectOfGuid(ref global::System.Guid @rguidProjectID, out global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @ppHierarchy) { @ppHierarchy = default; return Hit("IVsSolution.GetProjectOfGuid"); }
+  public virtual int GetGuidOfProject(global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @pHierarchy, out global::System.Guid @pguidProjectID) { @pguidProjectID = default; return Hit("IVsSolution.GetGuidOfProject"); }
+  public virtual int GetSolutionInfo(out string @pbstrSolutionDirectory, out string @pbstrSolutionFile, out string @pbstrUserOptsFile) { @pbstrSolutionDirectory = default; @pbstrSolutionFile = default; @pbstrUserOptsFile = default; return Hit("IVsSolution.GetSolutionInfo"); }
+  public virtual int AdviseSolutionEvents(global::Microsoft.VisualStudio.Shell.Interop.IVsSolutionEvents @pSink, out uint @pdwCookie) { @pdwCookie = default; return Hit("IVsSolution.AdviseSolutionEvents"); }
+  public virtual int UnadviseSolutionEvents(uint @dwCookie) { return Hit("IVsSolution.UnadviseSolutionEvents"); }
+  public virtual int SaveSolutionElement(uint @grfSaveOpts, global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @pHier, uint @docCookie) { return Hit("IVsSolution.SaveSolutionElement"); }
+  public virtual int CloseSolutionElement(uint @grfCloseOpts, global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @pHier, uint @docCookie) { return Hit("IVsSolution.CloseSolutionElement"); }
+  public virtual int GetProjectOfProjref(string @pszProjref, out global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @ppHierarchy, out string @pbstrUpdatedProjref, global::Microsoft.VisualStudio.Shell.Interop.VSUPDATEPROJREFREASON[] @puprUpdateReason) { @ppHierarchy = default; @pbstrUpdatedProjref = default; return Hit("IVsSolution.GetProjectOfProjref"); }
+  public virtual int GetProjrefOfProject(global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @pHierarchy, out string @pbstrProjref) { @pbstrProjref = default; return Hit("IVsSolution.GetProjrefOfProject"); }
+  public virtual int GetProjectInfoOfProjref(string @pszProjref, int @propid, out object @pvar) { @pvar = default; return Hit("IVsSolution.GetProjectInfoOfProjref"); }
+  public virtual int AddVirtualProject(global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @pHierarchy, uint @grfAddVPFlags) { return Hit("IVsSolution.AddVirtualProject"); }
+  public virtual int GetItemOfProjref(string @pszProjref, out global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @ppHierarchy, out uint @pitemid, out string @pbstrUpdatedProjref, global::Microsoft.VisualStudio.Shell.Interop.VSUPDATEPROJREFREASON[] @puprUpdateReason) { @ppHierarchy = default; @pitemid = default; @pbstrUpdatedProjref = default; return Hit("IVsSolution.GetItemOfProjref"); }
+  public virtual int GetProjrefOfItem(global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @pHierarchy, uint @itemid, out string @pbstrProjref) { @pbstrProjref = default; return Hit("IVsSolution.GetProjrefOfItem"); }
+  public virtual int GetItemInfoOfProjref(string @pszProjref, int @propid, out object @pvar) { @pvar = default; return Hit("IVsSolution.GetItemInfoOfProjref"); }
+  public virtual int GetProjectOfUniqueName(string @pszUniqueName, out global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @ppHierarchy) { @ppHierarchy = default; return Hit("IVsSolution.GetProjectOfUniqueName"); }
+  public virtual int GetUniqueNameOfProject(global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @pHierarchy, out string @pbstrUniqueName) { @pbstrUniqueName = default; return Hit("IVsSolution.GetUniqueNameOfProject"); }
+  public virtual int GetProperty(int @propid, out object @pvar) { @pvar = default; return Hit("IVsSolution.GetProperty"); }
+  public virtual int SetProperty(int @propid, object @var) { return Hit("IVsSolution.SetProperty"); }
+  public virtual int OpenSolutionFile(uint @grfOpenOpts, string @pszFilename) { return Hit("IVsSolution.OpenSolutionFile"); }
+  public virtual int QueryEditSolutionFile(out uint @pdwEditResult) { @pdwEditResult = default; return Hit("IVsSolution.QueryEditSolutionFile"); }
+  public virtual int CreateSolution(string @lpszLocation, string @lpszName, uint @grfCreateFlags) { return Hit("IVsSolution.CreateSolution"); }
+  public virtual int GetProjectFactory(uint @dwReserved, global::System.Guid[] @pguidProjectType, string @pszMkProject, out global::Microsoft.VisualStudio.Shell.Interop.IVsProjectFactory @ppProjectFactory) { @ppProjectFactory = default; return Hit("IVsSolution.GetProjectFactory"); }
+  public virtual int GetProjectTypeGuid(uint @dwReserved, string @pszMkProject, out global::System.Guid @pguidProjectType) { @pguidProjectType = default; return Hit("IVsSolution.GetProjectTypeGuid"); }
+  public virtual int OpenSolutionViaDlg(string @pszStartDirectory, int @fDefaultToAllProjectsFilter) { return Hit("IVsSolution.OpenSolutionViaDlg"); }
+  public virtual int AddVirtualProjectEx(global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @pHierarchy, uint @grfAddVPFlags, ref global::System.Guid @rguidProjectID) { return Hit("IVsSolution.AddVirtualProjectEx"); }
+  public virtual int QueryRenameProject(global::Microsoft.VisualStudio.Shell.Interop.IVsProject @pProject, string @pszMkOldName, string @pszMkNewName, uint @dwReserved, out int @pfRenameCanContinue) { @pfRenameCanContinue = default; return Hit("IVsSolution.QueryRenameProject"); }
+  public virtual int OnAfterRenameProject(global::Microsoft.VisualStudio.Shell.Interop.IVsProject @pProject, string @pszMkOldName, string @pszMkNewName, uint @dwReserved) { return Hit("IVsSolution.OnAfterRenameProject"); }
+  public virtual int RemoveVirtualProject(global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @pHierarchy, uint @grfRemoveVPFlags) { return Hit("IVsSolution.RemoveVirtualProject"); }
+  public virtual int CreateNewProjectViaDlg(string @pszExpand, string @pszSelect, uint @dwReserved) { return Hit("IVsSolution.CreateNewProjectViaDlg"); }
+  public virtual int GetVirtualProjectFlags(global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy @pHierarchy, out uint @pgrfAddVPFlags) { @pgrfAddVPFlags = default; return Hit("IVsSolution.GetVirtualProjectFlags"); }
+  public virtual int GenerateNextDefaultProjectName(string @pszBaseName, string @pszLocation, out string @pbstrProjectName) { @pbstrProjectName = default; return Hit("IVsSolution.GenerateNextDefaultProjectName"); }
+  public virtual int GetProjectFilesInSolution(uint @grfGetOpts, uint @cProjects, string[] @rgbstrProjectNames, out uint @pcProjectsFetched) { @pcProjectsFetched = default; return Hit("IVsSolution.GetProjectFilesInSolution"); }
+  public virtual int CanCreateNewProjectAtLocation(int @fCreateNewSolution, string @pszFullProjectFilePath, out int @pfCanCreate) { @pfCanCreate = default; return Hit("IVsSolution.CanCreateNewProjectAtLocation"); }
+}
