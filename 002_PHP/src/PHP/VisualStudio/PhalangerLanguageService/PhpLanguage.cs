@@ -1486,7 +1486,9 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 }
 
                 result = comments != null ? ParseResult.Parsed : ParseResult.PartiallyParsed;
-                return globalCode = new GlobalCodeSymbol(ast, comments, fileName, text.GetHashCode(), watcher);
+                globalCode = new GlobalCodeSymbol(ast, comments, fileName, text.GetHashCode(), watcher);
+                watcher.UpdateFile(fileName, globalCode);
+                return globalCode;
             }
         }
 
