@@ -27,7 +27,7 @@ public static class Ide
     public static DocumentWindow OpenDocument(Type languageService, string path, string text = null, int timeoutMs = 20000)
     {
         var window = new DocumentWindow(languageService.GUID, path, text);
-        if (!RunUntil(() => window.Source.CompletedFirstParse, timeoutMs)) throw new TimeoutException("no parse of " + window.Path);
+        if (!window.WaitForParse(timeoutMs)) throw new TimeoutException("no parse of " + window.Path);
         return window;
     }
 
@@ -69,6 +69,16 @@ public class DocumentWindow : IDisposable
 
     /// The language service's document (MPF's Source) behind the code window manager.
     public Source Source => ((CodeWindowManager)Manager).Source;
+
+    /// Runs the message loop until a parse of the document has been asked for and its result has
+    /// come back to the UI thread (the language service parses on its own thread, the result returns
+    /// as a task of the IDE's task scheduler).
+    public bool WaitForParse(int timeoutMs = 20000)
+    {
+        var scheduler = MiniShell.TaskScheduler;
+        int before = scheduler.Completed;
+        return Ide.RunUntil(() => !Source.IsDirty && scheduler.Completed > before && scheduler.Completed == scheduler.Created, timeoutMs);
+    }
 
     /// The window gets the focus: its view tells the listeners that the code window manager advised.
     public void Activate() { foreach (var sink in View.ViewEvents.Sinks) sink.OnSetFocus(View); }
