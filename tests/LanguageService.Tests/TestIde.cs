@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.VisualStudio.Package;
+using PHP.VisualStudio.PhalangerLanguageService;
+
+// The IDE with the package loaded (once, as the IDE loads a package); test bodies run on its UI thread.
+static class TestIde
+{
+    static PhalangerPackage package;
+
+    public static void Run(Action<PhalangerPackage> body) =>
+        UiThread.Instance.Invoke(() => body(package ?? (package = Ide.LoadPackage(new PhalangerPackage()))));
+
+    /// Opens the text as a PHP file and returns the errors its first parse reported (the document's error tasks).
+    public static List<DocumentTask> ParseErrors(string name, string text)
+    {
+        using (var window = Ide.OpenDocument(typeof(PhpLanguage), Path.Combine(Path.GetTempPath(), name), text))
+            return window.Source.GetTaskProvider().Tasks.Cast<DocumentTask>().ToList();
+    }
+}
