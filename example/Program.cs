@@ -20,7 +20,6 @@ static class Program
         if (!File.Exists(args[0]))
             return Fail("no such file: " + args[0]);
 
-        MiniShell.Init();
         Ide.LoadPackage(new PhalangerPackage());
         using (var window = Ide.OpenDocument(typeof(PhpLanguage), args[0]))
         {
