@@ -46,6 +46,7 @@ public class DocumentWindow : IDisposable
     public readonly FakeWindowFrame Frame;
     public readonly IVsLanguageInfo Language;
     public readonly IVsCodeWindowManager Manager;
+    readonly FakeHierarchy.Item item;
 
     public DocumentWindow(Guid languageService, string path, string text = null)
     {
@@ -53,7 +54,6 @@ public class DocumentWindow : IDisposable
         Language = MiniShell.Services.GetService(languageService) as IVsLanguageInfo ?? throw new InvalidOperationException("no language service " + languageService);
         Buffer = new StringTextLines(text ?? File.ReadAllText(Path)) { FilePath = Path };
         IVsHierarchy hierarchy = MiniShell.MiscFiles;
-        FakeHierarchy.Item item = null;
         foreach (var project in MiniShell.Solution.Projects)
             if ((item = project.Find(Path)) != null) { hierarchy = project; break; }
         item = item ?? MiniShell.MiscFiles.Find(Path) ?? MiniShell.MiscFiles.AddFile(Path);
@@ -88,5 +88,6 @@ public class DocumentWindow : IDisposable
         foreach (var sink in View.ViewEvents.Sinks) sink.OnKillFocus(View);
         Manager.RemoveAdornments();
         MiniShell.RunningDocumentTable.Docs.Remove(Path);
+        if (Frame.Hierarchy == MiniShell.MiscFiles) MiniShell.MiscFiles.RemoveItem(item);
     }
 }
