@@ -21,6 +21,19 @@ public static class MonoWorkarounds
         var target = typeof(Package).GetMethod("CreateInstance", BindingFlags.Instance | BindingFlags.Public, null,
             new[] { typeof(Guid).MakeByRefType(), typeof(Guid).MakeByRefType(), typeof(Type) }, null);
         h.Patch(target, prefix: new HarmonyMethod(typeof(MonoWorkarounds).GetMethod(nameof(CreateInstancePrefix), BindingFlags.Static | BindingFlags.NonPublic)));
+        // Mono gives Type.GUID = Guid.Empty to every type without a GuidAttribute, where .NET makes one from
+        // the type's name. A package's service table matches services by GUID, so on Mono every such type
+        // (IComponentChangeService, which setting an option page's property asks its site for) finds the
+        // package's IMenuCommandService. Give those types a GUID from their name, as .NET does.
+        h.Patch(Type.GetType("System.RuntimeType").GetProperty("GUID").GetGetMethod(),
+            postfix: new HarmonyMethod(typeof(MonoWorkarounds).GetMethod(nameof(GuidPostfix), BindingFlags.Static | BindingFlags.NonPublic)));
+    }
+
+    static void GuidPostfix(Type __instance, ref Guid __result)
+    {
+        if (__result == Guid.Empty && !__instance.IsGenericParameter)
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+                __result = new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(__instance.AssemblyQualifiedName)));
     }
 
     static bool CreateInstancePrefix(Package __instance, ref Guid clsid, ref Guid iid, Type type, ref object __result)
