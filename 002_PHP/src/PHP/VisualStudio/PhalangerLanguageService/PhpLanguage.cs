@@ -953,6 +953,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                                 }
                                 return VSConstants.S_FALSE;
                             }
+                            return VSConstants.S_FALSE;
                         }
                     }
                 }
@@ -1381,9 +1382,8 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
             public int Clone(out IVsEnumBSTR ppenum)
             {
-                // The clone shares the expression list but starts at position 0, not at this
-                // enumerator's position.
-                ppenum = new ProximityEnumerator { expressions = expressions };
+                // The clone shares the expression list and starts at this enumerator's position.
+                ppenum = new ProximityEnumerator { expressions = expressions, position = position };
                 return VSConstants.S_OK;
             }
 
@@ -1419,9 +1419,10 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
             public int Skip(uint celt)
             {
-                // Skip does not clamp and always returns S_OK, even past the end.
-                position += (int)celt;
-                return VSConstants.S_OK;
+                // Skipping stops at the end; fewer elements skipped than asked gives S_FALSE.
+                int skipped = Math.Min((int)celt, (expressions != null ? expressions.Count : 0) - position);
+                position += skipped;
+                return skipped == celt ? VSConstants.S_OK : VSConstants.S_FALSE;
             }
 
             /// <summary>
@@ -1506,9 +1507,9 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
             public override void VisitElement(LangElement element)
             {
-                // The element is a candidate when the breakpoint line lies inside it, or one line
-                // above its first line. This lets a click on the line above a statement still bind
-                // to it.
+                // The element is a candidate when the breakpoint position lies inside it, or on its
+                // first line before it starts (Position lines are 1-based), so a click in the
+                // indentation of a statement still binds to it.
                 if (element == null)
                     return;
 

@@ -34,13 +34,12 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 		}
 
 		/// <summary>
-		/// The format string uses only {0}, so the name argument is ignored and the key is Menus\
-		/// followed by the location.
+		/// The node's key among the language's Tools->Options pages, the parent of the keys of its pages.
 		/// </summary>
 		private static string KeyName(string category, string name)
 		{
 			// Invariant culture keeps the key path the same under every locale.
-			return string.Format(System.Globalization.CultureInfo.InvariantCulture, @"Menus\{0}", new object[] { category, name });
+			return string.Format(System.Globalization.CultureInfo.InvariantCulture, @"Languages\Language Services\{0}\EditorToolsOptions\{1}", new object[] { category, name });
 		}
 
 		public override void Register(RegistrationAttribute.RegistrationContext context)
