@@ -269,7 +269,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
         {
             var source = mgr.Source as PhpSource;
             if (source != null && source.HasBufferCoordinator())
-                return new PhpHiddenRegionsViewFilter(mgr, newView);
+                return new ProjectionTextView(mgr, newView);
             else
                 return new PhpViewFilter(mgr, newView);
         }
