@@ -10,8 +10,8 @@ internal static class PhpTagHighlighter
 {
     public static void Highlight(PhpSource source, int line, int col, List<TextSpan> spans)
     {
-        if (!TryHighlight(new TokenCursor(source, line, col, false), spans) && col > 0)
-            TryHighlight(new TokenCursor(source, line, col - 1, false), spans);
+        if (!TryHighlight(source, line, col, spans) && col > 0)
+            TryHighlight(source, line, col - 1, spans);
     }
 
     private static bool IsOpenTag(TokenInfo token)
@@ -19,10 +19,12 @@ internal static class PhpTagHighlighter
         return token.Token == (int)Tokens.T_OPEN_TAG || token.Token == (int)Tokens.T_OPEN_TAG_WITH_ECHO;
     }
 
-    private static bool TryHighlight(TokenCursor tokens, List<TextSpan> spans)
+    private static bool TryHighlight(PhpSource source, int line, int col, List<TextSpan> spans)
     {
+        // With no token at the column the cursor starts on the next one, which is not at the caret.
+        var tokens = new TokenCursor(source, line, col, false);
         TokenInfo tag = tokens.GetToken(0);
-        if (tag == null || !IsOpenTag(tag) && tag.Token != (int)Tokens.T_CLOSE_TAG)
+        if (tag == null || tokens.GetLine(0) != line || tag.StartIndex > col || !IsOpenTag(tag) && tag.Token != (int)Tokens.T_CLOSE_TAG)
             return false;
 
         // The open tag pairs with the next close tag, the close tag with the previous open tag.

@@ -9,6 +9,8 @@ public class FakeTextBuffer : TextBufferStub
     FakeTextSnapshot snapshot;
     public FakeTextBuffer(StringTextLines lines) { Lines = lines; }
     public override PropertyCollection Properties { get; } = new PropertyCollection();
+    /// Never raised: edits go through the IVsTextLines side (StringTextLines.Replace).
+    public override event System.EventHandler<TextContentChangedEventArgs> Changed { add { Log("ITextBuffer.add_Changed"); } remove { Log("ITextBuffer.remove_Changed"); } }
     public override ITextSnapshot CurrentSnapshot
     {
         get

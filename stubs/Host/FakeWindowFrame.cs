@@ -17,8 +17,17 @@ public class FakeWindowFrame : WindowFrameStub
             case __VSFPROPID.VSFPROPID_pszMkDocument: pvar = Moniker; return 0;
             case __VSFPROPID.VSFPROPID_DocData: pvar = DocData; return 0;
             case __VSFPROPID.VSFPROPID_DocView: pvar = DocView; return 0;
+            case __VSFPROPID.VSFPROPID_ViewHelper: pvar = ViewHelper; return 0;
         }
         pvar = null; return VSConstants.E_INVALIDARG;
+    }
+    /// The command target the frame sends its commands to first (a view helper chains the previous one).
+    public object ViewHelper;
+    public override int SetProperty(int propid, object var)
+    {
+        Log("IVsWindowFrame.SetProperty " + (__VSFPROPID)propid);
+        if (propid != (int)__VSFPROPID.VSFPROPID_ViewHelper) return VSConstants.E_INVALIDARG;
+        ViewHelper = var; return 0;
     }
     public override int QueryViewInterface(ref Guid riid, out IntPtr ppv)
     {
