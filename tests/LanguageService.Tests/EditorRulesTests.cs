@@ -118,6 +118,43 @@ public class EditorRulesTests
         }
     });
 
+    [Fact]
+    public void Navigation_bar_follows_declarations_moved_by_an_edit_before_the_next_parse() => TestIde.Run(_ =>
+    {
+        using (var window = Open("edit-navigation.php", "<?php\nclass A {\n    function a() {\n    }\n    function b() {\n    }\n}\n"))
+        {
+            window.Buffer.Replace(1, 0, 1, 0, "// one\n// two\n");
+            MoveCaret(window, 6, 8);
+            Assert.Equal(new[] { "*A" }, Entries(window, 0));
+            Assert.Equal(new[] { "a", "*b" }, Entries(window, 1));
+        }
+    });
+
+    [Fact]
+    public void Snippet_commands_are_enabled_in_php_code_only_and_refused_without_a_licence_as_is_word_completion() => TestIde.Run(_ =>
+    {
+        using (var window = Open("snippets.php", "<p>html</p>\n<?php\n/** doc */\n$a = 1;\n?>\n<b>x</b>\n"))
+        {
+            var filter = (IOleCommandTarget)window.View.Filters[0];
+            const OLECMDF enabled = OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED, latched = OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_LATCHED;
+            // In HTML, an open or close tag or a doc comment no snippet goes; at their end or in code one does.
+            foreach (var (line, column, status) in new[] { (0, 3, latched), (0, 11, enabled), (1, 2, latched), (1, 5, enabled),
+                (2, 4, latched), (2, 10, enabled), (3, 2, enabled), (4, 1, latched) })
+            {
+                window.View.SetCaretPos(line, column);
+                var group = VSConstants.VSStd2K;
+                var commands = new[] { new OLECMD { cmdID = (uint)VSConstants.VSStd2KCmdID.INSERTSNIPPET }, new OLECMD { cmdID = (uint)VSConstants.VSStd2KCmdID.GOTOBRACE } };
+                Assert.Equal(VSConstants.S_OK, filter.QueryStatus(ref group, 2, commands, IntPtr.Zero));
+                Assert.Equal((line, column, status, enabled), (line, column, (OLECMDF)commands[0].cmdf, (OLECMDF)commands[1].cmdf));
+            }
+            // The commands are taken, and with no licensing service they do nothing.
+            foreach (var command in new[] { VSConstants.VSStd2KCmdID.COMPLETEWORD, VSConstants.VSStd2KCmdID.INSERTSNIPPET, VSConstants.VSStd2KCmdID.SURROUNDWITH })
+                Assert.Equal(VSConstants.S_OK, window.View.Exec(VSConstants.VSStd2K, (uint)command));
+            Assert.Empty(window.View.Editor.Executed);
+            Assert.False(window.Source.IsCompletorActive);
+        }
+    });
+
     // The handlers the contained language puts on an HTML view of a PHP source (PhpContainedLanguage2.GetTextViewFilter):
     // a second view of the document, wrapped for that source, whose frame has a view helper to chain.
     static FakeTextView ContainedView(DocumentWindow window, EditorCommandTarget frameHelper)

@@ -39,7 +39,7 @@ public class EditorTests
     }
 
     /// The entries of a navigation bar combo (0 types, 1 members), the selected one marked with "*".
-    static string[] Entries(DocumentWindow window, int combo)
+    internal static string[] Entries(DocumentWindow window, int combo)
     {
         var bar = window.CodeWindow.Bar;
         bar.Client.GetComboAttributes(combo, out uint count, out _, out _);
