@@ -77,6 +77,18 @@ public class EditorRulesTests
     });
 
     [Fact]
+    public void Outlining_follows_an_edit_at_the_next_parse() => TestIde.Run(_ =>
+    {
+        using (var window = Open("outline-edit.php", "<?php\nclass A {\n    function a() {\n        return 1;\n    }\n}\n"))
+        {
+            window.Buffer.Replace(4, 5, 4, 5, "\n    function b() {\n        return 2;\n    }");
+            window.Buffer.Replace(1, 0, 1, 0, "\n");
+            Assert.True(window.WaitForParse());
+            Assert.Equal(new[] { "2:7-9:1", "3:16-5:5", "6:16-8:5" }, Regions(window).Select(r => Show(r.tsHiddenText)));
+        }
+    });
+
+    [Fact]
     public void Region_comments_line_comment_runs_and_doc_comments_are_outlined_and_unpaired_region_markers_are_warnings() => TestIde.Run(_ =>
     {
         using (var window = Open("comment-regions.php", "<?php\n// #region Helpers\n$a = 1;\n//#region\n$b = 2; // after code\n// #endregion\n// #endregion\n" +
