@@ -262,14 +262,17 @@ public class ProjectTests
         Assert.Empty(compiled.Errors);
         try
         {
-            // the project's settings file names the library; one in a subfolder is not the project's
-            using (var project = new Project("cart.php", Cart,
-                ("app.config", "<configuration><php><library path=\"" + dll + "\"/></php></configuration>"),
-                ("sub/app.config", "<configuration><php><library path=\"" + typeof(Ide).Assembly.Location + "\"/></php></configuration>")))
+            // the project's settings file names the library once the project is open (its watcher reads it again);
+            // a settings file in a subfolder is not the project's
+            var library = "<configuration><php><library path=\"{0}\"/></php></configuration>";
+            using (var project = new Project("cart.php", Cart, ("app.config", "<configuration/>"), ("sub/app.config", string.Format(library, typeof(Ide).Assembly.Location))))
             {
-                var types = project.Symbols("cart.php").LookupMembers(new DebugTreeTracer(), BaseSymbol.SymbolTypes.Type).ToList();
-                Assert.DoesNotContain("DocumentWindow", Names(types));
-                var circle = types.OfType<ClassSymbol>().Single(c => c.GetName() == "Shapes\\Circle");
+                List<BaseSymbol> Types() => project.Symbols("cart.php").LookupMembers(new DebugTreeTracer(), BaseSymbol.SymbolTypes.Type).ToList();
+                Assert.DoesNotContain("Shapes\\Circle", Names(Types()));
+                project.Write("app.config", string.Format(library, dll));
+                ClassSymbol circle = null;
+                Assert.True(Ide.RunUntil(() => (circle = Types().OfType<ClassSymbol>().SingleOrDefault(c => c.GetName() == "Shapes\\Circle")) != null));
+                Assert.DoesNotContain("DocumentWindow", Names(Types()));
                 // the quick info text of each: its signature or name, then the summary
                 Assert.EndsWith("A round shape.", circle.GetDescription());
                 var area = (MethodSymbol)circle.GetMethods().Single(m => m.GetName() == "Area");
@@ -280,5 +283,31 @@ public class ProjectTests
             }
         }
         finally { Directory.Delete(bin, true); }
+    });
+
+    [Fact]
+    public void Each_parse_of_an_edited_document_updates_the_class_view_lists() => TestIde.Run(_ =>
+    {
+        using (var project = new Project("cart.php", Cart))
+        using (var window = Ide.OpenDocument(typeof(PhpLanguage), project.PathOf("cart.php")))
+        {
+            void Edit(string text) { window.Source.SetText(text); Assert.True(window.WaitForParse()); }
+            var namespaces = Expand(ClassView(), Path.GetFileName(project.Folder), _LIB_LISTTYPE.LLT_NAMESPACES);
+            var functions = Expand(namespaces, "Shop", _LIB_LISTTYPE.LLT_MEMBERS);
+            var members = Expand(Expand(namespaces, "Shop", _LIB_LISTTYPE.LLT_CLASSES), "Cart", _LIB_LISTTYPE.LLT_MEMBERS);
+
+            Edit(Cart.Replace("function addItem", "function clear() { }\n    function addItem"));
+            Assert.Equal(new[] { "items", "addItem($item)", "clear()" }, Texts(members));
+            // a new class renews the class list (the object browser asks it for its members again)
+            Edit(Cart.Replace("function formatPrice", "class Basket { }\nfunction round($x) { }\nfunction formatPrice"));
+            var classes = Expand(namespaces, "Shop", _LIB_LISTTYPE.LLT_CLASSES);
+            Assert.Equal(new[] { "Basket", "Cart" }, Texts(classes));
+            Assert.Equal(new[] { "Shop\\formatPrice($price)", "Shop\\round($x)" }, Texts(functions));
+            Edit(Cart);
+            Assert.Equal(new[] { "Cart" }, Texts(classes));
+            Assert.Equal(new[] { "Shop\\formatPrice($price)" }, Texts(functions));
+            Edit(Cart + "\nnamespace Billing;\nclass Bill { }\n");
+            Assert.Equal(new[] { ".GLOBAL", "Billing", "Shop" }, Texts(namespaces));
+        }
     });
 }
