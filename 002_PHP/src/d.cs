@@ -206,10 +206,11 @@ static partial class LibraryLoader
 
             var root = new LibraryDataRoot(assembly.GetName().Name, xmlDocFileName, xmlDocFileName != null ? File.GetLastWriteTime(xmlDocFileName) : DateTime.MinValue);
             var table = new Dictionary<string, ClassSymbol>();
+            // Generic types of one name and different arities share one class symbol, listed once.
             foreach (Type type in assembly.GetExportedTypes())
             {
                 ClassSymbol symbol = GetClassSymbol(type, root, table);
-                if (symbol != null)
+                if (symbol != null && !root.GetClasses().Contains(symbol))
                     root.GetClasses().Add(symbol);
             }
 

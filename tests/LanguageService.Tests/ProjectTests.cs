@@ -258,7 +258,9 @@ public class ProjectTests
             "  /// <summary>Makes a circle.</summary>\n  public Circle(double radius) { Radius = radius; }\n" +
             "  /// <summary>How far the edge is.</summary>\n  public double Radius;\n" +
             "  /// <summary>Area of the circle,\n  /// scaled.</summary>\n  /// <param name=\"scale\">The factor.</param>\n" +
-            "  public double Area(double scale) { return 3.14 * Radius * Radius * scale; }\n}\n}\n");
+            "  public double Area(double scale) { return 3.14 * Radius * Radius * scale; }\n" +
+            "  /// <summary>Twice the radius.</summary>\n  public double Diameter { get { return 2 * Radius; } }\n}\n" +
+            "/// <summary>Holds one thing.</summary>\npublic class Box<T> { }\n}\n");
         Assert.Empty(compiled.Errors);
         try
         {
@@ -279,7 +281,10 @@ public class ProjectTests
                 Assert.Equal("Area(float $scale)\n\nArea of the circle, scaled.", area.GetDescription());
                 Assert.Equal("The factor.", area.GetParamSummary("scale"));
                 Assert.EndsWith("Makes a circle.", circle.GetMethods().Single(m => m.GetName() == "__construct").GetDescription());
-                Assert.EndsWith("Radius: How far the edge is.", circle.GetFields().Single().GetDescription());
+                Assert.EndsWith("Radius: How far the edge is.", circle.GetFields().Single(f => f.GetName() == "Radius").GetDescription());
+                Assert.EndsWith("Diameter: Twice the radius.", circle.GetFields().Single(f => f.GetName() == "Diameter").GetDescription());
+                // a generic class goes by its name without the number of its type parameters
+                Assert.EndsWith("Holds one thing.", Types().Single(c => c.GetName() == "Shapes\\Box").GetDescription());
             }
         }
         finally { Directory.Delete(bin, true); }

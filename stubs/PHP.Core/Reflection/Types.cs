@@ -81,9 +81,10 @@ namespace PHP.Core.Reflection
 
         public override string MakeFullName() { return PhpName(RealType); }
 
+        /// <summary>A generic type goes by its name without the count of its type parameters ("List`1" is "List").</summary>
         internal static string PhpName(Type type)
         {
-            return (type.IsGenericType ? type.GetGenericTypeDefinition() : type).FullName.Replace('.', QualifiedName.Separator);
+            return System.Text.RegularExpressions.Regex.Replace((type.IsGenericType ? type.GetGenericTypeDefinition() : type).FullName, "`[0-9]+", "").Replace('.', QualifiedName.Separator);
         }
 
         private static PhpMemberAttributes Attributes(Type type)
