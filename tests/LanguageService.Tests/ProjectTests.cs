@@ -235,15 +235,18 @@ public class ProjectTests
         using (var project = new Project("cart.php", Cart))
         {
             var outside = Path.Combine(Path.GetTempPath(), "outside.php");
+            PhpLanguage.ProjectWatcher misc;
             using (Ide.OpenDocument(typeof(PhpLanguage), project.PathOf("cart.php"), Cart.Replace("class Cart", "class Basket")))
             using (Ide.OpenDocument(typeof(PhpLanguage), outside, "<?php class Outside { }"))
             {
                 Assert.Equal(new[] { "Shop\\Basket" }, Names(project.Symbols("cart.php").GetClasses()));
                 Assert.Null(project.Watcher.GetFileSymbol(outside));
-                var misc = Project.Listener.GetProjectWatcher(MiniShell.MiscFiles);
+                misc = Project.Listener.GetProjectWatcher(MiniShell.MiscFiles);
                 Assert.Equal(new[] { "Outside" }, Names(misc.GetFileSymbol(outside).GetClasses()));
                 Assert.DoesNotContain("Outside", Names(project.Symbols("cart.php").LookupMembers(new DebugTreeTracer(), BaseSymbol.SymbolTypes.Type)));
             }
+            // closed, it leaves the miscellaneous files and their model
+            Assert.Null(misc.GetFileSymbol(outside));
         }
     });
 
