@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.TextManager.Interop;
 using PHP.Core.AST.Analysis;
@@ -78,6 +79,12 @@ public class OptionsTests
             formatting.GetOptions().AutomaticFormatOnPaste));
         Assert.Same(Page<ReformatterOptions.WrappingPage>(package), formatting.GetWrappingPage());
         Assert.True(formatting.GetWrappingPage().LeaveSingleLineBlock);
+
+        // The editor preferences the package sets; with no settings version stored (the IDE offers no DTE) smart indent and
+        // format selection are put back on.
+        var preferences = language.GetLanguagePreferences();
+        Assert.Same(preferences, language.GetLanguagePreferences());
+        Assert.Equal((IndentingStyle.Smart, true, true, 2000), (preferences.IndentStyle, preferences.EnableFormatSelection, preferences.EnableAsyncCompletion, preferences.MaxRegionTime));
     });
 
     static bool OpensOutlined()
@@ -109,6 +116,41 @@ public class OptionsTests
             page.SaveSettingsToStorage();
         }
         Assert.True(OpensOutlined());
+    });
+
+    static int[] RegionStartLines()
+    {
+        using (var window = Ide.OpenDocument(typeof(PhpLanguage), Path.Combine(Path.GetTempPath(), "regions.php"),
+            "<?php\n// #region Helpers\n$a = 1;\n// #endregion\n/**\n * Doc.\n */\nfunction f() { }\n// one\n// two\n?>\n<p>\n<?php\necho 1;\n?>\n"))
+        {
+            FakeHiddenTextSession session = null;
+            Ide.RunUntil(() => MiniShell.TextManager.Sessions.TryGetValue(window.Buffer, out session) && session.Regions.Count > 0, 5000);
+            return session.Regions.Select(r => r.Region.tsHiddenText.iStartLine).ToArray();
+        }
+    }
+
+    [Theory]
+    [InlineData(nameof(AdvancedOptions.GeneralPage.OutlineRegions), 1)]
+    [InlineData(nameof(AdvancedOptions.GeneralPage.OutlinePhpDoc), 4)]
+    [InlineData(nameof(AdvancedOptions.GeneralPage.OutlineComments), 8)]
+    [InlineData(nameof(AdvancedOptions.GeneralPage.OutlinePhpScriptTags), 12)]
+    public void Each_outlining_option_decides_whether_its_kind_of_block_is_outlined(string option, int line) => TestIde.Run(package =>
+    {
+        var page = Page<AdvancedOptions.GeneralPage>(package);
+        var property = TypeDescriptor.GetProperties(page)[option];
+        bool initial = (bool)property.GetValue(page);
+        try
+        {
+            foreach (bool on in new[] { initial, !initial })
+            {
+                property.SetValue(page, on);
+                Assert.Equal(on, RegionStartLines().Contains(line));
+            }
+        }
+        finally
+        {
+            property.SetValue(page, initial);
+        }
     });
 
     [Fact]
