@@ -918,7 +918,7 @@ internal partial class PhpViewFilter : ViewFilter
                 if (kind == Tokens.T_RPAREN || kind == Tokens.T_RBRACKET)
                 {
                     // Find start bracket
-                    i = Math.Max(PhpLanguage.BraceMatcher.GetTokenMatchingBracket(tokens, i) - 1, i);
+                    i = Math.Max(PhpLanguage.BraceMatcher.GetTokenMatchingBracket(tokens, i), i);
                 }
 
                 int startLine = tokens.GetLine(i);
@@ -1250,9 +1250,9 @@ internal partial class PhpViewFilter : ViewFilter
             {
                 case Tokens.T_RPAREN:
                 case Tokens.T_RBRACKET:
-                    // Bracketed groups are skipped to just before their opening bracket, so nested
+                    // Bracketed groups are skipped to their opening bracket, so nested
                     // lines do not lower the minimum column.
-                    index = Math.Max(PhpLanguage.BraceMatcher.GetTokenMatchingBracket(tokens, index) - 1, index);
+                    index = Math.Max(PhpLanguage.BraceMatcher.GetTokenMatchingBracket(tokens, index), index);
                     token = tokens.GetToken(index);
                     tokenLine = tokens.GetLine(index);
                     break;
@@ -1388,7 +1388,7 @@ internal partial class PhpViewFilter : ViewFilter
                 case Tokens.T_RPAREN:
                 case Tokens.T_RBRACKET:
                 case Tokens.T_RBRACE:
-                    i = Math.Max(PhpLanguage.BraceMatcher.GetTokenMatchingBracket(tokens, i) - 1, i);
+                    i = Math.Max(PhpLanguage.BraceMatcher.GetTokenMatchingBracket(tokens, i), i);
                     bool done = false;
                     for (int j = i + 1; !done; j++)
                     {

@@ -88,14 +88,21 @@ public class FormatTests
         });
     });
 
+    /// The document's snippet provider once a shortcut has been looked up in the view (Tab after it): it
+    /// then knows the view (the host has no snippets to find).
+    static ExpansionProvider Snippets(DocumentWindow window, PhpSource source)
+    {
+        var provider = source.GetExpansionProvider();
+        provider.FindExpansionByShortcut(window.View, "x", new TextSpan(), false, out string title, out string path);
+        return provider;
+    }
+
     [Fact]
     public void Snippet_functions_give_the_enclosing_class_and_a_counter_that_counts_up() => TestIde.Run(_ =>
     {
         Open(Lines("<?php", "namespace App;", "class Cart {", "    function f() {", "        ", "    }", "}", "function g() {", "    ", "}"), 4, false, (window, source) =>
         {
-            // Tab after a shortcut: the provider takes the view (the host has no snippets to find).
-            var provider = source.GetExpansionProvider();
-            provider.FindExpansionByShortcut(window.View, "cls", new TextSpan(), false, out string title, out string path);
+            var provider = Snippets(window, source);
             // The snippet engine asks the client for each function a snippet field names.
             IVsExpansionFunction Function(int name, string args) => provider.GetExpansionFunction(
                 (XmlElement)new XmlDocument { InnerXml = "<Function>" + StringTable.GetString(name) + "(" + args + ")</Function>" }.DocumentElement, "field");
@@ -117,6 +124,138 @@ public class FormatTests
             int first = int.Parse(Value(true, counters[0]).Substring(4));
             Assert.Equal(new[] { "item" + first, "i" + (first + 1), "item" + (first + 2), "item" + first }, counters.Concat(counters.Take(1)).Select(f => Value(true, f)));
             Assert.Null(Function(1632550574, ""));
+        });
+    });
+
+    [Fact]
+    public void Without_a_licence_format_smart_indent_and_snippet_commands_refuse() => TestIde.Run(_ =>
+    {
+        Open(Lines("<?php", "if($a){", "  f( 1 );}", "    if ($b) {", ""), 4, false, (window, source) =>
+        {
+            string text = window.Buffer.Text;
+            window.View.SetSelection(1, 0, 2, 0);
+            foreach (var command in new[] { VSConstants.VSStd2KCmdID.FORMATDOCUMENT, VSConstants.VSStd2KCmdID.FORMATSELECTION })
+                window.View.Exec(VSConstants.VSStd2K, (uint)command);
+            Assert.Equal(text, window.Buffer.Text);
+
+            // Enter: the new line takes the indent of the line above, not one level more
+            window.View.SetCaretPos(4, 0);
+            Assert.True(window.View.Filters.OfType<PhpViewFilter>().Single().HandleSmartIndent());
+            Assert.Equal("    ", source.GetLine(4));
+
+            // Insert Snippet is taken, and no snippet browser is asked for
+            int requests = MiniShell.Services.Requests.Count;
+            Assert.Equal(VSConstants.S_OK, window.View.Exec(VSConstants.VSStd2K, (uint)VSConstants.VSStd2KCmdID.INSERTSNIPPET));
+            Assert.DoesNotContain(MiniShell.Services.Requests.Skip(requests), request => request.Contains(typeof(SVsTextManager).GUID.ToString()));
+            Assert.Empty(window.View.Editor.Executed);
+        });
+    });
+
+    // ---- the rules these rest on ----
+
+    [Fact]
+    public void Strings_heredocs_comments_and_html_keep_their_text_and_php_sections_indent_from_their_tag() => TestIde.Run(_ =>
+    {
+        Assert.Equal(Lines("<?php", "function f() {", "    $s = 'a  =  b", "      c';", "    $h = <<<EOT", "   x  =  y", "EOT;",
+            "    // a  =  b", "    echo \"x=$a  ,  y\";", "    /**", "     * doc  =  x", "     */", "    $t = 1;", "?>", "    <p>  html  </p>",
+            "  <?php", "  if ($a) {", "      echo 1;", "  }", "?>", "}"),
+            FormatDocument(Lines("<?php", "function f() {", "$s = 'a  =  b", "      c';", "  $h = <<<EOT", "   x  =  y", "EOT;",
+            "      // a  =  b", "  echo \"x=$a  ,  y\";", " /**", "* doc  =  x", "  */", "    $t = 1;", "?>", "    <p>  html  </p>",
+            "  <?php", "     if ($a) {", "  echo 1;", "  }", "?>", "}")));
+    });
+
+    [Fact]
+    public void Spacing_goes_around_binary_operators_but_not_after_unary_ones_references_or_inside_brackets() => TestIde.Run(_ =>
+    {
+        Assert.Equal(Lines("<?php", "function f(&$a, $b = -1) {", "    $x = $a ? $b : -$c;", "    $o->m(1, 2) . A::B[0];",
+            "    $y = !$x && $z || $i++ > --$j;", "    $r = &$a;", "    $f = function ($q) use (&$a) { return $q & $a; };", "}"),
+            FormatDocument(Lines("<?php", "function f( & $a,$b=- 1){", "$x=$a?$b:-$c ;", "$o -> m( 1 ,2 ).A :: B[ 0 ];",
+            "$y=! $x&&$z||$i ++>-- $j;", "$r=& $a;", "$f=function($q)use(&$a){return $q&$a;};", "}")));
+    });
+
+    [Fact]
+    public void Format_selection_changes_only_the_selected_lines() => TestIde.Run(_ =>
+    {
+        Open(Lines("<?php", "function f() {", "$a = 1;", "if ($a) {", "echo $a;", "}", "return $a;", "}"), 4, false, (window, source) =>
+        {
+            // what MPF's ReformatSelection does after PhpViewFilter.ReformatSelection's check
+            Edit(window, edits => source.ReformatSpan(edits, new TextSpan { iStartLine = 3, iEndLine = 4, iEndIndex = 8 }));
+            Assert.Equal(Lines("<?php", "function f() {", "$a = 1;", "    if ($a) {", "        echo $a;", "}", "return $a;", "}"), window.Buffer.Text);
+        });
+    });
+
+    [Theory]
+    [InlineData("switch ($x) {|case 1:|case 2:|echo 1;|break;|default:|echo 2;|}", "0|1|1|2|2|1|2|0")]
+    [InlineData("switch ($x):|case 1:|echo 1;|endswitch;", "0|1|2|0")]
+    [InlineData("if ($x):|echo 1;|elseif ($y):|echo 2;|else:|echo 3;|endif;", "0|1|0|1|0|1|0")]
+    [InlineData("foreach ($a as $b):|for ($i = 0; $i < 2; $i++):|echo $i;|endfor;|endforeach;|while ($x):|$x--;|endwhile;", "0|1|2|1|0|0|1|0")]
+    [InlineData("if ($x)|echo 1;|else|echo 2;|do {|$x--;|}|while ($x);", "0|1|0|1|0|1|0|0")]
+    [InlineData("$a = array(1,|        2,|  3);|f($a,|  $b);", "0|2|0.5|0|0.5")]
+    public void Case_labels_alternative_syntax_and_bodies_without_braces_are_indented_like_blocks(string body, string levels) => TestIde.Run(_ =>
+    {
+        // in a method, so that every line moves; a continuation line keeps its place relative to the line it continues
+        var lines = body.Split('|');
+        string Indent(string level) => new string(' ', (int)(double.Parse(level, System.Globalization.CultureInfo.InvariantCulture) * 4) + 8);
+        Assert.Equal(Lines(new[] { "<?php", "class A {", "    function f() {" }.Concat(levels.Split('|').Select((level, i) => Indent(level) + lines[i].Trim())).Concat(new[] { "    }", "}" }).ToArray()),
+            FormatDocument(Lines(new[] { "<?php", "class A {", "function f() {" }.Concat(lines).Concat(new[] { "}", "}" }).ToArray())));
+    });
+
+    [Fact]
+    public void A_syntax_error_leaves_the_rest_of_the_file_indented_from_the_recovered_tree() => TestIde.Run(_ =>
+    {
+        Assert.Equal(Lines("<?php", "class A {", "    function f() {", "        $x =;", "        if ($a) {", "            echo 1;", "        }", "    }", "}"),
+            FormatDocument(Lines("<?php", "class A {", "        function f() {", "  $x = ;", "          if ($a) {", "echo 1;", "}", "}", "}")));
+    });
+
+    [Fact]
+    public void Indents_are_tabs_and_spaces_by_the_tab_options_and_lines_at_the_right_width_are_left() => TestIde.Run(_ =>
+    {
+        string text = Lines("<?php", "function f() {", "if ($a) {", "if ($b) {", "\t  echo 1;", "}", "}", "\t$c = 1;", "}");
+        Assert.Equal(Lines("<?php", "function f() {", "\tif ($a) {", "\t\tif ($b) {", "\t\t\techo 1;", "\t\t}", "\t}", "\t$c = 1;", "}"), FormatDocument(text, 4, true));
+        Assert.Equal(Lines("<?php", "function f() {", "  if ($a) {", "\tif ($b) {", "\t  echo 1;", "\t}", "  }", "  $c = 1;", "}"), FormatDocument(text, 2, true));
+        Assert.Equal(Lines("<?php", "function f() {", "    if ($a) {", "        if ($b) {", "            echo 1;", "        }", "    }", "\t$c = 1;", "}"), FormatDocument(text, 4, false));
+    });
+
+    [Fact]
+    public void Single_line_blocks_are_broken_only_when_the_wrapping_option_says_so() => TestIde.Run(package =>
+    {
+        string text = Lines("<?php", "function g() { return 1; }", "if ($a) { $b = 1; $c = 2; } else {}", "if ($b) { ?><p></p><?php }");
+        var page = (ReformatterOptions.WrappingPage)package.GetOptionPage(typeof(ReformatterOptions.WrappingPage));
+        Assert.Equal(text, FormatDocument(text));
+        page.LeaveSingleLineBlock = false;
+        try
+        {
+            Assert.Equal(Lines("<?php", "function g() {", "    return 1;", "}", "if ($a) {", "    $b = 1; $c = 2;", "} else {}", "if ($b) { ?><p></p><?php }"), FormatDocument(text));
+        }
+        finally { page.LeaveSingleLineBlock = true; }
+    });
+
+    [Theory]
+    [InlineData("    $a = 1;", 4)]
+    [InlineData("    if ($a)", 8)]
+    [InlineData("    if ($a)|        echo 1;", 4)]
+    [InlineData("    $b = $a +", 8)]
+    [InlineData("    g($a,", 8)]
+    [InlineData("    $x = f(|        1);", 4)]
+    [InlineData("    return array(|        1,|    );", 4)]
+    [InlineData("    foreach ($a as $b):", 8)]
+    [InlineData("    switch ($a) {|        case 1:", 12)]
+    [InlineData("    if ($a) {|        echo 1;|    } else {", 8)]
+    public void Smart_indent_follows_statements_open_expressions_and_labels(string lines, int indent) => TestIde.Run(_ =>
+    {
+        Open(Lines(new[] { "<?php", "function f() {" }.Concat(lines.Split('|')).Concat(new[] { "", "}" }).ToArray()), 4, false, (window, source) =>
+            Assert.Equal((indent, null), NewLineIndent(window, lines.Split('|').Length + 2)));
+    });
+
+    [Fact]
+    public void Inserted_snippet_lines_are_indented_from_the_insertion_column_and_formatted() => TestIde.Run(_ =>
+    {
+        Open(Lines("<?php", "class A {", "    function f() {", "        if ($x) {", "$y = 1;", "}", "    }", "}"), 4, false, (window, source) =>
+        {
+            // the snippet engine has inserted "if ($x) {...}" at column 8 and asks the client to format it
+            Assert.Equal(VSConstants.S_OK, ((IVsExpansionClient)Snippets(window, source)).FormatSpan(window.Buffer,
+                new[] { new TextSpan { iStartLine = 3, iStartIndex = 8, iEndLine = 5, iEndIndex = 1 } }));
+            Assert.Equal(Lines("<?php", "class A {", "    function f() {", "        if ($x) {", "            $y = 1;", "        }", "    }", "}"), window.Buffer.Text);
         });
     });
 }
