@@ -1401,15 +1401,17 @@ internal partial class PhpViewFilter : ViewFilter
                         switch ((Tokens)next.Token)
                         {
                             case Tokens.T_SWITCH:
-                                // A closed bracket group directly preceded by switch belongs to a
+                                // A closed brace group directly preceded by switch belongs to a
                                 // nested switch, so its case labels are skipped.
-                                depth++;
+                                if (token.Token == (int)Tokens.T_RBRACE)
+                                    depth++;
                                 done = true;
                                 break;
 
                             case Tokens.T_SEMI:
                             case Tokens.T_RBRACE:
                             case Tokens.T_CASE:
+                            case Tokens.T_DEFAULT:
                                 done = true;
                                 break;
                         }

@@ -247,6 +247,19 @@ public class FormatTests
             Assert.Equal((indent, null), NewLineIndent(window, lines.Split('|').Length + 2)));
     });
 
+    [Theory]
+    [InlineData("switch ($a) {|    case 1:|        echo 1;", 4)]
+    [InlineData("switch ($a) {", -1)]
+    [InlineData("switch ($a) {|    case 1:|        switch ($b) {", -1)]
+    [InlineData("switch ($a):|    default:|        if ($x) {|            echo 1;|        }", 4)]
+    [InlineData("switch ($a) {|    case 1:|        switch ($b) {|            case 2:|                echo 2;|        }", 4)]
+    public void A_case_label_typed_lines_up_with_the_case_labels_of_its_switch(string lines, int column) => TestIde.Run(_ =>
+    {
+        // what PhpSource.FormatOnColon asks once smart indent is allowed: the column of the case label the line before belongs to, -1 for none
+        Open(Lines(new[] { "<?php" }.Concat(lines.Split('|')).Concat(new[] { "case 3:" }).ToArray()), 4, false, (window, source) =>
+            Assert.Equal(column, PhpViewFilter.GetIndentLevel(PhpLanguage.GetInstance(), window.Buffer, lines.Split('|').Length)));
+    });
+
     [Fact]
     public void Inserted_snippet_lines_are_indented_from_the_insertion_column_and_formatted() => TestIde.Run(_ =>
     {
