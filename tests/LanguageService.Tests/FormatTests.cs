@@ -15,7 +15,7 @@ public class FormatTests
 {
     /// Opens the text with the language's tab settings (Tools > Options > Text Editor > PHP > Tabs) set, runs
     /// the body, and sets them back.
-    internal static void Open(string text, int indentSize, bool insertTabs, Action<DocumentWindow, PhpSource> body)
+    static void Open(string text, int indentSize, bool insertTabs, Action<DocumentWindow, PhpSource> body)
     {
         var prefs = PhpLanguage.GetInstance().Preferences;
         var old = (prefs.IndentSize, prefs.TabSize, prefs.InsertTabs);
@@ -40,7 +40,7 @@ public class FormatTests
 
     /// What PhpViewFilter.ReformatDocument does once formatting is allowed: the spacing pass over the
     /// document, then (MPF's ReformatDocument) the indenting pass, PhpSource.ReformatSpan.
-    internal static string FormatDocument(string text, int indentSize = 4, bool insertTabs = false)
+    static string FormatDocument(string text, int indentSize = 4, bool insertTabs = false)
     {
         string result = null;
         Open(text, indentSize, insertTabs, (window, source) =>
@@ -71,7 +71,7 @@ public class FormatTests
     static readonly MethodInfo SmartIndent = typeof(PhpViewFilter).GetMethod("FindLastLineIndent", BindingFlags.NonPublic | BindingFlags.Static);
 
     /// The indent HandleSmartIndent gives a new line once smart indent is allowed (its width, and the text that follows it).
-    internal static (int, string) NewLineIndent(DocumentWindow window, int line)
+    static (int, string) NewLineIndent(DocumentWindow window, int line)
     {
         var args = new object[] { window.Buffer, PhpLanguage.GetInstance(), line, null };
         return ((int)SmartIndent.Invoke(null, args), (string)args[3]);
@@ -103,9 +103,10 @@ public class FormatTests
         Open(Lines("<?php", "namespace App;", "class Cart {", "    function f() {", "        ", "    }", "}", "function g() {", "    ", "}"), 4, false, (window, source) =>
         {
             var provider = Snippets(window, source);
-            // The snippet engine asks the client for each function a snippet field names.
-            IVsExpansionFunction Function(int name, string args) => provider.GetExpansionFunction(
-                (XmlElement)new XmlDocument { InnerXml = "<Function>" + StringTable.GetString(name) + "(" + args + ")</Function>" }.DocumentElement, "field");
+            // The snippet engine asks the client for each function a snippet field names (their names are hidden strings).
+            string className = StringTable.GetString(1632550575), counter = StringTable.GetString(1632550560);
+            IVsExpansionFunction Function(string call) => provider.GetExpansionFunction(
+                (XmlElement)new XmlDocument { InnerXml = "<Function>" + call + "</Function>" }.DocumentElement, "field");
 
             string Value(bool current, IVsExpansionFunction function)
             {
@@ -115,15 +116,15 @@ public class FormatTests
             }
 
             window.View.SetSelection(4, 8, 4, 8);
-            Assert.Equal("Cart", Value(false, Function(1632550575, "")));
+            Assert.Equal("Cart", Value(false, Function(className + "()")));
             window.View.SetSelection(8, 4, 8, 4);
-            Assert.Null(Value(false, Function(1632550575, "")));
+            Assert.Null(Value(false, Function(className + "()")));
 
             // each function made counts one up from the one before; asked again, it keeps its number
-            var counters = new[] { "item", "i", "item" }.Select(arg => Function(1632550560, arg)).ToArray();
+            var counters = new[] { "item", "i", "item" }.Select(arg => Function(counter + "(" + arg + ")")).ToArray();
             int first = int.Parse(Value(true, counters[0]).Substring(4));
             Assert.Equal(new[] { "item" + first, "i" + (first + 1), "item" + (first + 2), "item" + first }, counters.Concat(counters.Take(1)).Select(f => Value(true, f)));
-            Assert.Null(Function(1632550574, ""));
+            Assert.Null(Function("Other()"));
         });
     });
 
