@@ -90,8 +90,7 @@ static partial class HtmlCompletionHelper
 
 	static string GetXmlFolderPath()
 	{
-		// A package installed without the installer's registry entry keeps its data beside its assembly.
-		string phalangerPath = (string)DocumentNavigator.GetGlobalProperty(@"Software\Wow6432Node\Devsense\Phalanger", @"InstallDir") ?? System.IO.Path.GetDirectoryName(typeof(HtmlCompletionHelper).Assembly.Location);
+		string phalangerPath = (string)DocumentNavigator.GetGlobalProperty(@"Software\Wow6432Node\Devsense\Phalanger", @"InstallDir");
 		string xmlPath = System.IO.Path.Combine(phalangerPath, "Data", "Schemas");
 		// A missing folder is only logged. The path is still returned, and the later GetSchema
 		// failure is caught in GetHtmlSchema.
