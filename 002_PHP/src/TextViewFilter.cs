@@ -7,9 +7,10 @@ using Microsoft.VisualStudio.TextManager.Interop;
 /// <summary>
 /// The view of PHP contained in another document, as the language service sees it: its buffer is the
 /// secondary one, caret, selection and pop-ups are the IntelliSense host's (in secondary coordinates),
-/// and the command filters added to it chain up to the host's next command target.
+/// and the command filters added to it chain up to the host's next command target. The view filters
+/// of the language service listen to its view events.
 /// </summary>
-internal sealed class TextViewFilter : IVsTextView
+internal sealed class TextViewFilter : IVsTextView, IConnectionPointContainer, IConnectionPoint
 {
     private readonly IVsContainedLanguageHost host;
     private readonly IVsIntellisenseHost intellisenseHost;
@@ -17,6 +18,8 @@ internal sealed class TextViewFilter : IVsTextView
     private readonly IOleCommandTarget nextCommandTarget;
     private readonly PhpSource source;
     private readonly List<IOleCommandTarget> filters = new List<IOleCommandTarget>();
+    private readonly Dictionary<uint, IVsTextViewEvents> viewEvents = new Dictionary<uint, IVsTextViewEvents>();
+    private uint lastCookie;
 
     public TextViewFilter(IVsContainedLanguageHost host, IVsIntellisenseHost intellisenseHost, IVsTextBufferCoordinator bufferCoordinator, IOleCommandTarget nextCommandTarget, PhpSource source)
     {
@@ -121,6 +124,18 @@ internal sealed class TextViewFilter : IVsTextView
         IntPtr hwnd;
         return ErrorHandler.Succeeded(intellisenseHost.GetHostWindow(out hwnd)) ? hwnd : IntPtr.Zero;
     }
+
+    #region View events
+
+    public void FindConnectionPoint(ref Guid riid, out IConnectionPoint ppCP) => ppCP = riid == typeof(IVsTextViewEvents).GUID ? this : null;
+    public void EnumConnectionPoints(out IEnumConnectionPoints ppEnum) => ppEnum = null;
+    public void GetConnectionInterface(out Guid pIID) => pIID = typeof(IVsTextViewEvents).GUID;
+    public void GetConnectionPointContainer(out IConnectionPointContainer ppCPC) => ppCPC = this;
+    public void Advise(object pUnkSink, out uint pdwCookie) => viewEvents.Add(pdwCookie = ++lastCookie, (IVsTextViewEvents)pUnkSink);
+    public void Unadvise(uint dwCookie) => viewEvents.Remove(dwCookie);
+    public void EnumConnections(out IEnumConnections ppEnum) => ppEnum = null;
+
+    #endregion
 
     #region Not available in a contained view
 
