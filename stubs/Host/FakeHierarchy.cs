@@ -84,6 +84,7 @@ public class FakeHierarchy : HierarchyStub
             case __VSHPROPID.VSHPROPID_Name: case __VSHPROPID.VSHPROPID_Caption: // Name is also ProjectName
                 pvar = item.Id == Root ? Name : System.IO.Path.GetFileName(item.Path); return 0;
             case __VSHPROPID.VSHPROPID_ProjectDir: if (item.Id != Root || Directory == null) break; pvar = Directory + System.IO.Path.DirectorySeparatorChar; return 0;
+            case __VSHPROPID.VSHPROPID_ExtObject: if (item.Id == Root || item.IsFolder) break; pvar = FakeAutomation.ProjectItem(item.Path); return 0;
             case __VSHPROPID.VSHPROPID_IsNonSearchable: case __VSHPROPID.VSHPROPID_HasEnumerationSideEffects:
                 if (!item.IsFolder) break; pvar = false; return 0;
         }
