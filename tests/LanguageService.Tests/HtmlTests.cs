@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Microsoft.VisualStudio.Package;
+using Microsoft.VisualStudio.TextManager.Interop;
+using PHP.Core.AST;
+using PHP.Core.AST.Analysis;
+using PHP.VisualStudio.PhalangerLanguageService;
+using Xunit;
+
+public class HtmlTests
+{
+    // The colour items of markup: attribute name, attribute value, tag name, comment, tag delimiter.
+    const int AttributeName = 8, AttributeValue = 9, TagName = 10, Comment = 11, Delimiter = 12;
+    // What the code appends to a tag name it offers for closing (a hidden string: a placeholder here).
+    static readonly string TagEnd = StringTable.GetString(1632535443);
+
+    static DocumentWindow Open(string text) => Ide.OpenDocument(typeof(PhpLanguage), Path.Combine(Path.GetTempPath(), "page.php"), text);
+
+    /// The tokens the language service's colorizer gives each line of the text, the state handed on from line to line.
+    static List<(string, int)> Colours(string text)
+    {
+        var buffer = new StringTextLines(text);
+        var colorizer = PhpLanguage.GetInstance().GetColorizer(buffer);
+        buffer.Colorizer = colorizer;
+        var lines = text.Split('\n');
+        return Enumerable.Range(0, lines.Length).SelectMany(i => colorizer.GetLineInfo(buffer, i, buffer)
+            .Select(t => (lines[i].Substring(t.StartIndex, t.EndIndex - t.StartIndex + 1), (int)t.Color))).ToList();
+    }
+
+    /// The names the completion list gets at the position once the licence check has passed: the symbols
+    /// PhpAuthoringScope.GetDeclarations asks its GetSymbols for, after the check.
+    static List<string> Offered(PhpAuthoringScope scope, int line, int column)
+    {
+        var symbols = typeof(PhpAuthoringScope).GetMethod("GetSymbols", BindingFlags.NonPublic | BindingFlags.Instance, null,
+            new[] { typeof(int), typeof(int), typeof(SymbolInfo), typeof(bool), typeof(LangElement).MakeByRefType() }, null)
+            .Invoke(scope, new object[] { line, column, null, true, null });
+        return ((IEnumerable<BaseSymbol>)symbols).Select(s => s.GetName()).ToList();
+    }
+
+    /// Offered at the caret ('|') of a PHP file, the closing text after tag names left out.
+    static string Offered(string textWithCaret)
+    {
+        int at = textWithCaret.IndexOf('|');
+        string text = textWithCaret.Remove(at, 1), before = text.Substring(0, at);
+        using (var window = Open(text))
+            return string.Join(" ", Offered(((PhpSource)window.Source).GetDocumentState(), before.Count(c => c == '\n'), at - before.LastIndexOf('\n') - 1)).Replace(TagEnd, "");
+    }
+
+    [Fact]
+    public void Markup_colours_tags_and_attributes_and_hands_php_to_the_php_scanner() => TestIde.Run(_ =>
+    {
+        var tokens = Colours("<p class=\"note\">Hi <?php echo $name; ?></p>");
+        Assert.Equal(new[] { ("<", Delimiter), ("p", TagName), (" ", 0), ("class", AttributeName), ("=", 13), ("\"note\"", AttributeValue), (">", Delimiter), ("Hi ", 0) }, tokens.Take(8));
+        Assert.Contains(("echo", (int)TokenColor.Keyword), tokens);
+        Assert.Contains(("$name", 16), tokens);
+        Assert.Equal(new[] { ("</", Delimiter), ("p", TagName), (">", Delimiter) }, tokens.Skip(tokens.Count - 3));
+    });
+
+    [Theory]
+    [InlineData("<!-- one\ntwo --> <b>", "two -->", Comment)]
+    [InlineData("<!-- a <?php echo 1; ?> b --> <b>", " b -->", Comment)]
+    [InlineData("<a href=\"list.php?page=<?php echo $page; ?>&amp;x\" id=a>", "&amp;x\"", AttributeValue)]
+    [InlineData("<a title='one\ntwo' id=a>", "two'", AttributeValue)]
+    [InlineData("<img\nsrc=\"a.png\">", "src", AttributeName)]
+    [InlineData("<td align=left valign=top>", "left", AttributeValue)]
+    public void Markup_state_carries_across_lines_and_php_blocks(string text, string token, int colour) => TestIde.Run(_ =>
+    {
+        var tokens = Colours(text);
+        Assert.Contains((token, colour), tokens);
+        Assert.Equal((">", Delimiter), tokens.Last());
+    });
+
+    [Fact]
+    public void Completion_in_markup_lists_the_schemas_elements_and_an_elements_attributes() => TestIde.Run(_ =>
+    {
+        using (var window = Open("<html><body>\n<img src=\"<?php echo $src; ?>\" \n<table><"))
+        {
+            var source = (PhpSource)window.Source;
+            // '<' has been typed: the view filter asks PhpSource for completion with the token before the caret.
+            window.View.SetCaretPos(2, 8);
+            source.Completion(window.View, source.GetTokenInfo(2, 8), ParseReason.MemberSelect);
+            Assert.True(window.WaitForParse());
+
+            // With no licensing service the declarations are refused and no list shows.
+            var scope = source.GetDocumentState();
+            Assert.Null(scope.GetDeclarations(window.View, 2, 8, source.GetTokenInfo(2, 8), ParseReason.MemberSelect));
+            Assert.False(source.CompletionSet.IsDisplayed);
+
+            Assert.Equal(new[] { "tbody", "tr", "/table" + TagEnd, "/body" + TagEnd, "/html" + TagEnd }, Offered(scope, 2, 8));
+            Assert.Equal("src alt width height id class style title lang dir onclick onmouseover onmouseout onkeydown", string.Join(" ", Offered(scope, 1, 31)));
+        }
+    });
+
+    [Theory]
+    [InlineData("<tr><|", "th td /tr")]
+    [InlineData("<tr><td>1</td><|", "th td /tr")]                  // a closed element is not open
+    [InlineData("<a><img src=\"x\"><|", "span img br /a")]          // nor is an empty one
+    [InlineData("<button><span/><|", "span img /button")]          // nor a self-closed one
+    [InlineData("<select><!-- <p> --><|", "option /select")]        // tags in a comment are text
+    [InlineData("<ul><?php foreach ($a as $x) { ?><|", "li /ul")]
+    [InlineData("<tr><t|", "th td")]                               // a typed name filters, closing ones are left out
+    [InlineData("<blink><|", "/blink")]                            // no element of the schema
+    public void Elements_offered_are_the_children_of_the_open_element(string text, string offered) =>
+        TestIde.Run(_ => Assert.Equal(offered, Offered(text)));
+
+    [Theory]
+    [InlineData("<html><body><div><p>x</p><br><span>\n</|", "span div body html")]
+    [InlineData("<html><body><div><span></|\n</div>", "span body html")]       // closed after the caret
+    [InlineData("<html><body><div><span></s|", "span")]
+    public void Closing_tag_offers_the_open_elements_innermost_first(string text, string offered) => TestIde.Run(_ =>
+    {
+        Assert.Equal(offered, Offered(text));
+        using (var window = Open("<div></"))
+            Assert.Equal(new[] { "div" + TagEnd }, Offered(((PhpSource)window.Source).GetDocumentState(), 0, 7));
+    });
+
+    [Theory]
+    [InlineData("<meta |", "name http-equiv content")]                  // global attributes left out
+    [InlineData("<html x|", "xmlns")]                                   // a duplicate (xml:lang of lang) left out
+    [InlineData("<script src=\"<?php echo $u; ?>\" |", "type src")]
+    [InlineData("<select onchange=\"go()\" m|", "multiple")]
+    [InlineData("<p dir=|", "ltr rtl")]
+    [InlineData("<form method=\"|", "get post")]
+    [InlineData("<input type=\"box|", "checkbox")]                      // a typed value filters by what it holds
+    [InlineData("<a target=_b|", "_blank")]
+    [InlineData("<form method=\"get\"|", "")]                           // the value is closed
+    [InlineData("<img alt=|", "")]
+    [InlineData("<blink |", "")]
+    public void Attributes_and_their_values_come_from_the_schema(string text, string offered) =>
+        TestIde.Run(_ => Assert.Equal(offered, Offered(text)));
+
+    [Fact]
+    public void Contained_language_maps_a_span_of_the_php_part_to_the_primary_buffer() => TestIde.Run(_ =>
+    {
+        // A page whose PHP block the IDE keeps in a secondary buffer: its line 1 is the block's text.
+        string path = Path.Combine(Path.GetTempPath(), "page.phtml");
+        var page = new StringTextLines("<html>\n<p><?php echo $x; ?></p>\n") { FilePath = path };
+        var php = new StringTextLines("\n echo $x; \n");
+        var block = new TextSpanPair { span1 = new TextSpan { iStartLine = 1, iStartIndex = 8, iEndLine = 1, iEndIndex = 18 }, span2 = new TextSpan { iStartLine = 1, iEndLine = 1, iEndIndex = 10 } };
+        var coordinator = new FakeBufferCoordinator(page, php, block);
+        var item = MiniShell.MiscFiles.AddFile(path);
+        try
+        {
+            new PhpIntellisenseProvider().GetContainedLanguageFactory(out var factory);
+            factory.GetLanguage(MiniShell.MiscFiles, item.Id, coordinator, out var language);
+            Assert.IsType<PhpContainedLanguage>(language);
+            factory.GetLanguage(MiniShell.MiscFiles, item.Id, coordinator, out var again);
+            Assert.Same(language, again);
+
+            Assert.Equal(0, language.GetColorizer(out var colorizer));
+            Assert.Same(PhpLanguage.GetInstance().GetColorizer(php), colorizer);
+            var host = new FakeContainedLanguageHost();
+            language.SetHost(host);
+            Assert.Equal(0, language.GetTextViewFilter(null, new EditorCommandTarget(), out var filter));
+            // The language service shows "$x" of the PHP part: the page shows it where it stands there.
+            ((ViewFilter)filter).TextView.EnsureSpanVisible(new TextSpan { iStartLine = 1, iStartIndex = 6, iEndLine = 1, iEndIndex = 8 });
+            var shown = Assert.Single(host.Shown);
+            Assert.Equal((1, 14, 1, 16), (shown.iStartLine, shown.iStartIndex, shown.iEndLine, shown.iEndIndex));
+            // An error found there is marked in the page, where "$x" stands.
+            var source = (PhpSource)PhpLanguage.GetInstance().GetSource(php);
+            var task = source.CreateErrorTaskItem(new TextSpan { iStartLine = 1, iStartIndex = 6, iEndLine = 1, iEndIndex = 8 }, MARKERTYPE.MARKER_CODESENSE_ERROR, source.GetFilePath());
+            Assert.Equal((path, 1, 14), (task.Document, task.Line, task.Column));
+        }
+        finally { MiniShell.MiscFiles.RemoveItem(item); }
+    });
+}
