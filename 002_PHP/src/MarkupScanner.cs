@@ -779,7 +779,7 @@ sealed class MarkupScanner : IScannerControl
 				return TokenKind.Comment;
 			}
 		}
-		while (i != '-' || !Match('-') || !Match('>'));
+		while (i != '-' || !Match("->"));
 		state = ScanState.Text;
 		return TokenKind.Comment;
 	}
