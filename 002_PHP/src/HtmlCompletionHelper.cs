@@ -488,6 +488,10 @@ static partial class HtmlCompletionHelper
 			{
 				index++;
 			}
+			if (IsTagWhiteSpace(cursor.GetToken(index)))
+			{
+				index++;
+			}
 			attribute = ReadAttributeValue(rules, cursor, ref index) as string;
 		}
 		else if (IsAttributeValue(token))
@@ -1720,36 +1724,30 @@ static partial class HtmlCompletionHelper
 		/// </summary>
 		public static TokenSource Create(TokenCursor cursor, ref int index)
 		{
-			var open = new List<string>();
-			var closed = new List<string>();
-			bool selfClosed = false;
+			var tags = new List<KeyValuePair<string, string>>();
 			for (TokenInfo token; (token = cursor.GetToken(index)) != null; index++)
 			{
-				if (!IsTagName(token))
+				if (IsTagName(token))
 				{
-					continue;
+					tags.Add(new KeyValuePair<string, string>(cursor.GetText(index), IsAttributeName(cursor.GetToken(index - 1)) ? cursor.GetText(index - 1) : null));
 				}
-				string text = cursor.GetText(index), name = IsAttributeName(cursor.GetToken(index - 1)) ? cursor.GetText(index - 1) : null;
-				if (text == "/>" || text == ">")
+			}
+			tags.Reverse();
+
+			// In text order: an end tag closes the nearest open element of its name and those left open
+			// inside it, an end tag of no open element is ignored; empty and self-closed elements stay shut.
+			var open = new List<string>();
+			for (int i = 0; i < tags.Count; i++)
+			{
+				string text = tags[i].Key, name = tags[i].Value;
+				int closed = text == "</" && name != null ? LastIndexOf(open, name) : -1;
+				if (text == "<" && name != null && !Helpers.IsEmptyHtmlElement(name) && (i + 1 == tags.Count || tags[i + 1].Key != "/>"))
 				{
-					selfClosed = text == "/>";
+					open.Add(name);
 				}
-				else if (text == "</" && name != null)
+				else if (closed >= 0)
 				{
-					closed.Add(name);
-				}
-				else if (text == "<" && name != null && !selfClosed && !Helpers.IsEmptyHtmlElement(name))
-				{
-					// the end tag met last is the nearest one after the start tag
-					int i = LastIndexOf(closed, name);
-					if (i < 0)
-					{
-						open.Insert(0, name);
-					}
-					else
-					{
-						closed.RemoveRange(i, closed.Count - i);
-					}
+					open.RemoveRange(closed, open.Count - closed);
 				}
 			}
 			return new TokenSource(open.ToArray(), cursor);
