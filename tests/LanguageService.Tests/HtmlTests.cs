@@ -66,6 +66,7 @@ public class HtmlTests
     [InlineData("<a title='one\ntwo' id=a>", "two'", AttributeValue)]
     [InlineData("<img\nsrc=\"a.png\">", "src", AttributeName)]
     [InlineData("<td align=left valign=top>", "left", AttributeValue)]
+    [InlineData("<!-- a --->\n<b>", "b", TagName)]
     public void Markup_state_carries_across_lines_and_php_blocks(string text, string token, int colour) => TestIde.Run(_ =>
     {
         var tokens = Colours(text);
@@ -97,6 +98,8 @@ public class HtmlTests
     [Theory]
     [InlineData("<tr><|", "th td /tr")]
     [InlineData("<tr><td>1</td><|", "th td /tr")]                  // a closed element is not open
+    [InlineData("<tr><td><ul><li>a<li>b</td><|", "th td /tr")]     // nor are those left open inside it
+    [InlineData("<tr></b><|", "th td /tr")]                        // an end tag of no open element
     [InlineData("<a><img src=\"x\"><|", "span img br /a")]          // nor is an empty one
     [InlineData("<button><span/><|", "span img /button")]          // nor a self-closed one
     [InlineData("<select><!-- <p> --><|", "option /select")]        // tags in a comment are text
@@ -123,6 +126,7 @@ public class HtmlTests
     [InlineData("<script src=\"<?php echo $u; ?>\" |", "type src")]
     [InlineData("<select onchange=\"go()\" m|", "multiple")]
     [InlineData("<p dir=|", "ltr rtl")]
+    [InlineData("<p dir = |", "ltr rtl")]
     [InlineData("<form method=\"|", "get post")]
     [InlineData("<input type=\"box|", "checkbox")]                      // a typed value filters by what it holds
     [InlineData("<a target=_b|", "_blank")]
