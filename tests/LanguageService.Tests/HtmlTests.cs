@@ -152,15 +152,20 @@ public class HtmlTests
             factory.GetLanguage(MiniShell.MiscFiles, item.Id, coordinator, out var language);
             Assert.IsType<PhpContainedLanguage>(language);
             factory.GetLanguage(MiniShell.MiscFiles, item.Id, coordinator, out var again);
+            factory.GetLanguage(MiniShell.MiscFiles, MiniShell.MiscFiles.RootItem.Id, coordinator, out var other);
             Assert.Same(language, again);
+            Assert.NotSame(language, other);
 
             Assert.Equal(0, language.GetColorizer(out var colorizer));
             Assert.Same(PhpLanguage.GetInstance().GetColorizer(php), colorizer);
             var host = new FakeContainedLanguageHost();
             language.SetHost(host);
             Assert.Equal(0, language.GetTextViewFilter(null, new EditorCommandTarget(), out var filter));
-            // The language service shows "$x" of the PHP part: the page shows it where it stands there.
-            ((ViewFilter)filter).TextView.EnsureSpanVisible(new TextSpan { iStartLine = 1, iStartIndex = 6, iEndLine = 1, iEndIndex = 8 });
+            // The language service shows "$x" of the PHP part: the page shows it where it stands there;
+            // a span of no block in the page is not shown.
+            var view = ((ViewFilter)filter).TextView;
+            Assert.NotEqual(0, view.EnsureSpanVisible(new TextSpan { iEndIndex = 1 }));
+            view.EnsureSpanVisible(new TextSpan { iStartLine = 1, iStartIndex = 6, iEndLine = 1, iEndIndex = 8 });
             var shown = Assert.Single(host.Shown);
             Assert.Equal((1, 14, 1, 16), (shown.iStartLine, shown.iStartIndex, shown.iEndLine, shown.iEndIndex));
             // An error found there is marked in the page, where "$x" stands.
