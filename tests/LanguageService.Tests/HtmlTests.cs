@@ -12,8 +12,8 @@ using Xunit;
 
 public class HtmlTests
 {
-    // The colour items of markup: attribute name, attribute value, tag name, comment, tag delimiter.
-    const int AttributeName = 8, AttributeValue = 9, TagName = 10, Comment = 11, Delimiter = 12;
+    // The colour items of markup: attribute name, attribute value, tag name, comment, tag delimiter, '='.
+    const int AttributeName = 8, AttributeValue = 9, TagName = 10, Comment = 11, Delimiter = 12, Operator = 13;
     // What the code appends to a tag name it offers for closing (a hidden string: a placeholder here).
     static readonly string TagEnd = StringTable.GetString(1632535443);
 
@@ -53,7 +53,7 @@ public class HtmlTests
     public void Markup_colours_tags_and_attributes_and_hands_php_to_the_php_scanner() => TestIde.Run(_ =>
     {
         var tokens = Colours("<p class=\"note\">Hi <?php echo $name; ?></p>");
-        Assert.Equal(new[] { ("<", Delimiter), ("p", TagName), (" ", 0), ("class", AttributeName), ("=", 13), ("\"note\"", AttributeValue), (">", Delimiter), ("Hi ", 0) }, tokens.Take(8));
+        Assert.Equal(new[] { ("<", Delimiter), ("p", TagName), (" ", 0), ("class", AttributeName), ("=", Operator), ("\"note\"", AttributeValue), (">", Delimiter), ("Hi ", 0) }, tokens.Take(8));
         Assert.Contains(("echo", (int)TokenColor.Keyword), tokens);
         Assert.Contains(("$name", 16), tokens);
         Assert.Equal(new[] { ("</", Delimiter), ("p", TagName), (">", Delimiter) }, tokens.Skip(tokens.Count - 3));
@@ -99,9 +99,9 @@ public class HtmlTests
     [InlineData("<tr><|", "th td /tr")]
     [InlineData("<tr><td>1</td><|", "th td /tr")]                  // a closed element is not open
     [InlineData("<tr><td><ul><li>a<li>b</td><|", "th td /tr")]     // nor are those left open inside it
-    [InlineData("<tr></b><|", "th td /tr")]                        // an end tag of no open element
     [InlineData("<a><img src=\"x\"><|", "span img br /a")]          // nor is an empty one
     [InlineData("<button><span/><|", "span img /button")]          // nor a self-closed one
+    [InlineData("<tr></b><|", "th td /tr")]                        // an end tag of no open element closes none
     [InlineData("<select><!-- <p> --><|", "option /select")]        // tags in a comment are text
     [InlineData("<ul><?php foreach ($a as $x) { ?><|", "li /ul")]
     [InlineData("<tr><t|", "th td")]                               // a typed name filters, closing ones are left out
@@ -109,19 +109,18 @@ public class HtmlTests
     public void Elements_offered_are_the_children_of_the_open_element(string text, string offered) =>
         TestIde.Run(_ => Assert.Equal(offered, Offered(text)));
 
-    [Theory]
-    [InlineData("<html><body><div><p>x</p><br><span>\n</|", "span div body html")]
-    [InlineData("<html><body><div><span></|\n</div>", "span body html")]       // closed after the caret
-    [InlineData("<html><body><div><span></s|", "span")]
-    public void Closing_tag_offers_the_open_elements_innermost_first(string text, string offered) => TestIde.Run(_ =>
+    [Fact]
+    public void Closing_tag_offers_the_open_elements_innermost_first() => TestIde.Run(_ =>
     {
-        Assert.Equal(offered, Offered(text));
+        Assert.Equal("span div body html", Offered("<html><body><div><p>x</p><br><span>\n</|"));
+        Assert.Equal("span body html", Offered("<html><body><div><span></|\n</div>"));      // closed after the caret
+        Assert.Equal("span", Offered("<html><body><div><span></s|"));
         using (var window = Open("<div></"))
             Assert.Equal(new[] { "div" + TagEnd }, Offered(((PhpSource)window.Source).GetDocumentState(), 0, 7));
     });
 
     [Theory]
-    [InlineData("<meta |", "name http-equiv content")]                  // global attributes left out
+    [InlineData("<meta |", "name http-equiv content")]                  // an element without the global ones
     [InlineData("<html x|", "xmlns")]                                   // a duplicate (xml:lang of lang) left out
     [InlineData("<script src=\"<?php echo $u; ?>\" |", "type src")]
     [InlineData("<select onchange=\"go()\" m|", "multiple")]
