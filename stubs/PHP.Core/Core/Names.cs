@@ -110,7 +110,7 @@ namespace PHP.Core
         }
     }
 
-    /// <summary>A qualified name as written in a type position (class name of a static access, base class, catch ...).</summary>
+    /// <summary>A qualified name in a type position: as written (class name of a static access, catch ...), fully qualified in a declaration's heading.</summary>
     public struct GenericQualifiedName
     {
         private readonly QualifiedName qualifiedName;

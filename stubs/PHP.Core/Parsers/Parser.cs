@@ -617,7 +617,18 @@ namespace PHP.Core.Parsers
 
         private void NameList(List<GenericQualifiedName> names)
         {
-            do names.Add(new GenericQualifiedName(ParseName())); while (Accept(','));
+            do names.Add(new GenericQualifiedName(FullName(ParseName()))); while (Accept(','));
+        }
+
+        /// <summary>A class name of a declaration's heading (base class, interfaces, traits) made fully qualified:
+        /// through the alias of its first segment, else in the current namespace.</summary>
+        private QualifiedName FullName(QualifiedName name)
+        {
+            if (name.IsFullyQualifiedName) return name;
+            QualifiedName alias;
+            if ((ns != null ? ns.Aliases : SourceUnit.Aliases).TryGetValue(name.IsSimpleName ? name.Name.Value : name.Namespaces[0].Value, out alias))
+                return name.IsSimpleName ? alias : new QualifiedName(name.Name, alias.Namespaces.Concat(new[] { alias.Name }).Concat(name.Namespaces.Skip(1)).ToArray(), true);
+            return new QualifiedName(name.Name, (ns != null ? ns.QualifiedName.Namespaces : Name.EmptyNames).Concat(name.Namespaces).ToArray(), true);
         }
 
         private Statement ParseNamespace()
@@ -743,7 +754,7 @@ namespace PHP.Core.Parsers
             if (Accept(Tokens.T_EXTENDS))
             {
                 if (keyword.Kind == Tokens.T_INTERFACE) NameList(implements);
-                else baseClass = new GenericQualifiedName(ParseName());
+                else baseClass = new GenericQualifiedName(FullName(ParseName()));
             }
             if (Accept(Tokens.T_IMPLEMENTS)) NameList(implements);
             Position heading = Span(keyword.Pos);
@@ -812,7 +823,7 @@ namespace PHP.Core.Parsers
         {
             Position start = Next().Pos;
             var traits = new List<QualifiedName>();
-            do traits.Add(ParseName()); while (Accept(','));
+            do traits.Add(FullName(ParseName())); while (Accept(','));
             ShortPosition headingEnd = After(last.Pos);
             var adaptations = new List<TraitsUse.TraitAdaptation>();
             if (!Accept('{')) return new TraitsUse(End(start), headingEnd, traits, false, adaptations);
@@ -822,14 +833,14 @@ namespace PHP.Core.Parsers
                 QualifiedName? trait = null;
                 if (Is(Tokens.T_NS_SEPARATOR) || Peek(1).Kind == Tokens.T_DOUBLE_COLON || Peek(1).Kind == Tokens.T_NS_SEPARATOR)
                 {
-                    trait = ParseName();
+                    trait = FullName(ParseName());
                     Expect(Tokens.T_DOUBLE_COLON);
                 }
                 Tuple<QualifiedName?, Name> member = Tuple.Create(trait, new Name(Word().Text));
                 if (Accept(Tokens.T_INSTEADOF))
                 {
                     var ignored = new List<QualifiedName>();
-                    do ignored.Add(ParseName()); while (Accept(','));
+                    do ignored.Add(FullName(ParseName())); while (Accept(','));
                     adaptations.Add(new TraitsUse.TraitAdaptationPrecedence(End(s), member, ignored));
                     continue;
                 }
