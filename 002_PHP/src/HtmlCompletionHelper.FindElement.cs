@@ -61,7 +61,7 @@ static partial class HtmlCompletionHelper
 				return null;
 			use = call ? (VarLikeConstructUse)CreateCall(name) : new DirectVarUse(Position.Invalid, name);
 			use.IsMemberOf = owner;
-			info.Type = call ? BaseSymbol.SymbolTypes.FunctionOrMethod : name.Length == 0 ? BaseSymbol.SymbolTypes.Any : BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Field;
+			info.Type = call ? BaseSymbol.SymbolTypes.FunctionOrMethod : BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Field;
 		}
 		else if (isVariable)
 		{
