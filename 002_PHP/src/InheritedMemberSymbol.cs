@@ -42,7 +42,7 @@ sealed class InheritedMemberSymbol : BaseSymbol, IClassDescriptor
         }
         if (members != null)
         {
-            return new SymbolGroup(members, SymbolGroup.GroupKind.Object, 32);
+            return new SymbolGroup(EnumerableExtensions.Concat(members, GetInheritedSymbols(context)), SymbolGroup.GroupKind.Object, 32);
         }
         return SymbolGroup.CreateEmpty();
     }
