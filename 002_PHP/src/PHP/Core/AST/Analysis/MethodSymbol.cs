@@ -83,7 +83,7 @@ namespace PHP.Core.AST.Analysis
             : base(tag.MethodName, EditorHelpers.ToTextSpan(new Position(tag.StartPosition.Line, tag.StartPosition.Column, -1, tag.EndPosition.Line, tag.EndPosition.Column, -1)),
             EditorHelpers.InvalidSpan,
             new Signature(new Core.AST.Signature(false, tag.Parameters.ToList<FormalParam>())),
-            (int)(PhpMemberAttributes.Static | PhpMemberAttributes.Public),
+            (int)ClassMemberInfo.Function + AccessFlagUtils.AccessOrder(PhpMemberAttributes.Static | PhpMemberAttributes.Public),
             containingClass, null)
         {
             this.doc_return_typehint = tag.TypeNames;
