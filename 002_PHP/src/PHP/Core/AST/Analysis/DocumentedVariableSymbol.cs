@@ -126,6 +126,16 @@ namespace PHP.Core.AST.Analysis
             }
             return null;
         }
+
+        /// <summary>
+        /// The elements of an array type (Foo[]) are known once the hint is resolved.
+        /// </summary>
+        public override SymbolGroup LookupArrayMembers(DebugTreeTracer tracer, ISet<BaseSymbol> callStack)
+        {
+            if (!string.IsNullOrEmpty(phpDocTypeHint))
+                ResolveTypeHint();
+            return base.LookupArrayMembers(tracer, callStack);
+        }
         #endregion
     }
 
