@@ -146,11 +146,14 @@ public class AnalysisTests
     });
 
     [Fact]
-    public void Doc_comment_types_give_members_of_parameters_returned_values_and_variables() => Open(w =>
+    public void Doc_comment_types_give_members_of_parameters_returned_values_variables_and_array_elements_and_class_tags_add_members() => Open(w =>
     {
         Lists(Completion(w, "{ $child->"), "toy pub");
         Lists(Completion(w, "parentOf()->"), "pub run", "toy");
         Lists(Completion(w, "$local->"), "pub run", "toy");
+        Lists(Completion(w, "$kid->"), "age grow");
+        Lists(Completion(w, "grow(1)->"), "toy");
+        Lists(Completion(w, "$one->"), "toy");
     });
 }
 

@@ -10,6 +10,10 @@ class Base {
     function own() { $this->; }
 }
 
+/**
+ * @property int $age years
+ * @method Kid grow(int $by)
+ */
 class Kid extends Base {
     use Greets;
     public $toy;
@@ -23,11 +27,13 @@ class Kid extends Base {
  * @param Kid $child the child
  */
 function render($child, $times = 2) { $child->; /** @var Base $local */ $local->; }
+function all() { /** @var Kid[] $kids */ foreach ($kids as $one) { $one->; } }
 
 $kid = new Kid();
 $kid->;
 Base::;
 $kid->parentOf()->;
+$kid->grow(1)->;
 $result = render($kid, 3);
 $x = re;
 $h = new H(); $h->;
