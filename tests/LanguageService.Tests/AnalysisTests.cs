@@ -87,11 +87,16 @@ public class AnalysisTests
     [Fact]
     public void Go_to_definition_on_a_class_name_gives_the_span_of_its_declaration() => Open(w =>
     {
-        var at = After("new Ki");
-        var found = Symbols(Parse(w, ParseReason.Goto, at), at, new SymbolInfo { StartsWithMatch = true, Type = BaseSymbol.SymbolTypes.Any | BaseSymbol.SymbolTypes.AccessStatic });
-        Assert.Equal("App\\Kid", found.Single().GetName());
-        found[0].GetCacheFilePath(out var span);
-        Assert.Equal((After("class Kid").Line, 0, After("class Kid").Line, 0), (span.iStartLine, span.iStartIndex, span.iEndLine, span.iEndIndex));
+        // and on a function's or a method's name, the start of theirs
+        foreach (var (use, name, declaration) in new[] { ("new Ki", "App\\Kid", "class Kid"), ("= rend", "App\\render", "function render"), ("$kid->pare", "parentOf", "function parentOf") })
+        {
+            var at = After(use);
+            var found = Symbols(Parse(w, ParseReason.Goto, at), at, new SymbolInfo { StartsWithMatch = true, Type = BaseSymbol.SymbolTypes.Any | BaseSymbol.SymbolTypes.AccessStatic });
+            Assert.Equal(name, found.Single().GetName());
+            found[0].GetCacheFilePath(out var span);
+            var start = After(declaration);
+            Assert.Equal((start.Line, start.Col - declaration.Length, start.Line, start.Col - declaration.Length), (span.iStartLine, span.iStartIndex, span.iEndLine, span.iEndIndex));
+        }
     });
 
     [Fact]
@@ -143,6 +148,7 @@ public class AnalysisTests
     {
         Lists(Completion(w, "$h->"), "tool make", "pub");
         Lists(Completion(w, "$t->"), "tool make", "pub");
+        Lists(Completion(w, "new \\Tools\\He", ParseReason.CompleteWord), "Tools\\Helper");
     });
 
     [Fact]
