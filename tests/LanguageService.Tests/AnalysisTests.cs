@@ -75,7 +75,7 @@ public class AnalysisTests
         var scope = Parse(w, ParseReason.MethodTip, After("render($kid, "), sink);
         Assert.Equal(("render", 1), (sink.Names, sink.Parameter));
 
-        // the scope is asked at the start of the call's name, as the editor asks GetMethods
+        // the editor asks GetMethods at the start of the call's name, which looks one column further
         var methods = new SymbolMethodList(Symbols(scope, (sink.Name.iStartLine, sink.Name.iStartIndex + 1), new SymbolInfo { StartsWithMatch = true, Type = Tip }));
         Assert.Equal((1, 2), (methods.GetCount(), methods.GetParameterCount(0)));
         methods.GetParameterInfo(0, sink.Parameter, out var name, out var display, out var description);
