@@ -40,7 +40,7 @@ public class FormatTests
 
     /// What PhpViewFilter.ReformatDocument does once formatting is allowed: the spacing pass over the
     /// document, then (MPF's ReformatDocument) the indenting pass, PhpSource.ReformatSpan.
-    static string FormatDocument(string text, int indentSize = 4, bool insertTabs = false)
+    internal static string FormatDocument(string text, int indentSize = 4, bool insertTabs = false)
     {
         string result = null;
         Open(text, indentSize, insertTabs, (window, source) =>

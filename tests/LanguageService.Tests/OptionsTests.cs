@@ -187,6 +187,25 @@ public class OptionsTests
     });
 
     [Fact]
+    public void Single_line_blocks_unchecked_on_the_wrapping_page_are_saved_and_broken_by_the_formatter() => TestIde.Run(package =>
+    {
+        var page = Page<ReformatterOptions.WrappingPage>(package);
+        try
+        {
+            using (var form = Show(page))
+                Find<TreeViewNoDblClick>(form).Nodes[0].Checked = false;
+            SaveAndReload(page, () => page.LeaveSingleLineBlock = true);
+            // Run as format document runs it once the licence check has passed.
+            Assert.Equal("<?php\nif ($a) {\n    return $b;\n}\n", FormatTests.FormatDocument("<?php\nif ($a) { return $b; }\n"));
+        }
+        finally
+        {
+            page.LeaveSingleLineBlock = true;
+            page.SaveSettingsToStorage();
+        }
+    });
+
+    [Fact]
     public void Formatting_pages_are_disabled_without_a_licence_and_preview_each_option_as_it_is_toggled() => TestIde.Run(package =>
     {
         var texts = CoreMessages.GetResourceManager();
