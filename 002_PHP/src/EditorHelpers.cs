@@ -766,7 +766,7 @@ internal static class EditorHelpers
             return;
 
         // Reformatting is skipped entirely when the code-formatting feature is off.
-        if (!PhpLanguage.GetFeature(Features.CodeFormatting, true))
+        if (!PhpLanguage.CheckFeature(Features.CodeFormatting, true))
             return;
 
         EditArray mgr = new EditArray(m, view, false, ErrorMessages.ResourceText11());

@@ -154,7 +154,7 @@ sealed internal class PhpLibraryService : SLibraryService, IVsSimpleLibrary2, IP
         out IVsSimpleObjectList2 ppIVsSimpleObjectList2)
     {
         // When the class-view feature is turned off, every request fails, including the root list.
-        if (!PhpLanguage.IsEnabled(Features.ClassView, true))
+        if (!PhpLanguage.CheckFeature(Features.ClassView, true))
         {
             ppIVsSimpleObjectList2 = null;
             return VSConstants.E_FAIL;

@@ -218,7 +218,7 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
     public override string GetDataTipText(int line, int column, out TextSpan span)
     {
         span = new TextSpan();
-        if (!PhpLanguage.IsBetaContent(Features.CodeSense, true)) return null;
+        if (!PhpLanguage.CheckFeature(Features.CodeSense, true)) return null;
 
         TokenInfo tokenInfo;
         try
@@ -275,7 +275,7 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
 
     public override Declarations GetDeclarations(IVsTextView view, int line, int column, TokenInfo info, ParseReason reason)
     {
-        if (!PhpLanguage.IsBetaContent(Features.CodeCompletion, true)) return null;
+        if (!PhpLanguage.CheckFeature(Features.CodeCompletion, true)) return null;
 
         try
         {
@@ -305,7 +305,7 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
 
     public override Methods GetMethods(int line, int column, string name)
     {
-        if (!PhpLanguage.IsBetaContent(Features.MethodAssist, true)) return null;
+        if (!PhpLanguage.CheckFeature(Features.MethodAssist, true)) return null;
 
         try
         {
@@ -330,7 +330,7 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
     {
         span = new TextSpan();
 
-        if (!PhpLanguage.IsBetaContent(Features.CodeSense, false)) return null;
+        if (!PhpLanguage.CheckFeature(Features.CodeSense, false)) return null;
 
         if (cmd == VSConstants.VSStd97CmdID.GotoDecl || cmd == VSConstants.VSStd97CmdID.GotoDefn)
         {

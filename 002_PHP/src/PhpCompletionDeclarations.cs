@@ -781,7 +781,7 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
     public override char OnAutoComplete(IVsTextView textView, string text, char commitCharacter, int index)
     {
         // The '\0' result means no character is passed on.
-        if (!snippetsEnabled || !PhpLanguage.IntellisenseEnabled(Features.CodeSnippets, true))
+        if (!snippetsEnabled || !PhpLanguage.CheckFeature(Features.CodeSnippets, true))
             return '\0';
 
         BaseSymbol symbol = GetSymbol(index);

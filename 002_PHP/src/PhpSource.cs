@@ -207,7 +207,7 @@ sealed partial class PhpSource : Source
     internal void IndentCurrentLine(IVsTextView textView, int offset)
     {
         if (LanguageService.Preferences.IndentStyle != IndentingStyle.Smart ||
-            !PhpLanguage.TestFeatureFlag(Features.SmartIndent, true))
+            !PhpLanguage.CheckFeature(Features.SmartIndent, true))
             return;
 
         int current_line, current_index;
@@ -243,7 +243,7 @@ sealed partial class PhpSource : Source
     internal void ReindentBlockOnBrace(IVsTextView textView, int offset, bool isRightBrace)
     {
         if (LanguageService.Preferences.IndentStyle != IndentingStyle.Smart ||
-            !PhpLanguage.TestFeatureFlag(Features.SmartIndent, true))
+            !PhpLanguage.CheckFeature(Features.SmartIndent, true))
             return;
 
         int current_line, current_index;
@@ -310,7 +310,7 @@ sealed partial class PhpSource : Source
         if (textView == null ||
             this.LanguageService.IsDebugging ||
             !GetPhpLanguage().GetReformatterOptions().GetOptions().AutomaticFormatOnSemicolon ||
-            !PhpLanguage.TestFeatureFlag(Features.SmartIndent, true))
+            !PhpLanguage.CheckFeature(Features.SmartIndent, true))
             return;
 
         int current_line, current_index;
@@ -336,7 +336,7 @@ sealed partial class PhpSource : Source
     {
         if (textView == null || this.LanguageService.IsDebugging ||
             GetPhpLanguage().Preferences.IndentStyle != IndentingStyle.Smart ||
-            !PhpLanguage.TestFeatureFlag(Features.SmartIndent, true))
+            !PhpLanguage.CheckFeature(Features.SmartIndent, true))
             return;
 
         int current_line, current_index;
@@ -395,7 +395,7 @@ sealed partial class PhpSource : Source
             !string.IsNullOrWhiteSpace(segment.Remove(current_index - DOCUMENT_SEGMENT_REQUIRED_LENGTH)))
             return;
 
-        if (!PhpLanguage.TestFeatureFlag(Features.PhpDoc, true))
+        if (!PhpLanguage.CheckFeature(Features.PhpDoc, true))
             return;
 
         var tokens = GetLineTokens(current_line);

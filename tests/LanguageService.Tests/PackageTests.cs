@@ -90,11 +90,8 @@ public class PackageTests
     public void Every_licence_gate_refuses_every_feature_when_the_IDE_has_no_licensing_service() => TestIde.Run(_ =>
     {
         Assert.Null(Package.GetGlobalService(typeof(SLicensingService)));
-        var gates = new Func<Features, bool, bool>[] { PhpLanguage.CheckFeature, PhpLanguage.GetFeature, PhpLanguage.CheckIfFeatureEnabled,
-            PhpLanguage.TestFeatureFlag, PhpLanguage.IsBetaContent, PhpLanguage.IntellisenseEnabled, PhpLanguage.IsEnabled };
-        foreach (var gate in gates)
-            foreach (Features feature in Enum.GetValues(typeof(Features)))
-                Assert.False(gate(feature, true) || gate(feature, false), gate.Method.Name + " " + feature);
+        foreach (Features feature in Enum.GetValues(typeof(Features)))
+            Assert.False(PhpLanguage.CheckFeature(feature, true) || PhpLanguage.CheckFeature(feature, false), feature.ToString());
     });
 
     /// What the IDE's installer (regpkg) hands registration attributes: keys with their values, kept here in a table.

@@ -155,14 +155,6 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             return false;
         }
 
-        // The callers ask the same licence check under these names.
-        internal static bool GetFeature(Features feature, bool silent) { return CheckFeature(feature, silent); }
-        internal static bool CheckIfFeatureEnabled(Features feature, bool silent) { return CheckFeature(feature, silent); }
-        internal static bool TestFeatureFlag(Features feature, bool silent) { return CheckFeature(feature, silent); }
-        internal static bool IsBetaContent(Features feature, bool silent) { return CheckFeature(feature, silent); }
-        internal static bool IntellisenseEnabled(Features feature, bool silent) { return CheckFeature(feature, silent); }
-        internal static bool IsEnabled(Features feature, bool silent) { return CheckFeature(feature, silent); }
-
         /// <summary>
         /// Gets the number of supported colorable items.
         /// </summary>

@@ -242,7 +242,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService.OptionPages
         {
             // When code formatting is enabled the controls stay as they are; otherwise the tree is
             // disabled and notices take the place of the preview.
-            if (PhpLanguage.CheckIfFeatureEnabled(Features.CodeFormatting, true)) return;
+            if (PhpLanguage.CheckFeature(Features.CodeFormatting, true)) return;
 
             treeView.Enabled = false;
             noPreview.Visible = noPreviewSorry.Visible = true;
@@ -305,7 +305,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService.OptionPages
         {
             // Passing false here, instead of true, is what separates this call from the check in
             // PepareControls.
-            PhpLanguage.CheckIfFeatureEnabled(Features.CodeFormatting, false);
+            PhpLanguage.CheckFeature(Features.CodeFormatting, false);
         }
     }
 }
