@@ -32,7 +32,7 @@ static class Program
             buffer.Colorizer.GetStartState(out int state);
             for (int i = 0; i < buffer.LineCount; i++)
             {
-                string text = buffer.Text.Substring(buffer.Offset(i, 0), buffer.LineLength(i));
+                string text = buffer.LineText(i);
                 var colours = new uint[text.Length + 1];
                 IntPtr p = Marshal.StringToHGlobalUni(text);
                 try { state = buffer.Colorizer.ColorizeLine(i, text.Length, p, state, colours); } finally { Marshal.FreeHGlobal(p); }
@@ -61,12 +61,11 @@ static class Program
 
             // Outlining: the hidden regions the language service added to the buffer's session.
             Console.WriteLine("Outlining regions:");
-            if (MiniShell.TextManager.Sessions.TryGetValue(buffer, out var session))
-                foreach (var r in session.Regions)
-                {
-                    var span = r.Region.tsHiddenText;
-                    Console.WriteLine($"  {span.iStartLine + 1}:{span.iStartIndex + 1} to {span.iEndLine + 1}:{span.iEndIndex + 1} {r.Region.pszBanner}");
-                }
+            foreach (var region in window.Regions)
+            {
+                var span = region.tsHiddenText;
+                Console.WriteLine($"  {span.iStartLine + 1}:{span.iStartIndex + 1} to {span.iEndLine + 1}:{span.iEndIndex + 1} {region.pszBanner}");
+            }
 
             // The navigation bar follows the caret: its two combos list types and members, the current ones marked.
             Console.WriteLine($"Navigation bar at {line}:{column}:");

@@ -12,11 +12,10 @@ public class FakeComponentManager : ComponentManagerStub
 
     public override int FRegisterComponent(IOleComponent piComponent, OLECRINFO[] pcrinfo, out uint pdwComponentID)
     {
-        Log("IOleComponentManager.FRegisterComponent");
         components[pdwComponentID = next++] = new Registration { Component = piComponent, Info = pcrinfo[0] };
         return 1;
     }
-    public override int FRevokeComponent(uint dwComponentID) { Log("IOleComponentManager.FRevokeComponent"); return components.Remove(dwComponentID) ? 1 : 0; }
+    public override int FRevokeComponent(uint dwComponentID) { return components.Remove(dwComponentID) ? 1 : 0; }
 
     /// One idle pass of the message loop: every component that asked for idle time gets FDoIdle, with
     /// the periodic flag once its interval has passed since its last periodic call.

@@ -15,8 +15,8 @@ public class FakeHierarchy : HierarchyStub
     public readonly Guid ProjectGuid = Guid.NewGuid();
     public readonly Item RootItem = new Item { Id = Root, IsFolder = true };
     readonly Dictionary<uint, Item> items = new Dictionary<uint, Item>();
-    readonly Dictionary<uint, IVsHierarchyEvents> sinks = new Dictionary<uint, IVsHierarchyEvents>();
-    uint nextItem = 1, nextCookie = 1;
+    readonly ConnectionPoint<IVsHierarchyEvents> events = new ConnectionPoint<IVsHierarchyEvents>(null);
+    uint nextItem = 1;
 
     /// A project named after its folder (directory null: the miscellaneous files project, which has none).
     public FakeHierarchy(string name, string directory)
@@ -53,24 +53,22 @@ public class FakeHierarchy : HierarchyStub
         var parent = RootItem;
         var prev = parent.Children.LastOrDefault();
         var item = NewItem(parent, System.IO.Path.GetFullPath(path), false);
-        foreach (var s in sinks.Values.ToList()) s.OnItemAdded(parent.Id, prev?.Id ?? VSConstants.VSITEMID_NIL, item.Id);
+        foreach (var s in events.Sinks) s.OnItemAdded(parent.Id, prev?.Id ?? VSConstants.VSITEMID_NIL, item.Id);
         return item;
     }
     /// Tells the advised sinks that the item goes, then removes it.
     public void RemoveItem(Item item)
     {
-        foreach (var s in sinks.Values.ToList()) s.OnItemDeleted(item.Id);
+        foreach (var s in events.Sinks) s.OnItemDeleted(item.Id);
         item.Parent.Children.Remove(item); items.Remove(item.Id);
     }
-    public void RaisePropertyChanged(uint itemid, int propid) { foreach (var s in sinks.Values.ToList()) s.OnPropertyChanged(itemid, propid, 0); }
 
-    public override int AdviseHierarchyEvents(IVsHierarchyEvents pEventSink, out uint pdwCookie) { Log("IVsHierarchy.AdviseHierarchyEvents"); sinks[pdwCookie = nextCookie++] = pEventSink; return 0; }
-    public override int UnadviseHierarchyEvents(uint dwCookie) { Log("IVsHierarchy.UnadviseHierarchyEvents"); sinks.Remove(dwCookie); return 0; }
+    public override int AdviseHierarchyEvents(IVsHierarchyEvents pEventSink, out uint pdwCookie) { events.Advise(pEventSink, out pdwCookie); return 0; }
+    public override int UnadviseHierarchyEvents(uint dwCookie) { events.Unadvise(dwCookie); return 0; }
 
     static int Id(Item i) => i == null ? unchecked((int)VSConstants.VSITEMID_NIL) : unchecked((int)i.Id);
     public override int GetProperty(uint itemid, int propid, out object pvar)
     {
-        Log("IVsHierarchy.GetProperty " + (__VSHPROPID)propid);
         pvar = null;
         if (!items.TryGetValue(itemid, out var item)) return VSConstants.E_INVALIDARG;
         switch ((__VSHPROPID)propid)
@@ -93,7 +91,6 @@ public class FakeHierarchy : HierarchyStub
 
     public override int GetGuidProperty(uint itemid, int propid, out Guid pguid)
     {
-        Log("IVsHierarchy.GetGuidProperty " + (__VSHPROPID)propid);
         pguid = Guid.Empty;
         if (!items.TryGetValue(itemid, out var item)) return VSConstants.E_INVALIDARG;
         if (propid == (int)__VSHPROPID.VSHPROPID_ProjectIDGuid && itemid == Root) { pguid = ProjectGuid; return 0; }
@@ -104,7 +101,6 @@ public class FakeHierarchy : HierarchyStub
 
     public override int GetCanonicalName(uint itemid, out string pbstrName)
     {
-        Log("IVsHierarchy.GetCanonicalName");
         pbstrName = null;
         if (!items.TryGetValue(itemid, out var item)) return VSConstants.E_INVALIDARG;
         pbstrName = itemid == Root ? ProjectFile : item.Path; return 0;

@@ -7,32 +7,29 @@ using Microsoft.VisualStudio.Shell.Interop;
 public class FakeSolution : SolutionStub
 {
     public readonly List<FakeHierarchy> Projects = new List<FakeHierarchy>();
-    readonly Dictionary<uint, IVsSolutionEvents> sinks = new Dictionary<uint, IVsSolutionEvents>();
-    uint next = 1;
+    readonly ConnectionPoint<IVsSolutionEvents> events = new ConnectionPoint<IVsSolutionEvents>(null);
 
     /// Opens a project in the solution and tells the advised listeners, as the IDE does when a solution opens.
     public FakeHierarchy Open(FakeHierarchy project)
     {
         Projects.Add(project);
-        foreach (var s in sinks.Values.ToList()) s.OnAfterOpenProject(project, 0);
+        foreach (var s in events.Sinks) s.OnAfterOpenProject(project, 0);
         return project;
     }
     public void Close(FakeHierarchy project)
     {
-        foreach (var s in sinks.Values.ToList()) s.OnBeforeCloseProject(project, 0);
+        foreach (var s in events.Sinks) s.OnBeforeCloseProject(project, 0);
         Projects.Remove(project);
     }
 
-    public override int AdviseSolutionEvents(IVsSolutionEvents pSink, out uint pdwCookie) { Log("IVsSolution.AdviseSolutionEvents"); sinks[pdwCookie = next++] = pSink; return 0; }
-    public override int UnadviseSolutionEvents(uint dwCookie) { Log("IVsSolution.UnadviseSolutionEvents"); sinks.Remove(dwCookie); return 0; }
+    public override int AdviseSolutionEvents(IVsSolutionEvents pSink, out uint pdwCookie) { events.Advise(pSink, out pdwCookie); return 0; }
+    public override int UnadviseSolutionEvents(uint dwCookie) { events.Unadvise(dwCookie); return 0; }
     public override int GetProjectEnum(uint grfEnumFlags, ref Guid rguidEnumOnlyThisType, out IEnumHierarchies ppenum)
     {
-        Log("IVsSolution.GetProjectEnum");
         ppenum = new EnumHierarchies(Projects.ToArray()); return 0;
     }
     public override int GetProjectOfUniqueName(string pszUniqueName, out IVsHierarchy ppHierarchy)
     {
-        Log("IVsSolution.GetProjectOfUniqueName");
         ppHierarchy = Projects.FirstOrDefault(p => string.Equals(p.ProjectFile, pszUniqueName, StringComparison.OrdinalIgnoreCase));
         return ppHierarchy == null ? unchecked((int)0x80070057) : 0;
     }

@@ -1,5 +1,4 @@
 // Stands in for the IDE's editor text buffer and its snapshots (ITextBuffer, ITextSnapshot, ITextSnapshotLine) over the text of a StringTextLines.
-using System.Collections.Generic;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Utilities;
 
@@ -10,13 +9,12 @@ public class FakeTextBuffer : TextBufferStub
     public FakeTextBuffer(StringTextLines lines) { Lines = lines; }
     public override PropertyCollection Properties { get; } = new PropertyCollection();
     /// Never raised: edits go through the IVsTextLines side (StringTextLines.Replace).
-    public override event System.EventHandler<TextContentChangedEventArgs> Changed { add { Log("ITextBuffer.add_Changed"); } remove { Log("ITextBuffer.remove_Changed"); } }
+    public override event System.EventHandler<TextContentChangedEventArgs> Changed { add { } remove { } }
     public override ITextSnapshot CurrentSnapshot
     {
         get
         {
-            Log("ITextBuffer.get_CurrentSnapshot");
-            if (snapshot == null || !ReferenceEquals(snapshot.Text, Lines.Text)) snapshot = new FakeTextSnapshot(this, Lines.Text);
+            if (snapshot == null || !ReferenceEquals(snapshot.Text, Lines.Text)) snapshot = new FakeTextSnapshot(this, Lines.Text, Lines.Starts());
             return snapshot;
         }
     }
@@ -26,7 +24,7 @@ public class FakeTextSnapshot : TextSnapshotStub
 {
     public readonly string Text;
     readonly FakeTextBuffer buffer;
-    public FakeTextSnapshot(FakeTextBuffer buffer, string text) { this.buffer = buffer; Text = text; }
+    public FakeTextSnapshot(FakeTextBuffer buffer, string text, int[] starts) { this.buffer = buffer; Text = text; this.starts = starts; }
     public override ITextBuffer TextBuffer => buffer;
     public override int Length => Text.Length;
     public override char this[int position] => Text[position];
@@ -34,19 +32,12 @@ public class FakeTextSnapshot : TextSnapshotStub
     public override string GetText(int startIndex, int length) => Text.Substring(startIndex, length);
     public override string GetText(Span span) => Text.Substring(span.Start, span.Length);
 
-    // Lines end at "\n" (with a "\r" before it, that is part of the line break too).
-    int[] starts;
-    int[] Starts()
-    {
-        if (starts != null) return starts;
-        var l = new List<int> { 0 };
-        for (int i = 0; i < Text.Length; i++) if (Text[i] == '\n') l.Add(i + 1);
-        return starts = l.ToArray();
-    }
-    public override int LineCount => Starts().Length;
+    // Lines end at "\n" (with a "\r" before it, that is part of the line break too), as in the IVsTextLines side.
+    readonly int[] starts;
+    public override int LineCount => starts.Length;
     public override ITextSnapshotLine GetLineFromLineNumber(int lineNumber)
     {
-        var st = Starts();
+        var st = starts;
         int start = st[lineNumber], next = lineNumber + 1 < st.Length ? st[lineNumber + 1] : Text.Length, end = next;
         if (end > start && Text[end - 1] == '\n') end--;
         if (end > start && Text[end - 1] == '\r') end--;
@@ -54,7 +45,7 @@ public class FakeTextSnapshot : TextSnapshotStub
     }
     public override ITextSnapshotLine GetLineFromPosition(int position)
     {
-        int line = System.Array.BinarySearch(Starts(), position);
+        int line = System.Array.BinarySearch(starts, position);
         return GetLineFromLineNumber(line >= 0 ? line : ~line - 1);
     }
 }

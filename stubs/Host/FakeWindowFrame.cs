@@ -9,7 +9,6 @@ public class FakeWindowFrame : WindowFrameStub
     public IVsHierarchy Hierarchy; public uint ItemId; public string Moniker; public object DocData, DocView;
     public override int GetProperty(int propid, out object pvar)
     {
-        Log("IVsWindowFrame.GetProperty " + (__VSFPROPID)propid);
         switch ((__VSFPROPID)propid)
         {
             case __VSFPROPID.VSFPROPID_Hierarchy: pvar = Hierarchy; return 0;
@@ -25,13 +24,11 @@ public class FakeWindowFrame : WindowFrameStub
     public object ViewHelper;
     public override int SetProperty(int propid, object var)
     {
-        Log("IVsWindowFrame.SetProperty " + (__VSFPROPID)propid);
         if (propid != (int)__VSFPROPID.VSFPROPID_ViewHelper) return VSConstants.E_INVALIDARG;
         ViewHelper = var; return 0;
     }
     public override int QueryViewInterface(ref Guid riid, out IntPtr ppv)
     {
-        Log("IVsWindowFrame.QueryViewInterface");
         // The IUnknown of the doc view whatever riid asks for (see FakeServiceProvider.QueryService).
         ppv = Marshal.GetIUnknownForObject(DocView); return 0;
     }

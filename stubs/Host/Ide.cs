@@ -1,6 +1,8 @@
 // Stands in for what the IDE does when the user starts it with a package, opens a folder's solution or opens a file.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -69,6 +71,10 @@ public class DocumentWindow : IDisposable
 
     /// The language service's document (MPF's Source) behind the code window manager.
     public Source Source => ((CodeWindowManager)Manager).Source;
+
+    /// The outlining regions the language service put in the buffer's hidden text session, in text order.
+    public List<NewHiddenRegion> Regions => MiniShell.TextManager.Sessions.TryGetValue(Buffer, out var session)
+        ? session.Regions.Select(r => r.Region).ToList() : new List<NewHiddenRegion>();
 
     /// Runs the message loop until a parse of the document has been asked for and its result has
     /// come back to the UI thread (the language service parses on its own thread, the result returns

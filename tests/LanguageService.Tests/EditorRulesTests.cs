@@ -73,7 +73,7 @@ public class EditorRulesTests
         // Not outlined: one-line bodies, closures, a namespace without braces.
         using (var window = Open("outline-rules.php", "<?php\nnamespace A {\n    class B {\n        use T {\n            x as y;\n        }\n" +
             "        function m() { }\n    }\n    $f = function () {\n        return 1;\n    };\n}\nnamespace C;\nfunction g()\n{\n}\n"))
-            Assert.Equal(new[] { "1:12-11:1", "2:11-7:5", "3:13-5:9", "13:12-15:1" }, Regions(window).Select(r => Show(r.tsHiddenText)));
+            Assert.Equal(new[] { "1:12-11:1", "2:11-7:5", "3:13-5:9", "13:12-15:1" }, window.Regions.Select(r => Show(r.tsHiddenText)));
     });
 
     [Fact]
@@ -84,7 +84,7 @@ public class EditorRulesTests
             window.Buffer.Replace(4, 5, 4, 5, "\n    function b() {\n        return 2;\n    }");
             window.Buffer.Replace(1, 0, 1, 0, "\n");
             Assert.True(window.WaitForParse());
-            Assert.Equal(new[] { "2:7-9:1", "3:16-5:5", "6:16-8:5" }, Regions(window).Select(r => Show(r.tsHiddenText)));
+            Assert.Equal(new[] { "2:7-9:1", "3:16-5:5", "6:16-8:5" }, window.Regions.Select(r => Show(r.tsHiddenText)));
         }
     });
 
@@ -96,7 +96,7 @@ public class EditorRulesTests
         {
             // A region is named by the text after its marker, else by its line; a comment run by its first line.
             var expected = new[] { ("1:0-6:13", "Helpers"), ("3:0-5:13", "//#region"), ("7:0-10:7", "# one"), ("11:0-12:7", "// four"), ("15:0-17:3", "") };
-            var regions = Regions(window);
+            var regions = window.Regions;
             Assert.Equal(expected.Select(e => e.Item1), regions.Select(r => Show(r.tsHiddenText)));
             Assert.All(expected.Zip(regions, (e, r) => (e.Item2, r.pszBanner)), banner => Assert.StartsWith(banner.Item1, banner.Item2));
             var warnings = window.Source.GetTaskProvider().Tasks.Cast<DocumentTask>().Where(t => t.Priority == TaskPriority.Normal);
@@ -109,7 +109,7 @@ public class EditorRulesTests
     {
         using (var window = Open("unterminated.php", "<?php\nclass A {\n    function f() {\n        $x = 1;\n"))
         {
-            Assert.Equal(new[] { "1:7-3:15", "2:16-3:15" }, Regions(window).Select(r => Show(r.tsHiddenText)));
+            Assert.Equal(new[] { "1:7-3:15", "2:16-3:15" }, window.Regions.Select(r => Show(r.tsHiddenText)));
             Assert.Equal(4, window.Source.GetTaskProvider().Tasks.Cast<DocumentTask>().Single().Line);
             Assert.Empty(MoveCaret(window, 1, 8));
         }
@@ -199,13 +199,13 @@ public class EditorRulesTests
 
             Assert.Equal(new[] { off, on, on }, Status());
             Assert.Equal(VSConstants.S_OK, Exec(VSConstants.VSStd2KCmdID.OUTLN_STOP_HIDING_ALL));
-            Assert.Empty(Regions(window));
+            Assert.Empty(window.Regions);
             Assert.Equal(new[] { on, off, on }, Status());
 
             // Collapse to definitions parses again with methods and comments collapsed, the class open.
             Assert.Equal(VSConstants.S_OK, Exec(VSConstants.VSStd2KCmdID.OUTLN_COLLAPSE_TO_DEF));
             Assert.True(window.WaitForParse());
-            Assert.Equal(new[] { "1:7-5:1 1", "2:16-4:5 0", "6:0-7:5 0" }, Regions(window).Select(r => Show(r.tsHiddenText) + " " + r.dwState));
+            Assert.Equal(new[] { "1:7-5:1 1", "2:16-4:5 0", "6:0-7:5 0" }, window.Regions.Select(r => Show(r.tsHiddenText) + " " + r.dwState));
             Assert.Equal(new[] { off, on, on }, Status());
 
             // Each command goes on to the frame's previous helper, and so do others.

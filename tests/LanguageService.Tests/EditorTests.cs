@@ -15,10 +15,6 @@ public class EditorTests
 
     internal static string Show(TextSpan s) => $"{s.iStartLine}:{s.iStartIndex}-{s.iEndLine}:{s.iEndIndex}";
 
-    /// The outlining regions the parses put in the buffer's hidden text session, in text order.
-    internal static List<NewHiddenRegion> Regions(DocumentWindow window) =>
-        MiniShell.TextManager.Sessions[window.Buffer].Regions.Select(r => r.Region).ToList();
-
     /// Moves the caret as the user does and runs the idle loop until the language service has followed
     /// it (each caret move synchronizes the navigation bar); returns the spans the view highlights.
     internal static string[] MoveCaret(DocumentWindow window, int line, int column)
@@ -53,7 +49,7 @@ public class EditorTests
         using (var window = Open("outlining.php", "<?php\n/* Greets\n   people */\nclass Greeter {\n    function greet($who) {\n" +
             "        return \"Hi $who\";\n    }\n    function bye() {\n        return 'Bye';\n    }\n}\n"))
         {
-            var regions = Regions(window);
+            var regions = window.Regions;
             Assert.Equal(new[] { "1:0-2:12", "3:13-10:1", "4:24-6:5", "7:18-9:5" }, regions.Select(r => Show(r.tsHiddenText)));
             Assert.StartsWith("/* Greets", regions[0].pszBanner);
             Assert.All(regions, r => Assert.Equal(((int)HIDDEN_REGION_TYPE.hrtCollapsible, (uint)HIDDEN_REGION_STATE.hrsExpanded), (r.iType, r.dwState)));
@@ -65,7 +61,7 @@ public class EditorTests
     {
         using (var window = Open("page.php", "<html>\n<body>\n  <p>{ Hi }</p>\n</body>\n</html>\n"))
         {
-            Assert.Empty(Regions(window));
+            Assert.Empty(window.Regions);
             Assert.Empty(window.Source.GetTaskProvider().Tasks);
             Assert.Empty(MoveCaret(window, 2, 6));
             Assert.Empty(Entries(window, 0));

@@ -22,7 +22,7 @@ public class FormatTests
         (prefs.IndentSize, prefs.TabSize, prefs.InsertTabs) = (indentSize, 4, insertTabs);
         try
         {
-            using (var window = Ide.OpenDocument(typeof(PhpLanguage), Path.Combine(Path.GetTempPath(), "format.php"), text))
+            using (var window = EditorTests.Open("format.php", text))
                 body(window, (PhpSource)window.Source);
         }
         finally { (prefs.IndentSize, prefs.TabSize, prefs.InsertTabs) = old; }

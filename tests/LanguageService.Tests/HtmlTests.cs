@@ -17,7 +17,7 @@ public class HtmlTests
     // What the code appends to a tag name it offers for closing (a hidden string: a placeholder here).
     static readonly string TagEnd = StringTable.GetString(1632535443);
 
-    static DocumentWindow Open(string text) => Ide.OpenDocument(typeof(PhpLanguage), Path.Combine(Path.GetTempPath(), "page.php"), text);
+    static DocumentWindow Open(string text) => EditorTests.Open("page.php", text);
 
     /// The tokens the language service's colorizer gives each line of the text, the state handed on from line to line.
     static List<(string, int)> Colours(string text)

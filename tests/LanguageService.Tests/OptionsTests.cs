@@ -89,9 +89,8 @@ public class OptionsTests
 
     static bool OpensOutlined()
     {
-        using (var window = Ide.OpenDocument(typeof(PhpLanguage), Path.Combine(Path.GetTempPath(), "outlined.php"), "<?php\nfunction f()\n{\n    return 1;\n}\n"))
-            return window.Source.OutliningEnabled &&
-                Ide.RunUntil(() => MiniShell.TextManager.Sessions.TryGetValue(window.Buffer, out var session) && session.Regions.Count > 0, 5000);
+        using (var window = EditorTests.Open("outlined.php", "<?php\nfunction f()\n{\n    return 1;\n}\n"))
+            return window.Source.OutliningEnabled && Ide.RunUntil(() => window.Regions.Count > 0, 5000);
     }
 
     [Fact]
@@ -120,12 +119,11 @@ public class OptionsTests
 
     static int[] RegionStartLines()
     {
-        using (var window = Ide.OpenDocument(typeof(PhpLanguage), Path.Combine(Path.GetTempPath(), "regions.php"),
+        using (var window = EditorTests.Open("regions.php",
             "<?php\n// #region Helpers\n$a = 1;\n// #endregion\n/**\n * Doc.\n */\nfunction f() { }\n// one\n// two\n?>\n<p>\n<?php\necho 1;\n?>\n"))
         {
-            FakeHiddenTextSession session = null;
-            Ide.RunUntil(() => MiniShell.TextManager.Sessions.TryGetValue(window.Buffer, out session) && session.Regions.Count > 0, 5000);
-            return session.Regions.Select(r => r.Region.tsHiddenText.iStartLine).ToArray();
+            Ide.RunUntil(() => window.Regions.Count > 0, 5000);
+            return window.Regions.Select(r => r.tsHiddenText.iStartLine).ToArray();
         }
     }
 

@@ -26,7 +26,7 @@ public class PackageTests
     });
 
     static DocumentWindow Open(string name, params string[] lines) =>
-        Ide.OpenDocument(typeof(PhpLanguage), Path.Combine(Path.GetTempPath(), name), string.Join("\n", lines) + "\n");
+        EditorTests.Open(name, string.Join("\n", lines) + "\n");
 
     [Theory]
     [InlineData(1, 0, "1:0-1:7")]     // a statement: its span

@@ -28,7 +28,7 @@ static class TestIde
     /// Opens the text as a PHP file and returns the errors its first parse reported (the document's error tasks).
     public static List<DocumentTask> ParseErrors(string name, string text)
     {
-        using (var window = Ide.OpenDocument(typeof(PhpLanguage), Path.Combine(Path.GetTempPath(), name), text))
+        using (var window = EditorTests.Open(name, text))
             return window.Source.GetTaskProvider().Tasks.Cast<DocumentTask>().ToList();
     }
 }
