@@ -252,7 +252,7 @@ namespace PHP.Core.Parsers
                 while (n < text.Length && char.IsLetter(text[n])) n++;
                 int close = SkipBlanks(n);
                 Tokens cast;
-                if (close < text.Length && text[close] == ')' && words.TryGetValue("(" + text.Substring(i, n - i), out cast))
+                if (n > i && close < text.Length && text[close] == ')' && words.TryGetValue("(" + text.Substring(i, n - i), out cast))
                 {
                     pos = close + 1;
                     return Ret(cast, TokenCategory.Keyword);
@@ -268,6 +268,11 @@ namespace PHP.Core.Parsers
                 }
                 return Ret((Tokens)c, TokenCategory.Delimiter);
             }
+            if (",;()[]".IndexOf(c) >= 0)
+            {
+                pos++;
+                return Ret((Tokens)c, TokenCategory.Delimiter);
+            }
             Tokens op;
             for (int n = 3; n > 1; n--)
                 if (pos + n <= text.Length && operators.TryGetValue(text.Substring(pos, n), out op))
@@ -276,7 +281,6 @@ namespace PHP.Core.Parsers
                     return Ret(op, TokenCategory.Operator);
                 }
             pos++;
-            if (",;()[]".IndexOf(c) >= 0) return Ret((Tokens)c, TokenCategory.Delimiter);
             if (c == '\\') return Ret(Tokens.T_NS_SEPARATOR, TokenCategory.Operator);
             if ("+-*/%=<>!~^|&@.?:".IndexOf(c) >= 0) return Ret((Tokens)c, TokenCategory.Operator);
             return Ret(Tokens.T_ERROR, TokenCategory.Unknown);
@@ -369,8 +373,9 @@ namespace PHP.Core.Parsers
 
         bool HeredocEnd(int i)
         {
+            if (i > 0 && text[i - 1] != '\n') return false;
             string label = heredocLabel.TrimStart('\'');
-            return (i == 0 || text[i - 1] == '\n') && At(i, label) && (i + label.Length == text.Length || !IsNameChar(text[i + label.Length]));
+            return At(i, label) && (i + label.Length == text.Length || !IsNameChar(text[i + label.Length]));
         }
 
         /// <summary>Whether a variable ("$name", "${") or code ("{$") starts at i inside a string.</summary>

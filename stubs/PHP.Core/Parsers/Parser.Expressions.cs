@@ -177,10 +177,7 @@ namespace PHP.Core.Parsers
                 case Tokens.T_ISSET:
                 {
                     Next();
-                    Expect('(');
-                    var vars = new List<VariableUse>();
-                    do vars.Add(Variable(ParseExpr())); while (Accept(',') && !Is(')'));
-                    Expect(')');
+                    List<VariableUse> vars = VariableList();
                     return new IssetEx(Span(start), vars);
                 }
                 case Tokens.T_EMPTY:
@@ -228,9 +225,7 @@ namespace PHP.Core.Parsers
                 }
                 case (Tokens)'(':
                 {
-                    Next();
-                    Expression e = ParseExpr();
-                    Expect(')');
+                    Expression e = ParenExpr();
                     return Postfix(e, start);
                 }
                 case Tokens.T_CLASS_C:

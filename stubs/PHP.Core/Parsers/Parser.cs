@@ -278,6 +278,16 @@ namespace PHP.Core.Parsers
             return new BlockStmt(Span(start), list);
         }
 
+        /// <summary>The variables of isset(...) or unset(...).</summary>
+        private List<VariableUse> VariableList()
+        {
+            Expect('(');
+            var vars = new List<VariableUse>();
+            do vars.Add(Variable(ParseExpr())); while (Accept(',') && !Is(')'));
+            Expect(')');
+            return vars;
+        }
+
         private Expression ParenExpr()
         {
             Expect('(');
@@ -316,9 +326,7 @@ namespace PHP.Core.Parsers
                 }
                 case (Tokens)'{':
                 {
-                    Next();
-                    List<Statement> list = Inner((Tokens)'}');
-                    Close((Tokens)'}');
+                    List<Statement> list = Body();
                     return new BlockStmt(Span(start), list);
                 }
                 case Tokens.T_IF:
@@ -382,10 +390,7 @@ namespace PHP.Core.Parsers
                 case Tokens.T_UNSET:
                 {
                     Next();
-                    Expect('(');
-                    var vars = new List<VariableUse>();
-                    do vars.Add(Variable(ParseExpr())); while (Accept(',') && !Is(')'));
-                    Expect(')');
+                    List<VariableUse> vars = VariableList();
                     return new UnsetStmt(End(start), vars);
                 }
                 case Tokens.T_THROW:
@@ -628,7 +633,7 @@ namespace PHP.Core.Parsers
             QualifiedName alias;
             if ((ns != null ? ns.Aliases : SourceUnit.Aliases).TryGetValue(name.IsSimpleName ? name.Name.Value : name.Namespaces[0].Value, out alias))
                 return name.IsSimpleName ? alias : new QualifiedName(name.Name, alias.Namespaces.Concat(new[] { alias.Name }).Concat(name.Namespaces.Skip(1)).ToArray(), true);
-            return new QualifiedName(name.Name, (ns != null ? ns.QualifiedName.Namespaces : Name.EmptyNames).Concat(name.Namespaces).ToArray(), true);
+            return new QualifiedName(name.Name, ArrayUtils.Concat(ns != null ? ns.QualifiedName.Namespaces : Name.EmptyNames, name.Namespaces), true);
         }
 
         private Statement ParseNamespace()

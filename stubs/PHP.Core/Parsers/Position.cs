@@ -72,8 +72,6 @@ namespace PHP.Core
     {
         public readonly int FirstLine, FirstColumn, LastLine, LastColumn;
 
-        public static readonly ErrorPosition Invalid = new ErrorPosition(-1, 0, -1, 0);
-
         public ErrorPosition(int firstLine, int firstColumn, int lastLine, int lastColumn)
         {
             FirstLine = firstLine;

@@ -18,5 +18,11 @@ namespace PHP.Core.Parsers
         public char[] GetReadBuffer() { return buffer; }
         public override int Peek() { return position < buffer.Length ? buffer[position] : -1; }
         public override int Read() { return position < buffer.Length ? buffer[position++] : -1; }
+        public override string ReadToEnd()
+        {
+            string rest = new string(buffer, position, buffer.Length - position);
+            position = buffer.Length;
+            return rest;
+        }
     }
 }
