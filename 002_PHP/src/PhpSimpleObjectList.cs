@@ -102,17 +102,9 @@ internal abstract partial class PhpSimpleObjectList : IVsSimpleObjectList2
 	/// </summary>
 	/// <param name="index">The index of a list item.</param>
 	/// <returns>If <c>true</c>, the item has items.</returns>
-	protected virtual bool CanExpand(int index)
-	{
-		return false;
-	}
-
-	/// <summary>
-	/// Gets an indicator of whether item at given index can be expanded in the object browser.
-	/// </summary>
 	protected virtual bool IsExpandable(int index)
 	{
-		return CanExpand(index);
+		return false;
 	}
 
 	/// <summary>

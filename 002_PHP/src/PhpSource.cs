@@ -3155,7 +3155,7 @@ sealed partial class PhpSource : Source
                         MarkLines(token.Key + 2, position.FirstLine - 1, GetDepth(), LineIndentKind.Block);
                         return;
                     }
-                    if (token.Value.Type != TokenType.WhiteSpace && token.Value.Type != TokenType.Comment && token.Value.Type != TokenType.LineComment)
+                    if (TokenCursor.IsSignificant(token.Value))
                         return;
                 }
             }
@@ -3646,7 +3646,7 @@ sealed partial class PhpSource : Source
                 BeginBlock(body.Position);
                 foreach (KeyValuePair<int, TokenInfo> token in GetTokens(body.Position.FirstLine - 1, body.Position.FirstColumn, true))
                 {
-                    if (token.Value.Type != TokenType.WhiteSpace && token.Value.Type != TokenType.Comment && token.Value.Type != TokenType.LineComment)
+                    if (TokenCursor.IsSignificant(token.Value))
                     {
                         inHtmlBlock = token.Value.Token == (int)Tokens.T_CLOSE_TAG;
                         break;

@@ -5,6 +5,7 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 using PHP.Core.AST.Analysis;
 using PHP.VisualStudio.PhalangerLanguageService;
+using LIB_CATEGORY2 = Microsoft.VisualStudio.Shell.Interop._LIB_CATEGORY2;
 
 /// <summary>
 /// Top-level object browser list with one entry per PHP project. It is rebuilt lazily after any
@@ -267,13 +268,4 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
     #endregion
 
     #endregion
-}
-
-/// <summary>
-/// Library categories that LIB_CATEGORY lacks, with the shell's values.
-/// </summary>
-internal enum LIB_CATEGORY2
-{
-    LC_HIERARCHYTYPE = _LIB_CATEGORY2.LC_HIERARCHYTYPE,
-    LC_MEMBERINHERITANCE = _LIB_CATEGORY2.LC_MEMBERINHERITANCE,
 }

@@ -57,7 +57,7 @@ internal sealed class RuleTable
     {
         for (TokenInfo token; (token = cursor.GetToken(index)) != null; index++)
         {
-            if (token.Type != TokenType.WhiteSpace && token.Type != TokenType.Comment && token.Type != TokenType.LineComment)
+            if (TokenCursor.IsSignificant(token))
                 return;
         }
     }

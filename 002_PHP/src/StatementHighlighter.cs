@@ -64,15 +64,10 @@ internal static class StatementHighlighter
         return Tokens.T_ENDDECLARE;
     }
 
-    private static bool IsSignificant(TokenInfo token)
-    {
-        return token.Type != TokenType.WhiteSpace && token.Type != TokenType.Comment && token.Type != TokenType.LineComment;
-    }
-
     private static int NextSignificant(TokenCursor tokens, int index)
     {
         TokenInfo token;
-        while ((token = tokens.GetToken(++index)) != null && !IsSignificant(token))
+        while ((token = tokens.GetToken(++index)) != null && !TokenCursor.IsSignificant(token))
         {
         }
         return index;

@@ -8,7 +8,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 /// The view of PHP contained in another document, as the language service sees it: its buffer is the
 /// secondary one, caret, selection and pop-ups are the IntelliSense host's (in secondary coordinates),
 /// and the command filters added to it chain up to the host's next command target. The view filters
-/// of the language service listen to its view events.
+/// of the language service may advise its view events; the view raises none of its own.
 /// </summary>
 internal sealed class TextViewFilter : IVsTextView, IConnectionPointContainer, IConnectionPoint
 {
@@ -18,7 +18,6 @@ internal sealed class TextViewFilter : IVsTextView, IConnectionPointContainer, I
     private readonly IOleCommandTarget nextCommandTarget;
     private readonly PhpSource source;
     private readonly List<IOleCommandTarget> filters = new List<IOleCommandTarget>();
-    private readonly Dictionary<uint, IVsTextViewEvents> viewEvents = new Dictionary<uint, IVsTextViewEvents>();
     private uint lastCookie;
 
     public TextViewFilter(IVsContainedLanguageHost host, IVsIntellisenseHost intellisenseHost, IVsTextBufferCoordinator bufferCoordinator, IOleCommandTarget nextCommandTarget, PhpSource source)
@@ -131,8 +130,8 @@ internal sealed class TextViewFilter : IVsTextView, IConnectionPointContainer, I
     public void EnumConnectionPoints(out IEnumConnectionPoints ppEnum) => ppEnum = null;
     public void GetConnectionInterface(out Guid pIID) => pIID = typeof(IVsTextViewEvents).GUID;
     public void GetConnectionPointContainer(out IConnectionPointContainer ppCPC) => ppCPC = this;
-    public void Advise(object pUnkSink, out uint pdwCookie) => viewEvents.Add(pdwCookie = ++lastCookie, (IVsTextViewEvents)pUnkSink);
-    public void Unadvise(uint dwCookie) => viewEvents.Remove(dwCookie);
+    public void Advise(object pUnkSink, out uint pdwCookie) => pdwCookie = ++lastCookie;
+    public void Unadvise(uint dwCookie) { }
     public void EnumConnections(out IEnumConnections ppEnum) => ppEnum = null;
 
     #endregion

@@ -89,6 +89,14 @@ internal sealed class TokenCursor
         return new TokenCursor(source, textLines, this, line, column, backward);
     }
 
+    /// <summary>
+    /// Whether the token is code: neither whitespace nor a comment.
+    /// </summary>
+    internal static bool IsSignificant(TokenInfo token)
+    {
+        return token.Type != TokenType.WhiteSpace && token.Type != TokenType.Comment && token.Type != TokenType.LineComment;
+    }
+
     public IVsTextLines GetTextLines()
     {
         return textLines;

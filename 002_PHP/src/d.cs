@@ -179,7 +179,7 @@ static partial class LibraryLoader
                     case "class":
                     case "interface": root.GetClasses().Add(new SplClassSymbol(node, root)); break;
                     case "constant": root.GetConstants().Add(new ConstantSymbol(node, root)); break;
-                    case "keyword": root.GetKeywords().Add(new Keywords.KeywordSymbol(node.Attributes["name"].Value)); break;
+                    case "keyword": root.GetKeywords().Add(new Keywords.KeywordSymbol(node.Attributes[XmlData.Name].Value)); break;
                 }
             }
             return root;
