@@ -278,6 +278,16 @@ namespace PHP.Core.Parsers
             return new BlockStmt(Span(start), list);
         }
 
+        /// <summary>A loop's body: after ":" the statements up to the end keyword, which is read too, else one statement.</summary>
+        private Statement LoopBody(Tokens end, out bool alt)
+        {
+            alt = Accept(':');
+            if (!alt) return Sub();
+            BlockStmt body = AltBody(end);
+            Close(end);
+            return body;
+        }
+
         /// <summary>The variables of isset(...) or unset(...).</summary>
         private List<VariableUse> VariableList()
         {
@@ -335,14 +345,9 @@ namespace PHP.Core.Parsers
                 {
                     Next();
                     Expression cond = ParenExpr();
-                    if (Accept(':'))
-                    {
-                        BlockStmt alt = AltBody(Tokens.T_ENDWHILE);
-                        Close(Tokens.T_ENDWHILE);
-                        return new WhileStmt(End(start), WhileStmt.Type.While, cond, alt);
-                    }
-                    Statement body = Sub();
-                    return new WhileStmt(Span(start), WhileStmt.Type.While, cond, body);
+                    bool alt;
+                    Statement body = LoopBody(Tokens.T_ENDWHILE, out alt);
+                    return new WhileStmt(alt ? End(start) : Span(start), WhileStmt.Type.While, cond, body);
                 }
                 case Tokens.T_DO:
                 {
@@ -487,14 +492,9 @@ namespace PHP.Core.Parsers
             Expect(';');
             List<Expression> action = ExpressionList(')');
             Expect(')');
-            if (Accept(':'))
-            {
-                BlockStmt alt = AltBody(Tokens.T_ENDFOR);
-                Close(Tokens.T_ENDFOR);
-                return new ForStmt(End(start), init, cond, action, alt);
-            }
-            Statement body = Sub();
-            return new ForStmt(Span(start), init, cond, action, body);
+            bool alt;
+            Statement body = LoopBody(Tokens.T_ENDFOR, out alt);
+            return new ForStmt(alt ? End(start) : Span(start), init, cond, action, body);
         }
 
         private Statement ParseForeach()
@@ -510,14 +510,9 @@ namespace PHP.Core.Parsers
                 value = ForeachVariable();
             }
             Expect(')');
-            if (Accept(':'))
-            {
-                BlockStmt alt = AltBody(Tokens.T_ENDFOREACH);
-                Close(Tokens.T_ENDFOREACH);
-                return new ForeachStmt(End(start), enumeree, key, value, alt);
-            }
-            Statement body = Sub();
-            return new ForeachStmt(Span(start), enumeree, key, value, body);
+            bool alt;
+            Statement body = LoopBody(Tokens.T_ENDFOREACH, out alt);
+            return new ForeachStmt(alt ? End(start) : Span(start), enumeree, key, value, body);
         }
 
         private ForeachVar ForeachVariable()
