@@ -165,22 +165,6 @@ static partial class HtmlCompletionHelper
         }
 
         /// <summary>
-        /// Check if the token is the name that follows a tag's opening delimiter.
-        /// </summary>
-        internal static bool IsTagOpen(TokenInfo token)
-        {
-            return IsAttributeName(token);
-        }
-
-        /// <summary>
-        /// Check if the token is a tag delimiter.
-        /// </summary>
-        internal static bool IsTagClose(TokenInfo token)
-        {
-            return IsTagName(token);
-        }
-
-        /// <summary>
         /// Check if the token is a PHP block or doc comment (not a line comment, not HTML).
         /// </summary>
         internal static bool IsBlockComment(TokenInfo token)

@@ -143,17 +143,12 @@ sealed class MarkupScanner : IScannerControl
 		position -= count;
 	}
 
-	public bool CanContinueLine()
+	public bool HasMoreTokens()
 	{
 		int v = Peek();
 		if (v == -1 || v == 0x0D || v == 0x0A)
 			return false;
 		return true;
-	}
-
-	public bool HasMoreTokens()
-	{
-		return CanContinueLine();
 	}
 
 	/// <summary>

@@ -437,7 +437,7 @@ This command (id = {0}) is not implemented yet.", cmd));
                 // accepted here, unlike in Goto.
                 if ((symbol.GetSymbolTypes() & TYPES) != 0)
                 {
-                    string element_name = symbol.GetQualifiedName();
+                    string element_name = symbol.VariableString;
                     if (!string.IsNullOrEmpty(element_name))
                     {
                         return element_name;
@@ -461,7 +461,7 @@ This command (id = {0}) is not implemented yet.", cmd));
             {
                 if (identifier.Equals(symbol.GetName(), StringComparison.OrdinalIgnoreCase))
                 {
-                    string element_name = symbol.GetQualifiedName();
+                    string element_name = symbol.VariableString;
                     if (!string.IsNullOrEmpty(element_name))
                     {
                         return element_name;

@@ -287,7 +287,7 @@ sealed partial class PhpSource : Source
                 }
 
                 if (isRightBrace && !LanguageService.IsDebugging
-                    && this.GetPhpLanguage().GetReformatterOptions().GetOptions().AutomaticFormatOnRightBrace)
+                    && this.GetPhpLanguage().GetReformatterOptions().GetGeneralPage().AutomaticFormatOnRightBrace)
                 {
                     // Reformat range runs from column 0 of the heading line found by
                     // ComputeBlockIndent up to the opening brace, then is merged with the closing
@@ -309,7 +309,7 @@ sealed partial class PhpSource : Source
     {
         if (textView == null ||
             this.LanguageService.IsDebugging ||
-            !GetPhpLanguage().GetReformatterOptions().GetOptions().AutomaticFormatOnSemicolon ||
+            !GetPhpLanguage().GetReformatterOptions().GetGeneralPage().AutomaticFormatOnSemicolon ||
             !PhpLanguage.CheckFeature(Features.SmartIndent, true))
             return;
 
@@ -413,7 +413,7 @@ sealed partial class PhpSource : Source
 
         string programText = this.GetText(0, 0, current_line, 0) + this.GetText(current_line + 1, 0, lineIndex - 1, lineLength);
 
-        if (GetPhpLanguage().GetAdvancedOptions().GetOptions().GeneratePHPDoc)
+        if (GetPhpLanguage().GetAdvancedOptions().GetGeneralPage().GeneratePHPDoc)
         {
             var replace_string = BuildPhpDoc(programText, current_line, GetNewLine(current_line));
             if (replace_string != null)
@@ -460,7 +460,7 @@ sealed partial class PhpSource : Source
                 tag = cursor.GetToken(i);
                 if (tag == null) return;
 
-                if (HtmlCompletionHelper.IsTagOpen(tag))
+                if (HtmlCompletionHelper.IsAttributeName(tag))
                 {
                     if (cursor.GetText(i + 1) != StringTable.GetString(1632535499)) return;
                     element = cursor.GetText(i);
@@ -468,7 +468,7 @@ sealed partial class PhpSource : Source
                     return;
                 }
 
-                if (HtmlCompletionHelper.IsTagClose(tag))
+                if (HtmlCompletionHelper.IsTagName(tag))
                     return;
 
                 i++;
@@ -629,7 +629,7 @@ sealed partial class PhpSource : Source
         // matching { } ( ) [ ]
         AddBraceHighlights(line, col, spans);
 
-        if (this.GetPhpLanguage().GetAdvancedOptions().GetOptions().HighlightRefs)
+        if (this.GetPhpLanguage().GetAdvancedOptions().GetGeneralPage().HighlightRefs)
         {
             // Each step runs only if the previous one found nothing, so brace matches take
             // priority over identifier highlights, which take priority over keyword pairs.
@@ -1779,11 +1779,10 @@ sealed partial class PhpSource : Source
                         case Tokens.T_IF: case Tokens.T_ELSEIF: case Tokens.T_WHILE: case Tokens.T_FOR: case Tokens.T_FOREACH:
                         case Tokens.T_SWITCH: case Tokens.T_CATCH: case Tokens.T_FUNCTION: case Tokens.T_USE:
                             return 1;
-                        case Tokens.T_STRING: case Tokens.T_VARIABLE: case Tokens.T_RPAREN: case Tokens.T_RBRACKET: case Tokens.T_ARRAY:
-                        case Tokens.T_LIST: case Tokens.T_ISSET: case Tokens.T_EMPTY: case Tokens.T_UNSET: case Tokens.T_EXIT: case Tokens.T_EVAL:
+                        case Tokens.T_STRING: case Tokens.T_VARIABLE: case Tokens.T_RPAREN: case Tokens.T_RBRACKET:
                             return 0;
                     }
-                    return -1;
+                    return PhpScanner.IsValidTokenForMethodName(left) ? 0 : -1;
 
                 case Tokens.T_LBRACE:
                     return rightBlock && (left == Tokens.T_RPAREN || left == Tokens.T_STRING || left == Tokens.T_ELSE ||

@@ -463,7 +463,7 @@ internal partial class PhpViewFilter : ViewFilter
         TextSpan[] span = new TextSpan[1];
 
         // if configuration is enabled and pasting can be done
-        if (GetLanguageService().GetReformatterOptions().GetPreferences().AutomaticFormatOnPaste
+        if (GetLanguageService().GetReformatterOptions().GetGeneralPage().AutomaticFormatOnPaste
             && TextView.GetSelectionSpan(span) >= 0)
         {
             // The range from the recorded paste start to the current selection covers all pasted

@@ -63,7 +63,7 @@ public class OptionsTests
     public void Language_service_reads_the_pages_the_package_shows_with_their_defaults() => TestIde.Run(package =>
     {
         var language = PhpLanguage.GetInstance();
-        var advanced = language.GetAdvancedOptions().GetOptions();
+        var advanced = language.GetAdvancedOptions().GetGeneralPage();
         Assert.Same(Page<AdvancedOptions.GeneralPage>(package), advanced);
         Assert.Equal((true, true, true, true, false, true, true), (advanced.OutliningEnabled, advanced.OutlineRegions, advanced.OutlinePhpDoc,
             advanced.OutlineComments, advanced.OutlinePhpScriptTags, advanced.HighlightRefs, advanced.GeneratePHPDoc));
@@ -73,10 +73,9 @@ public class OptionsTests
         Assert.Equal((".", true, false), (intelliSense.CommitCharacters, intelliSense.SpacebarCommits, intelliSense.PreselectVariables));
 
         var formatting = language.GetReformatterOptions();
-        Assert.Same(Page<ReformatterOptions.GeneralPage>(package), formatting.GetOptions());
-        Assert.Same(formatting.GetOptions(), formatting.GetPreferences());
-        Assert.Equal((true, true, true), (formatting.GetOptions().AutomaticFormatOnSemicolon, formatting.GetOptions().AutomaticFormatOnRightBrace,
-            formatting.GetOptions().AutomaticFormatOnPaste));
+        Assert.Same(Page<ReformatterOptions.GeneralPage>(package), formatting.GetGeneralPage());
+        Assert.Equal((true, true, true), (formatting.GetGeneralPage().AutomaticFormatOnSemicolon, formatting.GetGeneralPage().AutomaticFormatOnRightBrace,
+            formatting.GetGeneralPage().AutomaticFormatOnPaste));
         Assert.Same(Page<ReformatterOptions.WrappingPage>(package), formatting.GetWrappingPage());
         Assert.True(formatting.GetWrappingPage().LeaveSingleLineBlock);
 

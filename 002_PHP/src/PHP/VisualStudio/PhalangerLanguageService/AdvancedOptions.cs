@@ -47,11 +47,6 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             return generalPage.GetOrCreate(this.package);
         }
 
-        public GeneralPage GetOptions()
-        {
-            return GetGeneralPage();
-        }
-
         /// <summary>
         /// The option page is persisted under this GUID; changing it loses the stored settings.
         /// </summary>

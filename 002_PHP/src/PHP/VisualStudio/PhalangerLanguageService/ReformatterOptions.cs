@@ -53,19 +53,6 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 			return _generalPage.GetPage(_site);
 		}
 
-		/// <summary>
-		/// The automatic formatting switches (on ';', on '}', on paste) are on the general page.
-		/// </summary>
-		public GeneralPage GetOptions()
-		{
-			return GetGeneralPage();
-		}
-
-		public GeneralPage GetPreferences()
-		{
-			return GetGeneralPage();
-		}
-
 		public IndentationPage GetIndentationPage()
 		{
 			return _indentationPage.GetPage(_site);

@@ -294,8 +294,6 @@ namespace PHP.Core.AST.Analysis
         /// </summary>
         public virtual string VariableString { get { return this.GetName(); } }
 
-        public string GetQualifiedName() { return this.VariableString; }
-
         public virtual string GetScopeName() { return this.GetParent() != null ? this.GetParent().GetName() : null; }
 
         public virtual string GetClassificationTypeName() { return null; }

@@ -104,7 +104,7 @@ namespace PHP.Core.AST.Analysis
             List<BaseSymbol> result = null;
             if (this.typeSelector != null)
             {
-                foreach (var node in CreateCandidates(cp, this.typeSelector))
+                foreach (var node in EnumerateParents(cp, this.typeSelector))
                 {
                     AddCandidates(cp, node as ClassSymbol, node, ref result);
                 }
@@ -112,23 +112,6 @@ namespace PHP.Core.AST.Analysis
 
             // Returns the shared empty array instead of null when no class was found.
             return (IEnumerable<BaseSymbol>)result ?? BaseSymbol.EmptySymbols;
-        }
-
-        /// <summary>
-        /// The classes the selector stands for: the known class itself, or the classes its
-        /// candidate names resolve to.
-        /// </summary>
-        private static IEnumerable<BaseSymbol> CreateCandidates(DebugTreeTracer cp, object typeSelector)
-        {
-            if (typeSelector is ClassSymbol)
-            {
-                yield return (ClassSymbol)typeSelector;
-                yield break;
-            }
-            var names = typeSelector as CandidateNames;
-            if (names == null) yield break;
-            var enumerator = names.EnumerateParents(cp);
-            while (enumerator.MoveNext()) yield return enumerator.Current;
         }
 
         private static void AddCandidates(DebugTreeTracer cp, ClassSymbol knowClass, object node, ref List<BaseSymbol> result)
@@ -181,7 +164,7 @@ namespace PHP.Core.AST.Analysis
         public SymbolGroup LookupArrayMembers(DebugTreeTracer cp, ISet<BaseSymbol> passedTypes)
         {
             List<BaseSymbol> lc = null;
-            foreach (var node in ClassInstance.CreateCandidates(cp, this.typeSelector))
+            foreach (var node in ClassInstance.EnumerateParents(cp, this.typeSelector))
             {
                 var dx = node as ClassSymbol;
                 if (dx != null)

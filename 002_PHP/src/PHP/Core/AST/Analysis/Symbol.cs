@@ -11,7 +11,7 @@ namespace PHP.Core.AST.Analysis
         /// Yields the class symbols an expression may refer to; a class yields itself, a sequence
         /// of symbols yields its members, and anything else yields nothing.
         /// </summary>
-        internal static IEnumerable<BaseSymbol> EnumerateParents(DebugTreeTracer context, BaseSymbol expressionSymbol)
+        internal static IEnumerable<BaseSymbol> EnumerateParents(DebugTreeTracer context, object expressionSymbol)
         {
             if (expressionSymbol == null) yield break;
 
@@ -28,7 +28,7 @@ namespace PHP.Core.AST.Analysis
             // Candidate names resolve their parents through the context rather than plain
             // enumeration.
             IEnumerator<BaseSymbol> enumerator = expressionSymbol.GetType() == typeof(CandidateNames) ?
-                ((CandidateNames)(object)expressionSymbol).EnumerateParents(context) : baseInstanceParents.GetEnumerator();
+                ((CandidateNames)expressionSymbol).EnumerateParents(context) : baseInstanceParents.GetEnumerator();
 
             if (enumerator == null) yield break;
 
