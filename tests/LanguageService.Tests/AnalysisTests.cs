@@ -54,7 +54,7 @@ public class AnalysisTests
     [Fact]
     public void Completion_lists_members_after_an_arrow_statics_after_a_class_name_and_matches_of_a_partial_name() => Open(w =>
     {
-        Lists(Completion(w, "$kid->"), "toy parentOf play run", "LIMIT");
+        Lists(Completion(w, "$kid->"), "toy parentOf play run pub count create hello", "LIMIT");
         Lists(Completion(w, "Base::"), "count LIMIT create", "pub run");
         Lists(Completion(w, "$x = re", ParseReason.CompleteWord), "App\\render result return require", "toy");
     });
@@ -122,10 +122,6 @@ public class AnalysisTests
         Assert.Null(scope.Goto(VSConstants.VSStd97CmdID.GotoDefn, w.View, at.Line, at.Col, out span));
         Assert.Equal(default(TextSpan), span);
     });
-
-    [Fact]
-    public void Members_come_from_the_class_its_base_classes_and_its_traits() => Open(w =>
-        Lists(Completion(w, "$kid->"), "toy parentOf pub run count create hello"));
 
     [Fact]
     public void Private_members_are_listed_only_inside_their_class_or_from_a_trait() => Open(w =>

@@ -217,20 +217,6 @@ public class FormatTests
         Assert.Equal(Lines("<?php", "function f() {", "    if ($a) {", "        if ($b) {", "            echo 1;", "        }", "    }", "\t$c = 1;", "}"), FormatDocument(text, 4, false));
     });
 
-    [Fact]
-    public void Single_line_blocks_are_broken_only_when_the_wrapping_option_says_so() => TestIde.Run(package =>
-    {
-        string text = Lines("<?php", "function g() { return 1; }", "if ($a) { $b = 1; $c = 2; } else {}", "if ($b) { ?><p></p><?php }");
-        var page = (ReformatterOptions.WrappingPage)package.GetOptionPage(typeof(ReformatterOptions.WrappingPage));
-        Assert.Equal(text, FormatDocument(text));
-        page.LeaveSingleLineBlock = false;
-        try
-        {
-            Assert.Equal(Lines("<?php", "function g() {", "    return 1;", "}", "if ($a) {", "    $b = 1; $c = 2;", "} else {}", "if ($b) { ?><p></p><?php }"), FormatDocument(text));
-        }
-        finally { page.LeaveSingleLineBlock = true; }
-    });
-
     [Theory]
     [InlineData("    $a = 1;", 4)]
     [InlineData("    if ($a)", 8)]

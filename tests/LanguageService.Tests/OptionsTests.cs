@@ -187,13 +187,17 @@ public class OptionsTests
     public void Single_line_blocks_unchecked_on_the_wrapping_page_are_saved_and_broken_by_the_formatter() => TestIde.Run(package =>
     {
         var page = Page<ReformatterOptions.WrappingPage>(package);
+        string text = "<?php\nfunction g() { return 1; }\nif ($a) { $b = 1; $c = 2; } else {}\nif ($b) { ?><p></p><?php }\n";
         try
         {
+            // Run as format document runs it once the licence check has passed: while checked, blocks stay on their line.
+            Assert.Equal(text, FormatTests.FormatDocument(text));
             using (var form = Show(page))
                 Find<TreeViewNoDblClick>(form).Nodes[0].Checked = false;
             SaveAndReload(page, () => page.LeaveSingleLineBlock = true);
-            // Run as format document runs it once the licence check has passed.
-            Assert.Equal("<?php\nif ($a) {\n    return $b;\n}\n", FormatTests.FormatDocument("<?php\nif ($a) { return $b; }\n"));
+            // Empty blocks and blocks holding HTML are left.
+            Assert.Equal("<?php\nfunction g() {\n    return 1;\n}\nif ($a) {\n    $b = 1; $c = 2;\n} else {}\nif ($b) { ?><p></p><?php }\n",
+                FormatTests.FormatDocument(text));
         }
         finally
         {
