@@ -69,20 +69,10 @@ static class Program
 
             // The navigation bar follows the caret: its two combos list types and members, the current ones marked.
             Console.WriteLine($"Navigation bar at {line}:{column}:");
-            var bar = window.CodeWindow.Bar;
-            int refreshes = bar?.Refreshes ?? 0;
-            window.View.SetCaretPos(line - 1, column - 1);
-            Ide.RunUntil(() => bar == null || bar.Refreshes > refreshes, 1500);
-            for (int combo = 0; bar != null && combo < 2; combo++)
-            {
-                bar.Client.GetComboAttributes(combo, out uint count, out _, out _);
-                bar.GetCurrentSelection(combo, out int selected);
-                for (int e = 0; e < count; e++)
-                {
-                    bar.Client.GetEntryText(combo, e, out string text);
-                    Console.WriteLine($"  {(combo == 0 ? "type  " : "member")} {(e == selected ? "*" : " ")} {text}");
-                }
-            }
+            window.MoveCaret(line - 1, column - 1, 1500);
+            for (int combo = 0; window.CodeWindow.Bar != null && combo < 2; combo++)
+                foreach (string entry in window.CodeWindow.Bar.Entries(combo))
+                    Console.WriteLine($"  {(combo == 0 ? "type  " : "member")} {(entry.StartsWith("*") ? "* " + entry.Substring(1) : "  " + entry)}");
         }
         return 0;
     }

@@ -72,6 +72,15 @@ public class DocumentWindow : IDisposable
     /// The language service's document (MPF's Source) behind the code window manager.
     public Source Source => ((CodeWindowManager)Manager).Source;
 
+    /// Moves the caret as the user does and runs the message loop until the navigation bar has followed it.
+    public bool MoveCaret(int line, int column, int timeoutMs = 10000)
+    {
+        var bar = CodeWindow.Bar;
+        int refreshes = bar?.Refreshes ?? 0;
+        View.SetCaretPos(line, column);
+        return Ide.RunUntil(() => bar == null || bar.Refreshes > refreshes, timeoutMs);
+    }
+
     /// The outlining regions the language service put in the buffer's hidden text session, in text order.
     public List<NewHiddenRegion> Regions => MiniShell.TextManager.Sessions.TryGetValue(Buffer, out var session)
         ? session.Regions.Select(r => r.Region).ToList() : new List<NewHiddenRegion>();

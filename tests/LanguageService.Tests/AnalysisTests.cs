@@ -35,7 +35,7 @@ public class AnalysisTests
             sink ?? new AuthoringSink(reason, at.Line, at.Col, 100), true));
 
     /// The symbols the scope's entry points look up at the position once the licence check has passed.
-    static List<BaseSymbol> Symbols(PhpAuthoringScope scope, (int Line, int Col) at, SymbolInfo match = null, bool members = false) =>
+    internal static List<BaseSymbol> Symbols(PhpAuthoringScope scope, (int Line, int Col) at, SymbolInfo match = null, bool members = false) =>
         ((IEnumerable<BaseSymbol>)getSymbols.Invoke(scope, new object[] { at.Line, at.Col, match, members })).ToList();
 
     /// Names completion lists after the text: the editor's parse, then what GetDeclarations looks up.

@@ -19,11 +19,8 @@ public class EditorTests
     /// it (each caret move synchronizes the navigation bar); returns the spans the view highlights.
     internal static string[] MoveCaret(DocumentWindow window, int line, int column)
     {
-        var bar = window.CodeWindow.Bar;
-        int refreshes = bar.Refreshes;
         window.View.Highlighted = new TextSpan[0];
-        window.View.SetCaretPos(line, column);
-        Assert.True(Ide.RunUntil(() => bar.Refreshes > refreshes));
+        Assert.True(window.MoveCaret(line, column));
         return window.View.Highlighted.Select(Show).ToArray();
     }
 
@@ -35,13 +32,7 @@ public class EditorTests
     }
 
     /// The entries of a navigation bar combo (0 types, 1 members), the selected one marked with "*".
-    internal static string[] Entries(DocumentWindow window, int combo)
-    {
-        var bar = window.CodeWindow.Bar;
-        bar.Client.GetComboAttributes(combo, out uint count, out _, out _);
-        bar.GetCurrentSelection(combo, out int selected);
-        return Enumerable.Range(0, (int)count).Select(e => { bar.Client.GetEntryText(combo, e, out string text); return (e == selected ? "*" : "") + text; }).ToArray();
-    }
+    internal static string[] Entries(DocumentWindow window, int combo) => window.CodeWindow.Bar.Entries(combo);
 
     [Fact]
     public void Outlining_makes_expanded_collapsible_regions_of_a_class_its_methods_and_a_block_comment() => TestIde.Run(_ =>

@@ -32,13 +32,8 @@ public class HtmlTests
 
     /// The names the completion list gets at the position once the licence check has passed: the symbols
     /// PhpAuthoringScope.GetDeclarations asks its GetSymbols for, after the check.
-    static List<string> Offered(PhpAuthoringScope scope, int line, int column)
-    {
-        var symbols = typeof(PhpAuthoringScope).GetMethod("GetSymbols", BindingFlags.NonPublic | BindingFlags.Instance, null,
-            new[] { typeof(int), typeof(int), typeof(SymbolInfo), typeof(bool), typeof(LangElement).MakeByRefType() }, null)
-            .Invoke(scope, new object[] { line, column, null, true, null });
-        return ((IEnumerable<BaseSymbol>)symbols).Select(s => s.GetName()).ToList();
-    }
+    static List<string> Offered(PhpAuthoringScope scope, int line, int column) =>
+        AnalysisTests.Symbols(scope, (line, column), null, true).Select(s => s.GetName()).ToList();
 
     /// Offered at the caret ('|') of a PHP file, the closing text after tag names left out.
     static string Offered(string textWithCaret)

@@ -46,8 +46,7 @@ public class PackageTests
         {
             var result = new TextSpan[1];
             int hr = PhpLanguage.GetInstance().ValidateBreakpointLocation(window.Buffer, line, column, result);
-            var s = result[0];
-            Assert.Equal(span, hr == VSConstants.S_OK ? $"{s.iStartLine}:{s.iStartIndex}-{s.iEndLine}:{s.iEndIndex}" : null);
+            Assert.Equal(span, hr == VSConstants.S_OK ? EditorTests.Show(result[0]) : null);
         }
     });
 
