@@ -199,9 +199,8 @@ internal sealed partial class NavigateToProviderFactory : INavigateToItemProvide
 
                     items.Add(CreateSimpleItem(ErrorMessages.ResourceText32(), item.GetGlobalCodeSymbol().GetLanguage().GetProjectName()));
                     items.Add(CreateSimpleItem(ErrorMessages.ResourceText30(), item.GetFilePath()));
-                    // The start line is shown as stored in the span, with no adjustment. Whether
-                    // that value counts from zero depends on how the span was filled.
-                    items.Add(CreateSimpleItem(ErrorMessages.ResourceText31(), item.GetSpan().iStartLine.ToString()));
+                    // The span's start line counts from 0; it is shown counted from 1, as the editor counts it.
+                    items.Add(CreateSimpleItem(ErrorMessages.ResourceText31(), (item.GetSpan().iStartLine + 1).ToString()));
 
                     // The display-name row is added only when there is text for it, so items
                     // without one show three rows.

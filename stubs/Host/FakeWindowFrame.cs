@@ -7,6 +7,9 @@ using Microsoft.VisualStudio.Shell.Interop;
 public class FakeWindowFrame : WindowFrameStub
 {
     public IVsHierarchy Hierarchy; public uint ItemId; public string Moniker; public object DocData, DocView;
+    /// What showing the frame does: its document window gets the focus.
+    public Action Shown;
+    public override int Show() { Shown(); return 0; }
     public override int GetProperty(int propid, out object pvar)
     {
         switch ((__VSFPROPID)propid)

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Package;
+using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 
@@ -14,9 +15,17 @@ public static class Ide
     public static T LoadPackage<T>(T package) where T : IVsPackage
     {
         MiniShell.Init();
+        foreach (ProvideLanguageExtensionAttribute a in package.GetType().GetCustomAttributes(typeof(ProvideLanguageExtensionAttribute), true))
+            Languages[a.Extension.ToLowerInvariant()] = a.LanguageService;
         ErrorHandler.ThrowOnFailure(package.SetSite(MiniShell.Services));
         return package;
     }
+
+    /// The language service of each file extension, as the loaded packages registered them.
+    public static readonly Dictionary<string, Guid> Languages = new Dictionary<string, Guid>();
+
+    /// The open document windows, the last activated last.
+    public static readonly List<DocumentWindow> Windows = new List<DocumentWindow>();
 
     /// A global service, as any package gets it.
     public static object GetService(Type serviceType) => MiniShell.Services.GetService(serviceType);
@@ -61,7 +70,7 @@ public class DocumentWindow : IDisposable
         item = item ?? MiniShell.MiscFiles.Find(Path) ?? MiniShell.MiscFiles.AddFile(Path);
         View = new FakeTextView(Buffer);
         CodeWindow = new FakeCodeWindow { Buffer = Buffer, Primary = View };
-        Frame = View.Frame = new FakeWindowFrame { Hierarchy = hierarchy, ItemId = item.Id, Moniker = Path, DocData = Buffer, DocView = CodeWindow };
+        Frame = View.Frame = new FakeWindowFrame { Hierarchy = hierarchy, ItemId = item.Id, Moniker = Path, DocData = Buffer, DocView = CodeWindow, Shown = Activate };
         MiniShell.RunningDocumentTable.Register(Path, Buffer, hierarchy, item.Id);
         ErrorHandler.ThrowOnFailure(Language.GetColorizer(Buffer, out Buffer.Colorizer));
         ErrorHandler.ThrowOnFailure(Language.GetCodeWindowManager(CodeWindow, out Manager));
@@ -95,12 +104,17 @@ public class DocumentWindow : IDisposable
         return Ide.RunUntil(() => !Source.IsDirty && scheduler.Completed > before && scheduler.Completed == scheduler.Created, timeoutMs);
     }
 
-    /// The window gets the focus: its view tells the listeners that the code window manager advised.
-    public void Activate() { foreach (var sink in View.ViewEvents.Sinks) sink.OnSetFocus(View); }
+    /// The window gets the focus (it becomes the last activated of the open windows): its view tells the listeners that the code window manager advised.
+    public void Activate()
+    {
+        Ide.Windows.Remove(this); Ide.Windows.Add(this);
+        foreach (var sink in View.ViewEvents.Sinks) sink.OnSetFocus(View);
+    }
 
     public void Dispose()
     {
         foreach (var sink in View.ViewEvents.Sinks) sink.OnKillFocus(View);
+        Ide.Windows.Remove(this);
         Manager.RemoveAdornments();
         MiniShell.RunningDocumentTable.Docs.Remove(Path);
         if (Frame.Hierarchy == MiniShell.MiscFiles) MiniShell.MiscFiles.RemoveItem(item);

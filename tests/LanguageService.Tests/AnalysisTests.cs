@@ -85,18 +85,19 @@ public class AnalysisTests
     });
 
     [Fact]
-    public void Go_to_definition_on_a_class_name_gives_the_span_of_its_declaration() => Open(w =>
+    public void Go_to_definition_on_a_class_name_puts_the_caret_at_its_declaration_in_the_open_document() => Open(w =>
     {
-        // and on a function's or a method's name, the start of theirs
-        foreach (var (use, name, declaration) in new[] { ("new Ki", "App\\Kid", "class Kid"), ("= rend", "App\\render", "function render"), ("$kid->pare", "parentOf", "function parentOf") })
-        {
-            var at = After(use);
-            var found = Symbols(Parse(w, ParseReason.Goto, at), at, new SymbolInfo { StartsWithMatch = true, Type = BaseSymbol.SymbolTypes.Any | BaseSymbol.SymbolTypes.AccessStatic });
-            Assert.Equal(name, found.Single().GetName());
-            found[0].GetCacheFilePath(out var span);
-            var start = After(declaration);
-            Assert.Equal((start.Line, start.Col - declaration.Length, start.Line, start.Col - declaration.Length), (span.iStartLine, span.iStartIndex, span.iEndLine, span.iEndIndex));
-        }
+        // and on a function's or a method's name, at the start of theirs; from another open file too (on its "Kid")
+        using (var calf = Ide.OpenDocument(typeof(PhpLanguage), Path.Combine(Path.GetTempPath(), "calf.php"), "<?php\nclass Calf extends \\App\\Kid { }\n"))
+            foreach (var (from, at, name, declaration) in new[] { (calf, (1, 26), "App\\Kid", "class Kid"), (w, After("= rend"), "App\\render", "function render"), (w, After("$kid->pare"), "parentOf", "function parentOf") })
+            {
+                var found = Symbols(Parse(from, ParseReason.Goto, at), at, new SymbolInfo { StartsWithMatch = true, Type = BaseSymbol.SymbolTypes.Any | BaseSymbol.SymbolTypes.AccessStatic });
+                Assert.Equal(name, found.Single().GetName());
+                DocumentNavigator.OpenDocumentAtLine(PhpLanguage.GetInstance().Site, found[0].GetCacheFilePath(out var span), span.iStartLine, span.iStartIndex);
+                var start = After(declaration);
+                Assert.Same(w, Ide.Windows.Last());
+                Assert.Equal((start.Line, start.Col - declaration.Length), (w.View.CaretLine, w.View.CaretColumn));
+            }
     });
 
     [Fact]

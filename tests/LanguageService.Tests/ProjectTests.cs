@@ -132,6 +132,10 @@ public class ProjectTests
             var description = new Description();
             members.FillDescription2(1, 0, description);
             Assert.Contains("Adds one item.", description.Texts);
+            // going to a class's source opens its file with the caret at the declaration
+            Assert.Equal(VSConstants.S_OK, classes.GoToSource(0, VSOBJGOTOSRCTYPE.GS_DEFINITION));
+            using (var opened = Ide.Windows.Last())
+                Assert.Equal((project.PathOf("cart.php"), 3, 0), (opened.Path, opened.View.CaretLine, opened.View.CaretColumn));
         }
     });
 
@@ -164,9 +168,12 @@ public class ProjectTests
         {
             var cart = Assert.Single(NavigateTo("art"));
             Assert.Equal(("Shop\\Cart", "class"), (cart.Name, cart.Kind));
-            // the found item shows its file and line
-            var details = cart.DisplayFactory.CreateItemDisplay(cart).DescriptionItems.Select(d => d.Details.Single().Text);
-            Assert.Equal(new[] { project.PathOf("cart.php"), "3" }, details.Skip(1).Take(2));
+            // the found item shows its file and line (from 1); going to it opens the file with the caret at the declaration
+            var display = cart.DisplayFactory.CreateItemDisplay(cart);
+            Assert.Equal(new[] { project.PathOf("cart.php"), "4" }, display.DescriptionItems.Select(d => d.Details.Single().Text).Skip(1).Take(2));
+            display.NavigateTo();
+            using (var opened = Ide.Windows.Last())
+                Assert.Equal((project.PathOf("cart.php"), 3, 0), (opened.Path, opened.View.CaretLine, opened.View.CaretColumn));
             var price = Assert.Single(NavigateTo("Price"));
             Assert.Equal(("Shop\\formatPrice", "function"), (price.Name, price.Kind));
         }

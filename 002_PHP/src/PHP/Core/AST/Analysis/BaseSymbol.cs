@@ -328,9 +328,9 @@ namespace PHP.Core.AST.Analysis
             if (string.IsNullOrEmpty(sourceFile)) return null;
 
             string sourceExtension = Path.GetExtension(sourceFile).ToLower();
-            // Only PHP sources are rendered into a generated listing; any other file is returned
-            // as its own path.
-            if (sourceExtension == ".phpregions" || sourceExtension == ".php")
+            // Only region files are rendered into a generated listing; any other file, a PHP
+            // source too, is returned as its own path.
+            if (sourceExtension == ".phpregions")
             {
                 string sourceText = ReadRegionContent();
                 if (sourceText != null)
