@@ -41,6 +41,10 @@ internal sealed class ClassInstanceSymbol : BaseSymbol, ClassLookup
 
     public BaseSymbol AddDynamicField(string name, Position position)
     {
+        // A field the class declares is found rather than added again.
+        foreach (BaseSymbol field in symbol.GetFields())
+            if (field is FieldSymbol && field.IsDeclarationSymbol && field.GetName() == name)
+                return field;
         // A field declared on the instance is added to the class symbol itself, so every lookup of
         // that class sees it.
         var property = new FieldSymbol(name, position, false, symbol);

@@ -343,7 +343,7 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
         {
             // Variables and static fields are written with the variable prefix in front. No
             // namespace or alias form applies to them.
-            dataCollector.Add(Strings.VariableNamePrefix + symbolName);
+            dataCollector.Add(Strings.VariableNamePrefix + symbolName.TrimStart('$'));
             return;
         }
 

@@ -57,6 +57,10 @@ public class AnalysisTests
         Lists(Completion(w, "$kid->"), "toy parentOf play run pub count create hello", "LIMIT");
         Lists(Completion(w, "Base::"), "count LIMIT create", "pub run");
         Lists(Completion(w, "$x = re", ParseReason.CompleteWord), "App\\render result return require", "toy");
+        // a built-in variable is offered as it is written
+        var at = After("$_SE");
+        var offered = new PhpCompletionDeclarations(PhpLanguage.GetInstance(), Symbols(Parse(w, ParseReason.CompleteWord, at), at, null, true), "$_SE", new TextSpan(), null);
+        Assert.Contains("$_SERVER", Enumerable.Range(0, offered.GetCount()).Select(offered.GetDisplayText));
     });
 
     [Fact]

@@ -76,6 +76,9 @@ public class ProjectTests
             // the lookup that completion and the class-name snippet make from a file's global code
             Assert.Contains("Shop\\Cart", Names(project.Symbols("invoice.php").LookupMembers(new DebugTreeTracer(), BaseSymbol.SymbolTypes.Type)));
             Assert.Contains("Invoice", Names(project.Symbols("cart.php").LookupMembers(new DebugTreeTracer(), BaseSymbol.SymbolTypes.Type)));
+            // a file with a syntax error is indexed with what its parse recovers
+            project.Add("ticket.php", "<?php\nfunction priceOf($age) { return $age < 12 ? 5 : 10 }\nclass Ticket { public $price; }\n");
+            Assert.Equal(new[] { "Ticket" }, Names(project.Symbols("ticket.php").GetClasses()));
         }
     });
 
@@ -114,7 +117,8 @@ public class ProjectTests
     [Fact]
     public void Object_browser_is_refused_by_the_licence_check_and_behind_it_lists_project_namespaces_classes_and_members() => TestIde.Run(_ =>
     {
-        using (var project = new Project("cart.php", Cart))
+        // a declared field that a method sets is listed once, as is a field that is only set
+        using (var project = new Project("cart.php", Cart.Replace("addItem($item) { }", "addItem($item) { $this->items = $item; $this->items->last = $item; $this->count = 1; }")))
         {
             project.Add("invoice.php", Invoice);
             var registry = (IVsSimpleLibrary2)Package.GetGlobalService(typeof(SLibraryService));
@@ -128,9 +132,9 @@ public class ProjectTests
             Assert.Equal(new[] { "Cart" }, Texts(classes));
             Assert.Equal(new[] { "Shop\\formatPrice($price)" }, Texts(Expand(namespaces, "Shop", _LIB_LISTTYPE.LLT_MEMBERS)));
             var members = Expand(classes, "Cart", _LIB_LISTTYPE.LLT_MEMBERS);
-            Assert.Equal(new[] { "items", "addItem($item)" }, Texts(members));
+            Assert.Equal(new[] { "count", "items", "addItem($item)" }, Texts(members));
             var description = new Description();
-            members.FillDescription2(1, 0, description);
+            members.FillDescription2(2, 0, description);
             Assert.Contains("Adds one item.", description.Texts);
         }
     });
@@ -269,7 +273,7 @@ public class ProjectTests
         {
             // the project's settings file names the library once the project is open (its watcher reads it again);
             // a settings file in a subfolder is not the project's
-            var library = "<configuration><php><library path=\"{0}\"/></php></configuration>";
+            var library = "<configuration><php><library path=\"{0}\"/><languageFeatures AspTags=\"true\"/></php></configuration>";
             using (var project = new Project("cart.php", Cart, ("app.config", "<configuration/>"), ("sub/app.config", string.Format(library, typeof(Ide).Assembly.Location))))
             {
                 List<BaseSymbol> Types() => project.Symbols("cart.php").LookupMembers(new DebugTreeTracer(), BaseSymbol.SymbolTypes.Type).ToList();
@@ -278,6 +282,9 @@ public class ProjectTests
                 ClassSymbol circle = null;
                 Assert.True(Ide.RunUntil(() => (circle = Types().OfType<ClassSymbol>().SingleOrDefault(c => c.GetName() == "Shapes\\Circle")) != null));
                 Assert.DoesNotContain("DocumentWindow", Names(Types()));
+                // its language features reach the parse of the project's files
+                project.Add("asp.php", "<% class Aspy { } %>");
+                Assert.Equal(new[] { "Aspy" }, Names(project.Symbols("asp.php").GetClasses()));
                 // the quick info text of each: its signature or name, then the summary
                 Assert.EndsWith("A round shape.", circle.GetDescription());
                 var area = (MethodSymbol)circle.GetMethods().Single(m => m.GetName() == "Area");

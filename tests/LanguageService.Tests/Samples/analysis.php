@@ -36,6 +36,7 @@ $kid->parentOf()->;
 $kid->grow(1)->;
 $result = render($kid, 3);
 $x = re;
+$s = $_SE;
 $h = new H(); $h->;
 $t = new \Tools\Helper(); $t->;
 // nothing here

@@ -2556,6 +2556,8 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                             changed |= watchers[i].ApplyTo(ref features, references);
                     }
                 }
+                if (changed)
+                    SetLanguageFeatures(features);
                 return references;
             }
 

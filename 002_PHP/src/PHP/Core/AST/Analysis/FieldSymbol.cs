@@ -220,6 +220,13 @@ namespace PHP.Core.AST.Analysis
             }
         }
 
+        public override void SetMetaSymbol(bool value)
+        {
+            // A declared field stays listed when a member of it is set through $this.
+            if (!isDeclarationSymbol)
+                base.SetMetaSymbol(value);
+        }
+
         public string GetDeclarationText()
         {
             string iv = EditorHelpers.GetLiteralText(initialValue);
