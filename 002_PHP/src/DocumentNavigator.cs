@@ -136,6 +136,7 @@ internal static class DocumentNavigator {
 		hierarchy=null;
 		itemId=uint.MaxValue;
 		try {
+			if (view is TextViewFilter) return ((TextViewFilter)view).GetFrameInfo(out hierarchy, out itemId);
 			IVsWindowFrame frame=EditorHelpers.GetWindowFrame(view);
 			object value;
 			frame.GetProperty((int)__VSFPROPID.VSFPROPID_Hierarchy, out value);

@@ -20,8 +20,9 @@ static partial class HtmlCompletionHelper
 		if (element != null)
 			return element;
 
-		TokenType type = source.GetTokenInfo(line, Math.Max(column - 1, 0)).Type;
-		if (type == TokenType.Text || type == TokenType.Comment || type == TokenType.LineComment || type == TokenType.String)
+		TokenInfo token = source.GetTokenInfo(line, column);
+		TokenType type = token.Type;
+		if (IsAttribute(token) || type == TokenType.Text || type == TokenType.Comment || type == TokenType.LineComment || type == TokenType.String)
 			return null;
 		return ReadUseAt(source.GetLine(line), column);
 	}

@@ -1005,7 +1005,7 @@ static partial class HtmlCompletionHelper
 				{
 					// An open tag at the caret still counts only when the caret is past its end,
 					// or at its end with the expected tail typed.
-					if (token.EndIndex > cursor.EndLine || token.EndIndex == cursor.EndLine && !cursor.GetText(0).EndsWith(StringTable.GetString(1632540100)))
+					if (token.EndIndex > cursor.StartColumn || token.EndIndex == cursor.StartColumn && !cursor.GetText(0).EndsWith(StringTable.GetString(1632540100)))
 					{
 						return null;
 					}
@@ -1679,14 +1679,14 @@ static partial class HtmlCompletionHelper
 		private int endLine;
 
 		public TokenSource(string[] path, TokenCursor cursor)
-			: this(path, cursor.GetTextLines(), cursor.StartLine, cursor.EndLine)
+			: this(path, cursor.GetTextLines(), cursor.StartLine, cursor.StartColumn)
 		{
 		}
 
 		public TokenSource(string[] path, IVsTextLines textLines, int startLine, int endLine)
 		{
 			// Both path and text lines are required. The cursor overload passes the cursor's own
-			// text lines and line range.
+			// text lines, start line and start column.
 			if (path == null)
 			{
 				throw new ArgumentNullException(StringTable.GetString(1632535451));

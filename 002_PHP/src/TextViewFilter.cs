@@ -2,31 +2,47 @@ using System;
 using System.Collections.Generic;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.OLE.Interop;
+using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 
 /// <summary>
 /// The view of PHP contained in another document, as the language service sees it: its buffer is the
 /// secondary one, caret, selection and pop-ups are the IntelliSense host's (in secondary coordinates),
 /// and the command filters added to it chain up to the host's next command target. The view filters
-/// of the language service may advise its view events; the view raises none of its own.
+/// of the language service may advise its view events; the view raises none of its own. It is the
+/// primary view of its own code window, and its frame's project item is the page's.
 /// </summary>
-internal sealed class TextViewFilter : IVsTextView, IConnectionPointContainer, IConnectionPoint
+internal sealed class TextViewFilter : IVsTextView, IVsCodeWindow, IConnectionPointContainer, IConnectionPoint
 {
     private readonly IVsContainedLanguageHost host;
     private readonly IVsIntellisenseHost intellisenseHost;
     private readonly IVsTextBufferCoordinator bufferCoordinator;
     private readonly IOleCommandTarget nextCommandTarget;
     private readonly PhpSource source;
+    private readonly IVsHierarchy hierarchy;
+    private readonly uint itemId;
     private readonly List<IOleCommandTarget> filters = new List<IOleCommandTarget>();
     private uint lastCookie;
 
-    public TextViewFilter(IVsContainedLanguageHost host, IVsIntellisenseHost intellisenseHost, IVsTextBufferCoordinator bufferCoordinator, IOleCommandTarget nextCommandTarget, PhpSource source)
+    public TextViewFilter(IVsContainedLanguageHost host, IVsIntellisenseHost intellisenseHost, IVsTextBufferCoordinator bufferCoordinator, IOleCommandTarget nextCommandTarget, PhpSource source, IVsHierarchy hierarchy, uint itemId)
     {
         this.host = host;
         this.intellisenseHost = intellisenseHost;
         this.bufferCoordinator = bufferCoordinator;
         this.nextCommandTarget = nextCommandTarget;
         this.source = source;
+        this.hierarchy = hierarchy;
+        this.itemId = itemId;
+    }
+
+    /// <summary>
+    /// The page's hierarchy and item, which a window frame tells of its view.
+    /// </summary>
+    public bool GetFrameInfo(out IVsHierarchy hierarchy, out uint itemId)
+    {
+        hierarchy = this.hierarchy;
+        itemId = this.itemId;
+        return true;
     }
 
     /// <summary>
@@ -133,6 +149,19 @@ internal sealed class TextViewFilter : IVsTextView, IConnectionPointContainer, I
     public void Advise(object pUnkSink, out uint pdwCookie) => pdwCookie = ++lastCookie;
     public void Unadvise(uint dwCookie) { }
     public void EnumConnections(out IEnumConnections ppEnum) => ppEnum = null;
+
+    #endregion
+
+    #region Code window
+
+    public int GetPrimaryView(out IVsTextView ppView) { ppView = this; return VSConstants.S_OK; }
+    public int GetLastActiveView(out IVsTextView ppView) { ppView = this; return VSConstants.S_OK; }
+    public int GetSecondaryView(out IVsTextView ppView) { ppView = null; return VSConstants.E_NOTIMPL; }
+    public int SetViewClassID(ref Guid clsidView) => VSConstants.E_NOTIMPL;
+    public int GetViewClassID(out Guid pclsidView) { pclsidView = Guid.Empty; return VSConstants.E_NOTIMPL; }
+    public int SetBaseEditorCaption(string[] pszBaseEditorCaption) => VSConstants.E_NOTIMPL;
+    public int GetEditorCaption(READONLYSTATUS dwReadOnly, out string pbstrEditorCaption) { pbstrEditorCaption = null; return VSConstants.E_NOTIMPL; }
+    public int Close() => VSConstants.E_NOTIMPL;
 
     #endregion
 

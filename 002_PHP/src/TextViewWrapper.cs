@@ -65,7 +65,7 @@ internal sealed class TextViewWrapper :
     internal static IVsTextView ResolveTextView(IVsTextView view)
     {
         TextViewWrapper wrapper = view as TextViewWrapper;
-        if (wrapper == null && view != null)
+        if (wrapper == null && view is IVsUserData)
         {
             var wrappee = EditorHelpers.GetTextViewBuffer(view);
             if (wrappee != null)

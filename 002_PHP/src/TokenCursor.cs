@@ -76,7 +76,7 @@ internal sealed class TokenCursor
     /// <summary>
     /// The column the cursor starts at on <see cref="StartLine"/>.
     /// </summary>
-    public int EndLine
+    public int StartColumn
     {
         get { return startColumn; }
     }

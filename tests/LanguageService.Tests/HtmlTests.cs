@@ -127,18 +127,19 @@ public class HtmlTests
     [InlineData("<form method=\"get\"|", "")]                           // the value is closed
     [InlineData("<img alt=|", "")]
     [InlineData("<blink |", "")]
+    [InlineData("<blink cl|", "")]                                     // no PHP keywords inside markup
     public void Attributes_and_their_values_come_from_the_schema(string text, string offered) =>
         TestIde.Run(_ => Assert.Equal(offered, Offered(text)));
 
     [Fact]
-    public void Contained_language_maps_a_span_of_the_php_part_to_the_primary_buffer() => TestIde.Run(_ =>
+    public void Contained_language_parses_the_php_part_and_maps_it_to_the_page() => TestIde.Run(_ =>
     {
-        // A page whose PHP block the IDE keeps in a secondary buffer: its line 1 is the block's text.
+        // A page whose PHP blocks the IDE keeps in a secondary buffer: each on its line, where the page has it after "<p>".
         string path = Path.Combine(Path.GetTempPath(), "page.phtml");
-        var page = new StringTextLines("<html>\n<p><?php echo $x; ?></p>\n") { FilePath = path };
-        var php = new StringTextLines("\n echo $x; \n");
-        var block = new TextSpanPair { span1 = new TextSpan { iStartLine = 1, iStartIndex = 8, iEndLine = 1, iEndIndex = 18 }, span2 = new TextSpan { iStartLine = 1, iEndLine = 1, iEndIndex = 10 } };
-        var coordinator = new FakeBufferCoordinator(page, php, block);
+        var page = new StringTextLines("<html>\n<p><?php echo $x; ?></p>\n<p><?php $total = 2; $total * ; ?></p>\n") { FilePath = path };
+        var php = new StringTextLines("\n<?php echo $x; ?>\n<?php $total = 2; $total * ; ?>\n");
+        TextSpanPair Block(int line, int length) => new TextSpanPair { span1 = new TextSpan { iStartLine = line, iStartIndex = 3, iEndLine = line, iEndIndex = 3 + length }, span2 = new TextSpan { iStartLine = line, iEndLine = line, iEndIndex = length } };
+        var coordinator = new FakeBufferCoordinator(page, php, Block(1, 17), Block(2, 31));
         var item = MiniShell.MiscFiles.AddFile(path);
         try
         {
@@ -159,13 +160,17 @@ public class HtmlTests
             // a span of no block in the page is not shown.
             var view = ((ViewFilter)filter).TextView;
             Assert.NotEqual(0, view.EnsureSpanVisible(new TextSpan { iEndIndex = 1 }));
-            view.EnsureSpanVisible(new TextSpan { iStartLine = 1, iStartIndex = 6, iEndLine = 1, iEndIndex = 8 });
+            view.EnsureSpanVisible(new TextSpan { iStartLine = 1, iStartIndex = 11, iEndLine = 1, iEndIndex = 13 });
             var shown = Assert.Single(host.Shown);
             Assert.Equal((1, 14, 1, 16), (shown.iStartLine, shown.iStartIndex, shown.iEndLine, shown.iEndIndex));
-            // An error found there is marked in the page, where "$x" stands.
+            // The idle check parse of the PHP part lists its syntax error where the ';' stands in the page,
+            // and completion in a block lists the variable assigned there.
             var source = (PhpSource)PhpLanguage.GetInstance().GetSource(php);
-            var task = source.CreateErrorTaskItem(new TextSpan { iStartLine = 1, iStartIndex = 6, iEndLine = 1, iEndIndex = 8 }, MARKERTYPE.MARKER_CODESENSE_ERROR, source.GetFilePath());
-            Assert.Equal((path, 1, 14), (task.Document, task.Line, task.Column));
+            source.BeginParse();
+            Assert.True(Ide.RunUntil(() => source.GetTaskProvider().Tasks.Count > 0));
+            var error = (DocumentTask)Assert.Single(source.GetTaskProvider().Tasks);
+            Assert.Equal((path, 2, 30), (error.Document, error.Line, error.Column));
+            Assert.Equal(new[] { "total" }, Offered(source.GetDocumentState(), 2, 8));
         }
         finally { MiniShell.MiscFiles.RemoveItem(item); }
     });

@@ -319,14 +319,13 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             EditorHelpers.GetTextBuffer(pBuffer).Properties[typeof(IVsTextBufferCoordinator)] = bufferCoordinator;
             PhpSource source = Language.GetOrCreateSource(pBuffer) as PhpSource;
             Language.Preferences.AutoOutlining = oldAutoOutliningValue;
-            codeWindowManager = (CodeWindowManager)Language.CreateCodeWindowManager(null, source);
+			// Create filter
+			TextViewFilter filter = new TextViewFilter(host, pISenseHost, bufferCoordinator, pNextCmdTarget, source, hierarchy, itemId);
+            codeWindowManager = (CodeWindowManager)Language.CreateCodeWindowManager(filter, source);
             phpLanguage.AddCodeWindowManager(codeWindowManager);
             // Requires SetBufferCoordinator and SetHost to have been called, and projectItem to be
             // set; a null source or projectItem throws here.
             source.Open();
-
-			// Create filter
-			TextViewFilter filter = new TextViewFilter(host, pISenseHost, bufferCoordinator, pNextCmdTarget, source);
 
             codeWindowManager.OnNewView(filter);
 			
