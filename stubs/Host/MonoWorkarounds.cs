@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Runtime.InteropServices;
 using HarmonyLib;
 using Microsoft.VisualStudio.Shell;
@@ -27,7 +29,14 @@ public static class MonoWorkarounds
         // package's IMenuCommandService. Give those types a GUID from their name, as .NET does.
         h.Patch(Type.GetType("System.RuntimeType").GetProperty("GUID").GetGetMethod(),
             postfix: new HarmonyMethod(typeof(MonoWorkarounds).GetMethod(nameof(GuidPostfix), BindingFlags.Static | BindingFlags.NonPublic)));
+        // Tools > Options shows an option page (IVsPackage.GetPropertyPage) through the page's window subclass, which registers a
+        // window message through user32, which Mono lacks: the call answers a number from the range Windows gives such messages.
+        h.Patch(typeof(Package).Assembly.GetType("Microsoft.VisualStudio.NativeMethods").GetMethod("RegisterWindowMessage", BindingFlags.Static | BindingFlags.NonPublic),
+            transpiler: new HarmonyMethod(typeof(MonoWorkarounds).GetMethod(nameof(RegisterWindowMessageBody), BindingFlags.Static | BindingFlags.NonPublic)));
     }
+
+    static IEnumerable<CodeInstruction> RegisterWindowMessageBody(IEnumerable<CodeInstruction> body)
+        => new[] { new CodeInstruction(OpCodes.Ldc_I4, 0xC000), new CodeInstruction(OpCodes.Ret) };
 
     static void GuidPostfix(Type __instance, ref Guid __result)
     {

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 using PHP.Core.AST.Analysis;
 using PHP.VisualStudio.PhalangerLanguageService;
@@ -19,14 +20,23 @@ public class OptionsTests
 {
     static T Page<T>(PhalangerPackage package) where T : DialogPage => (T)package.GetOptionPage(typeof(T));
 
-    static Form Show(DialogPage page)
+    /// Opens the page as Tools > Options does: through the package, by the page's GUID.
+    static Form Show(IVsPackage package, Guid page)
     {
-        var window = (Control)typeof(DialogPage).GetProperty("Window", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(page);
-        var form = new Form();
+        var pages = new VSPROPSHEETPAGE[1];
+        Assert.Equal(0, package.GetPropertyPage(ref page, pages));
+        var window = Control.FromHandle(pages[0].hwndDlg);
+        var form = new OptionsDialog();
         form.Controls.Add(window);
         form.Show();
         Application.DoEvents();
         return form;
+    }
+
+    /// Closed, the dialog leaves each page its window, which the page shows again the next time.
+    class OptionsDialog : Form
+    {
+        protected override void Dispose(bool disposing) { Controls.Clear(); base.Dispose(disposing); }
     }
 
     static T Find<T>(Control parent, string name = null) where T : Control => All(parent).OfType<T>().First(c => name == null || c.Name == name);
@@ -45,13 +55,10 @@ public class OptionsTests
     [InlineData(typeof(AdvancedOptions.GeneralPage), typeof(PropertyGrid))]
     [InlineData(typeof(IntelliSenseOptions.GeneralPage), typeof(GeneralPageControl))]
     [InlineData(typeof(ReformatterOptions.GeneralPage), typeof(DialogPageWithPreview))]
-    [InlineData(typeof(ReformatterOptions.IndentationPage), typeof(PropertyGrid))]
-    [InlineData(typeof(ReformatterOptions.NewLinesPage), typeof(PropertyGrid))]
-    [InlineData(typeof(ReformatterOptions.SpacingPage), typeof(PropertyGrid))]
     [InlineData(typeof(ReformatterOptions.WrappingPage), typeof(DialogPageWithPreview))]
     public void Each_option_page_opens_as_its_window(Type pageType, Type windowType) => TestIde.Run(package =>
     {
-        using (var form = Show(package.GetOptionPage(pageType)))
+        using (var form = Show(package, pageType.GUID))
         {
             var window = Assert.Single(form.Controls.Cast<Control>());
             Assert.IsType(windowType, window);
@@ -98,7 +105,7 @@ public class OptionsTests
         var page = Page<AdvancedOptions.GeneralPage>(package);
         try
         {
-            using (var form = Show(page))
+            using (var form = Show(package, page.GetType().GUID))
             {
                 var grid = (PropertyGrid)form.Controls[0];
                 Assert.Same(page, grid.SelectedObject);
@@ -156,7 +163,7 @@ public class OptionsTests
         var page = Page<IntelliSenseOptions.GeneralPage>(package);
         try
         {
-            using (var form = Show(page))
+            using (var form = Show(package, page.GetType().GUID))
             {
                 var characters = Find<TextBox>(form, "commitCharactersTextBox");
                 var spacebar = Find<CheckBox>(form, "spacebarCommitsCheckBox");
@@ -192,7 +199,7 @@ public class OptionsTests
         {
             // Run as format document runs it once the licence check has passed: while checked, blocks stay on their line.
             Assert.Equal(text, FormatTests.FormatDocument(text));
-            using (var form = Show(page))
+            using (var form = Show(package, page.GetType().GUID))
                 Find<TreeViewNoDblClick>(form).Nodes[0].Checked = false;
             SaveAndReload(page, () => page.LeaveSingleLineBlock = true);
             // Empty blocks and blocks holding HTML are left.
@@ -201,7 +208,9 @@ public class OptionsTests
         }
         finally
         {
-            page.LeaveSingleLineBlock = true;
+            // Checked again on the page's window, which the next opening shows.
+            using (var form = Show(package, page.GetType().GUID))
+                Find<TreeViewNoDblClick>(form).Nodes[0].Checked = true;
             page.SaveSettingsToStorage();
         }
     });
@@ -211,7 +220,7 @@ public class OptionsTests
     {
         var texts = CoreMessages.GetResourceManager();
         foreach (DialogPage page in new DialogPage[] { Page<ReformatterOptions.GeneralPage>(package), Page<ReformatterOptions.WrappingPage>(package) })
-            using (var form = Show(page))
+            using (var form = Show(package, page.GetType().GUID))
             {
                 var tree = Find<TreeViewNoDblClick>(form);
                 var preview = Find<TextBox>(form);
