@@ -80,10 +80,12 @@ internal sealed partial class CompletionVisitor : TreeVisitor
             return BaseSymbol.EmptySymbols;
 
         // Evaluate scope key.
-        string key = StringTable.Get(1632541893) + DescribeSymbolKey(request.Scope) + (request.IsStaticAccess ? "_lower:" : "_upper:") + DescribeElementKey(request.Element);
+        string key = StringTable.Get(1632541893) + DescribeSymbolKey(request.Scope) + (request.IsStaticAccess ? "_lower:" : "_upper:") + DescribeElementKey(request.Element)
+            + (request.Naming != null ? "_" + request.Naming.GetHashCode().ToString("X") : null);
 
         // Results are cached in the program under a key built from the scope, the static-access
-        // flag and the element. Two requests that produce the same key share one computed result.
+        // flag, the element and the naming context, since one name resolves differently in another
+        // namespace. Two requests that produce the same key share one computed result.
         return request.Program.GetOrCompute(key, request.Evaluate);
     }
 

@@ -8,9 +8,6 @@ internal abstract class VariableBindingVisitor : TreeVisitor
 {
     protected readonly BaseSymbol CurrentSymbol;
 
-    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-    private Stack<Expression> indexes;
-
     protected VariableBindingVisitor(BaseSymbol current)
     {
         this.CurrentSymbol = current;
@@ -80,10 +77,9 @@ internal abstract class VariableBindingVisitor : TreeVisitor
         if (node == null)
             return null;
 
-        // The index stack is reused across calls, so every pushed index must be popped before the
-        // next call or it leaks into the next chain.
-        Stack<Expression> indexes = this.indexes ?? new Stack<Expression>();
-        this.indexes = indexes;
+        // Each call has its own index stack, so indexes left by an early exit, or taken by the
+        // nested call for a member-of chain, never reach another chain.
+        Stack<Expression> indexes = new Stack<Expression>();
 
         // Collects all indexes until the array is a normal DirectVarUse node.
         VarLikeConstructUse current = node.Array;

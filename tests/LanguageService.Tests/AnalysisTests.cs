@@ -61,6 +61,11 @@ public class AnalysisTests
         var at = After("$_SE");
         var offered = new PhpCompletionDeclarations(PhpLanguage.GetInstance(), Symbols(Parse(w, ParseReason.CompleteWord, at), at, null, true), "$_SE", new TextSpan(), null);
         Assert.Contains("$_SERVER", Enumerable.Range(0, offered.GetCount()).Select(offered.GetDisplayText));
+        // an assigned array element gives its value's members, through an object's field too, and after an element of
+        // another class's static array was assigned; a variable given an array and an element of it gets the members of both
+        Lists(Completion(w, "cell[1]->"), "toy");
+        Lists(Completion(w, "$list[0]->"), "toy");
+        Lists(Completion(w, "$either->"), "toy pub");
     });
 
     [Fact]
@@ -70,6 +75,9 @@ public class AnalysisTests
         var tip = Symbols(Parse(w, ParseReason.QuickInfo, at), at).Single().GetDescription();
         Assert.Contains("render(Kid $child[,$times = 2])", tip);
         Assert.EndsWith("Renders a value.", tip);
+        // a function returning by reference shows "&" before its name, a static method none
+        foreach (var (call, signature) in new[] { ("= refs", "&App\\refs()"), ("Base::create", "create()") })
+            Assert.StartsWith(signature, Symbols(Parse(w, ParseReason.QuickInfo, After(call)), After(call)).Single().GetDescription());
     });
 
     [Fact]
@@ -150,6 +158,8 @@ public class AnalysisTests
         Lists(Completion(w, "$h->"), "tool make", "pub");
         Lists(Completion(w, "$t->"), "tool make", "pub");
         Lists(Completion(w, "new \\Tools\\He", ParseReason.CompleteWord), "Tools\\Helper");
+        // a call's result follows the namespace of the call: $got is given App\pick() and Tools\pick()
+        Lists(Completion(w, "$got->"), "tool toy");
     });
 
     [Fact]

@@ -43,6 +43,15 @@ $t = new \Tools\Helper(); $t->;
 
 $nobody->;
 missing();
+/** @return Kid */ function pick() {}
+$got = pick();
+function &refs() { static $all = array(); return $all; }
+$made = Base::create(); $shared = refs();
+$grid[0]->cell[1] = new Kid(); $grid[0]->cell[1]->;
+Registry::$items[0] = new Kid(); $list[0] = new Kid(); $list[0]->;
+$pack = array(new Kid()); $pack = new Base(); $either = $pack; $either = $pack[0]; $either->;
 
 namespace Tools;
 class Helper { public $tool; static function make() {} }
+/** @return Helper */ function pick() {}
+$got = pick(); $got->;

@@ -224,7 +224,7 @@ namespace PHP.Core.AST.Analysis {
 		public string BuildSignatureText(bool ampersand, bool isInvoked, bool defaults, bool typehints, bool documentation) {
 			string ret = string.Empty;
 			if (ampersand) {
-				if (IsStatic()) {
+				if (FunctionSignature.AliasReturn) {
 					ret += "&";
 				}
 				ret += string.Empty;

@@ -118,9 +118,9 @@ namespace PHP.Core.AST.Analysis {
 			// The seen-set is shared by nested calls and stops cyclic element chains. Unlike
 			// LookupMembers, this instance is never removed from it.
 			if (!classSeenBefore.Add(this)) return SymbolGroup.CreateEmpty();
-			// This uses the same key format as LookupMembers. Member and array lookups on one
-			// instance therefore share a key in the tracer cache.
-			string key = "<BaseObjectInstanceSymbol:" + GetName() + GetHashCode().ToString("x8");
+			// This uses the key format of LookupMembers with "[]" added, so member and array
+			// lookups on one instance keep apart in the tracer cache.
+			string key = "<BaseObjectInstanceSymbol:" + GetName() + GetHashCode().ToString("x8") + "[]";
 			return new SymbolGroup(options.GetOrCompute(key, () => EnumerateArrayMembers(options, classSeenBefore)), SymbolGroup.GroupKind.CachedArrayAccess, 16);
 		}
 		[EditorBrowsable(EditorBrowsableState.Never)]
