@@ -464,10 +464,9 @@ namespace PHP.Core.AST.Analysis {
 					switch (childnode.Name) {
 						case "param":
 							XmlAttribute typeattribute = childnode.Attributes["type"];
-							// The type attribute is passed in the initValue position and null in
-							// the typehint position. The "var" option is passed as the passedByRef
-							// flag.
-							signature.Add(new BaseFunctionSymbol.Signature.Parameter(childnode.Attributes["name"].Value, initvalue, typeattribute != null ? typeattribute.Value : null, isvarargs, false));
+							// The type attribute gives the typehint, and the initValue stays null.
+							// The "var" option is passed as the passedByRef flag.
+							signature.Add(new BaseFunctionSymbol.Signature.Parameter(childnode.Attributes["name"].Value, typeattribute != null ? typeattribute.Value : null, initvalue, isvarargs, false));
 							break;
 						case "varargs":
 							break;

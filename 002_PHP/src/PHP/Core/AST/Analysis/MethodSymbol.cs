@@ -74,9 +74,10 @@ namespace PHP.Core.AST.Analysis
             containingClass, new XmlDocCommentReader(node))
         {
             var vis = node.Attributes["visibility"];
-            // Only the visibility value "private" sets the static flag; an absent attribute leaves
-            // the method non-static.
-            if (vis != null && vis.Value == "private") SetStatic(true);
+            // Only the visibility value "private" makes the method private; as for fields, only the
+            // static attribute equal to XmlData.True makes it static.
+            if (vis != null && vis.Value == "private") SetTokenKind(AccessFlagUtils.WithAccessOrder((ClassMemberInfo)GetTokenKind(), PhpMemberAttributes.Private));
+            if (node.Attributes[XmlData.Static] != null && node.Attributes[XmlData.Static].Value == XmlData.True) SetStatic(true);
         }
 
         internal MethodSymbol(PHPDocBlock.MethodTag tag, ClassSymbol containingClass)
