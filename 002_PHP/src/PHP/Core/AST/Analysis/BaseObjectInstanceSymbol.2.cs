@@ -18,22 +18,27 @@ namespace PHP.Core.AST.Analysis
 				yield break;
 			}
 
-			// The head is read once, so expressions added during enumeration are not visited.
-			for (var remembered = _rememberedExpressions; remembered != null; remembered = remembered.next)
+			try
 			{
-				// With includeVariables false, variable-like expressions are left out.
-				if (!includeVariables && VariableBindingVisitor.IsAutoGlobalVariable((object)remembered.expression as VarLikeConstructUse))
+				// The head is read once, so expressions added during enumeration are not visited.
+				for (var remembered = _rememberedExpressions; remembered != null; remembered = remembered.next)
 				{
-					continue;
-				}
-				foreach (BaseSymbol symbol in CompletionVisitor.FindSymbols(resolver, (LangElement)remembered.expression, remembered.expressionScope, false, remembered.naming))
-				{
-					yield return symbol;
+					// With includeVariables false, variable-like expressions are left out.
+					if (!includeVariables && VariableBindingVisitor.IsAutoGlobalVariable((object)remembered.expression as VarLikeConstructUse))
+					{
+						continue;
+					}
+					foreach (BaseSymbol symbol in CompletionVisitor.FindSymbols(resolver, (LangElement)remembered.expression, remembered.expressionScope, false, remembered.naming))
+					{
+						yield return symbol;
+					}
 				}
 			}
-
-			// This runs only when the caller enumerates to the end; stopping early skips it.
-			resolver.Leave();
+			finally
+			{
+				// This runs when the caller enumerates to the end or stops early.
+				resolver.Leave();
+			}
 		}
 	}
 }

@@ -645,10 +645,11 @@ namespace PHP.Core.AST.Analysis
 
         public static BaseSymbol GetKeywordSymbol(string s)
         {
-            // The lookup is done outside the lock, so two threads may each create a symbol for the
-            // same name; the last write wins.
-            if (!keywordCache.TryGetValue(s, out var value))
-                lock (keywordCache)
+            // The lookup is done inside the lock too, so a reader never meets a dictionary that
+            // another thread is changing.
+            BaseSymbol value;
+            lock (keywordCache)
+                if (!keywordCache.TryGetValue(s, out value))
                     keywordCache[s] = value = new KeywordSymbol(s);
             return value;
         }

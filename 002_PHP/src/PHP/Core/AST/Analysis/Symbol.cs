@@ -50,23 +50,28 @@ namespace PHP.Core.AST.Analysis
 
         public IEnumerable<BaseSymbol> EnumerateExpressionSymbols(DebugTreeTracer context, bool includeAutoGlobals)
         {
-            // TryEnter guards against re-entering resolution; Leave runs only after the whole list
-            // is walked, so stopping the enumeration early skips it.
+            // TryEnter guards against re-entering resolution; Leave runs when the list is walked or
+            // the enumeration is stopped early.
             if (!HasRememberedExpressions() || !context.TryEnter()) yield break;
 
-            for (ExpressionPrint i = _rememberedExpressions; i != null; i = i.next)
+            try
             {
-                // Auto-global variables are skipped unless asked for.
-                if (!includeAutoGlobals && VariableBindingVisitor.IsAutoGlobalVariable(i.expression as VarLikeConstructUse)) continue;
-
-                foreach (BaseSymbol symbol in CompletionVisitor.FindSymbols(
-                    context, (LangElement)i.expression, i.expressionScope, false, i.naming))
+                for (ExpressionPrint i = _rememberedExpressions; i != null; i = i.next)
                 {
-                    yield return symbol;
+                    // Auto-global variables are skipped unless asked for.
+                    if (!includeAutoGlobals && VariableBindingVisitor.IsAutoGlobalVariable(i.expression as VarLikeConstructUse)) continue;
+
+                    foreach (BaseSymbol symbol in CompletionVisitor.FindSymbols(
+                        context, (LangElement)i.expression, i.expressionScope, false, i.naming))
+                    {
+                        yield return symbol;
+                    }
                 }
             }
-
-            context.Leave();
+            finally
+            {
+                context.Leave();
+            }
         }
 
         #endregion
