@@ -427,9 +427,9 @@ namespace PHP.Core.AST.Analysis {
 						ParameterInfo[] ps = maxOverload.Parameters;
 						for (int i = 0; i < ps.Length; i++) {
 							ParameterInfo p = ps[i];
-							// A parameter is marked optional when its index is above the smallest
+							// A parameter is marked optional when its index is at or above the smallest
 							// mandatory count of any overload, or when it carries [Optional].
-							signature.Add(new BaseFunctionSymbol.Signature.Parameter(p.Name ?? "arg", EditorHelpers.ToStringTypeName(p.ParameterType), i > minNumArgs || p.GetCustomAttributes(optionalAttribute, false).Length > 0 ? string.Empty : null,
+							signature.Add(new BaseFunctionSymbol.Signature.Parameter(p.Name ?? "arg", EditorHelpers.ToStringTypeName(p.ParameterType), i >= minNumArgs || p.GetCustomAttributes(optionalAttribute, false).Length > 0 ? string.Empty : null,
 								p.ParameterType.IsByRef, false));
 						}
 						if (maxOverload.Method is MethodInfo) {

@@ -75,10 +75,10 @@ namespace PHP.Core.AST.Analysis
         public override int GetHashCode()
         {
             // All instances without a selector share hash -1, which agrees with Equals treating
-            // them as equal.
+            // them as equal; the print is hashed ignoring case, as Equals compares it.
             if (this.typeSelectorEqualityPrint == null)
                 return -1;
-            return this.typeSelectorEqualityPrint.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(this.typeSelectorEqualityPrint);
         }
 
         /// <summary>

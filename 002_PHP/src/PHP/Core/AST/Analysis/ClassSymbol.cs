@@ -310,9 +310,9 @@ namespace PHP.Core.AST.Analysis
         		for (int a = 0; a < traitAdaptationList.Count; a++)
         		{
         			var adaptation = traitAdaptationList[a];
-        			// The member name is compared case-sensitively, while the trait qualifier is
-        			// compared ignoring case.
-        			if (string.Equals(adaptation.TraitMemberName.Item2.Value, traitMemberSymbol.GetName(), StringComparison.Ordinal))
+        			// The member name and the trait qualifier are compared ignoring case, as PHP
+        			// compares method names.
+        			if (string.Equals(adaptation.TraitMemberName.Item2.Value, traitMemberSymbol.GetName(), StringComparison.OrdinalIgnoreCase))
         			{
         				// Adapt only a method in its actual context of the trait or in a qualified definition form
         				var inContextOfTrait = !adaptation.TraitMemberName.Item1.HasValue ||
@@ -403,11 +403,11 @@ namespace PHP.Core.AST.Analysis
             if (searchBases)
             {
                 // search through base classes
-                foreach (var baseClass in this.GetBaseClasses(tr))
+                foreach (var baseClass in this.ResolveBaseClasses(tr))
                 {
-                    // Each base searches its own bases in turn, so the walk goes up the whole
-                    // chain. There is no cycle guard here.
-                    if ((method = baseClass.FindMethod(tr, name, searchBases, searchInterfacees)) != null)
+                    // The ancestors come from the walk that stops at a class seen before, so each
+                    // is searched without its own bases.
+                    if ((method = baseClass.FindMethod(tr, name, false, searchInterfacees)) != null)
                         return method;
                 }
             }
