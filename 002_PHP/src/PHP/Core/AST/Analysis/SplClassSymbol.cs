@@ -33,8 +33,8 @@ namespace PHP.Core.AST.Analysis
             // interface; any other name produces a class.
             this.typeFlags = (node.Name.Equals("interface", StringComparison.Ordinal)) ? TypeFlags.Interface : TypeFlags.Class;
 
-            XmlAttribute baseAttribute = node.Attributes["extends"];
-            // The base class name is read from the "extends" attribute.
+            XmlAttribute baseAttribute = node.Attributes["generic-parameters"];
+            // The base class name is read from the "generic-parameters" attribute.
             SetBaseClassName((baseAttribute != null) ? baseAttribute.Value : null);
             XmlAttribute implementsAttribute = node.Attributes["implements"];
             // Interfaces are split on the pipe separators; a missing attribute leaves the list
