@@ -5,7 +5,7 @@ using Xunit;
 
 public class ColouringTests
 {
-    static readonly TokenColor TagName = (TokenColor)10, Variable = (TokenColor)16;
+    static readonly TokenColor TagName = (TokenColor)10, AttributeValue = (TokenColor)9, Variable = (TokenColor)16;
 
     // Colours lines as the editor's colorizer does: SetSource for each line, then tokens until none
     // is left, the state handed from each line to the next.
@@ -27,13 +27,15 @@ public class ColouringTests
     {
         int state = 0;
         var tokens = Colour(new PhpScanner(), ref state,
-            "<p>Hi</p><?php",
+            "<p>Hi</p><br/><img src=a.png><?php",
             "if ($x == 0x1F) echo 'yes'; // done",
             "/* a comment",
-            "on two lines */ $y = 1.5;");
+            "on two lines */ $y = 1.5;",
+            "echo $y;  \r\n");
 
         Assert.Contains(("p", TokenType.Identifier, TagName), tokens);
         Assert.Contains(("Hi", TokenType.Text, TokenColor.Text), tokens);
+        Assert.Contains(("a.png", TokenType.Text, AttributeValue), tokens);
         Assert.Contains(("if", TokenType.Keyword, TokenColor.Keyword), tokens);
         Assert.Contains(("$x", TokenType.Identifier, Variable), tokens);
         Assert.Contains(("0x1F", TokenType.Literal, TokenColor.Number), tokens);
@@ -43,6 +45,8 @@ public class ColouringTests
         Assert.Contains(("on two lines */", TokenType.Comment, TokenColor.Comment), tokens);
         Assert.Contains(("$y", TokenType.Identifier, Variable), tokens);
         Assert.Contains(("1.5", TokenType.Literal, TokenColor.Number), tokens);
+        // trailing spaces stay whitespace apart from the line break
+        Assert.Contains(("  ", TokenType.WhiteSpace, TokenColor.Text), tokens);
     }
 
     [Fact]

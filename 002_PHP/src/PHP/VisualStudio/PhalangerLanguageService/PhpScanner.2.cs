@@ -160,7 +160,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 					// Trailing line break characters are split off so the whitespace token and the
 					// newline are reported separately; e.g. "  \r\n" at 10 gives 10..11 then
 					// newline 12..13.
-					int currentTokenEnd = lexer.TokenText.TrimEnd().Length;
+					int currentTokenEnd = lexer.TokenText.TrimEnd('\r', '\n').Length;
 					int lineEndLength = tokenInfo.EndIndex - tokenInfo.StartIndex + 1 - currentTokenEnd;
 					tokenInfo.EndIndex -= lineEndLength;
 
