@@ -20,6 +20,7 @@ sealed class DocCommentScanner : IScannerControl
     public void SetSource(string source, int offset)
     {
         this.offset = offset;
+        position = 0;
         // Trailing line breaks are dropped so they never form a token.
         text = source.TrimEnd('\n', '\r');
     }
