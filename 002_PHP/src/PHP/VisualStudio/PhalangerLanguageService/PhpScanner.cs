@@ -135,9 +135,9 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
         private IEnumerable<TokenInfo> Tokenize(string source, int beginning)
         {
-            // The whole string is lexed from its start. The offset only shifts the reported
-            // positions.
-            var tokenizer = new Tokenizer(new System.IO.StringReader(source), LexerFeatures);
+            // The string is lexed from the offset on, and the offset shifts the reported positions
+            // back to positions in the whole string.
+            var tokenizer = new Tokenizer(new System.IO.StringReader(source.Substring(beginning)), LexerFeatures);
 
             while (tokenizer.ReadNextToken())
             {
