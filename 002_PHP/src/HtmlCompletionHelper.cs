@@ -1126,7 +1126,7 @@ static partial class HtmlCompletionHelper
 				// only when at least one token was read.
 				while (PhpScanner.IsNameToken((Tokens)id) || id == TokenNamespaceSeparator)
 				{
-					token = cursor.GetToken(i++);
+					token = cursor.GetToken(++i);
 					if (token == null)
 					{
 						return null;
