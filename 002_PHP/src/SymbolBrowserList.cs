@@ -229,7 +229,6 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 						symbols = nss;
 					}
 
-					this.Symbols = symbols.ToArray();
 					// Each child cache array is parallel to Symbols, so a child for entry i is
 					// stored at index i. Any reordering of Symbols must also reset these arrays.
 					members = new SymbolBrowserList[symbols.Count];
@@ -237,6 +236,7 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 					indirectMembers = new SymbolBrowserList[symbols.Count];
 
 					allMembers = new BaseSymbolList[symbols.Count];
+					this.Symbols = symbols.ToArray();
 				}
 			}
 		}
