@@ -22,7 +22,7 @@ internal sealed partial class CommentTagScanner
         {
             int offset = comment.FirstOffset;
             // Skips the leading comment markers so tags are matched at the comment text.
-            while (text[offset] == '/' || text[offset] == '#')
+            while (offset < text.Length && (text[offset] == '/' || text[offset] == '#'))
                 offset++;
 
             for (int k = 0; k < tags.Item1.Length; k++)

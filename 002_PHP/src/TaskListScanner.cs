@@ -26,7 +26,7 @@ internal sealed partial class TaskListScanner
 			int start = comment.FirstOffset;
 			// Leading slash and hash characters are stepped over so the token search starts at the
 			// comment text.
-			while (text[start] == '/' || text[start] == '#')
+			while (start < text.Length && (text[start] == '/' || text[start] == '#'))
 			{
 				start++;
 			}
