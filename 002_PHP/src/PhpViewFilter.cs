@@ -197,7 +197,7 @@ internal partial class PhpViewFilter : ViewFilter
                     {
                         // With no completion window open, Tab is left to the default handler,
                         // which inserts ordinary indentation.
-                        if (((IVsTextViewEx)TextView).IsCompletorWindowActive() == 0)
+                        if (((IVsTextViewEx)TextView).IsCompletorWindowActive() != VSConstants.S_OK)
                         {
                             return false;
                         }

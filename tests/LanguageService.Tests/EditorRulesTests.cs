@@ -164,6 +164,9 @@ public class EditorRulesTests
                 Assert.Equal(VSConstants.S_OK, window.View.Exec(VSConstants.VSStd2K, (uint)command));
             Assert.Empty(window.View.Editor.Executed);
             Assert.False(window.Source.IsCompletorActive);
+            // Tab with no completion list showing goes on to the editor, which indents.
+            Assert.Equal(VSConstants.S_OK, window.View.Exec(VSConstants.VSStd2K, (uint)VSConstants.VSStd2KCmdID.TAB));
+            Assert.Equal(new[] { VSConstants.VSStd2K + ":" + (uint)VSConstants.VSStd2KCmdID.TAB }, window.View.Editor.Executed);
         }
     });
 
