@@ -83,12 +83,10 @@ internal sealed class TextSpanShifter : SymbolVisitor
 
     public override void Visit(BaseSymbol element)
     {
-        // Children are visited only when this symbol's own span moved; a symbol that did not move
-        // is assumed to have children that did not move either.
-        if (VisitBaseSymbol(element))
-        {
-            base.Visit(element);
-        }
+        // Children are visited even when this symbol's own span did not move: an edit on one of
+        // its inner lines moves the symbols after it on that line only.
+        VisitBaseSymbol(element);
+        base.Visit(element);
     }
 
     public override void Visit(ClassSymbol element)

@@ -140,6 +140,13 @@ public class EditorRulesTests
             Assert.Equal(new[] { "*A" }, Entries(window, 0));
             Assert.Equal(new[] { "a", "*b" }, Entries(window, 1));
         }
+        // An edit on an inner line of the class moves the members after it on that line.
+        using (var window = Open("edit-line-navigation.php", "<?php\nclass A {\n    function a() { } function b() {\n    }\n}\n"))
+        {
+            window.Buffer.Replace(2, 0, 2, 0, "          ");
+            MoveCaret(window, 2, 25);
+            Assert.Equal(new[] { "*a", "b" }, Entries(window, 1));
+        }
     });
 
     [Fact]
