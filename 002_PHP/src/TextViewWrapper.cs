@@ -204,8 +204,8 @@ internal sealed class TextViewWrapper :
     {
         // Unlike the other methods, a failure here throws instead of returning the HRESULT.
         ErrorHandler.ThrowOnFailure(this.subView.GetSelection(out startLine, out startCol, out endLine, out endCol));
-        this.projbuf.MapSecondaryToPrimaryPosition(ref startLine, ref startCol, true);
-        this.projbuf.MapSecondaryToPrimaryPosition(ref endLine, ref endCol, true);
+        this.projbuf.MapPrimaryToSecondaryPosition(ref startLine, ref startCol, true);
+        this.projbuf.MapPrimaryToSecondaryPosition(ref endLine, ref endCol, true);
         return VSConstants.S_OK;
     }
 
@@ -283,6 +283,12 @@ internal sealed class TextViewWrapper :
 
     public int RemoveCommandFilter(IOleCommandTarget filter)
     {
+        // The filter added through AddCommandFilter is kept here, not in the inner view.
+        if (filter != null && filter == this.filterTarget)
+        {
+            this.filterTarget = null;
+            return VSConstants.S_OK;
+        }
         return this.subView.RemoveCommandFilter(filter);
     }
 
@@ -339,9 +345,8 @@ internal sealed class TextViewWrapper :
     public int SetTopLine(int line)
     {
         int unused = 0;
-        // Maps primary to secondary, the opposite direction from the other setters, with the
-        // result ignored.
-        this.projbuf.MapPrimaryToSecondaryPosition(ref line, ref unused, true);
+        // Maps secondary to primary as the other setters do; the column is ignored.
+        this.projbuf.MapSecondaryToPrimaryPosition(ref line, ref unused, true);
         return this.subView.SetTopLine(line);
     }
 

@@ -171,6 +171,19 @@ public class HtmlTests
             var error = (DocumentTask)Assert.Single(source.GetTaskProvider().Tasks);
             Assert.Equal((path, 2, 30), (error.Document, error.Line, error.Column));
             Assert.Equal(new[] { "total" }, Offered(source.GetDocumentState(), 2, 8));
+            // The PHP part's view over the page's view (as the contained language wraps it) gives the page's
+            // selection at the PHP part's positions and scrolls the page to a line of the PHP part.
+            var pageView = new FakeTextView(page) { Selection = new TextSpan { iStartLine = 1, iStartIndex = 14, iEndLine = 1, iEndIndex = 16 } };
+            var wrapped = new TextViewWrapper(pageView, pageView.Editor, source);
+            wrapped.GetSelection(out int startLine, out int startColumn, out int endLine, out int endColumn);
+            Assert.Equal((1, 11, 1, 13), (startLine, startColumn, endLine, endColumn));
+            Assert.Equal(0, wrapped.SetTopLine(2));
+            Assert.Equal(2, pageView.TopLine);
+            // Opened again, the page comes with a new coordinator, and the language colours the new PHP part.
+            var reopenedPhp = new StringTextLines(php.Text);
+            factory.GetLanguage(MiniShell.MiscFiles, item.Id, new FakeBufferCoordinator(page, reopenedPhp), out var reopened);
+            Assert.Equal(0, reopened.GetColorizer(out colorizer));
+            Assert.Same(PhpLanguage.GetInstance().GetColorizer(reopenedPhp), colorizer);
         }
         finally { MiniShell.MiscFiles.RemoveItem(item); }
     });

@@ -6,7 +6,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 {
 	/// <summary>
 	/// One contained language is kept per hierarchy and item, and entries are never removed, so a
-	/// reopened document gets back its earlier instance.
+	/// reopened document gets back its earlier instance, bound to the coordinator it comes with.
 	/// </summary>
 	public class PhpContainedLanguageFactory : IVsContainedLanguageFactory
 	{
@@ -41,6 +41,8 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 				phpLanguage = new PhpContainedLanguage(pBufferCoordinator, this.intellisenseProvider, itemid, pHierarchy);
                 this.containedLanguages.Add(projectItem, phpLanguage);
 			}
+			else
+				phpLanguage.SetBufferCoordinator(pBufferCoordinator);
 			ppLanguage = phpLanguage;
 
 			return Microsoft.VisualStudio.VSConstants.S_OK;
