@@ -63,9 +63,9 @@ internal sealed partial class PhpSource : Microsoft.VisualStudio.Package.Source
                 }
             }
 
-            // A comment still open at the end of the buffer folds to the last line; i equals the
-            // line count here, and the end column comes from the last tokenized line, or zero if
-            // it had no tokens.
+            // A comment still open at the end of the buffer folds to the last line, one before the
+            // line count i, and the end column comes from the last tokenized line, or zero if it
+            // had no tokens.
             if (commentStartedLine)
             {
                 commentStartedLine = false;
@@ -73,7 +73,7 @@ internal sealed partial class PhpSource : Microsoft.VisualStudio.Package.Source
                 {
                     iStartLine = commentStart.Line,
                     iStartIndex = commentStart.Column,
-                    iEndLine = i,
+                    iEndLine = i - 1,
                     iEndIndex = ranges != null && ranges.Length > 0 ? ranges[ranges.Length - 1].EndIndex + 1 : 0
                 };
             }
