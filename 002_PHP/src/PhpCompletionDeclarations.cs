@@ -262,7 +262,7 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
         // GetText's end is exclusive, hence the +1 on both ends, so exactly the columns after the
         // expression up to the token end are appended.
         string text = expression + source.GetText(line, expressionSpan.iEndIndex + 1, line, token.EndIndex + 1);
-        TextSpan span = new TextSpan { iStartLine = line, iEndLine = line, iStartIndex = token.StartIndex, iEndIndex = token.EndIndex };
+        TextSpan span = new TextSpan { iStartLine = line, iEndLine = line, iStartIndex = expressionSpan.iStartIndex, iEndIndex = token.EndIndex };
 
         key.LookupName = text.Trim(' ', '\t', '\n').TrimStart('\\', '$');
         int separator = key.LookupName.LastIndexOf('\\');
@@ -750,7 +750,7 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
         if (this.expression != null)
         {
             // from "$name" => "name", or from "@$name" => "@name"
-            if (extendText && !String.IsNullOrEmpty(rText))
+            if (extendText && !String.IsNullOrEmpty(rText) && (rText[0] == '$' || rText[0] == '@' || rText[0] == '/'))
                 rText = rText.Substring(1);
 
             // We have to delete the unnecessary characters in the expression 
