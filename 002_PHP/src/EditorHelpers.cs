@@ -908,10 +908,10 @@ internal static class EditorHelpers
         IntPtr obj;
 
         frame.QueryViewInterface(ref riid, out obj);
-        // ToInt32 on a 64-bit pointer above the int range would overflow.
-        if (obj.ToInt32() == 0) return null;
+        if (obj == IntPtr.Zero) return null;
 
         var window = Marshal.GetObjectForIUnknown(obj) as IVsCodeWindow;
+        Marshal.Release(obj);
 
         return window;
     }
