@@ -40,8 +40,8 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
 
             foreach (var item in symbols)
             {
-                // Names are compared by ordinal rules while ignoring case.
-                if (item.GetName().Equals(prstr, StringComparison.OrdinalIgnoreCase)) yield return item;
+                // Variable names are case-sensitive, so names are compared by ordinal rules.
+                if (item.GetName().Equals(prstr, StringComparison.Ordinal)) yield return item;
             }
         }
         else
