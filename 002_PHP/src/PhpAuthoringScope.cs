@@ -407,7 +407,7 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
             }
         }
 
-        MessageBox.Show(String.Format(@"You are using development edition of Phalanger Visual Studio extension. \r\n
+        MessageBox.Show(String.Format(@"You are using development edition of Phalanger Visual Studio extension.
 This command (id = {0}) is not implemented yet.", cmd));
         return null;
     }
