@@ -331,6 +331,9 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 			
 			// get the new filter
 			pTextViewFilter = filter.GetLast();
+            // A filter asked for again (another view of the document) takes over from the earlier closing handler.
+            if (documentEvents != null)
+                documentEvents.DocumentClosing -= documentClosingEvent;
             documentEvents = projectItem.DTE.Events.get_DocumentEvents(projectItem.Document);
             // The handler is kept in a field so the same delegate instance can be removed later;
             // removing a new delegate would not detach it.
