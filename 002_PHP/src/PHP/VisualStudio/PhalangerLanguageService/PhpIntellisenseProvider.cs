@@ -314,6 +314,8 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 				this.assemblyReferences.Remove(path);
 
 				// requires new codeprovider with new compiler parameters
+				if (provider != null)
+					provider.Dispose();
 				provider = null;
 			}
 			return VSConstants.S_OK;
