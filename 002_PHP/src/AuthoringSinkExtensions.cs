@@ -4,15 +4,15 @@ using Microsoft.VisualStudio.TextManager.Interop;
 internal static class AuthoringSinkExtensions
 {
     /// <summary>
-    /// Adds a collapsible outlining region over the span, collapsed when fExpanded is false, with
-    /// the banner as the text shown while collapsed.
+    /// Adds a collapsible outlining region over the span, with the banner as the text shown while
+    /// collapsed. Callers pass the collapsed flag as fExpanded: true collapses the region.
     /// </summary>
     public static void AddHiddenTextRegion(this AuthoringSink aSink, bool fExpanded, TextSpan ts, string banner)
     {
         NewHiddenRegion hiddenRegion = new NewHiddenRegion();
         hiddenRegion.dwBehavior = 0;
         hiddenRegion.dwClient = (System.IntPtr)25;
-        // A state of 0 leaves the region expanded and 1 collapses it.
+        // A state of 0 (hrsDefault) collapses the region and 1 (hrsExpanded) leaves it expanded.
         hiddenRegion.dwState = fExpanded ? 0u : 1u;
         hiddenRegion.iType = 1;
         hiddenRegion.tsHiddenText = ts;
