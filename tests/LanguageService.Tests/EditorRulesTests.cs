@@ -140,6 +140,13 @@ public class EditorRulesTests
             Assert.Equal(new[] { "*A" }, Entries(window, 0));
             Assert.Equal(new[] { "a", "*b" }, Entries(window, 1));
         }
+        // An edit on an inner line of the class moves the members after it on that line.
+        using (var window = Open("edit-line-navigation.php", "<?php\nclass A {\n    function a() { } function b() {\n    }\n}\n"))
+        {
+            window.Buffer.Replace(2, 0, 2, 0, "          ");
+            MoveCaret(window, 2, 25);
+            Assert.Equal(new[] { "*a", "b" }, Entries(window, 1));
+        }
     });
 
     [Fact]
@@ -164,6 +171,9 @@ public class EditorRulesTests
                 Assert.Equal(VSConstants.S_OK, window.View.Exec(VSConstants.VSStd2K, (uint)command));
             Assert.Empty(window.View.Editor.Executed);
             Assert.False(window.Source.IsCompletorActive);
+            // Tab with no completion list showing goes on to the editor, which indents.
+            Assert.Equal(VSConstants.S_OK, window.View.Exec(VSConstants.VSStd2K, (uint)VSConstants.VSStd2KCmdID.TAB));
+            Assert.Equal(new[] { VSConstants.VSStd2K + ":" + (uint)VSConstants.VSStd2KCmdID.TAB }, window.View.Editor.Executed);
         }
     });
 
