@@ -8,7 +8,7 @@ using System.Threading;
 /// </summary>
 internal sealed class BackgroundWorkQueue
 {
-    private string currentKey;
+    private readonly HashSet<string> currentKeys = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
     /// <summary>
     /// Keys are file names compared without case. Enqueuing the same key again replaces the queued
     /// action, so only the latest work for a file runs.
@@ -44,7 +44,7 @@ internal sealed class BackgroundWorkQueue
         {
             // Work for the file that is running right now is dropped, not queued. This is what
             // keeps the same file from being analysed twice at once.
-            if (StringUtilities.EqualsIgnoreCase(key, currentKey))
+            if (currentKeys.Contains(key))
                 return;
 
             pending[key] = action;
@@ -76,9 +76,9 @@ internal sealed class BackgroundWorkQueue
                     if (pending.Count > 0)
                     {
                         pair = pending.First();
-                        // currentKey is set under the same lock as the removal, so Enqueue can
-                        // never see the key as neither pending nor running.
-                        currentKey = pair.Key;
+                        // The key is marked running under the same lock as the removal, so Enqueue
+                        // can never see the key as neither pending nor running.
+                        currentKeys.Add(pair.Key);
                         pending.Remove(pair.Key);
                     }
                     else
@@ -101,7 +101,7 @@ internal sealed class BackgroundWorkQueue
 
                 lock (pending)
                 {
-                    currentKey = null;
+                    currentKeys.Remove(pair.Key);
 
                     if (pending.Count > 0)
                         continue;
