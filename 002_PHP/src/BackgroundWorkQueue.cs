@@ -42,11 +42,9 @@ internal sealed class BackgroundWorkQueue
     {
         lock (pending)
         {
-            // Work for the file that is running right now is dropped, not queued. This is what
-            // keeps the same file from being analysed twice at once.
-            if (currentKeys.Contains(key))
-                return;
-
+            // Work for the file that is running right now is queued too, and no worker takes it
+            // before that run is over. This is what keeps the same file from being analysed twice
+            // at once.
             pending[key] = action;
             signal.Set();
         }
@@ -73,19 +71,21 @@ internal sealed class BackgroundWorkQueue
                 KeyValuePair<string, Action> pair;
                 lock (pending)
                 {
-                    if (pending.Count > 0)
+                    pair = pending.FirstOrDefault(p => !currentKeys.Contains(p.Key));
+                    if (pair.Key != null)
                     {
-                        pair = pending.First();
                         // The key is marked running under the same lock as the removal, so Enqueue
                         // can never see the key as neither pending nor running.
                         currentKeys.Add(pair.Key);
                         pending.Remove(pair.Key);
                     }
-                    else
-                    {
-                        // Another worker took the last item, so the loop goes back to the top.
-                        continue;
-                    }
+                }
+                if (pair.Key == null)
+                {
+                    // Another worker took the last item, or runs the file of each item left and
+                    // takes it when done, so this worker waits for new work.
+                    signal.WaitOne(30000);
+                    continue;
                 }
 
                 try

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Language.NavigateTo.Interfaces;
 using Microsoft.VisualStudio.Shell;
@@ -79,6 +81,18 @@ public class ProjectTests
             // a file with a syntax error is indexed with what its parse recovers
             project.Add("ticket.php", "<?php\nfunction priceOf($age) { return $age < 12 ? 5 : 10 }\nclass Ticket { public $price; }\n");
             Assert.Equal(new[] { "Ticket" }, Names(project.Symbols("ticket.php").GetClasses()));
+            // a file that joins while its work is running is parsed once that run is over
+            string key = (string)typeof(PhpLanguage.ProjectWatcher).GetMethod("GetWorkKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(project.Watcher, new object[] { project.PathOf("late.php") });
+            using (var running = new ManualResetEvent(false))
+            using (var release = new ManualResetEvent(false))
+            {
+                PhpLanguage.GetInstance().GetExpansionManager().Enqueue(key, () => { running.Set(); release.WaitOne(); });
+                Assert.True(running.WaitOne(20000));
+                project.Write("late.php", "<?php class Late { }");
+                project.Hierarchy.AddFile(project.PathOf("late.php"));
+                release.Set();
+                Assert.True(project.WaitForFiles(4));
+            }
         }
     });
 
