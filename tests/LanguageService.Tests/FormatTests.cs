@@ -105,7 +105,7 @@ public class FormatTests
             var provider = Snippets(window, source);
             // The snippet engine asks the client for each function a snippet field names (their names are hidden strings).
             string className = StringTable.GetString(1632550575), counter = StringTable.GetString(1632550560);
-            IVsExpansionFunction Function(string call) => provider.GetExpansionFunction(
+            IVsExpansionFunction Function(string call, ExpansionProvider of = null) => (of ?? provider).GetExpansionFunction(
                 (XmlElement)new XmlDocument { InnerXml = "<Function>" + call + "</Function>" }.DocumentElement, "field");
 
             string Value(bool current, IVsExpansionFunction function)
@@ -119,6 +119,12 @@ public class FormatTests
             Assert.Equal("Cart", Value(false, Function(className + "()")));
             window.View.SetSelection(8, 4, 8, 4);
             Assert.Null(Value(false, Function(className + "()")));
+            // asked for its list before the document's first parse, the field offers no class
+            using (var unparsed = new DocumentWindow(typeof(PhpLanguage).GUID, Path.Combine(Path.GetTempPath(), "unparsed.php"), "<?php class Cart { }"))
+            {
+                Assert.Equal(VSConstants.S_OK, Function(className + "()", Snippets(unparsed, (PhpSource)unparsed.Source)).GetListCount(out int count));
+                Assert.Equal(0, count);
+            }
 
             // each function made counts one up from the one before; asked again, it keeps its number
             var counters = new[] { "item", "i", "item" }.Select(arg => Function(counter + "(" + arg + ")")).ToArray();

@@ -1863,7 +1863,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 if (classNames == null)
                 {
                     var source = ExpansionProvider.Source as PhpSource;
-                    if (source != null)
+                    if (source != null && source.GetDocumentState() != null && source.GetDocumentState().globalScope != null)
                     {
                         var symbols = source.GetDocumentState().globalScope.LookupMembers(new DebugTreeTracer(), BaseSymbol.SymbolTypes.Type);
                         classNames = symbols.Where(symbol => IsMatchingClass(symbol)).Select(symbol => symbol.GetName()).ToArray();
