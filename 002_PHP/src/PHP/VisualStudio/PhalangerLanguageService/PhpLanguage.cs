@@ -441,7 +441,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
         private static Dictionary<string, VsExpansion> LoadExpansions()
         {
             // Shortcuts are matched case-sensitively. Expansions with an empty shortcut are
-            // skipped, and a duplicate shortcut makes Dictionary.Add throw.
+            // skipped, and of two with the same shortcut the later one is kept.
             var result = new Dictionary<string, VsExpansion>(StringComparer.Ordinal);
             var textManager = Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(SVsTextManager)) as IVsTextManager2;
             if (textManager != null)
@@ -450,7 +450,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 foreach (VsExpansion expansion in provider)
                 {
                     if (!string.IsNullOrEmpty(expansion.shortcut))
-                        result.Add(expansion.shortcut, expansion);
+                        result[expansion.shortcut] = expansion;
                 }
             }
             return result;
