@@ -63,7 +63,7 @@ static partial class LibraryLoader
     sealed partial class DecodingFileStream : FileStream
     {
         internal DecodingFileStream(string fileName)
-            : base(fileName, FileMode.Open)
+            : base(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)
         {
         }
 

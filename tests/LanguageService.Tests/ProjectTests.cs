@@ -322,6 +322,21 @@ public class ProjectTests
     });
 
     [Fact]
+    public void A_library_data_file_of_the_package_is_read_while_another_reader_has_it_open() => TestIde.Run(_ =>
+    {
+        // the IDE's working folder is not the package's, so the library's name is no file there
+        string name = "library" + Guid.NewGuid().ToString("N").Substring(0, 6), path = LibraryLoader.GetDocumentationPath(name), folder = Environment.CurrentDirectory;
+        File.WriteAllText(path, "<library/>");
+        Environment.CurrentDirectory = Path.GetTempPath();
+        try
+        {
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.NotNull(LibraryLoader.LoadLibrary(null, null, name));
+        }
+        finally { Environment.CurrentDirectory = folder; File.Delete(path); }
+    });
+
+    [Fact]
     public void Each_parse_of_an_edited_document_updates_the_class_view_lists() => TestIde.Run(_ =>
     {
         using (var project = new Project("cart.php", Cart))
