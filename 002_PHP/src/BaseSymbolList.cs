@@ -43,7 +43,7 @@ internal sealed class BaseSymbolList : PhpSimpleObjectList, IVsNavInfo, NavInfo
                 {
                     if (this.symbolsProvider != null)
                     {
-                        this.symbols = this.symbolsProvider();
+                        this.symbols = this.symbolsProvider() ?? BaseSymbol.EmptySymbols;
                     }
                     else
                     {
