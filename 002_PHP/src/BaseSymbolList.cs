@@ -142,7 +142,7 @@ internal sealed class BaseSymbolList : PhpSimpleObjectList, IVsNavInfo, NavInfo
             case LIB_CATEGORY.LC_MEMBERTYPE:
                 return (uint)PhpSimpleObjectList.GetMemberType(symbol);
             case LIB_CATEGORY.LC_MEMBERACCESS:
-                return (uint)PhpSimpleObjectList.GetMemberAccess(symbol.GetTokenKind());
+                return (uint)PhpSimpleObjectList.GetMemberAccess((int)symbol.GetKind());
             case LIB_CATEGORY.LC_VISIBILITY:
                 return (uint)_LIBCAT_VISIBILITY.LCV_VISIBLE;
             case LIB_CATEGORY.LC_LISTTYPE:

@@ -147,6 +147,9 @@ public class ProjectTests
             Assert.Equal(new[] { "Shop\\formatPrice($price)" }, Texts(Expand(namespaces, "Shop", _LIB_LISTTYPE.LLT_MEMBERS)));
             var members = Expand(classes, "Cart", _LIB_LISTTYPE.LLT_MEMBERS);
             Assert.Equal(new[] { "count", "items", "addItem($item)" }, Texts(members));
+            // each is public, as the browser's access filter reads it
+            uint Access(int i) { members.GetCategoryField2((uint)i, (int)LIB_CATEGORY.LC_MEMBERACCESS, out uint access); return access; }
+            Assert.All(Enumerable.Range(0, 3), i => Assert.Equal((uint)_LIBCAT_MEMBERACCESS.LCMA_PUBLIC, Access(i)));
             var description = new Description();
             members.FillDescription2(2, 0, description);
             Assert.Contains("Adds one item.", description.Texts);
