@@ -325,10 +325,10 @@ internal abstract partial class PhpSimpleObjectList : IVsSimpleObjectList2
 	protected static _LIBCAT_MEMBERACCESS GetMemberAccess(int decl)
 	{
 		// The bits are tested in order, so an item with several bits set gets the first matching
-		// access. Bit 4 wins over everything else. Mask 3 also catches bit 1 alone, so the
-		// LCMA_PACKAGE branch is never reached; for example decl 1 returns LCMA_PROTECTED.
+		// access. Bit 4 wins over everything else, and bit 2 over bit 1; for example decl 3
+		// returns LCMA_PROTECTED and decl 1 LCMA_PACKAGE.
 		if ((decl & 4) != 0) return _LIBCAT_MEMBERACCESS.LCMA_PRIVATE;
-		if ((decl & 3) != 0) return _LIBCAT_MEMBERACCESS.LCMA_PROTECTED;
+		if ((decl & 2) != 0) return _LIBCAT_MEMBERACCESS.LCMA_PROTECTED;
 		if ((decl & 1) != 0) return _LIBCAT_MEMBERACCESS.LCMA_PACKAGE;
 		return _LIBCAT_MEMBERACCESS.LCMA_PUBLIC;
 	}
