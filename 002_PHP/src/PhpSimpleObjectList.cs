@@ -513,8 +513,9 @@ internal abstract partial class PhpSimpleObjectList : IVsSimpleObjectList2
 	/// <returns>If the method succeeds, it returns S_OK. If it fails, it returns an error code.</returns>
 	public int GetListItemChanges([System.Runtime.InteropServices.ComAliasName("Microsoft.VisualStudio.OLE.Interop.ULONG")] ref uint pcChanges, [System.Runtime.InteropServices.ComAliasName("Microsoft.VisualStudio.Shell.Interop.VSTREELISTITEMCHANGE")] VSTREELISTITEMCHANGE[] changes)
 	{
-		// This clears only the local array reference; the caller's array and pcChanges stay as
-		// they were, so no changes are reported.
+		// No changes are reported: pcChanges is set to zero. Clearing changes only clears the local
+		// array reference; the caller's array stays as it was.
+		pcChanges = 0;
 		changes = null;
 		return VSConstants.S_OK;
 	}
