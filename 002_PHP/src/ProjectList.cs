@@ -32,20 +32,25 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
     /// </summary>
     private PhpLanguage.ProjectWatcher[] GetProjects()
     {
-        if (this.projects == null)
+        // Taken under the lock of Reset, so a Reset on another thread cannot null the fields
+        // between the rebuild and the return.
+        lock (this)
         {
-            var watchers = solutionListener.projectWatchers;
-            PhpLanguage.ProjectWatcher[] all;
-            lock (watchers)
+            if (this.projects == null)
             {
-                all = watchers.Values.ToArray();
+                var watchers = solutionListener.projectWatchers;
+                PhpLanguage.ProjectWatcher[] all;
+                lock (watchers)
+                {
+                    all = watchers.Values.ToArray();
+                }
+                // The filter runs on the snapshot, so GetItemCount and IsOpen are not called while the
+                // watcher lock is held.
+                this.projects = all.Where(p => p.GetFileCount() > 0 || p.IsOpen()).ToArray();
+                this.lists = new SymbolBrowserList[this.projects.Length];
             }
-            // The filter runs on the snapshot, so GetItemCount and IsOpen are not called while the
-            // watcher lock is held.
-            this.projects = all.Where(p => p.GetFileCount() > 0 || p.IsOpen()).ToArray();
-            this.lists = new SymbolBrowserList[this.projects.Length];
+            return this.projects;
         }
-        return this.projects;
     }
 
     #endregion
@@ -110,11 +115,15 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
     {
         if (type == _LIB_LISTTYPE.LLT_NAMESPACES)
         {
-            var p = GetProjects()[index];
-            var references = this.lists;
-            // Child lists are created once per project index and reused until Reset drops the
-            // cache.
-            return references[index] ?? (references[index] = new SymbolBrowserList(p, type, null));
+            // The lock keeps the projects and their child lists of one snapshot together.
+            lock (this)
+            {
+                var p = GetProjects()[index];
+                var references = this.lists;
+                // Child lists are created once per project index and reused until Reset drops the
+                // cache.
+                return references[index] ?? (references[index] = new SymbolBrowserList(p, type, null));
+            }
         }
 
         return null;
