@@ -213,7 +213,7 @@ sealed class DebugTreeTracer
             // The trace is handed off only when the outermost node closes.
             if (traceStack.Count == 0)
             {
-                ThreadPool.QueueUserWorkItem(OnTraceCompleted);
+                ThreadPool.QueueUserWorkItem(OnTraceCompleted, job);
             }
         }
         catch
@@ -333,5 +333,7 @@ sealed class DebugTreeTracer
 
     static void OnTraceCompleted(object state)
     {
+        var job = (TraceSaveJob)state;
+        job.Recorder.SaveTrace(job.Node);
     }
 }
