@@ -33,11 +33,12 @@ internal sealed class XmlDocCommentReader : DocCommentSource
                 }
                 else if (kidName == StringTable.aim(1632539434))
                 {
-                    // A matching element without the name attribute makes name null, and the
-                    // dereference throws.
+                    // A matching element without the name attribute names no parameter and is
+                    // skipped.
                     XmlAttribute name = kid.Attributes[StringTable.aim(1632539459)];
                     XmlAttribute type = kid.Attributes[StringTable.aim(1632534852)];
-                    onParam(name.Value, (type != null) ? type.Value : null, kid.InnerText);
+                    if (name != null)
+                        onParam(name.Value, (type != null) ? type.Value : null, kid.InnerText);
                 }
                 else if (kidName == StringTable.aim(1632539446))
                 {
