@@ -105,7 +105,9 @@ static class XmlDocTextReader
                 }
                 else if (child.Name == "paramref")
                 {
-                    buffer.Append(child.Attributes["name"].Value);
+                    XmlAttribute name = child.Attributes["name"];
+                    if (name != null)
+                        buffer.Append(name.Value);
                 }
                 else if (child.Name == "c")
                 {
