@@ -2367,9 +2367,10 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     for (int i = 0; i < watchers.Length; i++)
                     {
                         // A watcher for a path that is already watched replaces the old one in
-                        // place, and the old one is not disposed.
+                        // place, and the old one is disposed.
                         if (StringUtilities.PathEquals(path, watchers[i].path))
                         {
+                            watchers[i].Dispose();
                             watchers[i] = watcher;
                             return;
                         }
