@@ -2935,6 +2935,17 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     hierarchyEventsCookie = 0;
                 }
 
+                // The settings files' watchers stop watching with the project.
+                FileWatcher[] watchers = fileWatchers;
+                if (watchers != null)
+                {
+                    lock (watchers)
+                    {
+                        for (int i = 0; i < watchers.Length; i++)
+                            watchers[i].Dispose();
+                    }
+                }
+
                 lock (files)
                 {
                     files.Clear();
