@@ -313,12 +313,18 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
         internal PhpLibraryService GetProjectRegistry()
         {
-            // This lazy creation has no lock, unlike GetExpansionManager. Concurrent first calls
-            // could register the library twice.
+            // Double-checked creation, as in GetExpansionManager: concurrent first calls make and
+            // register one library.
             if (libraryService == null)
             {
-                libraryService = new PhpLibraryService(this);
-                libraryService.RegisterLibrary();
+                lock (this)
+                {
+                    if (libraryService == null)
+                    {
+                        libraryService = new PhpLibraryService(this);
+                        libraryService.RegisterLibrary();
+                    }
+                }
             }
             return libraryService;
         }
