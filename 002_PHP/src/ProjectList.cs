@@ -32,25 +32,20 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
     /// </summary>
     private PhpLanguage.ProjectWatcher[] GetProjects()
     {
-        // Taken under the lock of Reset, so a Reset on another thread cannot null the fields
-        // between the rebuild and the return.
-        lock (this)
+        if (this.projects == null)
         {
-            if (this.projects == null)
+            var watchers = solutionListener.projectWatchers;
+            PhpLanguage.ProjectWatcher[] all;
+            lock (watchers)
             {
-                var watchers = solutionListener.projectWatchers;
-                PhpLanguage.ProjectWatcher[] all;
-                lock (watchers)
-                {
-                    all = watchers.Values.ToArray();
-                }
-                // The filter runs on the snapshot, so GetItemCount and IsOpen are not called while the
-                // watcher lock is held.
-                this.projects = all.Where(p => p.GetFileCount() > 0 || p.IsOpen()).ToArray();
-                this.lists = new SymbolBrowserList[this.projects.Length];
+                all = watchers.Values.ToArray();
             }
-            return this.projects;
+            // The filter runs on the snapshot, so GetItemCount and IsOpen are not called while the
+            // watcher lock is held.
+            this.projects = all.Where(p => p.GetFileCount() > 0 || p.IsOpen()).ToArray();
+            this.lists = new SymbolBrowserList[this.projects.Length];
         }
+        return this.projects;
     }
 
     #endregion
@@ -115,15 +110,11 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
     {
         if (type == _LIB_LISTTYPE.LLT_NAMESPACES)
         {
-            // The lock keeps the projects and their child lists of one snapshot together.
-            lock (this)
-            {
-                var p = GetProjects()[index];
-                var references = this.lists;
-                // Child lists are created once per project index and reused until Reset drops the
-                // cache.
-                return references[index] ?? (references[index] = new SymbolBrowserList(p, type, null));
-            }
+            var p = GetProjects()[index];
+            var references = this.lists;
+            // Child lists are created once per project index and reused until Reset drops the
+            // cache.
+            return references[index] ?? (references[index] = new SymbolBrowserList(p, type, null));
         }
 
         return null;
