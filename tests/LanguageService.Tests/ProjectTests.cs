@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Language.NavigateTo.Interfaces;
 using Microsoft.VisualStudio.Shell;
@@ -79,6 +81,18 @@ public class ProjectTests
             // a file with a syntax error is indexed with what its parse recovers
             project.Add("ticket.php", "<?php\nfunction priceOf($age) { return $age < 12 ? 5 : 10 }\nclass Ticket { public $price; }\n");
             Assert.Equal(new[] { "Ticket" }, Names(project.Symbols("ticket.php").GetClasses()));
+            // a file that joins while its work is running is parsed once that run is over
+            string key = (string)typeof(PhpLanguage.ProjectWatcher).GetMethod("GetWorkKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(project.Watcher, new object[] { project.PathOf("late.php") });
+            using (var running = new ManualResetEvent(false))
+            using (var release = new ManualResetEvent(false))
+            {
+                PhpLanguage.GetInstance().GetExpansionManager().Enqueue(key, () => { running.Set(); release.WaitOne(); });
+                Assert.True(running.WaitOne(20000));
+                project.Write("late.php", "<?php class Late { }");
+                project.Hierarchy.AddFile(project.PathOf("late.php"));
+                release.Set();
+                Assert.True(project.WaitForFiles(4));
+            }
         }
     });
 
@@ -133,6 +147,9 @@ public class ProjectTests
             Assert.Equal(new[] { "Shop\\formatPrice($price)" }, Texts(Expand(namespaces, "Shop", _LIB_LISTTYPE.LLT_MEMBERS)));
             var members = Expand(classes, "Cart", _LIB_LISTTYPE.LLT_MEMBERS);
             Assert.Equal(new[] { "count", "items", "addItem($item)" }, Texts(members));
+            // each is public, as the browser's access filter reads it
+            uint Access(int i) { members.GetCategoryField2((uint)i, (int)LIB_CATEGORY.LC_MEMBERACCESS, out uint access); return access; }
+            Assert.All(Enumerable.Range(0, 3), i => Assert.Equal((uint)_LIBCAT_MEMBERACCESS.LCMA_PUBLIC, Access(i)));
             var description = new Description();
             members.FillDescription2(2, 0, description);
             Assert.Contains("Adds one item.", description.Texts);
@@ -305,6 +322,21 @@ public class ProjectTests
             }
         }
         finally { Directory.Delete(bin, true); }
+    });
+
+    [Fact]
+    public void A_library_data_file_of_the_package_is_read_while_another_reader_has_it_open() => TestIde.Run(_ =>
+    {
+        // the IDE's working folder is not the package's, so the library's name is no file there
+        string name = "library" + Guid.NewGuid().ToString("N").Substring(0, 6), path = LibraryLoader.GetDocumentationPath(name), folder = Environment.CurrentDirectory;
+        File.WriteAllText(path, "<library/>");
+        Environment.CurrentDirectory = Path.GetTempPath();
+        try
+        {
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.NotNull(LibraryLoader.LoadLibrary(null, null, name));
+        }
+        finally { Environment.CurrentDirectory = folder; File.Delete(path); }
     });
 
     [Fact]

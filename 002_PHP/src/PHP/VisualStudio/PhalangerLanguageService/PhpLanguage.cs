@@ -313,12 +313,18 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
         internal PhpLibraryService GetProjectRegistry()
         {
-            // This lazy creation has no lock, unlike GetExpansionManager. Concurrent first calls
-            // could register the library twice.
+            // Double-checked creation, as in GetExpansionManager: concurrent first calls make and
+            // register one library.
             if (libraryService == null)
             {
-                libraryService = new PhpLibraryService(this);
-                libraryService.RegisterLibrary();
+                lock (this)
+                {
+                    if (libraryService == null)
+                    {
+                        libraryService = new PhpLibraryService(this);
+                        libraryService.RegisterLibrary();
+                    }
+                }
             }
             return libraryService;
         }
@@ -441,7 +447,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
         private static Dictionary<string, VsExpansion> LoadExpansions()
         {
             // Shortcuts are matched case-sensitively. Expansions with an empty shortcut are
-            // skipped, and a duplicate shortcut makes Dictionary.Add throw.
+            // skipped, and of two with the same shortcut the later one is kept.
             var result = new Dictionary<string, VsExpansion>(StringComparer.Ordinal);
             var textManager = Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(SVsTextManager)) as IVsTextManager2;
             if (textManager != null)
@@ -450,7 +456,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 foreach (VsExpansion expansion in provider)
                 {
                     if (!string.IsNullOrEmpty(expansion.shortcut))
-                        result.Add(expansion.shortcut, expansion);
+                        result[expansion.shortcut] = expansion;
                 }
             }
             return result;
@@ -1863,7 +1869,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 if (classNames == null)
                 {
                     var source = ExpansionProvider.Source as PhpSource;
-                    if (source != null)
+                    if (source != null && source.GetDocumentState() != null && source.GetDocumentState().globalScope != null)
                     {
                         var symbols = source.GetDocumentState().globalScope.LookupMembers(new DebugTreeTracer(), BaseSymbol.SymbolTypes.Type);
                         classNames = symbols.Where(symbol => IsMatchingClass(symbol)).Select(symbol => symbol.GetName()).ToArray();
@@ -2367,9 +2373,10 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     for (int i = 0; i < watchers.Length; i++)
                     {
                         // A watcher for a path that is already watched replaces the old one in
-                        // place, and the old one is not disposed.
+                        // place, and the old one is disposed.
                         if (StringUtilities.PathEquals(path, watchers[i].path))
                         {
+                            watchers[i].Dispose();
                             watchers[i] = watcher;
                             return;
                         }
@@ -2932,6 +2939,17 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     // The cookie is cleared even if unadvising fails, so Dispose can be called
                     // twice.
                     hierarchyEventsCookie = 0;
+                }
+
+                // The settings files' watchers stop watching with the project.
+                FileWatcher[] watchers = fileWatchers;
+                if (watchers != null)
+                {
+                    lock (watchers)
+                    {
+                        for (int i = 0; i < watchers.Length; i++)
+                            watchers[i].Dispose();
+                    }
                 }
 
                 lock (files)
