@@ -18,7 +18,7 @@ internal sealed class BackgroundWorkQueue
 
     public BackgroundWorkQueue()
     {
-        ActivityLog.WriteActivityLog(false, StringTable.aim(1632534730));
+        ActivityLog.WriteActivityLog(false, StringTable.GetString(1632534730));
         // Between 1 and 4 workers, leaving one core free. For example, 8 processors give 4 workers
         // and 2 processors give 1.
         int count = Math.Max(Math.Min(4, Environment.ProcessorCount - 1), 1);
@@ -60,7 +60,7 @@ internal sealed class BackgroundWorkQueue
 
     private void ProcessQueue()
     {
-        ActivityLog.WriteActivityLog(false, StringTable.aim(1632534768));
+        ActivityLog.WriteActivityLog(false, StringTable.GetString(1632534768));
 
         while (true)
         {

@@ -18,7 +18,7 @@ internal sealed class ParserMessages {
     /// </summary>
     internal static global::System.Resources.ResourceManager GetResourceManager() {
         if (object.ReferenceEquals(resourceMan, null)) {
-            global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager(StringTable.aim(1632542789), typeof(ParserMessages).Assembly);
+            global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager(StringTable.GetString(1632542789), typeof(ParserMessages).Assembly);
             resourceMan = temp;
         }
         return resourceMan;
@@ -40,118 +40,118 @@ internal sealed class ParserMessages {
     }
     
     internal static string ResourceText11() {
-        return GetResourceManager().GetString(StringTable.aim(1632542847), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632542847), resourceCulture);
     }
     
     internal static string ResourceText12() {
-        return GetResourceManager().GetString(StringTable.aim(1632542868), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632542868), resourceCulture);
     }
     
     internal static string ResourceText13() {
-        return GetResourceManager().GetString(StringTable.aim(1632542887), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632542887), resourceCulture);
     }
     
     internal static string ResourceText14() {
-        return GetResourceManager().GetString(StringTable.aim(1632542907), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632542907), resourceCulture);
     }
     
     internal static string ResourceText15() {
-        return GetResourceManager().GetString(StringTable.aim(1632542928), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632542928), resourceCulture);
     }
     
     internal static string ResourceText16() {
-        return GetResourceManager().GetString(StringTable.aim(1632542948), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632542948), resourceCulture);
     }
     
     internal static string ResourceText17() {
-        return GetResourceManager().GetString(StringTable.aim(1632542971), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632542971), resourceCulture);
     }
     
     internal static string ResourceText18() {
-        return GetResourceManager().GetString(StringTable.aim(1632542999), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632542999), resourceCulture);
     }
     
     internal static string ResourceText19() {
-        return GetResourceManager().GetString(StringTable.aim(1632543020), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543020), resourceCulture);
     }
     
     internal static string ResourceText20() {
-        return GetResourceManager().GetString(StringTable.aim(1632543040), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543040), resourceCulture);
     }
     
     internal static string ResourceText21() {
-        return GetResourceManager().GetString(StringTable.aim(1632543063), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543063), resourceCulture);
     }
     
     internal static string ResourceText22() {
-        return GetResourceManager().GetString(StringTable.aim(1632543091), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543091), resourceCulture);
     }
     
     internal static string ResourceText23() {
-        return GetResourceManager().GetString(StringTable.aim(1632543112), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543112), resourceCulture);
     }
     
     internal static string ResourceText24() {
-        return GetResourceManager().GetString(StringTable.aim(1632543138), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543138), resourceCulture);
     }
     
     internal static string ResourceText25() {
-        return GetResourceManager().GetString(StringTable.aim(1632543162), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543162), resourceCulture);
     }
     
     internal static string ResourceText26() {
-        return GetResourceManager().GetString(StringTable.aim(1632543187), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543187), resourceCulture);
     }
     
     internal static string ResourceText27() {
-        return GetResourceManager().GetString(StringTable.aim(1632543213), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543213), resourceCulture);
     }
     
     internal static string ResourceText28() {
-        return GetResourceManager().GetString(StringTable.aim(1632543242), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543242), resourceCulture);
     }
     
     internal static string ResourceText29() {
-        return GetResourceManager().GetString(StringTable.aim(1632543271), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543271), resourceCulture);
     }
     
     internal static string ResourceText30() {
-        return GetResourceManager().GetString(StringTable.aim(1632543293), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543293), resourceCulture);
     }
     
     internal static string ResourceText31() {
-        return GetResourceManager().GetString(StringTable.aim(1632543325), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543325), resourceCulture);
     }
     
     internal static string ResourceText32() {
-        return GetResourceManager().GetString(StringTable.aim(1632543354), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543354), resourceCulture);
     }
     
     internal static string ResourceText33() {
-        return GetResourceManager().GetString(StringTable.aim(1632543385), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543385), resourceCulture);
     }
     
     internal static string ResourceText34() {
-        return GetResourceManager().GetString(StringTable.aim(1632543414), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543414), resourceCulture);
     }
     
     internal static string ResourceText35() {
-        return GetResourceManager().GetString(StringTable.aim(1632543447), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543447), resourceCulture);
     }
     
     internal static string ResourceText36() {
-        return GetResourceManager().GetString(StringTable.aim(1632543488), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543488), resourceCulture);
     }
     
     internal static string ResourceText37() {
-        return GetResourceManager().GetString(StringTable.aim(1632543518), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543518), resourceCulture);
     }
     
     internal static string ResourceText38() {
-        return GetResourceManager().GetString(StringTable.aim(1632543551), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543551), resourceCulture);
     }
     
     internal static string ResourceText39() {
-        return GetResourceManager().GetString(StringTable.aim(1632543583), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632543583), resourceCulture);
     }
 }

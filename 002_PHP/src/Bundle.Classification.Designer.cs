@@ -18,7 +18,7 @@ internal sealed class CoreMessages {
     /// </summary>
     internal static global::System.Resources.ResourceManager GetResourceManager() {
         if (object.ReferenceEquals(resourceMan, null)) {
-            global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager(StringTable.aim(1632538411), typeof(CoreMessages).Assembly);
+            global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager(StringTable.GetString(1632538411), typeof(CoreMessages).Assembly);
             resourceMan = temp;
         }
         return resourceMan;
@@ -40,42 +40,42 @@ internal sealed class CoreMessages {
     }
     
     internal static string ResourceText01() {
-        return GetResourceManager().GetString(StringTable.aim(1632538491), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632538491), resourceCulture);
     }
     
     internal static string ResourceText02() {
-        return GetResourceManager().GetString(StringTable.aim(1632538511), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632538511), resourceCulture);
     }
     
     internal static string ResourceText03() {
-        return GetResourceManager().GetString(StringTable.aim(1632538530), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632538530), resourceCulture);
     }
     
     internal static string ResourceText04() {
-        return GetResourceManager().GetString(StringTable.aim(1632538573), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632538573), resourceCulture);
     }
     
     internal static string ResourceText05() {
-        return GetResourceManager().GetString(StringTable.aim(1632538615), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632538615), resourceCulture);
     }
     
     internal static string ResourceText06() {
-        return GetResourceManager().GetString(StringTable.aim(1632546835), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632546835), resourceCulture);
     }
     
     internal static string ResourceText07() {
-        return GetResourceManager().GetString(StringTable.aim(1632546862), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632546862), resourceCulture);
     }
     
     internal static string ResourceText08() {
-        return GetResourceManager().GetString(StringTable.aim(1632546895), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632546895), resourceCulture);
     }
     
     internal static string ResourceText09() {
-        return GetResourceManager().GetString(StringTable.aim(1632546927), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632546927), resourceCulture);
     }
     
     internal static string ResourceText10() {
-        return GetResourceManager().GetString(StringTable.aim(1632546954), resourceCulture);
+        return GetResourceManager().GetString(StringTable.GetString(1632546954), resourceCulture);
     }
 }

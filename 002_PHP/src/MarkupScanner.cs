@@ -585,7 +585,7 @@ sealed class MarkupScanner : IScannerControl
 
 	TokenKind ScanScriptTagName()
 	{
-		if (Match(StringTable.aim(1632545516)) || Match(StringTable.aim(1632545528)))
+		if (Match(StringTable.GetString(1632545516)) || Match(StringTable.GetString(1632545528)))
 		{
 			inScriptTag = true;
 			state = ScanState.AttributeName;
@@ -674,7 +674,7 @@ sealed class MarkupScanner : IScannerControl
 	{
 		if (Match('<') && Match('/') && Match('s'))
 		{
-			if (Match(StringTable.aim(1632545516)))
+			if (Match(StringTable.GetString(1632545516)))
 			{
 				// Back(8) and Back(7) rewind to the '<' so ScanText sees the closing tag from its
 				// start.
@@ -682,7 +682,7 @@ sealed class MarkupScanner : IScannerControl
 				inScriptTag = false;
 				return ScanText();
 			}
-			if (Match(StringTable.aim(1632545528)))
+			if (Match(StringTable.GetString(1632545528)))
 			{
 				Back(7);
 				inScriptTag = false;
@@ -699,13 +699,13 @@ sealed class MarkupScanner : IScannerControl
 
 		if (Match('/') && Match('s'))
 		{
-			if (Match(StringTable.aim(1632545516)))
+			if (Match(StringTable.GetString(1632545516)))
 			{
 				Back(8);
 				inScriptTag = false;
 				return ScanText();
 			}
-			if (Match(StringTable.aim(1632545528)))
+			if (Match(StringTable.GetString(1632545528)))
 			{
 				Back(7);
 				inScriptTag = false;

@@ -108,7 +108,7 @@ internal static class NamespaceExtensions
                 // entities.
                 doc.XmlResolver = null;
                 doc.Load(pathToXaml);
-                XmlNodeList nodes = doc.DocumentElement.GetElementsByTagName(StringTable.aim(1632534872));
+                XmlNodeList nodes = doc.DocumentElement.GetElementsByTagName(StringTable.GetString(1632534872));
                 if (nodes != null && nodes.Count > 0)
                     return nodes[0].InnerText.Trim();
             }

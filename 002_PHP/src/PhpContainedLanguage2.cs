@@ -25,9 +25,9 @@ internal sealed class PhpContainedLanguage2 : IVsContainedLanguage
     public PhpContainedLanguage2(IVsTextView textView, IVsTextBufferCoordinator bufferCoordinator)
     {
         if (textView == null)
-            throw new ArgumentNullException(StringTable.aim(1632545633));
+            throw new ArgumentNullException(StringTable.GetString(1632545633));
         if (bufferCoordinator == null)
-            throw new ArgumentNullException(StringTable.aim(1632548665));
+            throw new ArgumentNullException(StringTable.GetString(1632548665));
         this.textView = textView;
         this.bufferCoordinator = bufferCoordinator;
     }
@@ -44,7 +44,7 @@ internal sealed class PhpContainedLanguage2 : IVsContainedLanguage
 
     int IVsContainedLanguage.GetLanguageServiceID(out Guid languageServiceId)
     {
-        languageServiceId = new Guid(StringTable.aim(1632545655));
+        languageServiceId = new Guid(StringTable.GetString(1632545655));
         return VSConstants.S_OK;
     }
 
@@ -53,7 +53,7 @@ internal sealed class PhpContainedLanguage2 : IVsContainedLanguage
         PhpLanguage language = PhpLanguage.GetInstance();
         if (language == null)
         {
-            throw new Exception(StringTable.aim(1632541488));
+            throw new Exception(StringTable.GetString(1632541488));
         }
 
         IVsTextLines container = bufferCoordinator.GetSecondaryTextLines();

@@ -71,7 +71,7 @@ internal sealed class PhpViewCreationListener : IVsTextViewCreationListener
             }
             catch (Exception ex)
             {
-                ActivityLog.WriteActivityLog(true, StringTable.aim(1632545866) + ex.Message);
+                ActivityLog.WriteActivityLog(true, StringTable.GetString(1632545866) + ex.Message);
             }
         }
     }

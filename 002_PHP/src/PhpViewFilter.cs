@@ -307,7 +307,7 @@ internal partial class PhpViewFilter : ViewFilter
         int iLine, iCol;
         // All edits made by Tab completion are grouped into one compound action, so a single undo
         // reverts them.
-        CompoundAction compoundAction = new CompoundAction(Source, StringTable.aim(1632543924));
+        CompoundAction compoundAction = new CompoundAction(Source, StringTable.GetString(1632543924));
         try
         {
             // Any selection is removed first, so the caret position read next reflects the text
@@ -388,7 +388,7 @@ internal partial class PhpViewFilter : ViewFilter
                 if (!this.GetSourceBuffer().HasBufferCoordinator())
                 {
                     TextSpan span = Source.GetDocumentSpan(); // complete document
-                    using (var editsAll = new EditArray(Source, TextView, true, StringTable.aim(1632543946)))
+                    using (var editsAll = new EditArray(Source, TextView, true, StringTable.GetString(1632543946)))
                     {
                         this.GetSourceBuffer().ReformatSpanText(editsAll, span);
 
@@ -706,14 +706,14 @@ internal partial class PhpViewFilter : ViewFilter
                 ActivityLog.LogException(ex);
                 System.Windows.MessageBox.Show(
                     string.Format(ErrorMessages.ResourceText48(), url, ex.Message),
-                    StringTable.aim(1632543964),
+                    StringTable.GetString(1632543964),
                     System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         } else
         {
             System.Windows.MessageBox.Show(
                 ErrorMessages.ResourceText36(),
-                StringTable.aim(1632543964),
+                StringTable.GetString(1632543964),
                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
         }
     }
@@ -1050,7 +1050,7 @@ internal partial class PhpViewFilter : ViewFilter
 
                 case Tokens.T_DOC_COMMENT:
                     string docLine = EditorHelpers.GetLineText(textLines, lineIndex);
-                    if (string.IsNullOrWhiteSpace(docLine) || docLine.EndsWith(StringTable.aim(1632540100)))
+                    if (string.IsNullOrWhiteSpace(docLine) || docLine.EndsWith(StringTable.GetString(1632540100)))
                     {
                         lineIndent = null;
                         // After a closed doc comment, or when the line is blank, no prefix is
@@ -1064,26 +1064,26 @@ internal partial class PhpViewFilter : ViewFilter
                             nCurIndent = 0;
 
                         docLine = docLine.TrimStart(' ', '\t');
-                        if (docLine.StartsWith(StringTable.aim(1632539238), StringComparison.Ordinal))
+                        if (docLine.StartsWith(StringTable.GetString(1632539238), StringComparison.Ordinal))
                         {
                             // The three-character opening marker is cut off so the text after it
                             // can be measured for alignment.
                             docLine = docLine.Substring(3);
-                            lineIndent = StringTable.aim(1632539248);
+                            lineIndent = StringTable.GetString(1632539248);
                         }
-                        else if (docLine.StartsWith(StringTable.aim(1632549663), StringComparison.Ordinal))
+                        else if (docLine.StartsWith(StringTable.GetString(1632549663), StringComparison.Ordinal))
                         {
                             docLine = docLine.Substring(1);
                             if (nCurIndent > 0)
                             {
-                                lineIndent = StringTable.aim(1632539248);
+                                lineIndent = StringTable.GetString(1632539248);
                                 // One column is taken from the indent because the continuation
                                 // prefix itself supplies the offset.
                                 nCurIndent--;
                             }
                             else
                             {
-                                lineIndent = StringTable.aim(1632549663);
+                                lineIndent = StringTable.GetString(1632549663);
                             }
                         }
 
@@ -1114,8 +1114,8 @@ internal partial class PhpViewFilter : ViewFilter
                     if (hasCode)
                         continue;
 
-                    if (!tokens.GetText(i).EndsWith(StringTable.aim(1632540100), StringComparison.Ordinal))
-                        lineIndent = StringTable.aim(1632540378);
+                    if (!tokens.GetText(i).EndsWith(StringTable.GetString(1632540100), StringComparison.Ordinal))
+                        lineIndent = StringTable.GetString(1632540378);
 
                     int commentStart = i;
                     // The scan walks the comment tokens of a block to the opening line so
@@ -1123,11 +1123,11 @@ internal partial class PhpViewFilter : ViewFilter
                     for (int k = i + 1; ; k++)
                     {
                         TokenInfo commentToken = tokens.GetToken(k);
-                        if (commentToken == null || commentToken.Type != TokenType.Comment || tokens.GetText(k).EndsWith(StringTable.aim(1632540100)))
+                        if (commentToken == null || commentToken.Type != TokenType.Comment || tokens.GetText(k).EndsWith(StringTable.GetString(1632540100)))
                             break;
 
                         string commentText = tokens.GetText(k);
-                        if (commentText != null && commentText.StartsWith(StringTable.aim(1632543828)))
+                        if (commentText != null && commentText.StartsWith(StringTable.GetString(1632543828)))
                             commentStart = k;
                     }
                     return GetLineIndent(tokens, tokens.GetLine(commentStart), tokens.GetToken(commentStart).StartIndex, tabSize);

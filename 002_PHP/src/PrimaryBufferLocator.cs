@@ -11,7 +11,7 @@ internal static class PrimaryBufferLocator
     /// </summary>
     public static ITextBuffer FindSourceBuffer(ITextBuffer buffer)
     {
-        if (string.Equals(buffer.ContentType.TypeName, StringTable.aim(1632545621), StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(buffer.ContentType.TypeName, StringTable.GetString(1632545621), StringComparison.OrdinalIgnoreCase))
             return null;
         IProjectionBuffer projection = buffer as IProjectionBuffer;
         // A buffer that is not a projection is a leaf and counts as the answer.

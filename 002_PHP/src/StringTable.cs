@@ -19,9 +19,4 @@ internal static class StringTable
     {
         return Get(id);
     }
-
-    public static string aim(int id)
-    {
-        return Get(id);
-    }
 }

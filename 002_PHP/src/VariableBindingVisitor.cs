@@ -225,7 +225,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
         // Matches only a plain item use on one specific variable name, with no member-of on either
         // level; the index literal becomes the aliased variable name.
         if(node.IsMemberOf == null && node.Array.IsMemberOf == null &&
-            node.Array is DirectVarUse && ((DirectVarUse)node.Array).VarName.Value == StringTable.aim(1632540241))
+            node.Array is DirectVarUse && ((DirectVarUse)node.Array).VarName.Value == StringTable.GetString(1632540241))
         {
             string aliasName;
             if (node.Index is StringLiteral)
@@ -381,7 +381,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
             {
                 // Only an unqualified call to one specific function name counts as a constant
                 // definition; the name must be a string literal.
-                if (StringTable.aim(1632540255).Equals(node.QualifiedName.Name.Value, StringComparison.Ordinal))
+                if (StringTable.GetString(1632540255).Equals(node.QualifiedName.Name.Value, StringComparison.Ordinal))
                 {
                     if (node.CallSignature.Parameters.Count >= 1)
                     {
@@ -490,7 +490,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
         BaseFunctionSymbol current_function = this.CurrentSymbol as BaseFunctionSymbol;
         // Any yield marks the function's return value as a generator-like instance.
         if (current_function != null)
-            current_function.SetReturnVariable(new PHP.Core.AST.Analysis.ClassInstance(current_function, StringTable.aim(1632540268), null, null));
+            current_function.SetReturnVariable(new PHP.Core.AST.Analysis.ClassInstance(current_function, StringTable.GetString(1632540268), null, null));
     }
 
     public override void VisitIncludingEx(IncludingEx node)

@@ -33,9 +33,9 @@ internal sealed class ViewAttachment
         // both load it, but they resolve the same type.
         if (containedLanguageType == null)
         {
-            Assembly asm = Assembly.Load(StringTable.aim(1632545698));
+            Assembly asm = Assembly.Load(StringTable.GetString(1632545698));
             // Passing true makes a missing type throw instead of returning null.
-            containedLanguageType = asm.GetType(StringTable.aim(1632545727), true);
+            containedLanguageType = asm.GetType(StringTable.GetString(1632545727), true);
         }
         return containedLanguageType;
     }
@@ -44,7 +44,7 @@ internal sealed class ViewAttachment
     {
         // Property keys are the reflected type's full name, a separator and the member name, so
         // they must match the way that type registers them.
-        member = GetContainedLanguageType().FullName + StringTable.aim(1632545810) + member;
+        member = GetContainedLanguageType().FullName + StringTable.GetString(1632545810) + member;
         var tmp = buffer.Properties[member];
         // Removal makes this a one-shot read. A second read of the same key would throw, because
         // the indexer needs the key to exist.
@@ -62,10 +62,10 @@ internal sealed class ViewAttachment
     {
         // The coordinator factory is consumed and removed from the properties. The register
         // delegate further down stays in place.
-        var tmp = ((Func<IVsTextBufferCoordinator>)GetBufferProperty(buffer, StringTable.aim(1632545818), true))();
+        var tmp = ((Func<IVsTextBufferCoordinator>)GetBufferProperty(buffer, StringTable.GetString(1632545818), true))();
 
         var cl = new PhpContainedLanguage2(textView, tmp);
-        ((Action<Guid, object>)GetBufferProperty(buffer, StringTable.aim(1632545836), false))
+        ((Action<Guid, object>)GetBufferProperty(buffer, StringTable.GetString(1632545836), false))
             (typeof(IVsContainedLanguage).GUID, cl);
     }
 
@@ -79,7 +79,7 @@ internal sealed class ViewAttachment
             if (source.noLimit != section.CurrentSnapshot.Version.VersionNumber)
             {
                 source.noLimit = section.CurrentSnapshot.Version.VersionNumber;
-                ((Func<bool>)GetBufferProperty(section, StringTable.aim(1632545853), false))();
+                ((Func<bool>)GetBufferProperty(section, StringTable.GetString(1632545853), false))();
             }
         }
     }

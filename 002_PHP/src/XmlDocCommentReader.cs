@@ -23,26 +23,26 @@ internal sealed class XmlDocCommentReader : DocCommentSource
             if (kid.NodeType == XmlNodeType.Element)
             {
                 string kidName = kid.Name;
-                if (kidName == StringTable.aim(1632540296))
+                if (kidName == StringTable.GetString(1632540296))
                 {
                     summary = kid.InnerText;
                 }
-                else if (kidName == StringTable.aim(1632534822))
+                else if (kidName == StringTable.GetString(1632534822))
                 {
                     rets = kid.InnerText;
                 }
-                else if (kidName == StringTable.aim(1632539434))
+                else if (kidName == StringTable.GetString(1632539434))
                 {
                     // A matching element without the name attribute names no parameter and is
                     // skipped.
-                    XmlAttribute name = kid.Attributes[StringTable.aim(1632539459)];
-                    XmlAttribute type = kid.Attributes[StringTable.aim(1632534852)];
+                    XmlAttribute name = kid.Attributes[StringTable.GetString(1632539459)];
+                    XmlAttribute type = kid.Attributes[StringTable.GetString(1632534852)];
                     if (name != null)
                         onParam(name.Value, (type != null) ? type.Value : null, kid.InnerText);
                 }
-                else if (kidName == StringTable.aim(1632539446))
+                else if (kidName == StringTable.GetString(1632539446))
                 {
-                    XmlAttribute xa = kid.Attributes[StringTable.aim(1632534852)];
+                    XmlAttribute xa = kid.Attributes[StringTable.GetString(1632534852)];
                     if (xa != null)
                         onReturns(xa.Value, null);
                 }
@@ -58,7 +58,7 @@ internal sealed class XmlDocCommentReader : DocCommentSource
                 onSummary(summary);
                 return;
             }
-            onSummary(summary + StringTable.aim(1632534863) + rets + StringTable.aim(1632539395));
+            onSummary(summary + StringTable.GetString(1632534863) + rets + StringTable.GetString(1632539395));
         }
     }
 }

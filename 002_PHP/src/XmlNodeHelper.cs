@@ -11,7 +11,7 @@ internal static class XmlNodeHelper
     {
         foreach (XmlNode kid in node.ChildNodes)
         {
-            if (kid.Name.Equals(StringTable.aim(1632540296), StringComparison.Ordinal))
+            if (kid.Name.Equals(StringTable.GetString(1632540296), StringComparison.Ordinal))
             {
                 return kid.InnerText;
             }
