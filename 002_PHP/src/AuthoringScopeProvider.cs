@@ -28,7 +28,7 @@ internal abstract partial class AuthoringScopeProvider : AuthoringScope
 			}
 		}
 
-		foreach (BaseSymbol symbol in owner.li)
+		foreach (BaseSymbol symbol in owner.OwnedSymbols)
 		{
 			if (name != null)
 			{

@@ -681,12 +681,12 @@ internal static class EditorHelpers
     /// <summary>
     /// Calculates indentation in a string (each tab is replaced with tabsize spaces).
     /// </summary>
-    internal static int ComputeVisualColumn(string s, int zs, int tabsize)
+    internal static int ComputeVisualColumn(string s, int end, int tabsize)
     {
         int indentation = 0;
-        // Only whitespace before index zs counts. Tabs add the full tabsize rather than advancing
+        // Only whitespace before index end counts. Tabs add the full tabsize rather than advancing
         // to the next tab stop, and non-whitespace characters add nothing.
-        for (int i = 0; i < zs; i++)
+        for (int i = 0; i < end; i++)
         {
             char ch = s[i];
             if (ch == '\t')    // Tabs in source are encoded in source as TAB, but it means moreTAB characters width of tab
@@ -702,11 +702,11 @@ internal static class EditorHelpers
     }
 
     /// <returns>Source code line.</returns>
-    internal static string GetLineText(this IVsTextLines m, int l_e)
+    internal static string GetLineText(this IVsTextLines m, int lineIndex)
     {
         // Return codes are ignored here, so a failed call can leave line as null.
-        m.GetLengthOfLine(l_e, out int length);
-        m.GetLineText(l_e, 0, l_e, length, out string line);
+        m.GetLengthOfLine(lineIndex, out int length);
+        m.GetLineText(lineIndex, 0, lineIndex, length, out string line);
         return line;
     }
 
@@ -726,30 +726,30 @@ internal static class EditorHelpers
 
     /// <returns>True if the text is found, false otherwise.</returns>
     /// <exception cref="ArgumentNullException">If <paramref name="s"/> is <c>null</c>.</exception>
-    public static bool TryMatchWordAt(this string m, string s, int as_em, out int matchpos)
+    public static bool TryMatchWordAt(this string m, string s, int position, out int matchpos)
     {
         matchpos = -1;
 
         // trivial cases
         int t_length = m.Length - s.Length;
-        while (as_em < t_length && Char.IsWhiteSpace(m[as_em])) as_em++; // skip whitespace
+        while (position < t_length && Char.IsWhiteSpace(m[position])) position++; // skip whitespace
 
-        if (as_em <= t_length)
+        if (position <= t_length)
         {
             int i = 0;
             while (i < s.Length)
             {
-                if (m[as_em] != s[i])
+                if (m[position] != s[i])
                     return false;
 
                 i++;
-                as_em++;
+                position++;
             }
 
-            matchpos = as_em; // successfull match;
+            matchpos = position; // successfull match;
             // It counts as a match only when it ends at a word boundary, which is the text end or
             // whitespace. matchpos is still set when that check fails.
-            return (as_em == m.Length) || Char.IsWhiteSpace(m[as_em]);
+            return (position == m.Length) || Char.IsWhiteSpace(m[position]);
         }
 
         return false;

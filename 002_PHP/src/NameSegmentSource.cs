@@ -17,7 +17,7 @@ internal sealed partial class NameSegmentSource
 		{
 			if (!string.IsNullOrEmpty(segment))
 			{
-				yield return ns(segment);
+				yield return GetNamespaceSymbol(segment);
 			}
 		}
 	}
@@ -25,7 +25,7 @@ internal sealed partial class NameSegmentSource
 	/// <summary>
 	/// The namespace symbol of a name segment.
 	/// </summary>
-	private static BaseSymbol ns(string segment)
+	private static BaseSymbol GetNamespaceSymbol(string segment)
 	{
 		return new BaseSymbol(segment, true, default(Microsoft.VisualStudio.TextManager.Interop.TextSpan), 90, BaseSymbol.SymbolTypes.Namespace, null);
 	}

@@ -25,28 +25,28 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
     /// Lazy: nothing is checked until the result is enumerated. Null symbols yield an empty
     /// sequence.
     /// </summary>
-    private IEnumerable<BaseSymbol> FilterByName(IEnumerable<BaseSymbol> symbols, VariableUse PRS)
+    private IEnumerable<BaseSymbol> FilterByName(IEnumerable<BaseSymbol> symbols, VariableUse variableUse)
     {
         if (symbols == null) yield break;
 
         // this condition cannot be dene generally, therefore
         // we want to exclude expressions like $this->...
-        if (PRS is DirectVarUse && ((DirectVarUse)PRS).IsMemberOf == null)
+        if (variableUse is DirectVarUse && ((DirectVarUse)variableUse).IsMemberOf == null)
         {
-            string prstr = ((DirectVarUse)PRS).VarName.Value;
+            string variableName = ((DirectVarUse)variableUse).VarName.Value;
 
             // A plain variable with an empty name matches nothing.
-            if (string.IsNullOrEmpty(prstr)) yield break;
+            if (string.IsNullOrEmpty(variableName)) yield break;
 
             foreach (var item in symbols)
             {
                 // Variable names are case-sensitive, so names are compared by ordinal rules.
-                if (item.GetName().Equals(prstr, StringComparison.Ordinal)) yield return item;
+                if (item.GetName().Equals(variableName, StringComparison.Ordinal)) yield return item;
             }
         }
         else
         {
-            // This is also reached when PRS is null or is a member access, and then every symbol
+            // This is also reached when variableUse is null or is a member access, and then every symbol
             // passes unfiltered.
             foreach (var item in symbols)
             {

@@ -4,7 +4,7 @@
 /// </summary>
 internal static class ResourceStrings
 {
-    public static string om(int id)
+    public static string Get(int id)
     {
         return StringTable.Get(id);
     }

@@ -793,11 +793,10 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 				if (x != null)
 				{
 					GlobalCodeSymbol sx = x.GetGlobalCodeSymbol();
-					var sxx = sx;
 					// Matches symbols that come from the same file path as a different
 					// GlobalCodeSymbol instance, meaning they were parsed from an older version of
 					// that file. The path comparison is ordinal and case-sensitive.
-					if (!object.ReferenceEquals(sx, file) && sxx != null && string.Equals(sxx.GetFilePath(), fileName))
+					if (!object.ReferenceEquals(sx, file) && sx != null && string.Equals(sx.GetFilePath(), fileName))
 					{
 						return true;
 					}

@@ -67,7 +67,7 @@ internal sealed partial class SymbolCompletionVisitor : TreeVisitor
 			{
 				// The fully qualified form comes first, before any shorter form relative to the
 				// namespace or an alias.
-				yield return string.Concat(ResourceStrings.om(-2146568588), symbol.GetLowerName());
+				yield return string.Concat(ResourceStrings.Get(-2146568588), symbol.GetLowerName());
 			}
 
 			if (!applicable || naming == null)

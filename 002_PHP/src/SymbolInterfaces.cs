@@ -52,11 +52,11 @@ internal interface IClassReference
 }
 
 /// <summary>
-/// A symbol owning the symbols listed in <see cref="li"/>.
+/// A symbol owning the symbols listed in <see cref="OwnedSymbols"/>.
 /// </summary>
 internal interface ISymbolOwner
 {
-    IEnumerable<BaseSymbol> li { get; }
+    IEnumerable<BaseSymbol> OwnedSymbols { get; }
 }
 
 internal interface IStringProvider

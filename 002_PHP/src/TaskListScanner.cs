@@ -7,21 +7,21 @@ internal sealed partial class TaskListScanner
 	public static IEnumerable<Tuple<int, int, string, int>> GetTaskItems(object source, string text, SourceUnit unit)
 	{
 		// Both arguments are traced before the null checks.
-		TaskTraceLog.sx(source, ResourceStrings.om(-2146572477));
-		TaskTraceLog.sx(text, ResourceStrings.om(-2146572430));
+		ActivityLog.RequireNotNull(source, ResourceStrings.Get(-2146572477));
+		ActivityLog.RequireNotNull(text, ResourceStrings.Get(-2146572430));
 
-		if (unit == null || unit.__n4ae5108aa8bfcdb9e04ae861() == null)
+		if (unit == null || unit.GetComments() == null)
 		{
 			yield break;
 		}
 
-		var tokens = vb();
+		var tokens = GetTaskTokens();
 		if (tokens == null || tokens.Item1.Length == 0)
 		{
 			yield break;
 		}
 
-		foreach (var comment in unit.__n4ae5108aa8bfcdb9e04ae861())
+		foreach (var comment in unit.GetComments())
 		{
 			int start = comment.FirstOffset;
 			// Leading slash and hash characters are stepped over so the token search starts at the
@@ -35,7 +35,7 @@ internal sealed partial class TaskListScanner
 			{
 				int match;
 				// Only the first matching token per comment produces an item.
-				if (SymbolTable.lv(text, tokens.Item1[i], start, out match) || match != -1 && vb(text[match]))
+				if (EditorHelpers.TryMatchWordAt(text, tokens.Item1[i], start, out match) || match != -1 && IsTagTerminator(text[match]))
 				{
 					// Steps back from the match end to the token start so the description begins
 					// with the token itself.

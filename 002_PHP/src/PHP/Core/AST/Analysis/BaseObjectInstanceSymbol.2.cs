@@ -8,7 +8,7 @@ namespace PHP.Core.AST.Analysis
 		/// <summary>
 		/// The fields added to the object dynamically.
 		/// </summary>
-		public IEnumerable<BaseSymbol> li { get { return (IEnumerable<BaseSymbol>)_dynamicMembers ?? EmptySymbols; } }
+		public IEnumerable<BaseSymbol> OwnedSymbols { get { return (IEnumerable<BaseSymbol>)_dynamicMembers ?? EmptySymbols; } }
 
 		public IEnumerable<BaseSymbol> GetRememberedSymbols(DebugTreeTracer resolver, bool includeVariables)
 		{

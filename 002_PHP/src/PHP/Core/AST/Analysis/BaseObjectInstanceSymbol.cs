@@ -136,9 +136,9 @@ namespace PHP.Core.AST.Analysis {
 					var symbols = CompletionVisitor.FindSymbols(options, ee.expression, ee.expressionScope, false, ee.naming);
 					if (!ReferenceEquals(symbols, EmptySymbols)) {
 						foreach (var s in symbols) {
-							var vhv = s as ClassLookup;
-							if (vhv != null) {
-								var indexedObject = vhv.LookupArrayMembers(options, classSeenBefore);
+							var classLookup = s as ClassLookup;
+							if (classLookup != null) {
+								var indexedObject = classLookup.LookupArrayMembers(options, classSeenBefore);
 								list = list.Append(indexedObject);
 							}
 						}
