@@ -186,7 +186,7 @@ internal sealed class CodeBlockEnumerator : IVsEnumCodeBlocks
 
         // The comparison is done as long, so a count above int.MaxValue is not read as a small
         // number.
-        if (rgelt.Length < (long)celt)
+        if (rgelt.Length < celt)
             throw new ArgumentException("rgelt");
 
         // skips to the corresponding idex

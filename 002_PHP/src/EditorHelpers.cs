@@ -888,7 +888,7 @@ internal static class EditorHelpers
             {
                 Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame windowFrame = windowFrameObj as Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame;
                 if (windowFrame != null)
-                    return (Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame)windowFrame;
+                    return windowFrame;
             }
         }
 
@@ -1017,7 +1017,7 @@ internal static class EditorHelpers
     /// </summary>
     public static string GetTextViewContent(this IVsTextView textView)
     {
-        return GetBufferFilePath((IVsTextBuffer)textView.GetTextLines());
+        return GetBufferFilePath(textView.GetTextLines());
     }
 
     /// <summary>
@@ -1059,7 +1059,7 @@ internal static class EditorHelpers
         if (!buffer.Properties.TryGetProperty(typeof(Microsoft.VisualStudio.TextManager.Interop.IVsTextBufferCoordinator), out coord) || coord == null)
             return null;
 
-        return GetBufferFilePath((IVsTextBuffer)TextBufferCoordinatorExtensions.GetPrimaryTextLines(coord));
+        return GetBufferFilePath(TextBufferCoordinatorExtensions.GetPrimaryTextLines(coord));
     }
 
     private static string GetCurrentFileName(IPersistFileFormat textBuffer)

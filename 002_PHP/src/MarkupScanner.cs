@@ -115,7 +115,7 @@ sealed class MarkupScanner : IScannerControl
 	/// </summary>
 	private bool Match(string text, int i)
 	{
-		if (Match((int)text[i]))
+		if (Match(text[i]))
 		{
 			if (i == text.Length - 1)
 				return true;

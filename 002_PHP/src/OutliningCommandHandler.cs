@@ -95,7 +95,7 @@ internal sealed class OutliningCommandHandler : CommandFilter
         if (commandTarget != null)
         {
             Guid cmdGroup = VSConstants.CMDSETID.StandardCommandSet2K_guid;
-            commandTarget.Exec(ref cmdGroup, (uint)commandId, (uint)0, IntPtr.Zero, IntPtr.Zero);
+            commandTarget.Exec(ref cmdGroup, (uint)commandId, 0, IntPtr.Zero, IntPtr.Zero);
         }
     }
 

@@ -728,7 +728,7 @@ sealed partial class PhpSource : Source
             var features = (Tokenizer.Features)35;
 
             var tokenizer = new Tokenizer(new StringReader(this.GetText()), features);
-            ITextBuffer textBuffer = EditorHelpers.GetTextBuffer((IVsTextBuffer)this.GetTextLines());
+            ITextBuffer textBuffer = EditorHelpers.GetTextBuffer(this.GetTextLines());
             ITextSnapshot snapshot = textBuffer.CurrentSnapshot;
 
             Tokens token;
@@ -1289,7 +1289,7 @@ sealed partial class PhpSource : Source
         if (bufferCoordinator == null && !coordinatorLookupDone)
         {
             coordinatorLookupDone = true;
-            var buffer = EditorHelpers.GetTextBuffer((IVsTextBuffer)GetTextLines());
+            var buffer = EditorHelpers.GetTextBuffer(GetTextLines());
             buffer.Properties.TryGetProperty<IVsTextBufferCoordinator>(typeof(IVsTextBufferCoordinator), out bufferCoordinator);
         }
 
@@ -1300,7 +1300,7 @@ sealed partial class PhpSource : Source
     {
         if (HasBufferCoordinator())
         {
-            return EditorHelpers.GetBufferFilePath((IVsTextBuffer)GetTextLinesOrNull());
+            return EditorHelpers.GetBufferFilePath(GetTextLinesOrNull());
         }
 
         return base.GetFilePath();

@@ -316,8 +316,8 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 		Microsoft.VisualStudio.TextManager.Interop.TextSpan span;
 		var file = symbol.GetCacheFilePath(out span);
 
-		line = (int)span.iStartLine;
-		column = (int)span.iStartIndex;
+		line = span.iStartLine;
+		column = span.iStartIndex;
 		return file;
 	}
 

@@ -73,7 +73,7 @@ internal sealed class ViewAttachment
     {
         if (source.HasBufferCoordinator())
         {
-            ITextBuffer section = PrimaryBufferLocator.FindSourceBuffer(EditorHelpers.GetTextBuffer((IVsTextBuffer)source.GetTextLinesOrNull()));
+            ITextBuffer section = PrimaryBufferLocator.FindSourceBuffer(EditorHelpers.GetTextBuffer(source.GetTextLinesOrNull()));
             // The version is compared so the refresh delegate only runs once per snapshot change,
             // not on every call.
             if (source.noLimit != section.CurrentSnapshot.Version.VersionNumber)

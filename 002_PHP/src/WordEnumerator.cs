@@ -101,7 +101,7 @@ internal sealed class SymbolResolver : SymbolVisitor
 	{
 		this.caretPos = caretPos;
 		this.wordStart = wordStart;
-		this.SetCandidate((BaseSymbol)null);
+		this.SetCandidate(null);
 	}
 
 	public BaseSymbol GetBest() { return candidate; }

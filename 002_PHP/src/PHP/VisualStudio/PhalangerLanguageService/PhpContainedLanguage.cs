@@ -321,7 +321,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             Language.Preferences.AutoOutlining = oldAutoOutliningValue;
 			// Create filter
 			TextViewFilter filter = new TextViewFilter(host, pISenseHost, bufferCoordinator, pNextCmdTarget, source, hierarchy, itemId);
-            codeWindowManager = (CodeWindowManager)Language.CreateCodeWindowManager(filter, source);
+            codeWindowManager = Language.CreateCodeWindowManager(filter, source);
             phpLanguage.AddCodeWindowManager(codeWindowManager);
             // Requires SetBufferCoordinator and SetHost to have been called, and projectItem to be
             // set; a null source or projectItem throws here.

@@ -186,7 +186,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
         /// </summary>
         void TrackFileExtensions(IVsTextLines pBuffer)
         {
-            string filePath = EditorHelpers.GetCoordinatedFilePath(EditorHelpers.GetTextBuffer((IVsTextBuffer)pBuffer)) ?? EditorHelpers.GetBufferFilePath((IVsTextBuffer)pBuffer);
+            string filePath = EditorHelpers.GetCoordinatedFilePath(EditorHelpers.GetTextBuffer(pBuffer)) ?? EditorHelpers.GetBufferFilePath(pBuffer);
             // A newly opened file whose extension is mapped to the PHP editor but not yet cached
             // as associated triggers a full rescan of every project. That rescan then picks up
             // files with that extension.
@@ -1274,11 +1274,11 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 {
                     reportedColumn = reportedLine = 0;
 
-                    var projection = EditorHelpers.GetTextBuffer((IVsTextBuffer)source.GetTextLinesOrNull()) as IProjectionBuffer;
+                    var projection = EditorHelpers.GetTextBuffer(source.GetTextLinesOrNull()) as IProjectionBuffer;
                     if (projection != null)
                     {
                         var currentSource = new ProjectionFilter();
-                        currentSource.textBuffer = EditorHelpers.GetTextBuffer((IVsTextBuffer)TextBufferCoordinatorExtensions.GetSecondaryTextLines(source.GetBufferCoordinator()));
+                        currentSource.textBuffer = EditorHelpers.GetTextBuffer(TextBufferCoordinatorExtensions.GetSecondaryTextLines(source.GetBufferCoordinator()));
 
                         // Only the projection source spans that come from the secondary (PHP)
                         // buffer are kept. Spans from other contributing buffers are dropped by
@@ -2308,7 +2308,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 }
                 // An empty symbol sequence is returned when there are no references or none yield
                 // symbols, never null.
-                return result ?? (IEnumerable<BaseSymbol>)BaseSymbol.EmptySymbols;
+                return result ?? BaseSymbol.EmptySymbols;
             }
 
             private string GetWorkKey(string path)

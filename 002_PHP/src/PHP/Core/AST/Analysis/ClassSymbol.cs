@@ -90,7 +90,7 @@ namespace PHP.Core.AST.Analysis
         /// <summary>
         /// Gets a constant symbol emulating __CLASS__ special class member.
         /// </summary>
-        internal ConstantSymbol GetClassConstant() => __class__const ?? (__class__const = new ConstantSymbol("__CLASS__", null, (object)this.GetName(), this));
+        internal ConstantSymbol GetClassConstant() => __class__const ?? (__class__const = new ConstantSymbol("__CLASS__", null, this.GetName(), this));
 
         ClassProxySymbol selfKeyword = null;
 
@@ -539,7 +539,7 @@ namespace PHP.Core.AST.Analysis
         /// <returns>Enumeration of class symbols. Items cannot be <B>null</B> reference.</returns>
         private IEnumerable<ClassSymbol> ResolveBaseClasses(DebugTreeTracer/*!*/context)
         {
-            return CollectAncestors(context, (HashSet<string>)null);
+            return CollectAncestors(context, null);
         }
 
         /// <summary>

@@ -383,17 +383,17 @@ namespace PHP.Core.AST.Analysis
             if (HasClasses())
             {
                 foreach (ClassSymbol item in GetClasses())
-                    NamespaceExtensions.AddWithParentNamespaces(namespaces, (BaseSymbol)item);
+                    NamespaceExtensions.AddWithParentNamespaces(namespaces, item);
             }
             if (HasFunctions())
             {
                 foreach (FunctionSymbol item in GetFunctions())
-                    NamespaceExtensions.AddWithParentNamespaces(namespaces, (BaseSymbol)item);
+                    NamespaceExtensions.AddWithParentNamespaces(namespaces, item);
             }
             if (HasConstants())
             {
                 foreach (ConstantSymbol item in GetConstants())
-                    NamespaceExtensions.AddWithParentNamespaces(namespaces, (BaseSymbol)item);
+                    NamespaceExtensions.AddWithParentNamespaces(namespaces, item);
             }
 
             if (namespaces.Count == 0)

@@ -113,7 +113,7 @@ namespace PHP.Core.AST.Analysis
             // symbol.
             string name = ((ClassSymbol)GetParent()).GetName() + TypeRef.Separator + this.GetName();
 
-            return new ConstantSymbol(MethodDecl.MethodConstantName, (string)null, name, this);
+            return new ConstantSymbol(MethodDecl.MethodConstantName, null, name, this);
         }
 
         /// <summary>

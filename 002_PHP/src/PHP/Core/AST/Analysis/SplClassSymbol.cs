@@ -103,7 +103,7 @@ namespace PHP.Core.AST.Analysis
                 // The first lookup that yields a symbol wins; later lookups are not examined.
                 foreach (ClassLookup lookup in CompletionVisitor.FindSymbols(module, args[0].Expression, activeBlock, false, null).OfType<ClassLookup>())
                 {
-                    SymbolGroup group = lookup.LookupArrayMembers(module, (ISet<BaseSymbol>)null);
+                    SymbolGroup group = lookup.LookupArrayMembers(module, null);
                     BaseSymbol symbol = group.Symbols.FirstOrDefault();
                     if (symbol != null) return symbol;
                 }
