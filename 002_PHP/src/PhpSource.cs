@@ -1939,7 +1939,7 @@ sealed partial class PhpSource : Source
                 }
             }
 
-            return 0;
+            return VSConstants.S_OK;
         }
     }
 

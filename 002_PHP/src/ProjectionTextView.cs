@@ -172,13 +172,13 @@ internal sealed class ProjectionTextView : PhpViewFilter
         }
 
         // If a COMException occurred or no value was obtained, name is used. The method still
-        // returns 0.
+        // returns S_OK.
         if (string.IsNullOrEmpty(info))
         {
             info = name;
         }
 
-        return 0;
+        return VSConstants.S_OK;
     }
 
     #region ISynchronousMethods

@@ -99,7 +99,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 		{
             // IsCompilableFile always returns 1, which is not 0, so AddFile currently returns
             // before recording anything in codeNodes.
-            if (IsCompilableFile(bstrAbsPath) != 0) return VSConstants.S_OK;
+            if (IsCompilableFile(bstrAbsPath) != VSConstants.S_OK) return VSConstants.S_OK;
 
 			// The first path recorded for an item ID is kept; adding the same ID again with
 			// another path is ignored.
@@ -281,7 +281,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
 		public int IsCompilableFile(string bstrFileName)
 		{
-            return 1;
+            return VSConstants.S_FALSE;
 		}
 
 		/// <summary>
@@ -290,18 +290,18 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 		/// <param name="pUnk">The reference object.</param>
 		public int IsSupportedP2PReference(object pUnk)
 		{
-			return 1;
+			return VSConstants.S_FALSE;
 		}
 
 		public int IsWebFileRequiredByProject(out int pbReq)
 		{
 			pbReq = 0;
-			return 0;
+			return VSConstants.S_OK;
 		}
 
 		public int RefreshCompilerOptions()
 		{
-			return 0;
+			return VSConstants.S_OK;
 		}
 
 		public int RemoveAssemblyReference(string bstrAbsPath)
