@@ -94,8 +94,7 @@ sealed class DebugTreeTracer
         {
             return StringTable.Get(1632539568);
         }
-        var expression = element;
-        var literal = expression as Literal;
+        var literal = element as Literal;
         if (literal != null)
         {
             if (literal.Value == null)
@@ -104,7 +103,7 @@ sealed class DebugTreeTracer
             }
             return StringTable.Get(1632541531) + literal.Value.ToString() + StringTable.Get(1632541531);
         }
-        var varUse = expression as DirectVarUse;
+        var varUse = element as DirectVarUse;
         if (varUse != null)
         {
             if (varUse.IsMemberOf != null)
@@ -113,13 +112,13 @@ sealed class DebugTreeTracer
             }
             return StringTable.Get(1632540422) + varUse.VarName.Value;
         }
-        var staticFieldUse = expression as DirectStFldUse;
+        var staticFieldUse = element as DirectStFldUse;
         if (staticFieldUse != null)
         {
             var typeName = staticFieldUse.TypeName;
             return typeName.ToString() + StringTable.Get(1632541548) + staticFieldUse.PropertyName.Value;
         }
-        var functionCall = expression as DirectFcnCall;
+        var functionCall = element as DirectFcnCall;
         if (functionCall != null)
         {
             if (functionCall.IsMemberOf != null)
@@ -132,7 +131,7 @@ sealed class DebugTreeTracer
                 return functionName.ToString() + StringTable.Get(1632541558);
             }
         }
-        var arrayEx = expression as ArrayEx;
+        var arrayEx = element as ArrayEx;
         if (arrayEx != null)
         {
             string separator = StringTable.Get(1632539368);
@@ -142,7 +141,7 @@ sealed class DebugTreeTracer
             string itemsText = string.Join(separator, System.Linq.Enumerable.Select(items, FormatItem));
             return StringTable.Get(1632541567) + itemsText + StringTable.Get(1632539395);
         }
-        var itemUse = expression as ItemUse;
+        var itemUse = element as ItemUse;
         if (itemUse != null)
         {
             if (itemUse.IsMemberOf != null)
@@ -151,25 +150,25 @@ sealed class DebugTreeTracer
             }
             return FormatElement(itemUse.Array) + StringTable.Get(1632541580);
         }
-        var constantUse = expression as GlobalConstUse;
+        var constantUse = element as GlobalConstUse;
         if (constantUse != null)
         {
             var constantName = constantUse.Name;
             return constantName.ToString();
         }
-        var newEx = expression as NewEx;
+        var newEx = element as NewEx;
         if (newEx != null)
         {
             return StringTable.Get(1632541591) + newEx.ClassNameRef.ToString() + StringTable.Get(1632539395) +
                    newEx.ClassNameRef.QualifiedName.ToString();
         }
-        var staticMethodCall = expression as DirectStMtdCall;
+        var staticMethodCall = element as DirectStMtdCall;
         if (staticMethodCall != null)
         {
             return staticMethodCall.ClassName.ToString() + StringTable.Get(1632541384) + staticMethodCall.MethodName.Value + StringTable.Get(1632541558);
         }
         // Any other node kind falls back to its own ToString.
-        return expression.ToString();
+        return element.ToString();
     }
 
     [Conditional("INTELLISENSE_DEBUG_TREE")]

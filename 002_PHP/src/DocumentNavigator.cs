@@ -81,8 +81,7 @@ internal static class DocumentNavigator {
 		}
 	}
 	public static DTE GetDte() {
-		DTE dte=(DTE)Package.GetGlobalService(typeof(DTE));
-		return dte;
+		return (DTE)Package.GetGlobalService(typeof(DTE));
 	}
 	/// <summary>
 	/// Falls back to the IDE's SDTE service when the DTE is not offered under its own type.

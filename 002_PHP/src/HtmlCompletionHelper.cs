@@ -1474,8 +1474,7 @@ static partial class HtmlCompletionHelper
 
 	private static object PassStaticField(object[] values)
 	{
-		DirectStFldUse field = values[0] as DirectStFldUse;
-		return field;
+		return values[0] as DirectStFldUse;
 	}
 
 	private static object CompleteStaticMemberName(object[] values)

@@ -94,8 +94,7 @@ sealed partial class PhpSource : Source
     public TokenInfo[] GetLineTokens(int line)
     {
         Colorizer colorizer = this.GetColorizer();
-        TokenInfo[] lineInfo = colorizer.GetLineInfo(this.GetTextLines(), line, this.ColorState) ?? new TokenInfo[0];
-        return lineInfo;
+        return colorizer.GetLineInfo(this.GetTextLines(), line, this.ColorState) ?? new TokenInfo[0];
     }
 
     public override int GetTokenInfoAt(TokenInfo[] colorTokens, int rawPosition, ref TokenInfo info)

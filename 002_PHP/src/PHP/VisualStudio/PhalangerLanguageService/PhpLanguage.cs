@@ -1031,8 +1031,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
         internal static PhpLanguage GetInstance()
         {
-            var result = Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(PhpLanguage)) as PhpLanguage;
-            return result;
+            return Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(PhpLanguage)) as PhpLanguage;
         }
 
         public void SetStatusBarText(string text)

@@ -28,11 +28,10 @@ namespace PHP.Core.AST.Analysis {
 					if (_dynamicMembers != null) {
 						return new SymbolGroup(this._dynamicMembers, SymbolGroup.GroupKind.List, 16);
 					} else {
-						var db = options;
 						// The cache key combines the name and the hash code as 8 hex digits, so
 						// distinct instances with the same name get separate cache entries.
 						string key = "<BaseObjectInstanceSymbol:" + GetName() + GetHashCode().ToString("x8");
-						return new SymbolGroup(db.GetOrCompute(key, getter ?? (getter = () => EnumerateMembers(options, recursion, true))), SymbolGroup.GroupKind.CachedMembers, 16);
+						return new SymbolGroup(options.GetOrCompute(key, getter ?? (getter = () => EnumerateMembers(options, recursion, true))), SymbolGroup.GroupKind.CachedMembers, 16);
 					}
 				} finally {
 					this.inObjectMembers = false;
