@@ -167,7 +167,7 @@ internal abstract partial class CommandFilter : IOleCommandTarget
             int y, x;
             // A return of zero is S_OK. Any failure code, or an exception from the view, means
             // there is no usable caret.
-            return TextViewWrapper.ResolveTextView(textView).GetCaretPos(out y, out x) == 0;
+            return TextViewWrapper.ResolveTextView(textView).GetCaretPos(out y, out x) == VSConstants.S_OK;
         }
         catch
         {
