@@ -42,9 +42,9 @@ internal sealed class FunctionSymbol2 : BaseSymbol
     {
         return this.sourceName;
     }
-    void SetSourceName(string signature)
+    void SetSourceName(string sourceName)
     {
-        sourceName = signature;
+        this.sourceName = sourceName;
     }
 
     public override string GetDisplayName()

@@ -41,10 +41,10 @@ internal sealed class NavigationBarMargin : ITextViewMargin, IWpfTextViewMargin,
             if (_bar == null)
             {
                 // create navigation bar
-                var dte2 = DocumentNavigator.GetDte();
+                var dte = DocumentNavigator.GetDte();
 
                 // use reflection to create the editor's dropdown bar margin
-                var assembly = Assembly.Load(string.Format("Microsoft.VisualStudio.Editor.Implementation, Version={0}.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a", dte2.Version));
+                var assembly = Assembly.Load(string.Format("Microsoft.VisualStudio.Editor.Implementation, Version={0}.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a", dte.Version));
                 var barType = assembly.GetType("Microsoft.VisualStudio.Editor.Implementation.DropdownBarMargin");
                 // Uses the first constructor and fills its parameters by type. Any parameter type
                 // not listed below receives null.

@@ -78,7 +78,7 @@ sealed internal class PhpLibraryService : SLibraryService, IVsSimpleLibrary2, IP
     public void AddSymbols(PhpLanguage.ProjectWatcher context, string filename)
     {
         if (this._partial != null)
-            this._partial.OnItemRenamed(context, filename);
+            this._partial.OnFileRemoved(context, filename);
     }
 
     public void AddSymbols(PhpLanguage.ProjectWatcher context, GlobalCodeSymbol symbol, string filename)

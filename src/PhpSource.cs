@@ -36,7 +36,7 @@ sealed partial class PhpSource : Source
 
     private PhpAuthoringScope documentState;
 
-    internal int noLimit = Int32.MaxValue;
+    internal int lastRefreshedVersion = Int32.MaxValue;
 
     public PhpSource(PhpLanguage service, IVsTextLines textLines, Colorizer scanner)
         : base(service, textLines, scanner)

@@ -238,7 +238,7 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
         }
     }
 
-    public void OnItemRenamed(PhpLanguage.ProjectWatcher project, string name)
+    public void OnFileRemoved(PhpLanguage.ProjectWatcher project, string fileName)
     {
         int projectIndex = this.GetIndex(project);
         SymbolBrowserList[] lists = this.lists;
@@ -246,7 +246,7 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
         // thread between the check and the call.
         if (projectIndex >= 0 && lists != null && projectIndex < lists.Length && lists[projectIndex] != null)
         {
-            lists[projectIndex].RemoveByName(project, name);
+            lists[projectIndex].RemoveByName(project, fileName);
         }
     }
 
@@ -262,7 +262,7 @@ internal sealed class ProjectList : PhpSimpleObjectList, IPhpLibraryService
 
     void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher) { OnItemChanged(watcher); }
     void IPhpLibraryService.Unregister(PhpLanguage.ProjectWatcher watcher) { OnItemRemoved(watcher); }
-    void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher, string fileName) { OnItemRenamed(watcher, fileName); }
+    void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher, string fileName) { OnFileRemoved(watcher, fileName); }
     void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher, GlobalCodeSymbol globalCode, string fileName) { OnItemSymbolChanged(watcher, globalCode, fileName); }
 
     #endregion

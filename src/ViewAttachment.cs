@@ -76,9 +76,9 @@ internal sealed class ViewAttachment
             ITextBuffer section = PrimaryBufferLocator.FindSourceBuffer(EditorHelpers.GetTextBuffer(source.GetTextLinesOrNull()));
             // The version is compared so the refresh delegate only runs once per snapshot change,
             // not on every call.
-            if (source.noLimit != section.CurrentSnapshot.Version.VersionNumber)
+            if (source.lastRefreshedVersion != section.CurrentSnapshot.Version.VersionNumber)
             {
-                source.noLimit = section.CurrentSnapshot.Version.VersionNumber;
+                source.lastRefreshedVersion = section.CurrentSnapshot.Version.VersionNumber;
                 ((Func<bool>)GetBufferProperty(section, StringTable.GetString(1632545853), false))();
             }
         }

@@ -86,7 +86,7 @@ public class ProjectTests
             using (var running = new ManualResetEvent(false))
             using (var release = new ManualResetEvent(false))
             {
-                PhpLanguage.GetInstance().GetExpansionManager().Enqueue(key, () => { running.Set(); release.WaitOne(); });
+                PhpLanguage.GetInstance().GetWorkQueue().Enqueue(key, () => { running.Set(); release.WaitOne(); });
                 Assert.True(running.WaitOne(20000));
                 project.Write("late.php", "<?php class Late { }");
                 project.Hierarchy.AddFile(project.PathOf("late.php"));

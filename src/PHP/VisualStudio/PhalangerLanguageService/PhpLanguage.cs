@@ -313,7 +313,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
         internal PhpLibraryService GetProjectRegistry()
         {
-            // Double-checked creation, as in GetExpansionManager: concurrent first calls make and
+            // Double-checked creation, as in GetWorkQueue: concurrent first calls make and
             // register one library.
             if (libraryService == null)
             {
@@ -334,7 +334,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
         /// editor factory again. Refresh calls this because the user's editor mappings may have
         /// changed.
         /// </summary>
-        private void InvalidateIntellisenseReferences()
+        private void ClearExtensionAssociationCache()
         {
             lock (fileExtensionsAssociation)
             {
@@ -358,7 +358,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             lock (fileExtensionsAssociation)
             {
                 // The result for every other extension is cached, including false, until
-                // InvalidateIntellisenseReferences clears the cache. The lock is needed because
+                // ClearExtensionAssociationCache clears the cache. The lock is needed because
                 // project scans call this from thread-pool threads.
                 if (!fileExtensionsAssociation.TryGetValue(fileExtension, out result))
                     result = fileExtensionsAssociation[fileExtension] = IsPhpEditorExtension(fileExtension);
@@ -380,7 +380,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             return factory ?? (factory = new EditorFactory((Microsoft.VisualStudio.Shell.Package)Site));
         }
 
-        internal BackgroundWorkQueue GetExpansionManager()
+        internal BackgroundWorkQueue GetWorkQueue()
         {
             if (workQueue == null)
             {
@@ -520,15 +520,15 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                         break;
                 }
 
-                ParseController.ParseResult phpReason;
+                ParseController.ParseResult parseResult;
                 GlobalCodeSymbol globalCode;
                 try
                 {
                     globalCode = parseController.ParseGlobalCode(request.Sink, request.FileName, request.Text, watcher,
-                        source.GetDocumentState() != null ? source.GetDocumentState().globalScope : null, out phpReason);
+                        source.GetDocumentState() != null ? source.GetDocumentState().globalScope : null, out parseResult);
                     // Hidden regions and the source link are applied only when the parse produced
                     // at least a partial tree and there is a sink to report into.
-                    if (globalCode != null && request.Sink != null && (phpReason & ParseController.ParseResult.PartiallyParsed) != 0)
+                    if (globalCode != null && request.Sink != null && (parseResult & ParseController.ParseResult.PartiallyParsed) != 0)
                     {
                         globalCode.SetSource(source);
 
@@ -1053,7 +1053,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             if (watcher == null)
                 throw new ArgumentNullException(StringTable.GetString(1632542762));
 
-            int progress = GetExpansionManager().GetPendingCount();
+            int progress = GetWorkQueue().GetPendingCount();
             if (progress > 0)
             {
                 // For large queues the status text is updated only when the pending count is a
@@ -1157,10 +1157,10 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             string sourceText, string fname, ParseReason reason, IVsTextView view)
         {
             var source = (PhpSource)s;
-            // isAsync is the inverse of EnableAsyncCompletion, which GetLanguagePreferences sets
+            // isSynchronous is the inverse of EnableAsyncCompletion, which GetLanguagePreferences sets
             // to true. Flipping that preference flips the synchronous/asynchronous mode of every
             // request built here.
-            var isAsync = !Preferences.EnableAsyncCompletion;
+            var isSynchronous = !Preferences.EnableAsyncCompletion;
 
             var sink = s.CreateAuthoringSink(reason, line, idx);
 
@@ -1168,10 +1168,10 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             // the parse can map between the primary and secondary buffers.
             if (source.HasBufferCoordinator())
             {
-                return new ViewParseRequest(line, idx, info, sourceText, fname, reason, view, sink, isAsync, source);
+                return new ViewParseRequest(line, idx, info, sourceText, fname, reason, view, sink, isSynchronous, source);
             }
 
-            return new ParseRequest(line, idx, info, sourceText, fname, reason, view, sink, isAsync);
+            return new ParseRequest(line, idx, info, sourceText, fname, reason, view, sink, isSynchronous);
         }
 
         public override void OnActiveViewChanged(IVsTextView textView)
@@ -1276,13 +1276,13 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     var projection = EditorHelpers.GetTextBuffer(source.GetTextLinesOrNull()) as IProjectionBuffer;
                     if (projection != null)
                     {
-                        var currentSource = new ProjectionFilter();
-                        currentSource.textBuffer = EditorHelpers.GetTextBuffer(TextBufferCoordinatorExtensions.GetSecondaryTextLines(source.GetBufferCoordinator()));
+                        var spanFilter = new ProjectionFilter();
+                        spanFilter.textBuffer = EditorHelpers.GetTextBuffer(TextBufferCoordinatorExtensions.GetSecondaryTextLines(source.GetBufferCoordinator()));
 
                         // Only the projection source spans that come from the secondary (PHP)
                         // buffer are kept. Spans from other contributing buffers are dropped by
                         // ProjectionFilter.
-                        var spans = projection.CurrentSnapshot.GetSourceSpans().Where(currentSource.Filter).ToArray();
+                        var spans = projection.CurrentSnapshot.GetSourceSpans().Where(spanFilter.Filter).ToArray();
                         if (spans.Length > 0)
                         {
                             // The start of the first PHP span is the fallback answer. It is used
@@ -2345,7 +2345,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                         return;
                     }
 
-                    GetLanguageService().GetExpansionManager().Enqueue(GetWorkKey(context.path), new Action(context.Update));
+                    GetLanguageService().GetWorkQueue().Enqueue(GetWorkKey(context.path), new Action(context.Update));
                     return;
                 }
 
@@ -2442,7 +2442,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                 {
                     // Pending background work for this path is cancelled, so a stale queued parse
                     // cannot overwrite the fresh symbol.
-                    GetLanguageService().GetExpansionManager().Remove(GetWorkKey(path));
+                    GetLanguageService().GetWorkQueue().Remove(GetWorkKey(path));
                     SetFileSymbol(path, symbol);
                 }
             }
@@ -2451,7 +2451,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             {
                 if (path != null)
                 {
-                    GetLanguageService().GetExpansionManager().Remove(GetWorkKey(path));
+                    GetLanguageService().GetWorkQueue().Remove(GetWorkKey(path));
 
                     bool removed;
                     lock (files)
@@ -2621,7 +2621,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 
                 // The extension cache is cleared before rescanning, so editor mappings changed
                 // since the last scan take effect.
-                GetLanguageService().InvalidateIntellisenseReferences();
+                GetLanguageService().ClearExtensionAssociationCache();
                 ThreadPool.QueueUserWorkItem(new WaitCallback(context.Refresh));
             }
 
@@ -3213,7 +3213,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     {
                         Stack<Tuple<ShortPosition, string>> regionStarts = null;
 
-                        int tokenType = 0;
+                        int runMarkerLength = 0;
                         string fullTokenRegion = null;
 
                         TextSpan tokenRegion = EditorHelpers.InvalidSpan;
@@ -3236,10 +3236,10 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                             if (wsTokenStart != column)
                                 continue;
 
-                            int tokenStart;
+                            int markerLength;
                             if (line[column] == '#')
                             {
-                                tokenStart = 1;
+                                markerLength = 1;
                                 column++;
                             }
                             else
@@ -3250,7 +3250,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                                 if (line[column] != '/' || line[column + 1] != '/')
                                     continue;
 
-                                tokenStart = 2;
+                                markerLength = 2;
                                 column += 2;
                             }
 
@@ -3294,7 +3294,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                             else if (handleComments)
                             {
                                 // accumulate regions
-                                if (tokenType == tokenStart && fullTokenRegion != null &&
+                                if (runMarkerLength == markerLength && fullTokenRegion != null &&
                                     IsOnlyBlankInLines(source, tokenRegion.iEndLine + 1, currentSpan.iStartLine - 1))
                                 {
                                     tokenRegion.iEndIndex = currentSpan.iEndIndex;
@@ -3305,7 +3305,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                                     AddCommentRegion(sink, source, ref tokenRegion, ref fullTokenRegion);
                                     tokenRegion = currentSpan;
                                     fullTokenRegion = line;
-                                    tokenType = tokenStart;
+                                    runMarkerLength = markerLength;
                                 }
                             }
                         }
@@ -3370,7 +3370,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                     var phpSections = comments.GetScriptSections();
                     for (int i = 0; i < phpSections.Count; ++i)
                     {
-                        var currentSectionStart = phpSections[i];
+                        var section = phpSections[i];
                         bool hasRegion = false;
                         Position hiddenRegion = default(Position);
                         string text = null;
@@ -3379,36 +3379,36 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                             // In coordinated documents the region covers the text between the end
                             // of the open tag and the start of the close tag, so the tags stay
                             // visible.
-                            if (currentSectionStart.Item1.FirstLine < currentSectionStart.Item2.FirstLine)
+                            if (section.Item1.FirstLine < section.Item2.FirstLine)
                             {
                                 hiddenRegion = new Position(
-                                    currentSectionStart.Item1.LastLine,
-                                    Math.Max(currentSectionStart.Item1.LastColumn, 1),
-                                    currentSectionStart.Item1.LastOffset,
-                                    currentSectionStart.Item2.FirstLine,
-                                    Math.Min(currentSectionStart.Item2.FirstColumn, source.GetLineLength(currentSectionStart.Item2.LastLine - 1)),
-                                    currentSectionStart.Item2.FirstOffset);
+                                    section.Item1.LastLine,
+                                    Math.Max(section.Item1.LastColumn, 1),
+                                    section.Item1.LastOffset,
+                                    section.Item2.FirstLine,
+                                    Math.Min(section.Item2.FirstColumn, source.GetLineLength(section.Item2.LastLine - 1)),
+                                    section.Item2.FirstOffset);
                                 text = StringTable.GetString(1632539119);
                                 hasRegion = true;
                             }
                         }
                         else
                         {
-                            if (currentSectionStart.Item1.FirstLine < currentSectionStart.Item2.FirstLine)
+                            if (section.Item1.FirstLine < section.Item2.FirstLine)
                             {
                                 // In plain files the section is outlined only when it is not the
                                 // entire document. A section starting at line 1, column 1 and
                                 // ending on the last line is left alone.
-                                if (currentSectionStart.Item1.FirstLine > 1 || currentSectionStart.Item1.FirstColumn > 1 ||
-                                    currentSectionStart.Item2.LastLine < source.GetLineCount())
+                                if (section.Item1.FirstLine > 1 || section.Item1.FirstColumn > 1 ||
+                                    section.Item2.LastLine < source.GetLineCount())
                                 {
                                     hiddenRegion = new Position(
-                                        currentSectionStart.Item1.FirstLine,
-                                        Math.Max(currentSectionStart.Item1.FirstColumn, 1),
-                                        currentSectionStart.Item1.FirstOffset,
-                                        currentSectionStart.Item2.LastLine,
-                                        Math.Min(currentSectionStart.Item2.LastColumn, source.GetLineLength(currentSectionStart.Item2.LastLine - 1)),
-                                        currentSectionStart.Item2.LastOffset);
+                                        section.Item1.FirstLine,
+                                        Math.Max(section.Item1.FirstColumn, 1),
+                                        section.Item1.FirstOffset,
+                                        section.Item2.LastLine,
+                                        Math.Min(section.Item2.LastColumn, source.GetLineLength(section.Item2.LastLine - 1)),
+                                        section.Item2.LastOffset);
                                     text = StringTable.GetString(1632549778);
                                     hasRegion = true;
                                 }

@@ -44,12 +44,12 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 			// state.
 			lexer.RestoreCompressedState(states[currentState]);
 
-			bool redo = false;
+			bool reachedStateBoundary = false;
 
-			while (!redo)
+			while (!reachedStateBoundary)
 			{
 				// Scan the next token
-				Tokens text = lexer.RealToken;
+				Tokens lastToken = lexer.RealToken;
 				Tokens type = lexer.GetNextToken();
 				TokenCategory category = lexer.TokenCategory;
 
@@ -58,7 +58,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 				{
 					// Reaching a state boundary ends the loop after this token, so each call scans
 					// up to one saved state.
-					redo = true;
+					reachedStateBoundary = true;
 
 					// Create current compressed state representation
 					Tokenizer.CompressedState state = lexer.GetCompressedState();
@@ -153,7 +153,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 				// EndIndex is inclusive, so it is one before the next start.
 				tokenInfo.EndIndex = previousTokenEndPosition - 1;
 
-				this.AssignSpecificProperties(type, category, tokenInfo, text);
+				this.AssignSpecificProperties(type, category, tokenInfo, lastToken);
 
 				if (category == TokenCategory.WhiteSpace && tokenInfo.Token == (int)Tokens.T_WHITESPACEANDNEWLINE)
 				{

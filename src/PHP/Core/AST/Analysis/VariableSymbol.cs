@@ -34,11 +34,11 @@ namespace PHP.Core.AST.Analysis
         {
         }
 
-        public override SymbolGroup LookupMembers(DebugTreeTracer module, HashSet<object> parametersInProgress)
+        public override SymbolGroup LookupMembers(DebugTreeTracer tracer, HashSet<object> parametersInProgress)
         {
             // A lookup marks the variable as used.
             Touch();
-            return base.LookupMembers(module, parametersInProgress);
+            return base.LookupMembers(tracer, parametersInProgress);
         }
 
         #region Overriden properties
