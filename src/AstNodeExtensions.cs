@@ -159,10 +159,7 @@ internal static class AstNodeExtensions
 
         // Loops and conditionals have exactly one body, so that body is both the first and the
         // last child.
-        Statement stmt = GetLoopBody(e);
-        if (stmt != null) return stmt;
-        
-        return null;
+        return GetLoopBody(e);
     }
 
     /// <summary>
@@ -263,9 +260,6 @@ internal static class AstNodeExtensions
 
         // This is the same single body as in GetFirstChild, so for loops the first and last child
         // coincide.
-        Statement stmt = GetLoopBody(e);
-        if (stmt != null) return stmt;
-
-        return null;
+        return GetLoopBody(e);
     }
 }

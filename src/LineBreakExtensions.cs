@@ -44,29 +44,29 @@ internal static class LineBreakExtensions
     /// ["a", ""] and "" gives [""]. With RemoveEmptyEntries, both of those drop their empty
     /// entries.
     /// </summary>
-    public static System.Collections.Generic.List<string> SplitLines(this string text, StringSplitOptions start)
+    public static System.Collections.Generic.List<string> SplitLines(this string text, StringSplitOptions options)
     {
         var list = new System.Collections.Generic.List<string>();
-        int start1 = 0;
+        int lineStart = 0;
         int i = 0;
         while (i < text.Length)
         {
-            var ch = text.GetLineBreakLength(i);
-            if (ch == 0)
+            var breakLength = text.GetLineBreakLength(i);
+            if (breakLength == 0)
             {
                 i++;
                 continue;
             }
-            if (start != StringSplitOptions.RemoveEmptyEntries || i != start1)
+            if (options != StringSplitOptions.RemoveEmptyEntries || i != lineStart)
             {
-                list.Add(text.Substring(start1, i - start1));
+                list.Add(text.Substring(lineStart, i - lineStart));
             }
-            i += ch;
-            start1 = i;
+            i += breakLength;
+            lineStart = i;
         }
-        if ((start != StringSplitOptions.RemoveEmptyEntries) || (start1 < text.Length))
+        if ((options != StringSplitOptions.RemoveEmptyEntries) || (lineStart < text.Length))
         {
-            list.Add(text.Substring(start1));
+            list.Add(text.Substring(lineStart));
         }
 
         return list;

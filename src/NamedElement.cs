@@ -13,9 +13,9 @@ sealed class NamedElement : LangElement
 {
     public readonly string Text;
     internal bool IsResolved;
-    public NamedElement(string file) : base(default(Position))
+    public NamedElement(string name) : base(default(Position))
     {
-        Text = file;
+        Text = name;
     }
     public override void VisitMe(TreeVisitor visitor)
     {

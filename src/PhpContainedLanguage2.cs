@@ -56,14 +56,14 @@ internal sealed class PhpContainedLanguage2 : IVsContainedLanguage
             throw new Exception(StringTable.GetString(1632541488));
         }
 
-        IVsTextLines container = bufferCoordinator.GetSecondaryTextLines();
+        IVsTextLines secondaryLines = bufferCoordinator.GetSecondaryTextLines();
         // The coordinator is stored on the secondary buffer before the source is created, so code
         // that starts from that buffer can map back to the primary buffer.
-        EditorHelpers.GetTextBuffer(container).Properties[typeof(IVsTextBufferCoordinator)] = bufferCoordinator;
+        EditorHelpers.GetTextBuffer(secondaryLines).Properties[typeof(IVsTextBufferCoordinator)] = bufferCoordinator;
 
         // The cast to PhpSource gives null for any other source type, and source.Open() below
         // would then throw.
-        var source = language.GetOrCreateSource(container) as PhpSource;
+        var source = language.GetOrCreateSource(secondaryLines) as PhpSource;
 
         ITextView view = EditorHelpers.GetTextViewBuffer(textView);
         var manager = language.CreateCodeWindowManager(EditorHelpers.GetCodeWindow(textView), source);

@@ -14,7 +14,7 @@ sealed class PhpNavigateToItemProvider : INavigateToItemProvider, IDisposable
 	/// </summary>
 	volatile bool isSearching;
 
-	static bool IsAllUpper(char ch)
+	static bool IsUpper(char ch)
 	{
 		return char.IsUpper(ch);
 	}
@@ -68,13 +68,13 @@ sealed class PhpNavigateToItemProvider : INavigateToItemProvider, IDisposable
 
 		// A leading '$' limits the search to variables and fields; the '$' is removed before
 		// matching.
-		var pascalCase = searchValue[0] == '$';
+		var variablesOnly = searchValue[0] == '$';
 
-		if (pascalCase) searchValue = searchValue.Substring(1);
+		if (variablesOnly) searchValue = searchValue.Substring(1);
 
 		// One upper-case letter anywhere makes every keyword match case-sensitive; otherwise case
 		// is ignored.
-		var isPascalCase = searchValue.Any(IsAllUpper);
+		var caseSensitive = searchValue.Any(IsUpper);
 		var keywords = searchValue.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
 		var projectWatchers = languageService.parseController.GetSolutionListener().projectWatchers;
@@ -89,40 +89,40 @@ sealed class PhpNavigateToItemProvider : INavigateToItemProvider, IDisposable
 
 		for (int i = 0; i < projects.Length; i++)
 		{
-			SearchInAnalysis(callback, keywords, isPascalCase, pascalCase, projects[i]);
+			SearchInAnalysis(callback, keywords, caseSensitive, variablesOnly, projects[i]);
 
 			if (!IsSearching) return;
 		}
 	}
 
-	private void SearchInAnalysis(INavigateToCallback callback, string[] keywords, bool isPascalCase, bool pascalCase, PhpLanguage.ProjectWatcher pi)
+	private void SearchInAnalysis(INavigateToCallback callback, string[] keywords, bool caseSensitive, bool variablesOnly, PhpLanguage.ProjectWatcher project)
 	{
-		if (pi == null) return;
+		if (project == null) return;
 
 		if (!IsSearching) return;
 
-		var containers = pi.GetFileSymbols();
+		var containers = project.GetFileSymbols();
 
 		for (int i = 0; i < containers.Length; i++)
 		{
-			SearchInContainer(callback, keywords, isPascalCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase, pascalCase, containers[i]);
+			SearchInContainer(callback, keywords, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase, variablesOnly, containers[i]);
 
 			if (!IsSearching) return;
 		}
 	}
 
-	private void SearchInContainer(INavigateToCallback callback, string[] keywords, StringComparison stringComparison, bool pascalCase, GlobalCodeSymbol container)
+	private void SearchInContainer(INavigateToCallback callback, string[] keywords, StringComparison stringComparison, bool variablesOnly, GlobalCodeSymbol container)
 	{
 		if (container == null) return;
 
 		// Variables are searched only in '$' mode; constants, functions, classes and methods only
 		// without it, and class fields in both modes.
-		if (pascalCase && container.HasVariables())
+		if (variablesOnly && container.HasVariables())
 		{
 			SearchInContainerMembers(container.GetVariables(), Resources.VariableString, callback, keywords, stringComparison);
 		}
 
-		if (!pascalCase)
+		if (!variablesOnly)
 		{
 			if (container.HasConstants())
 			{
@@ -137,14 +137,14 @@ sealed class PhpNavigateToItemProvider : INavigateToItemProvider, IDisposable
 
 		if (container.HasClasses())
 		{
-			if (!pascalCase)
+			if (!variablesOnly)
 			{
 				SearchInContainerMembers(container.GetClasses(), Resources.ClassString, callback, keywords, stringComparison);
 
 				// Search in members
 				SearchInContainerMembers(container.GetClasses().SelectMany(GetClassMethods).ToList(), Resources.FunctionString, callback, keywords, stringComparison);
 				// Class constants are found through GetFields filtered on the Constant kind.
-				SearchInContainerMembers(container.GetClasses().SelectMany(GetClassMembers).ToList(), Resources.ConstantString, callback, keywords, stringComparison);
+				SearchInContainerMembers(container.GetClasses().SelectMany(GetClassConstants).ToList(), Resources.ConstantString, callback, keywords, stringComparison);
 			}
 
 			SearchInContainerMembers(container.GetClasses().SelectMany(GetClassFields).ToList(), Resources.FieldString, callback, keywords, stringComparison);
@@ -186,7 +186,7 @@ sealed class PhpNavigateToItemProvider : INavigateToItemProvider, IDisposable
 		return classSymbol.GetMethods();
 	}
 
-	private static IEnumerable<BaseSymbol> GetClassMembers(ClassSymbol classSymbol)
+	private static IEnumerable<BaseSymbol> GetClassConstants(ClassSymbol classSymbol)
 	{
 		return classSymbol.GetFields().Where(c => c.IsDefined() && ((c.GetSymbolTypes() & BaseSymbol.SymbolTypes.Constant) != 0));
 	}

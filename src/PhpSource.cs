@@ -343,20 +343,20 @@ sealed partial class PhpSource : Source
             !this.HasNonWhitespaceChar(current_line, current_index))
             return;
 
-        var lineText = GetLineTokens(current_line);
-        int withoutWhiteSpace = 0;
+        var lineTokens = GetLineTokens(current_line);
+        int firstTokenIndex = 0;
         // Skips leading whitespace tokens; the colon is handled only when the first real token is
         // case or default.
-        while (withoutWhiteSpace < lineText.Length
-                && lineText[withoutWhiteSpace].Token == (int)Tokens.T_WHITESPACE)
-            withoutWhiteSpace++;
+        while (firstTokenIndex < lineTokens.Length
+                && lineTokens[firstTokenIndex].Token == (int)Tokens.T_WHITESPACE)
+            firstTokenIndex++;
 
-        if (withoutWhiteSpace >= lineText.Length
-                || lineText[withoutWhiteSpace].Token != (int)Tokens.T_CASE
-                && lineText[withoutWhiteSpace].Token != (int)Tokens.T_DEFAULT)
+        if (firstTokenIndex >= lineTokens.Length
+                || lineTokens[firstTokenIndex].Token != (int)Tokens.T_CASE
+                && lineTokens[firstTokenIndex].Token != (int)Tokens.T_DEFAULT)
             return;
 
-        var firstToken = lineText[withoutWhiteSpace];
+        var firstToken = lineTokens[firstTokenIndex];
         int indentLevel = PhpViewFilter.GetIndentLevel(this.LanguageService, this.GetTextLines(), current_line - 1);
 
         // A negative level means no indent could be computed, so the line is left as typed.
@@ -407,10 +407,10 @@ sealed partial class PhpSource : Source
         if (string.IsNullOrEmpty(nextLine))
             return;
 
-        var lineIndex = GetLineCount();
-        var lineLength = GetLineLength(lineIndex - 1);
+        var lineCount = GetLineCount();
+        var lineLength = GetLineLength(lineCount - 1);
 
-        string programText = this.GetText(0, 0, current_line, 0) + this.GetText(current_line + 1, 0, lineIndex - 1, lineLength);
+        string programText = this.GetText(0, 0, current_line, 0) + this.GetText(current_line + 1, 0, lineCount - 1, lineLength);
 
         if (GetPhpLanguage().GetAdvancedOptions().GetGeneralPage().GeneratePHPDoc)
         {
@@ -724,9 +724,8 @@ sealed partial class PhpSource : Source
         if (info_forward != null || info_backward != null)
         {
             int offset = 0;
-            var features = (Tokenizer.Features)35;
 
-            var tokenizer = new Tokenizer(new StringReader(this.GetText()), features);
+            var tokenizer = new Tokenizer(new StringReader(this.GetText()), PhpScanner.LexerFeatures);
             ITextBuffer textBuffer = EditorHelpers.GetTextBuffer(this.GetTextLines());
             ITextSnapshot snapshot = textBuffer.CurrentSnapshot;
 
@@ -848,24 +847,24 @@ sealed partial class PhpSource : Source
     {
         // Position columns are 1-based: FirstOffset - FirstColumn + 1 is the line start. Example:
         // FirstOffset 20 and FirstColumn 5 give the 4 characters from offset 16.
-        string str = lineText.Substring(position.FirstOffset - position.FirstColumn + 1, position.FirstColumn - 1);
-        string str2 = str.TrimStart(new char[0]);
+        string prefix = lineText.Substring(position.FirstOffset - position.FirstColumn + 1, position.FirstColumn - 1);
+        string trimmed = prefix.TrimStart(new char[0]);
         // With no non-blank text before the declaration the whole prefix is returned; otherwise
         // only its leading whitespace is kept.
-        if (str2.Length != 0)
+        if (trimmed.Length != 0)
         {
-            return str.Remove(str.Length - str2.Length);
+            return prefix.Remove(prefix.Length - trimmed.Length);
         }
-        return str;
+        return prefix;
     }
 
     const int DOCUMENT_SEGMENT_REQUIRED_LENGTH = 3;
     const string PHP_DOC_BEGIN = "/**";
 
-    private static void AppendSignatureDoc(List<string> result, string returnString, Signature signature, List<Expression> yieldTypes)
+    private static void AppendSignatureDoc(List<string> result, string name, Signature signature, List<Expression> returnExpressions)
     {
         result.Add(PHP_DOC_BEGIN);
-        result.Add(" * " + returnString);
+        result.Add(" * " + name);
         foreach (FormalParam parameter in signature.FormalParams)
         {
             result.Add(string.Format(StringTable.GetString(1632543716),
@@ -874,7 +873,7 @@ sealed partial class PhpSource : Source
         }
         // The extra return line is added only when the visitor found return statements in the
         // body.
-        if (yieldTypes != null)
+        if (returnExpressions != null)
         {
             result.Add(" * @return type|void");
         }
@@ -896,24 +895,24 @@ sealed partial class PhpSource : Source
 
         if (finder.GetFoundElement() != null)
         {
-            string lineText = string.Empty;
+            string indent = string.Empty;
             List<string> result = new List<string>();
             if (finder.GetFoundElement() is FunctionDecl)
             {
                 var payload = (FunctionDecl)finder.GetFoundElement();
-                lineText = GetIndentPrefix(programText, payload.EntireDeclarationPosition);
+                indent = GetIndentPrefix(programText, payload.EntireDeclarationPosition);
                 AppendSignatureDoc(result, payload.Name.Value, payload.Signature, finder.GetFoundExpressions());
             }
             else if (finder.GetFoundElement() is MethodDecl)
             {
                 var payload = (MethodDecl)finder.GetFoundElement();
-                lineText = GetIndentPrefix(programText, payload.EntireDeclarationPosition);
+                indent = GetIndentPrefix(programText, payload.EntireDeclarationPosition);
                 AppendSignatureDoc(result, payload.Name.Value, payload.Signature, finder.GetFoundExpressions());
             }
             else if (finder.GetFoundElement() is TypeDecl)
             {
                 var payload = (TypeDecl)finder.GetFoundElement();
-                lineText = GetIndentPrefix(programText, payload.EntireDeclarationPosition);
+                indent = GetIndentPrefix(programText, payload.EntireDeclarationPosition);
                 result.Add(PHP_DOC_BEGIN);
                 result.Add(" * " + payload.Name.Value);
                 result.Add(" */");
@@ -921,7 +920,7 @@ sealed partial class PhpSource : Source
             else if (finder.GetFoundElement() is ConstantDecl)
             {
                 var payload = (ConstantDecl)finder.GetFoundElement();
-                lineText = GetIndentPrefix(programText, payload.Position);
+                indent = GetIndentPrefix(programText, payload.Position);
                 result.Add(PHP_DOC_BEGIN);
                 result.Add(" * " + payload.Name.Value);
                 result.Add(" */");
@@ -929,7 +928,7 @@ sealed partial class PhpSource : Source
             else if (finder.GetFoundElement() is FieldDecl)
             {
                 var payload = (FieldDecl)finder.GetFoundElement();
-                lineText = GetIndentPrefix(programText, payload.Position);
+                indent = GetIndentPrefix(programText, payload.Position);
                 result.Add(PHP_DOC_BEGIN);
                 result.Add(" * @var " + payload.Name.Value);
                 result.Add(" * @type TYPE");
@@ -938,14 +937,14 @@ sealed partial class PhpSource : Source
             else if (finder.GetFoundElement() is NamespaceDecl)
             {
                 var payload = (NamespaceDecl)finder.GetFoundElement();
-                lineText = GetIndentPrefix(programText, payload.Position);
+                indent = GetIndentPrefix(programText, payload.Position);
                 result.Add(PHP_DOC_BEGIN);
                 result.Add(StringTable.GetString(1632543798) + (" " + payload.QualifiedName.ToString().TrimEnd('\\')));
                 result.Add(" */");
             }
             if (result.Count > 0)
             {
-                return lineText + string.Join(newLine + lineText, result);
+                return indent + string.Join(newLine + indent, result);
             }
         }
         return null;
@@ -966,16 +965,16 @@ sealed partial class PhpSource : Source
 
     public override TextSpan CommentSpan(TextSpan span)
     {
-        TextSpan golden = span;
+        TextSpan result = span;
 
         CommentInfo info = this.GetCommentFormat();
 
         using (CompoundActionScope edit = new CompoundActionScope(this, ErrorMessages.ResourceText19()))
         {
-            golden = CommentBlock(span, info.BlockStart, info.BlockEnd);
+            result = CommentBlock(span, info.BlockStart, info.BlockEnd);
         }
 
-        return golden;
+        return result;
     }
 
     public override TextSpan UncommentSpan(TextSpan span)
@@ -1374,14 +1373,12 @@ sealed partial class PhpSource : Source
             srcBuffer = GetTextLines();
         }
 
-        DocumentTask task = new DocumentTask(
+        return new DocumentTask(
           this.LanguageService.Site,
           srcBuffer,
           type,
           mappedSpan,
           errorString);
-
-        return task;
     }
 
     #endregion
@@ -1948,13 +1945,13 @@ sealed partial class PhpSource : Source
     private sealed class IndentEditor
     {
         private readonly LANGPREFERENCES preferences;
-        private readonly PhpLanguage.ICommentSource language;
+        private readonly PhpLanguage.ICommentSource commentSource;
         private readonly PhpSource owner;
         private readonly IVsTextLines textLines;
 
-        public IndentEditor(PhpSource source, PhpLanguage.ICommentSource language)
+        public IndentEditor(PhpSource source, PhpLanguage.ICommentSource commentSource)
         {
-            this.language = language;
+            this.commentSource = commentSource;
             preferences = PhpLanguagePreferences.GetLanguagePreferences(source.GetPhpLanguage());
             owner = source;
             textLines = source.GetTextLinesOrNull();
@@ -1976,7 +1973,7 @@ sealed partial class PhpSource : Source
 
         public void ApplyTabEdits(EditArray edits, TextSpan span)
         {
-            foreach (Tuple<Position, Position> pair in language.GetScriptSections())
+            foreach (Tuple<Position, Position> pair in commentSource.GetScriptSections())
             {
                 // Tag positions are 1-based; these are converted to 0-based editor coordinates.
                 int startLine = pair.Item1.FirstLine - 1;
@@ -2066,7 +2063,7 @@ sealed partial class PhpSource : Source
         private int lastDelta;
         private IndentScope currentScope;
         private int currentLine;
-        private PhpLanguage.ICommentSource languageTag;
+        private PhpLanguage.ICommentSource commentSource;
         /// <summary>
         /// Indent strings up to level 59 are cached; deeper levels are built each time.
         /// </summary>
@@ -2084,7 +2081,7 @@ sealed partial class PhpSource : Source
                 projectedTextLines = source.GetTextLinesOrNull();
             }
 
-            globalCode = source.GetGlobalCode(out languageTag);
+            globalCode = source.GetGlobalCode(out commentSource);
         }
 
         private TokenCursor GetTokenCursor()
@@ -2593,7 +2590,7 @@ sealed partial class PhpSource : Source
                 // applied together.
                 if (owner.GetBufferCoordinator() != null)
                 {
-                    IndentEditor editor = new IndentEditor(owner, languageTag);
+                    IndentEditor editor = new IndentEditor(owner, commentSource);
                     editor.ApplyTabEdits(edits, formatSpan);
                 }
 
@@ -2749,7 +2746,7 @@ sealed partial class PhpSource : Source
         private abstract partial class FormatVisitorBase : TreeVisitor
         {
             private int depth;
-            private readonly Formatter owner3;
+            private readonly Formatter formatter;
             private Position position;
             protected bool isFirstItem;
             protected AstNode lastNode;
@@ -2761,7 +2758,7 @@ sealed partial class PhpSource : Source
             public FormatVisitorBase(Formatter owner, int lineCount)
             {
                 lineFormats = new LineFormat[lineCount];
-                owner3 = owner;
+                formatter = owner;
             }
 
             protected abstract Position GetElementPosition(AstNode node);
@@ -2771,7 +2768,7 @@ sealed partial class PhpSource : Source
 
             protected Formatter GetFormatter()
             {
-                return owner3;
+                return formatter;
             }
 
             protected int GetDepth()
@@ -2826,7 +2823,7 @@ sealed partial class PhpSource : Source
             /// <summary>Whether the lines of the position overlap the span being formatted.</summary>
             protected bool IsInSpan(Position position)
             {
-                TextSpan span = owner3.GetSpan();
+                TextSpan span = formatter.GetSpan();
                 return !position.IsValid || position.FirstLine - 1 <= span.iEndLine && position.LastLine - 1 >= span.iStartLine;
             }
 
@@ -2834,7 +2831,7 @@ sealed partial class PhpSource : Source
             {
                 if (lineTexts == null)
                     lineTexts = new string[lineFormats.Length];
-                return lineTexts[line] ?? (lineTexts[line] = EditorHelpers.GetLineText(owner3.textLines, line) ?? string.Empty);
+                return lineTexts[line] ?? (lineTexts[line] = EditorHelpers.GetLineText(formatter.textLines, line) ?? string.Empty);
             }
 
             /// <summary>
@@ -2847,7 +2844,7 @@ sealed partial class PhpSource : Source
                     lineTokens = new TokenInfo[lineFormats.Length][];
                 for (; line >= 0 && line < lineFormats.Length; line += forward ? 1 : -1, column = -1)
                 {
-                    TokenInfo[] tokens = lineTokens[line] ?? (lineTokens[line] = owner3.owner.GetLineTokens(line));
+                    TokenInfo[] tokens = lineTokens[line] ?? (lineTokens[line] = formatter.owner.GetLineTokens(line));
                     for (int i = forward ? 0 : tokens.Length - 1; i >= 0 && i < tokens.Length; i += forward ? 1 : -1)
                     {
                         if (column < 0 || (forward ? tokens[i].StartIndex >= column : tokens[i].StartIndex < column))
@@ -2889,8 +2886,8 @@ sealed partial class PhpSource : Source
         private abstract partial class FormatElementVisitor : FormatVisitorBase
         {
             private IndentScope scope;
-            private bool flag;
-            private Stack<ScopeState> scopeStack2 = new Stack<ScopeState>();
+            private bool afterInlineHtml;
+            private Stack<ScopeState> containerScopes = new Stack<ScopeState>();
 
             public FormatElementVisitor(Formatter owner, int lineCount)
                 : base(owner, lineCount)
@@ -3057,8 +3054,8 @@ sealed partial class PhpSource : Source
             protected void EndBlock()
             {
                 ScopeState block = PopBlock();
-                if (scopeStack2.Count > 0 && scopeStack2.Peek().parent == block)
-                    scope = scopeStack2.Pop().scope;
+                if (containerScopes.Count > 0 && containerScopes.Peek().parent == block)
+                    scope = containerScopes.Pop().scope;
             }
 
             /// <summary>
@@ -3072,7 +3069,7 @@ sealed partial class PhpSource : Source
                 state.level = GetDepth();
                 state.position = GetElementPosition(container);
                 state.parent = GetScopeState();
-                scopeStack2.Push(state);
+                containerScopes.Push(state);
             }
 
             /// <summary>
@@ -3091,10 +3088,10 @@ sealed partial class PhpSource : Source
 
                     EchoStmt echo = statement as EchoStmt;
                     if (echo != null && echo.IsHtmlCode)
-                        flag = true;
-                    else if (flag)
+                        afterInlineHtml = true;
+                    else if (afterInlineHtml)
                     {
-                        flag = false;
+                        afterInlineHtml = false;
                         BeginPhpSection(statement);
                     }
 
@@ -3128,9 +3125,9 @@ sealed partial class PhpSource : Source
             protected void VisitHtmlBlock(BlockStmt x)
             {
                 IndentScope outer = scope;
-                flag = true;
+                afterInlineHtml = true;
                 VisitStatements(x.Statements, false);
-                flag = false;
+                afterInlineHtml = false;
                 scope = outer;
             }
 

@@ -62,9 +62,9 @@ internal static class TextBufferCoordinatorExtensions
         if (coord == null)
             return span;
 
-        TextSpan[] primary = new TextSpan[1];
-        ErrorHandler.ThrowOnFailure(coord.MapPrimaryToSecondarySpan(span, primary));
-        return primary[0];
+        TextSpan[] secondary = new TextSpan[1];
+        ErrorHandler.ThrowOnFailure(coord.MapPrimaryToSecondarySpan(span, secondary));
+        return secondary[0];
     }
 
     public static TextSpan MapSecondaryToPrimarySpan(this IVsTextBufferCoordinator coord, TextSpan span)

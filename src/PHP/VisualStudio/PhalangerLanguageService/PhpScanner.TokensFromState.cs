@@ -84,11 +84,11 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 					}
 
 					// Compress the current state
-					if (!lategeneratedStateMap.TryGetValue(state, out currentState))
+					if (!stateIndexes.TryGetValue(state, out currentState))
 					{
 						// Equal states share one index, which keeps states free of
 						// duplicates.
-						lategeneratedStateMap.Add(state, currentState = states.Count);
+						stateIndexes.Add(state, currentState = states.Count);
 						states.Add(state);
 					}
 

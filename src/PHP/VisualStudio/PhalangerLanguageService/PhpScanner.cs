@@ -56,12 +56,12 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             // The starting state gets index 0, so an editor state of 0 maps to the tokenizer's
             // initial state. The list maps index to state and the dictionary maps state back to
             // index.
-            lategeneratedStateMap[states[0]] = 0;
+            stateIndexes[states[0]] = 0;
 		}
 
 		#endregion // Public Constructor
 
-	    private readonly Dictionary<Tokenizer.CompressedState, int> lategeneratedStateMap = new Dictionary<Tokenizer.CompressedState, int>(50);
+	    private readonly Dictionary<Tokenizer.CompressedState, int> stateIndexes = new Dictionary<Tokenizer.CompressedState, int>(50);
         private readonly List<Tokenizer.CompressedState> states = new List<Tokenizer.CompressedState>(50); 
 
 		#region Public Methods

@@ -42,14 +42,14 @@ namespace PHP.Core.AST.Analysis
             this.typeSelectorEqualityPrint = classDefinition.GetName();
         }
 
-        private ClassInstance(string full, List<ActualParam> param, BaseSymbol scope)
-            : base(full, false, default(TextSpan), -1, SymbolTypes.Variable, null)
+        private ClassInstance(string name, List<ActualParam> callParams, BaseSymbol callParamsScope)
+            : base(name, false, default(TextSpan), -1, SymbolTypes.Variable, null)
         {
             // An empty parameter list is stored as null, together with its scope.
-            if (param != null && param.Count > 0)
+            if (callParams != null && callParams.Count > 0)
             {
-                this.callParams = param;
-                this.callParamsScope = scope;
+                this.callParams = callParams;
+                this.callParamsScope = callParamsScope;
             }
         }
 
@@ -84,29 +84,28 @@ namespace PHP.Core.AST.Analysis
         /// <summary>
         /// Discovers members of object type.
         /// </summary>
-        public SymbolGroup LookupMembers(DebugTreeTracer composition, HashSet<object> history)
+        public SymbolGroup LookupMembers(DebugTreeTracer tracer, HashSet<object> history)
         {
             // The history set stops cycles: an instance already visited adds no members again.
             if (this.typeSelector != null && history.Add(this))
             {
-                var comp = composition;
                 // The cache key joins the name and the equality hash, so equal instances share one
                 // computed member list.
                 var key = "InstanceOf" + this.GetName() + this.GetHashCode().ToString();
-                Func<IEnumerable<BaseSymbol>> eval = () => this.GetCandidates(comp);
-                return new SymbolGroup(comp.GetOrCompute(key, eval), SymbolGroup.GroupKind.Local, 16);
+                Func<IEnumerable<BaseSymbol>> eval = () => this.GetCandidates(tracer);
+                return new SymbolGroup(tracer.GetOrCompute(key, eval), SymbolGroup.GroupKind.Local, 16);
             }
             return SymbolGroup.CreateEmpty();
         }
 
-        private IEnumerable<BaseSymbol> GetCandidates(DebugTreeTracer cp)
+        private IEnumerable<BaseSymbol> GetCandidates(DebugTreeTracer tracer)
         {
             List<BaseSymbol> result = null;
             if (this.typeSelector != null)
             {
-                foreach (var node in EnumerateParents(cp, this.typeSelector))
+                foreach (var node in EnumerateParents(tracer, this.typeSelector))
                 {
-                    AddCandidates(cp, node as ClassSymbol, node, ref result);
+                    AddCandidates(tracer, node as ClassSymbol, node, ref result);
                 }
             }
 
@@ -114,13 +113,13 @@ namespace PHP.Core.AST.Analysis
             return (IEnumerable<BaseSymbol>)result ?? BaseSymbol.EmptySymbols;
         }
 
-        private static void AddCandidates(DebugTreeTracer cp, ClassSymbol knowClass, object node, ref List<BaseSymbol> result)
+        private static void AddCandidates(DebugTreeTracer tracer, ClassSymbol knowClass, object node, ref List<BaseSymbol> result)
         {
             if (knowClass == null && node is ClassProxySymbol)
                 knowClass = ((ClassProxySymbol)node).proxiedClass;
             if (knowClass != null && knowClass.IsDefined())
             {
-                var listBase = GetMemberSymbols(cp, knowClass);
+                var listBase = GetMemberSymbols(tracer, knowClass);
                 if (listBase != null)
                 {
                     if (result == null)
@@ -130,14 +129,14 @@ namespace PHP.Core.AST.Analysis
             }
         }
 
-        internal static IEnumerable<BaseSymbol> GetMemberSymbols(DebugTreeTracer cp, ClassSymbol knowClass)
+        internal static IEnumerable<BaseSymbol> GetMemberSymbols(DebugTreeTracer tracer, ClassSymbol knowClass)
         {
             if (knowClass == null) return null;
 
-            return knowClass.EnumerateTraitSymbols(cp, false);
+            return knowClass.EnumerateTraitSymbols(tracer, false);
         }
 
-        public BaseSymbol AddDynamicField(string depth, Position position)
+        public BaseSymbol AddDynamicField(string name, Position position)
         {
             return null; // current object type is defined - can't provide better information about it
         }
@@ -161,27 +160,27 @@ namespace PHP.Core.AST.Analysis
             return false;
         }
 
-        public SymbolGroup LookupArrayMembers(DebugTreeTracer cp, ISet<BaseSymbol> passedTypes)
+        public SymbolGroup LookupArrayMembers(DebugTreeTracer tracer, ISet<BaseSymbol> passedTypes)
         {
-            List<BaseSymbol> lc = null;
-            foreach (var node in ClassInstance.EnumerateParents(cp, this.typeSelector))
+            List<BaseSymbol> result = null;
+            foreach (var node in ClassInstance.EnumerateParents(tracer, this.typeSelector))
             {
-                var dx = node as ClassSymbol;
-                if (dx != null)
+                var classSymbol = node as ClassSymbol;
+                if (classSymbol != null)
                 {
                     // Known classes provide a magic method chosen by the stored call arguments.
-                    var lx = dx.FindMagicMethod(cp, this.callParams, this.callParamsScope);
-                    if (lx != null)
-                        (lc = lc ?? new List<BaseSymbol>(1)).Add(lx);
+                    var magicMethod = classSymbol.FindMagicMethod(tracer, this.callParams, this.callParamsScope);
+                    if (magicMethod != null)
+                        (result = result ?? new List<BaseSymbol>(1)).Add(magicMethod);
                 }
                 else if (node is ClassLookup)
                 {
-                    var col = ((ClassLookup)node).LookupArrayMembers(cp, passedTypes);
-                    (lc = lc ?? new List<BaseSymbol>()).AddRange(col.Symbols);
+                    var group = ((ClassLookup)node).LookupArrayMembers(tracer, passedTypes);
+                    (result = result ?? new List<BaseSymbol>()).AddRange(group.Symbols);
                 }
             }
-            if (lc != null && lc.Count > 0)
-                return new SymbolGroup(lc, SymbolGroup.GroupKind.Merger, 32);
+            if (result != null && result.Count > 0)
+                return new SymbolGroup(result, SymbolGroup.GroupKind.Merger, 32);
             return SymbolGroup.CreateEmpty();
         }
 

@@ -30,20 +30,17 @@ namespace PHP.Core.AST.Analysis
             summaryText = declList.PHPDoc != null ? declList.PHPDoc.Summary : null;
         }
 
-        public ConstantSymbol(string/*!*/name, string/*!*/value, object initialValue, BaseSymbol parent)
+        public ConstantSymbol(string/*!*/name, string/*!*/summary, object initialValue, BaseSymbol parent)
 			: base(name, true, EditorHelpers.ToTextSpan(PHP.Core.Parsers.Position.Invalid), 6, SymbolTypes.Constant, parent)
 		{
-			// The value parameter is ignored for the stored literal; it becomes only the summary
-			// text.
 			this.value = EditorHelpers.GetLiteralText(PHP.Core.AST.Literal.Create(PHP.Core.Parsers.Position.Invalid, initialValue, AccessType.Read));
-            summaryText = value;
+            summaryText = summary;
         }
-        public ConstantSymbol(string/*!*/name, string/*!*/value, PHP.Core.AST.Expression/*!*/initialValue, PHP.Core.Parsers.Position initValuePosition, BaseSymbol parent)
+        public ConstantSymbol(string/*!*/name, string/*!*/summary, PHP.Core.AST.Expression/*!*/initialValue, PHP.Core.Parsers.Position initValuePosition, BaseSymbol parent)
 			: base(name, true, EditorHelpers.ToTextSpan(initValuePosition), 6, SymbolTypes.Constant, parent)
         {
 			this.value = EditorHelpers.GetLiteralText(initialValue);
-            // The summary is the value argument, not the literal text of the initializer.
-            summaryText = value;
+            summaryText = summary;
         }
 
         /// <summary>

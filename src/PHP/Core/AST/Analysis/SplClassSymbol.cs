@@ -84,26 +84,26 @@ namespace PHP.Core.AST.Analysis
         /// <summary>
         /// Substitute the method for respective data to be retrieved.
         /// </summary>
-        internal override BaseSymbol FindMagicMethod(DebugTreeTracer module, List<ActualParam> args, BaseSymbol activeBlock)
+        internal override BaseSymbol FindMagicMethod(DebugTreeTracer tracer, List<ActualParam> args, BaseSymbol activeBlock)
         {
             // Traversable, Iterator and ArrayAccess map to the return value of a fixed method, or
             // to the first array member of the first argument; other classes return null.
             if (GetName() == TraversableInterfaceName)
             {
-                MethodSymbol method = this.FindMethod(module, SpecialMethods.GetCurrentName, false, false);
+                MethodSymbol method = this.FindMethod(tracer, SpecialMethods.GetCurrentName, false, false);
                 if (method != null) return method.EnsureReturnVariable() as BaseSymbol;
             }
             else if (GetName() == "Iterator")
             {
-                MethodSymbol method = this.FindMethod(module, SpecialMethods.CurrentName, false, false);
+                MethodSymbol method = this.FindMethod(tracer, SpecialMethods.CurrentName, false, false);
                 if (method != null) return method.EnsureReturnVariable() as BaseSymbol;
             }
             else if (GetName() == "ArrayAccess" && args != null && args.Count > 0 && activeBlock != null) // an instance of the class is reached in the first argument
             {
                 // The first lookup that yields a symbol wins; later lookups are not examined.
-                foreach (ClassLookup lookup in CompletionVisitor.FindSymbols(module, args[0].Expression, activeBlock, false, null).OfType<ClassLookup>())
+                foreach (ClassLookup lookup in CompletionVisitor.FindSymbols(tracer, args[0].Expression, activeBlock, false, null).OfType<ClassLookup>())
                 {
-                    SymbolGroup group = lookup.LookupArrayMembers(module, null);
+                    SymbolGroup group = lookup.LookupArrayMembers(tracer, null);
                     BaseSymbol symbol = group.Symbols.FirstOrDefault();
                     if (symbol != null) return symbol;
                 }
