@@ -20,11 +20,11 @@ static partial class AssemblyLocator
     /// Gets the path of the XML documentation file of the specified <see cref="Assembly"/>,
     /// looking next to the assembly first and then in the known framework directories.
     /// </summary>
-    internal static string ResolveLocation(this Assembly/*!*/ assembly)
+    internal static string FindXmlDocFile(this Assembly/*!*/ assembly)
     {
         // The folder next to the assembly is tried first, and the framework directories only after
         // that.
-        var result = GetSystemPath(assembly.Location);
+        var result = FindXmlDocFor(assembly.Location);
         if (result != null) return result;
 
         return GetSystemPathFromAssembly(assembly);
@@ -57,34 +57,34 @@ static partial class AssemblyLocator
         switch (version)
         {
             case RuntimeVersion.v1:
-                return GetSystemPath(Path.Combine(windowsDir, "v1.0.3705", name));
+                return FindXmlDocFor(Path.Combine(windowsDir, "v1.0.3705", name));
             case RuntimeVersion.v1X0:
-                return GetSystemPath(Path.Combine(windowsDir, "v1.1.4322", name));
+                return FindXmlDocFor(Path.Combine(windowsDir, "v1.1.4322", name));
             case RuntimeVersion.v2:
                 // Directories are tried in order, and the first one that has a documentation file
                 // wins.
                 result =
-                    GetSystemPath(Path.Combine(systemRoot, @"v2.0.50727", name)) ??
-                    GetSystemPath(Path.Combine(systemRoot, @"v2.0.50215", name)) ??
-                    GetSystemPath(Path.Combine(systemRoot, @"v2.0.50215.1", name)) ??
-                    GetSystemPath(Path.Combine(windowsDir, "v2.0.50727", name));
+                    FindXmlDocFor(Path.Combine(systemRoot, @"v2.0.50727", name)) ??
+                    FindXmlDocFor(Path.Combine(systemRoot, @"v2.0.50215", name)) ??
+                    FindXmlDocFor(Path.Combine(systemRoot, @"v2.0.50215.1", name)) ??
+                    FindXmlDocFor(Path.Combine(windowsDir, "v2.0.50727", name));
                 break;
             case RuntimeVersion.v40X60:
                 result =
-                    GetSystemPath(Path.Combine(systemRoot, @"v4.5.40716", name)) ??
-                    GetSystemPath(Path.Combine(systemRoot, @"v4.0.30319", name)) ??
-                    GetSystemPath(Path.Combine(windowsDir, "v4.0.30319", name));
+                    FindXmlDocFor(Path.Combine(systemRoot, @"v4.5.40716", name)) ??
+                    FindXmlDocFor(Path.Combine(systemRoot, @"v4.0.30319", name)) ??
+                    FindXmlDocFor(Path.Combine(windowsDir, "v4.0.30319", name));
                 break;
             default:
                 return
-                    GetSystemPath(Path.Combine(systemRoot, @"v4.0.30319", name)) ??
-                    GetSystemPath(Path.Combine(windowsDir, "v4.0.30319", name));
+                    FindXmlDocFor(Path.Combine(systemRoot, @"v4.0.30319", name)) ??
+                    FindXmlDocFor(Path.Combine(windowsDir, "v4.0.30319", name));
         }
 
         return result;
     }
 
-    private static string GetSystemPath(string fileName)
+    private static string FindXmlDocFor(string fileName)
     {
         if (string.IsNullOrEmpty(fileName)) return null;
 

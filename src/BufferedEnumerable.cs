@@ -6,13 +6,13 @@ using System.Collections.Generic;
 /// Wraps an enumerable data set, maintaining an internal cache of items as the wrapped sequence
 /// is iterated. Useful for preventing redundant enumeration of non-trivial (i.e. IEnumerable-wrapping) sequences.
 /// </summary>
-/// <typeparam name="T0">The type of data the sequence holds.</typeparam>
-internal sealed class BufferedEnumerable<T0> : IEnumerable<T0>
+/// <typeparam name="T">The type of data the sequence holds.</typeparam>
+internal sealed class BufferedEnumerable<T> : IEnumerable<T>
 {
     /// <summary>
     /// The enumerator for this list.
     /// </summary>
-    private readonly IEnumerator<T0> enumerator;
+    private readonly IEnumerator<T> enumerator;
 
     /// <summary>
     /// Buffer of values from the enumerator which this list has seen.
@@ -20,20 +20,20 @@ internal sealed class BufferedEnumerable<T0> : IEnumerable<T0>
     /// <remarks>
     /// Indexes are presumed to count 1:1 with items from <see cref="enumerator"/>.
     /// </remarks>
-    private readonly List<T0> cache;
+    private readonly List<T> cache;
 
     /// <summary>
     /// The set is per thread, so it only stops the same thread from pulling the source again while
     /// it is already doing so.
     /// </summary>
     [ThreadStatic]
-    private static HashSet<BufferedEnumerable<T0>> lockedset;
+    private static HashSet<BufferedEnumerable<T>> lockedset;
 
     /// <summary>
     /// Constructs a new pseudo-lazy wrapper.
     /// </summary>
     /// <param name="enumerable">The collection to wrap.</param>
-    public BufferedEnumerable(IEnumerable<T0> enumerable)
+    public BufferedEnumerable(IEnumerable<T> enumerable)
     {
         // The source enumerator is taken once here, and every enumeration is served from it and
         // the cache.
@@ -42,14 +42,14 @@ internal sealed class BufferedEnumerable<T0> : IEnumerable<T0>
         var countable = enumerable as System.Collections.ICollection;
         int capacity = (countable != null) ? countable.Count : 0;
 
-        cache = new List<T0>(capacity);
+        cache = new List<T>(capacity);
         enumerator = enumerable.GetEnumerator();
     }
 
     /// <summary>
     /// Returns an object which enumerates the wrapped data with this list's special properties.
     /// </summary>
-    public IEnumerator<T0> GetEnumerator()
+    public IEnumerator<T> GetEnumerator()
     {
         // Items already cached are returned first, without touching the source.
         int position = 0;
@@ -59,7 +59,7 @@ internal sealed class BufferedEnumerable<T0> : IEnumerable<T0>
             yield return this.cache[position++];
         }
 
-        if (lockedset == null) lockedset = new HashSet<BufferedEnumerable<T0>>();
+        if (lockedset == null) lockedset = new HashSet<BufferedEnumerable<T>>();
         // If this thread is already reading the source, for example through nested enumeration,
         // this enumerator ends after the cached items.
         if (!lockedset.Add(this)) yield break;
@@ -102,7 +102,7 @@ internal sealed class BufferedEnumerable<T0> : IEnumerable<T0>
     /// been exhausted already.
     /// </summary>
     /// <returns>Returns <b>this</b> with all items loaded.</returns>
-    internal BufferedEnumerable<T0> BufferAll()
+    internal BufferedEnumerable<T> BufferAll()
     {
         // Reads the source to its end with no reentrancy check, unlike GetEnumerator.
         var n = this.enumerator;

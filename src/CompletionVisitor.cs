@@ -101,7 +101,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         GlobalCodeSymbol global = symbol as GlobalCodeSymbol;
         if (global != null && !global.IsSameFileOnlyTracked())
         {
-            ProjectWatcher watcher = global.GetLanguage();
+            ProjectWatcher watcher = global.GetProjectWatcher();
             object owner = watcher;
             if (watcher == null)
                 owner = symbol;
@@ -369,7 +369,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         var global = symbol.GetGlobalCodeSymbol();
         if (global != null)
         {
-            var watcher = global.GetLanguage();
+            var watcher = global.GetProjectWatcher();
             if (watcher != null)
                 return watcher;
             return global;

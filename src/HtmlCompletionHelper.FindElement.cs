@@ -22,7 +22,7 @@ static partial class HtmlCompletionHelper
 
 		TokenInfo token = source.GetTokenInfo(line, column);
 		TokenType type = token.Type;
-		if (IsAttribute(token) || type == TokenType.Text || type == TokenType.Comment || type == TokenType.LineComment || type == TokenType.String)
+		if (IsInlineHtml(token) || type == TokenType.Text || type == TokenType.Comment || type == TokenType.LineComment || type == TokenType.String)
 			return null;
 		return ReadUseAt(source.GetLine(line), column);
 	}

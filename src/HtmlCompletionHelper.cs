@@ -106,9 +106,9 @@ static partial class HtmlCompletionHelper
 	#region Helper methods
 
 	/// <summary>
-	/// Check if the token is html attribute.
+	/// Check if the token is inline HTML.
 	/// </summary>
-	internal static bool IsAttribute(TokenInfo token)
+	internal static bool IsInlineHtml(TokenInfo token)
 	{
 		return token != null && token.Token == TokenInlineHtml;
 	}
@@ -118,7 +118,7 @@ static partial class HtmlCompletionHelper
         /// </summary>
 	internal static bool IsSimpleTag(TokenInfo token)
 	{
-		return IsAttribute(token)
+		return IsInlineHtml(token)
 			&& token.Type != TokenType.WhiteSpace
 			&& token.Type != TokenType.Comment
 			&& token.Type != TokenType.Text;
@@ -129,7 +129,7 @@ static partial class HtmlCompletionHelper
         /// </summary>
 	internal static bool IsAttributeName(TokenInfo token)
 	{
-		return IsAttribute(token) && token.Color == AttributeNameColor;
+		return IsInlineHtml(token) && token.Color == AttributeNameColor;
 	}
 
 	/// <summary>
@@ -137,7 +137,7 @@ static partial class HtmlCompletionHelper
 	/// </summary>
 	internal static bool IsAttributeValue(TokenInfo token)
 	{
-		return IsAttribute(token) && token.Color == AttributeValueColor;
+		return IsInlineHtml(token) && token.Color == AttributeValueColor;
 	}
 
         /// <summary>
@@ -145,7 +145,7 @@ static partial class HtmlCompletionHelper
         /// </summary>
 	internal static bool IsTagName(TokenInfo token)
 	{
-		return IsAttribute(token) && token.Type == TokenType.Delimiter;
+		return IsInlineHtml(token) && token.Type == TokenType.Delimiter;
 	}
 
         /// <summary>
@@ -153,7 +153,7 @@ static partial class HtmlCompletionHelper
         /// </summary>
         internal static bool IsTagNameValue(TokenInfo token)
         {
-            return IsAttribute(token) && token.Type == TokenType.Comment;
+            return IsInlineHtml(token) && token.Type == TokenType.Comment;
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ static partial class HtmlCompletionHelper
         /// </summary>
         internal static bool IsWhiteSpace(TokenInfo token)
         {
-            return IsAttribute(token) && token.Color == WhiteSpaceColor;
+            return IsInlineHtml(token) && token.Color == WhiteSpaceColor;
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ static partial class HtmlCompletionHelper
         /// </summary>
         private static bool IsTagWhiteSpace(TokenInfo token)
         {
-            return IsAttribute(token) && token.Type == TokenType.Text && (token.Trigger & TokenTriggers.MemberSelect) != 0;
+            return IsInlineHtml(token) && token.Type == TokenType.Text && (token.Trigger & TokenTriggers.MemberSelect) != 0;
         }
 
         /// <summary>
@@ -468,7 +468,7 @@ static partial class HtmlCompletionHelper
 		if (token.Type == TokenType.Operator || IsWhiteSpace(token))
 		{
 			value = IsWhiteSpace(token) ? cursor.GetText(index++) : string.Empty;
-			if (IsAttribute(cursor.GetToken(index)) && cursor.GetToken(index).Type == TokenType.Operator)
+			if (IsInlineHtml(cursor.GetToken(index)) && cursor.GetToken(index).Type == TokenType.Operator)
 			{
 				index++;
 			}
@@ -1675,14 +1675,14 @@ static partial class HtmlCompletionHelper
 		private string[] path;
 		private IVsTextLines textLines;
 		private int startLine;
-		private int endLine;
+		private int startColumn;
 
 		public TokenSource(string[] path, TokenCursor cursor)
 			: this(path, cursor.GetTextLines(), cursor.StartLine, cursor.StartColumn)
 		{
 		}
 
-		public TokenSource(string[] path, IVsTextLines textLines, int startLine, int endLine)
+		public TokenSource(string[] path, IVsTextLines textLines, int startLine, int startColumn)
 		{
 			// Both path and text lines are required. The cursor overload passes the cursor's own
 			// text lines, start line and start column.
@@ -1698,7 +1698,7 @@ static partial class HtmlCompletionHelper
 			this.SetPath(path);
 			this.SetTextLines(textLines);
 			this.SetStartLine(startLine);
-			SetEndLine(endLine);
+			SetStartColumn(startColumn);
 		}
 
 		/// <summary>
@@ -1748,7 +1748,7 @@ static partial class HtmlCompletionHelper
 		{
 			var open = new List<string>(path);
 			var inner = new List<string>();
-			var cursor = new TokenCursor(textLines, startLine, endLine, false);
+			var cursor = new TokenCursor(textLines, startLine, startColumn, false);
 			string tag = null;
 			for (int index = 0; cursor.GetToken(index) != null; index++)
 			{
@@ -1813,9 +1813,9 @@ static partial class HtmlCompletionHelper
 			startLine = value;
 		}
 
-		private void SetEndLine(int value)
+		private void SetStartColumn(int value)
 		{
-			endLine = value;
+			startColumn = value;
 		}
 	}
 

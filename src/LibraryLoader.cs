@@ -202,7 +202,7 @@ static partial class LibraryLoader
         {
             Assembly assembly = Assembly.LoadFrom(path);
             var provider = (language != null ? language.GetService(typeof(SDocDataProvider)) : null) as IDocDataProvider;
-            string xmlDocFileName = (provider != null ? provider.GetDocDataFileName(assembly.GetName().Name) : null) ?? assembly.ResolveLocation();
+            string xmlDocFileName = (provider != null ? provider.GetDocDataFileName(assembly.GetName().Name) : null) ?? assembly.FindXmlDocFile();
 
             var root = new LibraryDataRoot(assembly.GetName().Name, xmlDocFileName, xmlDocFileName != null ? File.GetLastWriteTime(xmlDocFileName) : DateTime.MinValue);
             var table = new Dictionary<string, ClassSymbol>();

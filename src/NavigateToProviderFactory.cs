@@ -169,9 +169,9 @@ internal sealed partial class NavigateToProviderFactory : INavigateToItemProvide
                     // Everything else, including namespace-level symbols, is shown with the file
                     // name only.
                     if (item.GetParent() is ClassSymbol)
-                        return string.Format(ErrorMessages.ResourceText29(), item.GetParent().GetName(), item.GetGlobalCodeSymbol().GetLanguage().GetProjectName());
+                        return string.Format(ErrorMessages.ResourceText29(), item.GetParent().GetName(), item.GetGlobalCodeSymbol().GetProjectWatcher().GetProjectName());
 
-                    return string.Format(ErrorMessages.ResourceText28(), item.GetGlobalCodeSymbol().GetLanguage().GetProjectName());
+                    return string.Format(ErrorMessages.ResourceText28(), item.GetGlobalCodeSymbol().GetProjectWatcher().GetProjectName());
                 }
             }
 
@@ -197,7 +197,7 @@ internal sealed partial class NavigateToProviderFactory : INavigateToItemProvide
                     // plus an optional display name.
                     List<DescriptionItem> items = new List<DescriptionItem>(4);
 
-                    items.Add(CreateSimpleItem(ErrorMessages.ResourceText32(), item.GetGlobalCodeSymbol().GetLanguage().GetProjectName()));
+                    items.Add(CreateSimpleItem(ErrorMessages.ResourceText32(), item.GetGlobalCodeSymbol().GetProjectWatcher().GetProjectName()));
                     items.Add(CreateSimpleItem(ErrorMessages.ResourceText30(), item.GetFilePath()));
                     // The span's start line counts from 0; it is shown counted from 1, as the editor counts it.
                     items.Add(CreateSimpleItem(ErrorMessages.ResourceText31(), (item.GetSpan().iStartLine + 1).ToString()));

@@ -285,9 +285,9 @@ internal sealed partial class PhpAuthoringScope : AuthoringScope
             // The completion list gets the scoping context stored on the element by GetSymbols,
             // and the global naming context when the element holds a PlaceholderState.
             SymbolInfo scopingContext = element != null ? ElementDataStore.GetData(element).Get<SymbolInfo>() : null;
-            bool inScopeContext = element != null && ElementDataStore.GetData(element).Get<PlaceholderState>() != null;
+            bool globalContext = element != null && ElementDataStore.GetData(element).Get<PlaceholderState>() != null;
 
-            NamingContext namingContext = inScopeContext ? globalScope.GetGlobalNamingContext() : globalScope.GetNamingContextAt(line, column);
+            NamingContext namingContext = globalContext ? globalScope.GetGlobalNamingContext() : globalScope.GetNamingContextAt(line, column);
 
             return new PhpCompletionDeclarations(language, symbols, scopingContext != null ? scopingContext.Keyword : null,
                 new TextSpan() { iStartLine = line, iEndLine = line, iStartIndex = info.StartIndex, iEndIndex = info.EndIndex }, namingContext);

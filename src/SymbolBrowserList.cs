@@ -20,7 +20,7 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 	/// <summary>
 	/// Project watcher providing the compilation units.
 	/// </summary>
-	protected readonly ProjectWatcher Language2;
+	protected readonly ProjectWatcher Watcher;
 
 	/// <summary>
 	/// ListType of this column.
@@ -56,10 +56,10 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 
 	#region Construction
 
-	public SymbolBrowserList(ProjectWatcher phpService, _LIB_LISTTYPE listType, string libraryNamespace)
-		: base(phpService.GetLanguageService(), _LIB_LISTTYPE.LLT_NAMESPACES | _LIB_LISTTYPE.LLT_CLASSES | _LIB_LISTTYPE.LLT_MEMBERS)
+	public SymbolBrowserList(ProjectWatcher watcher, _LIB_LISTTYPE listType, string libraryNamespace)
+		: base(watcher.GetLanguageService(), _LIB_LISTTYPE.LLT_NAMESPACES | _LIB_LISTTYPE.LLT_CLASSES | _LIB_LISTTYPE.LLT_MEMBERS)
 	{
-		this.Language2 = phpService;
+		this.Watcher = watcher;
 		this.ListType = listType;
 		this.Prefix = libraryNamespace;
 
@@ -193,7 +193,7 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 							break;
 					}
 
-					var symbols = this.Language2.GetFileSymbols()
+					var symbols = this.Watcher.GetFileSymbols()
 						.SelectMany(x => x.FilterSymbols(type, null, false))
 						.Where(IsMemberOf)
 						.ToList();
@@ -337,12 +337,12 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 	{
 		var cl = GetSymbol(index);
 		BaseSymbol[] result = null;
-		var members = cl as ClassSymbol;
+		var classSymbol = cl as ClassSymbol;
 
-		if (members != null)
+		if (classSymbol != null)
 		{
 			// has members directly
-			result = PhpSimpleObjectList.GetClassMembers(members);
+			result = PhpSimpleObjectList.GetClassMembers(classSymbol);
 		}
 		else
 		{
@@ -354,8 +354,8 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 				: cl.GetName() + QualifiedName.Separator;
 
 			// get functions and constants of the namespace
-			result = this.Language2.GetFileSymbols()
-				.SelectMany(symbols => GetGlobalCodeTypes(symbols))
+			result = this.Watcher.GetFileSymbols()
+				.SelectMany(symbols => GetFunctionsAndConstants(symbols))
 				.Where(x => IsMemberOf(x.GetName(), nsPrefix))
 				.ToArray();
 		}
@@ -400,14 +400,14 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 
 					// Containers
 					SymbolBrowserList subnamespace = members[index];
-					list = subnamespace ?? (members[index] = new SymbolBrowserList(Language2, listType, nsPrefix));
+					list = subnamespace ?? (members[index] = new SymbolBrowserList(Watcher, listType, nsPrefix));
 					break;
 
 				case _LIB_LISTTYPE.LLT_CLASSES:
 
 					// Members - classes
 					SymbolBrowserList classObject = indirect[index];
-					list = classObject ?? (indirect[index] = new SymbolBrowserList(Language2, listType, nsPrefix));
+					list = classObject ?? (indirect[index] = new SymbolBrowserList(Watcher, listType, nsPrefix));
 					break;
 			}
 		}
@@ -524,13 +524,13 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 	/// <summary>
 	/// Called when item is parsed.
 	/// </summary>
-	public void UpdateFromCodeSymbol(ProjectWatcher source, GlobalCodeSymbol symbols, string contextName)
+	public void UpdateFromCodeSymbol(ProjectWatcher source, GlobalCodeSymbol globalCode, string contextName)
 	{
 		var symbol = this.Symbols;
 		if (symbol == null)
 			return;
 
-		var qnameToFind = symbols.FilterSymbols(BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Constant, null, false)
+		var qnameToFind = globalCode.FilterSymbols(BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Constant, null, false)
 			.GroupBy((x) => NamespaceExtensions.GetNamespace(x)); // dictionary<namespace, collection<symbols>>
 
 		// Find parent and go down on namespace path.
@@ -567,7 +567,7 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 								// A type already listed keeps its slot, with the new symbol
 								// written into it. Only its member list is refreshed. A type not
 								// listed yet invalidates the class list as a whole.
-								if (IsDuplicateMember(oldsymbols, x, symbols, out memberIndex))
+								if (IsDuplicateMember(oldsymbols, x, globalCode, out memberIndex))
 								{
 									if (directSourceMember.allMembers != null && directSourceMember.allMembers[memberIndex] != null)
 									{
@@ -595,7 +595,7 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 								// A function or constant that is not present yet means the cached
 								// member list no longer matches, so it is rebuilt from all
 								// compilation units.
-								if (!IsDuplicateMember(memberList.LoadSymbols(), x, symbols, out found))
+								if (!IsDuplicateMember(memberList.LoadSymbols(), x, globalCode, out found))
 								{
 									memberList.SetSymbolFactory(() => sourceParent.GetIndirectMembers(sourceMemberIndex));
 									break;
@@ -620,7 +620,7 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 			}
 		}
 
-		this.CleanGlobalTrees(symbols);
+		this.CleanGlobalTrees(globalCode);
 	}
 
 	/// <summary>
@@ -822,9 +822,9 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 
 	#region Filters
 
-	private static IEnumerable<BaseSymbol> GetGlobalCodeTypes(GlobalCodeSymbol symbols)
+	private static IEnumerable<BaseSymbol> GetFunctionsAndConstants(GlobalCodeSymbol globalCode)
 	{
-		return symbols.FilterSymbols(BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Constant, null, false);
+		return globalCode.FilterSymbols(BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Constant, null, false);
 	}
 	private static bool IsTypeSymbol(BaseSymbol x)
 	{

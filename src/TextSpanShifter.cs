@@ -66,15 +66,15 @@ internal sealed class TextSpanShifter : SymbolVisitor
         element.InitializePositions();
     }
 
-    private bool VisitBaseSymbol(BaseSymbol method)
+    private bool VisitBaseSymbol(BaseSymbol symbol)
     {
-        if (method != null)
+        if (symbol != null)
         {
-            var span = method.GetSpan();
+            var span = symbol.GetSpan();
             var newSpan = conversion(span);
             if (!EditorHelpers.SpansEqual(span, newSpan))
             {
-                method.SetSpan(newSpan);
+                symbol.SetSpan(newSpan);
                 return true;
             }
         }

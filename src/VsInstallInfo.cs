@@ -6,7 +6,7 @@ internal static class VsInstallInfo
     /// Reads the "Flavor" value under the IDE's General registry key, or null when the value is
     /// missing.
     /// </summary>
-    internal static string GetInstallDirectory()
+    internal static string GetFlavor()
     {
         DTE dte = DocumentNavigator.GetDte();
 
@@ -19,6 +19,6 @@ internal static class VsInstallInfo
     internal static bool IsExpectedInstall()
     {
         // Ordinal, case-insensitive comparison against a fixed name.
-        return string.Equals(GetInstallDirectory(), "ReSharper", System.StringComparison.OrdinalIgnoreCase);
+        return string.Equals(GetFlavor(), "ReSharper", System.StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -56,7 +56,7 @@ namespace PHP.Core.AST.Analysis {
 					(paramName, typehint, summary) => { doc_param_type_and_summary[paramName] = new Tuple<string, string>(typehint, summary); }
 				);
 				// When no @param entry is mapped, the dictionary is set back to null.
-				// AppendDocLines and EnsureParameter use null to mean there is no parameter
+				// AppendDocLines and FindParameterDoc use null to mean there is no parameter
 				// documentation.
 				if (doc_param_type_and_summary.Count == 0) doc_param_type_and_summary = null;
 			}
@@ -125,11 +125,11 @@ namespace PHP.Core.AST.Analysis {
 			if (SymbolFlags.HasConstant(types)) {
 				symbols = EnumerableExtensions.Concat(symbols, new BaseSymbol[] { GetFunctionConstant() });
 			}
-			// Global symbols are always added, but only of the kinds in the mask. The range filter
-			// keeps those kinds and any symbol that has no parent.
+			// Global symbols are always added, but only of the kinds in the mask. The filter
+			// IsGlobalKindOrTopLevel keeps those kinds and any symbol that has no parent.
 			symbols = EnumerableExtensions.Concat(symbols, GetGlobalCodeSymbol()
 				.LookupMembers(options, types & (SymbolTypes.FunctionOrMethod | SymbolTypes.Type | SymbolTypes.Keyword | SymbolTypes.Constant | SymbolTypes.Namespace))
-				.Where(range));
+				.Where(IsGlobalKindOrTopLevel));
 			// With no variables, no constants and a null global lookup result, symbols stays null,
 			// so the shared empty sequence is returned.
 			return symbols ?? EmptySymbols;
@@ -142,7 +142,7 @@ namespace PHP.Core.AST.Analysis {
 		public void SetBodySpan(TextSpan bodyspan) {
 			_bodyspan = new _TextSpan(bodyspan);
 		}
-		private Tuple<string, string> EnsureParameter(string name) {
+		private Tuple<string, string> FindParameterDoc(string name) {
 			Tuple<string, string> d;
 			if (doc_param_type_and_summary != null && doc_param_type_and_summary.TryGetValue(name, out d)) {
 				return d;
@@ -150,12 +150,12 @@ namespace PHP.Core.AST.Analysis {
 			return null;
 		}
 		public string GetParamTypeHint(string name) {
-			Tuple<string, string> d = EnsureParameter(name);
+			Tuple<string, string> d = FindParameterDoc(name);
 			if (d == null) return null;
 			return d.Item1;
 		}
 		public string GetParamSummary(string name) {
-			Tuple<string, string> d = EnsureParameter(name);
+			Tuple<string, string> d = FindParameterDoc(name);
 			if (d == null) return null;
 			return d.Item2;
 		}
@@ -476,7 +476,7 @@ namespace PHP.Core.AST.Analysis {
 
 			return new BaseFunctionSymbol.Signature(aliasReturn, signature);
 		}
-		private static bool range(BaseSymbol symbol) {
+		private static bool IsGlobalKindOrTopLevel(BaseSymbol symbol) {
 			return (symbol.GetSymbolTypes() & (BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Keyword | BaseSymbol.SymbolTypes.Constant | BaseSymbol.SymbolTypes.Namespace)) != 0 || symbol.GetParent() == null;
 		}
 	}

@@ -17,7 +17,7 @@ namespace PHP.Core.AST.Analysis
     internal class GlobalCodeSymbol : BaseSymbol, IClassLookup, IClassReference, SymbolTableEntry, PhpLanguage.ICommentSource
     {
         [NonSerialized]
-        readonly PhpLanguage.ProjectWatcher _processingPass;
+        readonly PhpLanguage.ProjectWatcher _watcher;
 
         internal string _fileName;
         public override string GetFilePath() { return _fileName; }
@@ -55,7 +55,7 @@ namespace PHP.Core.AST.Analysis
         internal List<PHP.Core.Parsers.Position> _phpLineComments;
         internal List<PHP.Core.Parsers.Position> _phpBlockComments;
 
-        public GlobalCodeSymbol(GlobalCode element, PhpLanguage.ICommentSource file, string fileName, int fileHash, PhpLanguage.ProjectWatcher processingPass)
+        public GlobalCodeSymbol(GlobalCode element, PhpLanguage.ICommentSource file, string fileName, int fileHash, PhpLanguage.ProjectWatcher watcher)
             : base(fileName, true, default(TextSpan), 191, BaseSymbol.SymbolTypes.Unknown, null)
         {
             // A zero file hash falls back to the object's default hash, which then serves as this
@@ -64,7 +64,7 @@ namespace PHP.Core.AST.Analysis
             // The path is stored in lower case, so file path and display name are always lower
             // case.
             _fileName = fileName.ToLowerInvariant();
-            _processingPass = processingPass;
+            _watcher = watcher;
 
             if (file != null)
             {
@@ -84,9 +84,9 @@ namespace PHP.Core.AST.Analysis
             }
         }
 
-        internal PhpLanguage.ProjectWatcher GetLanguage()
+        internal PhpLanguage.ProjectWatcher GetProjectWatcher()
         {
-            return _processingPass;
+            return _watcher;
         }
 
         internal static readonly GlobalCodeSymbol[]/*!*/EmptyGlobalSymbols = new GlobalCodeSymbol[0];
@@ -114,13 +114,13 @@ namespace PHP.Core.AST.Analysis
 
         GlobalCodeSymbol[] GetGlobalCodeFiles()
         {
-            if (_processingPass == null)
+            if (_watcher == null)
             {
                 // Without a watcher this file is the only global code file.
                 return new[] { this };
             }
 
-            return _processingPass.GetFileSymbols();
+            return _watcher.GetFileSymbols();
         }
         #endregion
 
@@ -265,9 +265,9 @@ namespace PHP.Core.AST.Analysis
         {
             var queryResult = BuiltInVariables.AsEnumerable();
 
-            if (_processingPass != null)
+            if (_watcher != null)
             {
-                queryResult = EnumerableExtensions.Concat<BaseSymbol>(queryResult, _processingPass.GetSymbols(type));
+                queryResult = EnumerableExtensions.Concat<BaseSymbol>(queryResult, _watcher.GetSymbols(type));
             }
 
             return queryResult;
@@ -279,7 +279,7 @@ namespace PHP.Core.AST.Analysis
 
             // Temporary files and files without a watcher see only their own symbols; other files
             // gather symbols from every global code file of the watcher.
-            if (!EditorHelpers.IsTempFilePath(GetFilePath()) && _processingPass != null)
+            if (!EditorHelpers.IsTempFilePath(GetFilePath()) && _watcher != null)
             {
                 foreach (var global_file in GetGlobalCodeFiles())
                 {
@@ -309,7 +309,7 @@ namespace PHP.Core.AST.Analysis
             // The cache key is per file for temporary files or when no project watcher exists,
             // otherwise per project directory and watcher instance, so every file in one project
             // shares the cached result.
-            string key = "Symbol::GetMembers:" + types + ":" + (isTempFile || _processingPass == null ? GetFilePath() : _processingPass.GetProjectDirectory() + ":" + _processingPass.GetHashCode().ToString("X"));
+            string key = "Symbol::GetMembers:" + types + ":" + (isTempFile || _watcher == null ? GetFilePath() : _watcher.GetProjectDirectory() + ":" + _watcher.GetHashCode().ToString("X"));
 
             IEnumerable<BaseSymbol> queryResult = context.GetOrCompute(key, () =>
                 {
@@ -700,10 +700,10 @@ namespace PHP.Core.AST.Analysis
 
                 // Other keywords look up their short info by resource key "K:" plus the name; a
                 // failing lookup yields null.
-                string znacka = "K:" + this.GetName();
+                string resourceKey = "K:" + this.GetName();
                 try
                 {
-                    return ParserMessages.GetResourceManager().GetString(znacka, ParserMessages.GetCulture());
+                    return ParserMessages.GetResourceManager().GetString(resourceKey, ParserMessages.GetCulture());
                 }
                 catch
                 {
