@@ -105,9 +105,7 @@ internal sealed class BufferedEnumerable<T> : IEnumerable<T>
     internal BufferedEnumerable<T> BufferAll()
     {
         // Reads the source to its end with no reentrancy check, unlike GetEnumerator.
-        var n = this.enumerator;
-        var c = this.cache;
-        while (n.MoveNext()) c.Add(n.Current);
+        while (enumerator.MoveNext()) cache.Add(enumerator.Current);
         return this;
     }
 

@@ -32,12 +32,11 @@ sealed class InheritedMemberSymbol : BaseSymbol, IClassDescriptor
         // members never show up as inherited.
         foreach (var baseClass in classSymbol.GetBaseClasses(context))
         {
-            var current = baseClass;
-            if (current != null && current != this.classSymbol)
+            if (baseClass != null && baseClass != this.classSymbol)
             {
                 // Concat starts from null, so a null result means no base class contributed
                 // anything.
-                members = EnumerableExtensions.Concat(members, current.EnumerateMethods(context));
+                members = EnumerableExtensions.Concat(members, baseClass.EnumerateMethods(context));
             }
         }
         if (members != null)
@@ -51,11 +50,10 @@ sealed class InheritedMemberSymbol : BaseSymbol, IClassDescriptor
         IEnumerable<BaseSymbol> members = null;
         foreach (var baseClass in classSymbol.GetBaseClasses(context))
         {
-            var current = baseClass;
-            if (current != null && current != this.classSymbol)
+            if (baseClass != null && baseClass != this.classSymbol)
             {
                 // Only static fields are taken from base classes here.
-                members = EnumerableExtensions.Concat(members, current.EnumerateFields(context).Where(a => a.IsStatic()));
+                members = EnumerableExtensions.Concat(members, baseClass.EnumerateFields(context).Where(a => a.IsStatic()));
             }
         }
         return members ?? BaseSymbol.EmptySymbols;

@@ -526,8 +526,7 @@ internal sealed class SymbolBrowserList : PhpSimpleObjectList, IPhpLibraryServic
 	/// </summary>
 	public void UpdateFromCodeSymbol(ProjectWatcher source, GlobalCodeSymbol globalCode, string contextName)
 	{
-		var symbol = this.Symbols;
-		if (symbol == null)
+		if (this.Symbols == null)
 			return;
 
 		var qnameToFind = globalCode.FilterSymbols(BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Type | BaseSymbol.SymbolTypes.Constant, null, false)

@@ -10,7 +10,7 @@ internal static class VsInstallInfo
     {
         DTE dte = DocumentNavigator.GetDte();
 
-        using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(((_DTE)dte).RegistryRoot + "\\General"))
+        using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(dte.RegistryRoot + "\\General"))
         {
             return key.GetValue("Flavor", null) as string;
         }

@@ -784,9 +784,8 @@ namespace PHP.Core.AST.Analysis
                 }
                 catch
                 {
-                    BaseSymbol[] load = BaseSymbol.EmptySymbols;
-                    xmlKeywords = load;
-                    return load;
+                    xmlKeywords = BaseSymbol.EmptySymbols;
+                    return xmlKeywords;
                 }
             }
 
