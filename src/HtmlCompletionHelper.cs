@@ -1482,9 +1482,9 @@ static partial class HtmlCompletionHelper
 		// A null suffix also counts as present, because only an empty string is treated as absent.
 		bool hasSuffix = values[3] as string != string.Empty;
 		DirectStFldUse field = new DirectStFldUse(default(Position), new GenericQualifiedName(EditorHelpers.ParseQualifiedName((string)values[0], false)), Position.Invalid, new VariableName((string)values[2] ?? string.Empty), Position.Invalid);
-		// Raw flag values are combined here. A suffix selects a different symbol-type set than no
-		// suffix.
-		ElementDataStore.GetData(field).Set<SymbolInfo>(new SymbolInfo() { StartsWithMatch = false, Type = (BaseSymbol.SymbolTypes)((hasSuffix ? 2 : 42) | 128), Keyword = (string)values[2] });
+		// Static members are looked up. A suffix selects functions and methods only; without one,
+		// fields and constants are offered as well.
+		ElementDataStore.GetData(field).Set<SymbolInfo>(new SymbolInfo() { StartsWithMatch = false, Type = (hasSuffix ? BaseSymbol.SymbolTypes.FunctionOrMethod : BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Field | BaseSymbol.SymbolTypes.Constant) | BaseSymbol.SymbolTypes.AccessStatic, Keyword = (string)values[2] });
 		ElementNote.Attach(field, field.TypeName.QualifiedName.ToString() + StringTable.GetString(1632541384) + (string)values[2]);
 		return field;
 	}
@@ -1589,9 +1589,9 @@ static partial class HtmlCompletionHelper
 		}
 
 		DirectVarUse use = new DirectVarUse(Position.Invalid, state.name);
-		// Raw flag values are used here. A suffix narrows the symbol types, and without one a
-		// broad set is used.
-		ElementDataStore.GetData(use).Set<SymbolInfo>(new SymbolInfo() { StartsWithMatch = false, Keyword = state.name.Trim(), Type = (BaseSymbol.SymbolTypes)(hasSuffix ? 2 : 127) });
+		// A suffix narrows the symbol types to functions and methods, and without one any symbol
+		// type is used.
+		ElementDataStore.GetData(use).Set<SymbolInfo>(new SymbolInfo() { StartsWithMatch = false, Keyword = state.name.Trim(), Type = hasSuffix ? BaseSymbol.SymbolTypes.FunctionOrMethod : BaseSymbol.SymbolTypes.Any });
 		ElementDataStore.GetData(use).Set<SymbolResult>(new SymbolResult() { Symbols = keywords.Where(new Func<BaseSymbol, bool>(state.Matches)) });
 		ElementNote.Attach(use, state.name + (hasSuffix ? StringTable.GetString(1632541558) : string.Empty));
 		return use;
