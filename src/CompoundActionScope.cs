@@ -28,10 +28,10 @@ internal sealed class CompoundActionScope : IDisposable
     /// <summary>
     /// Opens new CA on given text lines.
     /// </summary>
-    /// <param name="parser">A source owning the buffer.</param>
+    /// <param name="source">A source owning the buffer.</param>
     /// <param name="name">Name for a CA which is used in the undo stack.</param>
-    public CompoundActionScope(PhpSource parser, string name)
-        : this((IVsCompoundAction)(parser.GetTextLinesOrNull() ?? parser.GetTextLines()), name) { }
+    public CompoundActionScope(PhpSource source, string name)
+        : this((IVsCompoundAction)(source.GetTextLinesOrNull() ?? source.GetTextLines()), name) { }
 
     /// <summary>
     /// Opens new CA on given text lines.

@@ -13,7 +13,7 @@ internal static class NamespaceExtensions
     /// Decomposes namespaces to single elements including all intermediate namespaces.
     /// E.g. &lt;code&gt;Foo\Bah\Bla&lt;/code&gt; is decomposed to &lt;code&gt;Foo, Foo\Bah, Foo\Bah\Bla&lt;/code&gt;.
     /// </summary>
-    /// <param name="ro">A <see cref="HashSet{T}">set</see> of strings that is used to store
+    /// <param name="namespaces">A <see cref="HashSet{T}">set</see> of strings that is used to store
     /// the decomposed namespaces.</param>
     /// <param name="namespaceName">The namespace to be decomposed.</param>
     /// <returns>A bool indicating whether a new element has been added to the set.</returns>
@@ -24,15 +24,15 @@ internal static class NamespaceExtensions
     /// enteredElements.AddWithParentNamespaces(str);
     /// </code>
     /// </example>
-    public static bool AddWithParentNamespaces(this HashSet<string> ro, string namespaceName)
+    public static bool AddWithParentNamespaces(this HashSet<string> namespaces, string namespaceName)
     {
-        var super = false;
+        var added = false;
 
         // Stops at the first prefix already in the set, since its parents were added along with
         // it. For "Foo\Bah\Bla" the set gets "Foo\Bah\Bla", "Foo\Bah" and "Foo".
-        while (!string.IsNullOrEmpty(namespaceName) && ro.Add(namespaceName))
+        while (!string.IsNullOrEmpty(namespaceName) && namespaces.Add(namespaceName))
         {
-            super = true;
+            added = true;
 
             int lastBackSlashIndex = namespaceName.LastIndexOf('\\');
             if (lastBackSlashIndex == -1)
@@ -41,26 +41,26 @@ internal static class NamespaceExtensions
             namespaceName = namespaceName.Remove(lastBackSlashIndex);
         }
 
-        return super;
+        return added;
     }
 
     /// <summary>
     /// Decomposes the namespace of an element to single elements including all intermediate namespaces.
     /// </summary>
-    /// <param name="ro">A <see cref="HashSet{T}">set</see> of strings that is used to store
+    /// <param name="namespaces">A <see cref="HashSet{T}">set</see> of strings that is used to store
     /// the decomposed namespaces.</param>
-    /// <param name="super">The <see cref="BaseSymbol"/> whose namespace will be decomposed.</param>
+    /// <param name="symbol">The <see cref="BaseSymbol"/> whose namespace will be decomposed.</param>
     /// <returns>A bool indicating whether a new element has been added to the set.</returns>
-    public static bool AddWithParentNamespaces(this HashSet<string> ro, BaseSymbol super)
+    public static bool AddWithParentNamespaces(this HashSet<string> namespaces, BaseSymbol symbol)
     {
-        if (super != null)
+        if (symbol != null)
         {
             // The backslash is found in the lowercase name but cut from the original name, so both
             // are assumed to be the same length.
-            int lastBackSlashIndex = super.GetLowerName().LastIndexOf('\\');
+            int lastBackSlashIndex = symbol.GetLowerName().LastIndexOf('\\');
 
             if (lastBackSlashIndex != -1)
-                return AddWithParentNamespaces(ro, super.GetName().Remove(lastBackSlashIndex));
+                return AddWithParentNamespaces(namespaces, symbol.GetName().Remove(lastBackSlashIndex));
         }
 
         return false;
@@ -74,7 +74,7 @@ internal static class NamespaceExtensions
     /// a function, method, type or constant.</returns>
     public static string GetNamespace(this BaseSymbol value)
     {
-        string super = string.Empty;
+        string namespaceName = string.Empty;
 
         // Only functions, methods, types and constants have a namespace. Everything else gives an
         // empty string.
@@ -84,10 +84,10 @@ internal static class NamespaceExtensions
             int lastBackSlashIndex = name.LastIndexOf('\\');
 
             if (lastBackSlashIndex != -1)
-                super = name.Remove(lastBackSlashIndex);
+                namespaceName = name.Remove(lastBackSlashIndex);
         }
 
-        return super;
+        return namespaceName;
     }
 
     /// <summary>
@@ -99,7 +99,7 @@ internal static class NamespaceExtensions
     {
         if (expansionInfo.HasValue)
         {
-            string pathToXaml = expansionInfo.Value.path;
+            string snippetPath = expansionInfo.Value.path;
 
             try
             {
@@ -107,7 +107,7 @@ internal static class NamespaceExtensions
                 // Setting the resolver to null stops the load from fetching external DTDs or
                 // entities.
                 doc.XmlResolver = null;
-                doc.Load(pathToXaml);
+                doc.Load(snippetPath);
                 XmlNodeList nodes = doc.DocumentElement.GetElementsByTagName(StringTable.GetString(1632534872));
                 if (nodes != null && nodes.Count > 0)
                     return nodes[0].InnerText.Trim();

@@ -78,13 +78,13 @@ internal sealed class PhpViewCreationListener : IVsTextViewCreationListener
 
     private void AttachToProjection(IVsTextView textView)
     {
-        var tmp1 = EditorHelpers.GetTextViewBuffer(textView);
+        var wpfView = EditorHelpers.GetTextViewBuffer(textView);
         // only projection buffers (mixed content) are attached
-        var tmp2 = tmp1.TextBuffer as IProjectionBuffer;
-        if (tmp2 == null) return;
+        var projection = wpfView.TextBuffer as IProjectionBuffer;
+        if (projection == null) return;
         // Null means no usable primary buffer was found under the projection, so nothing is
         // attached.
-        var buffer = PrimaryBufferLocator.FindSourceBuffer(tmp2);
+        var buffer = PrimaryBufferLocator.FindSourceBuffer(projection);
         if (buffer == null) return;
         ViewAttachment.Attach(textView, buffer);
     }

@@ -17,11 +17,11 @@ internal static class PrimaryBufferLocator
         // A buffer that is not a projection is a leaf and counts as the answer.
         if (projection == null)
             return buffer;
-        var end = projection.SourceBuffers;
-        for (int i = 0; i < end.Count; i++)
+        var sourceBuffers = projection.SourceBuffers;
+        for (int i = 0; i < sourceBuffers.Count; i++)
         {
-            var start = FindSourceBuffer(end[i]);
-            if (start != null) return start;
+            var found = FindSourceBuffer(sourceBuffers[i]);
+            if (found != null) return found;
         }
         // Null when every branch is excluded or the projection has no sources.
         return null;

@@ -73,14 +73,14 @@ internal sealed class ProjectionTextView : PhpViewFilter
             // absent, this step is skipped. The view is closed only when it is a TextViewFilter,
             // and the field is cleared before base.Dispose runs.
             var baseType = this.GetType().BaseType;
-            var viewMembersField = baseType.GetField("viewWrapper", BindingFlags.NonPublic | BindingFlags.Instance);
-            if (viewMembersField != null)
+            var viewWrapperField = baseType.GetField("viewWrapper", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (viewWrapperField != null)
             {
-                var viewMembers = (IVsTextView)viewMembersField.GetValue(this);
-                if (viewMembers is TextViewFilter)
+                var viewWrapper = (IVsTextView)viewWrapperField.GetValue(this);
+                if (viewWrapper is TextViewFilter)
                 {
-                    viewMembers.CloseView();
-                    viewMembersField.SetValue(this, null);
+                    viewWrapper.CloseView();
+                    viewWrapperField.SetValue(this, null);
                 }
             }
 

@@ -22,11 +22,11 @@ internal sealed class TextViewWrapper :
 
     /// <summary>
     /// Wraps an embedded code view: callers use secondary buffer coordinates, the inner view uses
-    /// primary ones, and projbuf converts between them.
+    /// primary ones, and bufferCoordinator converts between them.
     /// </summary>
     private readonly IVsTextView subView;
     private readonly IVsTextViewEx view;
-    private readonly IVsTextBufferCoordinator projbuf;
+    private readonly IVsTextBufferCoordinator bufferCoordinator;
     private readonly PhpSource codeManager;
 
     internal IOleCommandTarget filterTarget;
@@ -40,7 +40,7 @@ internal sealed class TextViewWrapper :
         this.subView = subView;
         this.view = subView as IVsTextViewEx;
         this.codeManager = codeManager;
-        this.projbuf = codeManager.GetBufferCoordinator();
+        this.bufferCoordinator = codeManager.GetBufferCoordinator();
 
         // The filter given to the constructor becomes the next target returned to whoever adds a
         // command filter.
@@ -67,14 +67,14 @@ internal sealed class TextViewWrapper :
         TextViewWrapper wrapper = view as TextViewWrapper;
         if (wrapper == null && view is IVsUserData)
         {
-            var wrappee = EditorHelpers.GetTextViewBuffer(view);
-            if (wrappee != null)
+            var textView = EditorHelpers.GetTextViewBuffer(view);
+            if (textView != null)
             {
                 try
                 {
                     // Failures while reading buffer properties are ignored and the view is
                     // returned unwrapped.
-                    if (wrappee.Properties.TryGetProperty(typeof(TextViewWrapper), out wrapper) && wrapper != null)
+                    if (textView.Properties.TryGetProperty(typeof(TextViewWrapper), out wrapper) && wrapper != null)
                     {
                         view = wrapper;
                     }
@@ -108,14 +108,14 @@ internal sealed class TextViewWrapper :
     public int CenterColumns(int line, int col, int cols)
     {
         // The mapping result is ignored; on failure the unmapped coordinates go to the inner view.
-        this.projbuf.MapSecondaryToPrimaryPosition(ref line, ref col, true);
+        this.bufferCoordinator.MapSecondaryToPrimaryPosition(ref line, ref col, true);
         return this.subView.CenterColumns(line, col, cols);
     }
 
     public int CenterLines(int line, int lines)
     {
         int unused = 0;
-        this.projbuf.MapSecondaryToPrimaryPosition(ref line, ref unused, true);
+        this.bufferCoordinator.MapSecondaryToPrimaryPosition(ref line, ref unused, true);
         return this.subView.CenterLines(line, lines);
     }
 
@@ -134,7 +134,7 @@ internal sealed class TextViewWrapper :
         try
         {
             // A span that cannot be mapped gives E_FAIL instead of scrolling to a wrong place.
-            span = this.projbuf.MapSecondaryToPrimarySpan(span);
+            span = this.bufferCoordinator.MapSecondaryToPrimarySpan(span);
         }
         catch
         {
@@ -146,7 +146,7 @@ internal sealed class TextViewWrapper :
 
     public int GetBuffer(out IVsTextLines buffer)
     {
-        buffer = this.projbuf.GetSecondaryTextLines();
+        buffer = this.bufferCoordinator.GetSecondaryTextLines();
         return VSConstants.S_OK;
     }
 
@@ -155,7 +155,7 @@ internal sealed class TextViewWrapper :
         // The caret goes the other way, primary to secondary; if either step fails the result is
         // -1, -1 with S_FALSE.
         if (ErrorHandler.Succeeded(this.subView.GetCaretPos(out line, out col)) &&
-            ErrorHandler.Succeeded(this.projbuf.MapPrimaryToSecondaryPosition(ref line, ref col, false)))
+            ErrorHandler.Succeeded(this.bufferCoordinator.MapPrimaryToSecondaryPosition(ref line, ref col, false)))
             return VSConstants.S_OK;
 
         line = col = -1;
@@ -175,7 +175,7 @@ internal sealed class TextViewWrapper :
 
     public int GetNearestPosition(int line, int col, out int pos, out int vCol)
     {
-        if (ErrorHandler.Succeeded(this.projbuf.MapSecondaryToPrimaryPosition(ref line, ref col, false)))
+        if (ErrorHandler.Succeeded(this.bufferCoordinator.MapSecondaryToPrimaryPosition(ref line, ref col, false)))
         {
             return this.subView.GetNearestPosition(line, col, out pos, out vCol);
         }
@@ -204,8 +204,8 @@ internal sealed class TextViewWrapper :
     {
         // Unlike the other methods, a failure here throws instead of returning the HRESULT.
         ErrorHandler.ThrowOnFailure(this.subView.GetSelection(out startLine, out startCol, out endLine, out endCol));
-        this.projbuf.MapPrimaryToSecondaryPosition(ref startLine, ref startCol, true);
-        this.projbuf.MapPrimaryToSecondaryPosition(ref endLine, ref endCol, true);
+        this.bufferCoordinator.MapPrimaryToSecondaryPosition(ref startLine, ref startCol, true);
+        this.bufferCoordinator.MapPrimaryToSecondaryPosition(ref endLine, ref endCol, true);
         return VSConstants.S_OK;
     }
 
@@ -228,7 +228,7 @@ internal sealed class TextViewWrapper :
             {
                 // Only the first span is mapped; a mapping failure leaves it in primary
                 // coordinates and returns S_FALSE.
-                pSpan[0] = projbuf.MapPrimaryToSecondarySpan(pSpan[0]);
+                pSpan[0] = bufferCoordinator.MapPrimaryToSecondarySpan(pSpan[0]);
             }
             catch (COMException)
             {
@@ -257,7 +257,7 @@ internal sealed class TextViewWrapper :
         IVsTextViewFilter legacyFilter = this.filterTarget as IVsTextViewFilter;
         if (legacyFilter != null)
         {
-            this.projbuf.MapSecondaryToPrimaryPosition(ref line, ref col, true);
+            this.bufferCoordinator.MapSecondaryToPrimaryPosition(ref line, ref col, true);
             return legacyFilter.GetWordExtent(line, col, flags, span);
         }
         return VSConstants.S_FALSE;
@@ -267,7 +267,7 @@ internal sealed class TextViewWrapper :
     {
         // The caller's array is changed in place to primary coordinates.
         for (int i = 0; i < cSpans; i++)
-            rgBaseSpans[i] = projbuf.MapSecondaryToPrimarySpan(rgBaseSpans[i]);
+            rgBaseSpans[i] = bufferCoordinator.MapSecondaryToPrimarySpan(rgBaseSpans[i]);
         return this.subView.HighlightMatchingBrace(dwFlags, cSpans, rgBaseSpans);
     }
 
@@ -294,7 +294,7 @@ internal sealed class TextViewWrapper :
 
     public int ReplaceTextOnLine(int line, int index, int length, string text, int count)
     {
-        this.projbuf.MapSecondaryToPrimaryPosition(ref line, ref index, true);
+        this.bufferCoordinator.MapSecondaryToPrimaryPosition(ref line, ref index, true);
         return this.subView.ReplaceTextOnLine(line, index, length, text, count);
     }
 
@@ -315,7 +315,7 @@ internal sealed class TextViewWrapper :
 
     public int SetCaretPos(int line, int col)
     {
-        this.projbuf.MapSecondaryToPrimaryPosition(ref line, ref col, true);
+        this.bufferCoordinator.MapSecondaryToPrimaryPosition(ref line, ref col, true);
         return this.subView.SetCaretPos(line, col);
     }
 
@@ -330,8 +330,8 @@ internal sealed class TextViewWrapper :
 
         // Both ends must map; the first failing HRESULT is returned and the selection is left
         // unchanged.
-        if (ErrorHandler.Succeeded(hr = this.projbuf.MapSecondaryToPrimaryPosition(ref startLine, ref startCol, false)))
-            if (ErrorHandler.Succeeded(hr = this.projbuf.MapSecondaryToPrimaryPosition(ref endLine, ref endCol, false)))
+        if (ErrorHandler.Succeeded(hr = this.bufferCoordinator.MapSecondaryToPrimaryPosition(ref startLine, ref startCol, false)))
+            if (ErrorHandler.Succeeded(hr = this.bufferCoordinator.MapSecondaryToPrimaryPosition(ref endLine, ref endCol, false)))
                 hr = this.subView.SetSelection(startLine, startCol, endLine, endCol);
 
         return hr;
@@ -346,7 +346,7 @@ internal sealed class TextViewWrapper :
     {
         int unused = 0;
         // Maps secondary to primary as the other setters do; the column is ignored.
-        this.projbuf.MapSecondaryToPrimaryPosition(ref line, ref unused, true);
+        this.bufferCoordinator.MapSecondaryToPrimaryPosition(ref line, ref unused, true);
         return this.subView.SetTopLine(line);
     }
 
@@ -484,7 +484,7 @@ internal sealed class TextViewWrapper :
     {
         // Maps a span from secondary to primary coordinates; it throws if the span cannot be
         // mapped.
-        return this.projbuf.MapSecondaryToPrimarySpan(span);
+        return this.bufferCoordinator.MapSecondaryToPrimarySpan(span);
     }
 
     #endregion

@@ -93,14 +93,14 @@ internal sealed class SymbolSet : IEnumerable<BaseSymbol>
 
 internal sealed class SymbolResolver : SymbolVisitor
 {
-	private int caretPos;
-	private int wordStart;
+	private int line;
+	private int column;
 	private BaseSymbol candidate;
 
-	public SymbolResolver(int caretPos, int wordStart)
+	public SymbolResolver(int line, int column)
 	{
-		this.caretPos = caretPos;
-		this.wordStart = wordStart;
+		this.line = line;
+		this.column = column;
 		this.SetCandidate(null);
 	}
 
@@ -111,20 +111,20 @@ internal sealed class SymbolResolver : SymbolVisitor
 		this.candidate = candidate;
 	}
 
-	public static BaseSymbol FindBest(BaseSymbol markerParameter, int position, int caretpos)
+	public static BaseSymbol FindBest(BaseSymbol root, int line, int column)
 	{
-		SymbolResolver finder = new SymbolResolver(position, caretpos);
-		finder.Visit(markerParameter);
+		SymbolResolver finder = new SymbolResolver(line, column);
+		finder.Visit(root);
 		return finder.GetBest();
 	}
 
 	public override void Visit(BaseSymbol item)
 	{
 		if (!(item is IClassReference)) return;
-		// The first class reference is taken unconditionally; later ones must pass the caret check
+		// The first class reference is taken unconditionally; later ones must contain the line and column
 		// and either replace global code or fall within the current best span. Visiting children
 		// afterwards lets nested spans win.
-		if (GetBest() == null || EditorHelpers.IsOffsetInPosition(caretPos, wordStart, item.GetSpan().ToPosition()) && (GetBest() is GlobalCodeSymbol || EditorHelpers.IsWithinRange(item.GetSpan().ToPosition(), GetBest().GetSpan().ToPosition())))
+		if (GetBest() == null || EditorHelpers.IsOffsetInPosition(line, column, item.GetSpan().ToPosition()) && (GetBest() is GlobalCodeSymbol || EditorHelpers.IsWithinRange(item.GetSpan().ToPosition(), GetBest().GetSpan().ToPosition())))
 		{
 			SetCandidate(item);
 			base.Visit(item);

@@ -36,20 +36,20 @@ namespace PHP.VisualStudio.PhalangerLanguageService
 		/// <summary>
 		/// The node's key among the language's Tools->Options pages, the parent of the keys of its pages.
 		/// </summary>
-		private static string KeyName(string category, string name)
+		private static string KeyName(string languageName, string category)
 		{
 			// Invariant culture keeps the key path the same under every locale.
-			return string.Format(System.Globalization.CultureInfo.InvariantCulture, @"Languages\Language Services\{0}\EditorToolsOptions\{1}", new object[] { category, name });
+			return string.Format(System.Globalization.CultureInfo.InvariantCulture, @"Languages\Language Services\{0}\EditorToolsOptions\{1}", new object[] { languageName, category });
 		}
 
 		public override void Register(RegistrationAttribute.RegistrationContext context)
 		{
-			using (RegistrationAttribute.Key languageShowGuid = context.CreateKey(KeyName(packageRegistryLocation, category)))
+			using (RegistrationAttribute.Key key = context.CreateKey(KeyName(packageRegistryLocation, category)))
 			{
 				// The default value holds the subcategory, which may be null.
-				languageShowGuid.SetValue(string.Empty, subcategory);
+				key.SetValue(string.Empty, subcategory);
 				// The owning package GUID is written in braces ("B" format).
-				languageShowGuid.SetValue("Package", context.ComponentType.GUID.ToString("B"));
+				key.SetValue("Package", context.ComponentType.GUID.ToString("B"));
 			}
 		}
 		
