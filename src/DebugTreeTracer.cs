@@ -115,8 +115,7 @@ sealed class DebugTreeTracer
         var staticFieldUse = element as DirectStFldUse;
         if (staticFieldUse != null)
         {
-            var typeName = staticFieldUse.TypeName;
-            return typeName.ToString() + StringTable.Get(1632541548) + staticFieldUse.PropertyName.Value;
+            return staticFieldUse.TypeName.ToString() + StringTable.Get(1632541548) + staticFieldUse.PropertyName.Value;
         }
         var functionCall = element as DirectFcnCall;
         if (functionCall != null)
@@ -127,18 +126,16 @@ sealed class DebugTreeTracer
             }
             else
             {
-                var functionName = functionCall.QualifiedName;
-                return functionName.ToString() + StringTable.Get(1632541558);
+                return functionCall.QualifiedName.ToString() + StringTable.Get(1632541558);
             }
         }
         var arrayEx = element as ArrayEx;
         if (arrayEx != null)
         {
             string separator = StringTable.Get(1632539368);
-            var items = arrayEx.Items;
             // Each array item is rendered through FormatItem, whether it is a value item or a
             // reference item.
-            string itemsText = string.Join(separator, System.Linq.Enumerable.Select(items, FormatItem));
+            string itemsText = string.Join(separator, System.Linq.Enumerable.Select(arrayEx.Items, FormatItem));
             return StringTable.Get(1632541567) + itemsText + StringTable.Get(1632539395);
         }
         var itemUse = element as ItemUse;
@@ -153,8 +150,7 @@ sealed class DebugTreeTracer
         var constantUse = element as GlobalConstUse;
         if (constantUse != null)
         {
-            var constantName = constantUse.Name;
-            return constantName.ToString();
+            return constantUse.Name.ToString();
         }
         var newEx = element as NewEx;
         if (newEx != null)

@@ -329,7 +329,7 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
     /// Fill function and class name variations according to the current source position.
     /// </summary>
     private static void EmitMemberNames(BaseSymbol/*!*/ symbol, NamingContext namingContext,
-        bool fileOpen, IList<string> dataCollector)
+        bool isFullyQualifiedName, IList<string> dataCollector)
     {
         // The buffer is reused for every symbol, so it is cleared first; callers read only this
         // symbol's names.
@@ -411,16 +411,15 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
 
                     if (!string.IsNullOrEmpty(namespaceName))
                     {
-                        string currentNamespace = namingContext.CurrentNamespace.Value.NamespacePhpName;
                         // Subnamespace or typename in the current namespace:
-                        if (symbolName.StartsWith(currentNamespace, StringComparison.InvariantCultureIgnoreCase) &&
-                            symbolName.Length > currentNamespace.Length && symbolName[currentNamespace.Length] == '\\')
+                        if (symbolName.StartsWith(namespaceName, StringComparison.InvariantCultureIgnoreCase) &&
+                            symbolName.Length > namespaceName.Length && symbolName[namespaceName.Length] == '\\')
                         {
                             // Example: in namespace "A", "A\B\f" is offered as "B\f".
-                            dataCollector.Add(symbolName.Substring(currentNamespace.Length + 1));
+                            dataCollector.Add(symbolName.Substring(namespaceName.Length + 1));
                         }
                         // When fully qualified name, aliases or namespace always match
-                        else if (symbolName.IndexOf('\\') != -1 || fileOpen ||
+                        else if (symbolName.IndexOf('\\') != -1 || isFullyQualifiedName ||
                             (symbol.GetSymbolTypes() & (BaseSymbol.SymbolTypes.FunctionOrMethod | BaseSymbol.SymbolTypes.Constant)) == 0)
                         {
                             dataCollector.Add('\\' + symbolName);
@@ -525,8 +524,6 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
         index = -1;
         bestMatch = false;
 
-		Candidate[]/*!*/ sortedSymbols = this.sortedSymbols;
-
 		if (string.IsNullOrEmpty(text))
         {
             // With no typed text, only a single HTML candidate is selected outright.
@@ -566,7 +563,7 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
 			}
 		}
 		
-        List<int> betterFoundIndices = new List<int>();
+        List<int> caseInsensitiveIndices = new List<int>();
 		List<int> exactlyFoundIndices = new List<int>();
 
 		// Widening relies on the case-insensitive sort order placing all names that start with the
@@ -593,7 +590,7 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
 					exactlyFoundIndices.Add(i);
 					break;
 				case 2:
-					betterFoundIndices.Add(i);
+					caseInsensitiveIndices.Add(i);
 					break;
 			}
 		}
@@ -605,10 +602,10 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
 			bestMatch = (exactlyFoundIndices.Count == 1);
 			index = exactlyFoundIndices.Min();
 		}
-		else if (betterFoundIndices.Count > 0)
+		else if (caseInsensitiveIndices.Count > 0)
 		{
 			bestMatch = false;
-			index = betterFoundIndices.Min();
+			index = caseInsensitiveIndices.Min();
 		}
 
 		return index >= 0;
@@ -649,14 +646,13 @@ internal sealed partial class PhpCompletionDeclarations : Microsoft.VisualStudio
         if (ch == '\r' || ch == '\n' || ch == 0)
             return true;
 
-        PhpLanguage phpls = languageService;
-        if (phpls != null)
+        if (languageService != null)
         {
-            IntelliSenseOptions.GeneralPage ls = phpls.GetIntelliSenseOptions().GetGeneralPage();
-            if (ls.CommitCharacters.IndexOf(ch) != -1)
+            IntelliSenseOptions.GeneralPage generalPage = languageService.GetIntelliSenseOptions().GetGeneralPage();
+            if (generalPage.CommitCharacters.IndexOf(ch) != -1)
                 return true;
             
-            if (ch == ' ' && ls.SpacebarCommits)
+            if (ch == ' ' && generalPage.SpacebarCommits)
                 return true;
         }
 

@@ -37,12 +37,12 @@ internal partial class PhpViewFilter : ViewFilter
 
     protected PhpLanguage/*!*/GetLanguageService()
     {
-        return (PhpLanguage)(object)this.Source.LanguageService;
+        return (PhpLanguage)this.Source.LanguageService;
     }
 
     protected PhpSource/*!*/GetSourceBuffer()
     {
-        return (PhpSource)(object)this.Source;
+        return (PhpSource)this.Source;
     }
 
     #endregion
@@ -487,10 +487,9 @@ internal partial class PhpViewFilter : ViewFilter
             var ts = GetExpressionInformation(line, col);
             if (ts != null)
             {
-                TextSpan tmp = ts.Value;
                 // An empty default span means no expression was found, reported as S_FALSE so the
                 // debugger gets no span.
-                if (!tmp.Equals(default(TextSpan)))
+                if (!ts.Value.Equals(default(TextSpan)))
                 {
                     span[0] = ts.Value;
                     return VSConstants.S_OK;
@@ -563,14 +562,14 @@ internal partial class PhpViewFilter : ViewFilter
             {
                 if (!filter.quickInfoCachedFinished)
                 {
-                    var quickinfo = filter.GetSourceBuffer().GetDocumentState();
-                    if (quickinfo == null)
+                    var scope = filter.GetSourceBuffer().GetDocumentState();
+                    if (scope == null)
                     {
                         filter.quickInfoCachedText = null;
                     }
                     else
                     {
-                        filter.quickInfoCachedText = quickinfo.GetDataTipText(filter.quickInfoCachedLine, filter.quickInfoCachedCol, out filter.quickInfoCachedSpan);
+                        filter.quickInfoCachedText = scope.GetDataTipText(filter.quickInfoCachedLine, filter.quickInfoCachedCol, out filter.quickInfoCachedSpan);
                     }
                     // The finished flag is set last, after the text and span are stored, because
                     // the UI thread returns the cached text once it sees the flag.
@@ -734,11 +733,11 @@ internal partial class PhpViewFilter : ViewFilter
     /// <summary>
     /// Indents the line with the caret according to the indentation style.
     /// </summary>
-    /// <param name="previousIVsTextView">IVsTextView of source editor.</param>
+    /// <param name="textView">IVsTextView of source editor.</param>
     /// <param name="textLines">IVsTextLines of source editor.</param>
     /// <param name="phpLanguage">PhpLanguage of source editor.</param>
     /// <returns>Whether the indentation was handled.</returns>
-    internal static bool HandleSmartIndent(IVsTextView/*!*/ previousIVsTextView, IVsTextLines/*!*/ textLines, LanguageService/*!*/ phpLanguage)
+    internal static bool HandleSmartIndent(IVsTextView/*!*/ textView, IVsTextLines/*!*/ textLines, LanguageService/*!*/ phpLanguage)
     {
         var style = phpLanguage.Preferences.IndentStyle;
         if (style == IndentingStyle.None)
@@ -747,24 +746,24 @@ internal partial class PhpViewFilter : ViewFilter
         int iCurLine, iCurCol;
 
         // Check we have a valid position
-        if (previousIVsTextView.GetCaretPos(out iCurLine, out iCurCol) != VSConstants.S_OK || iCurLine < 0)
+        if (textView.GetCaretPos(out iCurLine, out iCurCol) != VSConstants.S_OK || iCurLine < 0)
             return false;
 
         // Only apply indent when the caret is at the line start
         if (iCurCol != 0)
             return false;
 
-        string beforeIndentText = null;
+        string linePrefix = null;
         int curIndent;
         // Block style, or smart indent not being available, copies the indent of the nearest
         // non-empty line above.
         if (style == IndentingStyle.Block || !PhpLanguage.CheckFeature(Features.SmartIndent, true))
         {
-            curIndent = iCurLine > 0 ? FindFirstNonEmptyLine(textLines, phpLanguage.Preferences.TabSize, iCurLine - 1) : 0;
+            curIndent = iCurLine > 0 ? GetPreviousLineIndent(textLines, phpLanguage.Preferences.TabSize, iCurLine - 1) : 0;
         }
         else if (style == IndentingStyle.Smart)
         {
-            curIndent = FindLastLineIndent(textLines, phpLanguage, iCurLine, out beforeIndentText);
+            curIndent = FindLastLineIndent(textLines, phpLanguage, iCurLine, out linePrefix);
         }
         else
         {
@@ -772,12 +771,12 @@ internal partial class PhpViewFilter : ViewFilter
         }
 
         // Set new indent
-        string newIndentText = EditorHelpers.GetIndentString(phpLanguage, curIndent) + beforeIndentText;
+        string newIndentText = EditorHelpers.GetIndentString(phpLanguage, curIndent) + linePrefix;
 
         if (!String.IsNullOrEmpty(newIndentText))
         {
             // Send indent operation to active View
-            CompoundViewAction compoundAction = new CompoundViewAction(previousIVsTextView, ErrorMessages.ResourceText40());
+            CompoundViewAction compoundAction = new CompoundViewAction(textView, ErrorMessages.ResourceText40());
             try
             {
                 // Pending edits are flushed so the raw insertion below does not merge with an
@@ -787,7 +786,7 @@ internal partial class PhpViewFilter : ViewFilter
                 // Apply indent as raw text to not produce indent recursion
                 EditorHelpers.ReplaceText(textLines, iCurLine, 0, iCurLine, 0, newIndentText);
                 // The caret goes to the end of the inserted text, after any comment prefix.
-                previousIVsTextView.SetCaretPos(iCurLine, newIndentText.Length);
+                textView.SetCaretPos(iCurLine, newIndentText.Length);
             }
             finally
             {
@@ -796,7 +795,7 @@ internal partial class PhpViewFilter : ViewFilter
         }
 
         // Scrolling runs even when nothing was inserted, so the caret column stays on screen.
-        previousIVsTextView.EnsureSpanVisible(new TextSpan()
+        textView.EnsureSpanVisible(new TextSpan()
         {
             iStartLine = iCurLine,
             iEndLine = iCurLine,
@@ -826,11 +825,11 @@ internal partial class PhpViewFilter : ViewFilter
         // Whole tabs come first, then spaces for the remainder; with tabSize 4 an indent of 10
         // gives two tabs and two spaces.
         int indentLevel = indentSize / tabSize;
-        int xDefIndent = indentSize - (indentLevel * tabSize);
+        int remainingSpaces = indentSize - (indentLevel * tabSize);
 
         return
             new string('\t', indentLevel) +
-            new string(' ', xDefIndent);
+            new string(' ', remainingSpaces);
     }
 
     /// <summary>
@@ -839,7 +838,7 @@ internal partial class PhpViewFilter : ViewFilter
     /// <param name="textLines">Lines (document).</param>
     /// <param name="iCurLine">Start line.</param>
     /// <returns>Indentation of the first non empty line.</returns>
-    private static int FindFirstNonEmptyLine(IVsTextLines/*!*/ textLines, int tabSize, int iCurLine)
+    private static int GetPreviousLineIndent(IVsTextLines/*!*/ textLines, int tabSize, int iCurLine)
     {
         string prevLine;
         int maxLowIndent = 0;
@@ -903,7 +902,7 @@ internal partial class PhpViewFilter : ViewFilter
     /// <param name="tokens">The collection of tokens.</param>
     /// <param name="defaultLine">The line returned when no such line is found.</param>
     /// <returns>Line index of the completed expression.</returns>
-    private static int FindCompletedSmartIndent(TokenCursor tokens, int defaultLine)
+    private static int FindCompletedExpressionLine(TokenCursor tokens, int defaultLine)
     {
         int i = 0;
 
@@ -959,8 +958,8 @@ internal partial class PhpViewFilter : ViewFilter
     /// <param name="textLines">Lines (document).</param>
     /// <param name="phpLanguage">PhpLanguage of source editor.</param>
     /// <param name="iCurLine">The number of the current line.</param>
-    /// <param name="lineIndent">Text to follow the indentation of the new line.</param>
-    private static int FindLastLineIndent(IVsTextLines/*!*/ textLines, LanguageService/*!*/ phpLanguage, int iCurLine, out string lineIndent)
+    /// <param name="linePrefix">Text to follow the indentation of the new line.</param>
+    private static int FindLastLineIndent(IVsTextLines/*!*/ textLines, LanguageService/*!*/ phpLanguage, int iCurLine, out string linePrefix)
     {
         if (textLines == null)
             throw new ArgumentNullException("textLines");
@@ -992,7 +991,7 @@ internal partial class PhpViewFilter : ViewFilter
             lineIndex--;
         }
 
-        lineIndent = null;
+        linePrefix = null;
         if (lineIndex < 0)
             return 0;
 
@@ -1001,8 +1000,8 @@ internal partial class PhpViewFilter : ViewFilter
         int indentSize = phpLanguage.Preferences.IndentSize;
         // The reference line moves back to where the last completed expression started, so
         // continuation lines do not add indent again.
-        lineIndex = FindCompletedSmartIndent(tokens, lineIndex);
-        int nCurIndent = FindFirstNonEmptyLine(textLines, tabSize, lineIndex);
+        lineIndex = FindCompletedExpressionLine(tokens, lineIndex);
+        int nCurIndent = GetPreviousLineIndent(textLines, tabSize, lineIndex);
         int blockLine, ignoredLine;
 
         for (int i = 0; ; i++)
@@ -1052,7 +1051,7 @@ internal partial class PhpViewFilter : ViewFilter
                     string docLine = EditorHelpers.GetLineText(textLines, lineIndex);
                     if (string.IsNullOrWhiteSpace(docLine) || docLine.EndsWith(StringTable.GetString(1632540100)))
                     {
-                        lineIndent = null;
+                        linePrefix = null;
                         // After a closed doc comment, or when the line is blank, no prefix is
                         // added and the indent is reduced by one column.
                         nCurIndent = Math.Max(0, nCurIndent - 1);
@@ -1069,31 +1068,31 @@ internal partial class PhpViewFilter : ViewFilter
                             // The three-character opening marker is cut off so the text after it
                             // can be measured for alignment.
                             docLine = docLine.Substring(3);
-                            lineIndent = StringTable.GetString(1632539248);
+                            linePrefix = StringTable.GetString(1632539248);
                         }
                         else if (docLine.StartsWith(StringTable.GetString(1632549663), StringComparison.Ordinal))
                         {
                             docLine = docLine.Substring(1);
                             if (nCurIndent > 0)
                             {
-                                lineIndent = StringTable.GetString(1632539248);
+                                linePrefix = StringTable.GetString(1632539248);
                                 // One column is taken from the indent because the continuation
                                 // prefix itself supplies the offset.
                                 nCurIndent--;
                             }
                             else
                             {
-                                lineIndent = StringTable.GetString(1632549663);
+                                linePrefix = StringTable.GetString(1632549663);
                             }
                         }
 
-                        if (lineIndent != null)
+                        if (linePrefix != null)
                         {
                             int textStart = EditorHelpers.FindFirstNonWhitespace(docLine);
                             if (textStart < 0)
-                                lineIndent = lineIndent + ' ';
+                                linePrefix = linePrefix + ' ';
                             else if (textStart > 0)
-                                lineIndent = lineIndent + docLine.Remove(textStart);
+                                linePrefix = linePrefix + docLine.Remove(textStart);
                         }
                     }
                     return nCurIndent;
@@ -1115,7 +1114,7 @@ internal partial class PhpViewFilter : ViewFilter
                         continue;
 
                     if (!tokens.GetText(i).EndsWith(StringTable.GetString(1632540100), StringComparison.Ordinal))
-                        lineIndent = StringTable.GetString(1632540378);
+                        linePrefix = StringTable.GetString(1632540378);
 
                     int commentStart = i;
                     // The scan walks the comment tokens of a block to the opening line so

@@ -95,7 +95,6 @@ internal abstract class VariableBindingVisitor : TreeVisitor
         }
 
         ClassLookup varSymbol = null;
-        VarLikeConstructUse varLikeNode = current;
         // Only plain item uses and those whose base is a direct variable are handled; any other
         // member-of chain leaves the result null.
         if (node.IsMemberOf == null)
@@ -114,24 +113,24 @@ internal abstract class VariableBindingVisitor : TreeVisitor
                 // The outermost index names the aliased variable itself, so it is dropped before
                 // the remaining indexes are applied as keys.
                 indexes.Pop();
-                varSymbol = EvalExternalSuperType(directVar, value_for_default, (SymbolTableEntry)this.CurrentSymbol.GetGlobalCodeSymbol());
+                varSymbol = EvalExternalSuperType(directVar, value_for_default, this.CurrentSymbol.GetGlobalCodeSymbol());
             }
             else
             {
                 // > $funcCallExArrays()[x1][x2][x3]
 
                 // Normal handling for remaining cases.
-                varSymbol = EvalExternalSuperType(varLikeNode, null, container);
+                varSymbol = EvalExternalSuperType(current, null, container);
             }
         }
-        else if (varLikeNode is DirectVarUse)
+        else if (current is DirectVarUse)
         {
             var varNodeIsMemberOf = EvalExternalSuperType(node.IsMemberOf, null, container);
             if (varNodeIsMemberOf == null)
                 return null;
 
             ((BaseSymbol)varNodeIsMemberOf).SetMetaSymbol(true);
-            varSymbol = varNodeIsMemberOf.AddDynamicField(((DirectVarUse)varLikeNode).VarName.Value, ((LangElement)varLikeNode).Position) as ClassLookup;
+            varSymbol = varNodeIsMemberOf.AddDynamicField(((DirectVarUse)current).VarName.Value, ((LangElement)current).Position) as ClassLookup;
         }
 
         // Evaluates all remaining member indexes.

@@ -335,9 +335,7 @@ namespace PHP.Core.AST.Analysis
         						}
         						// Clones rather than mutates, because the original trait member is
         						// shared by every class that uses the trait.
-        						traitMemberSymbol = traitMemberSymbol.CloneWith(aliasAdaptation.NewName, access);
-
-        						return traitMemberSymbol;
+        						return traitMemberSymbol.CloneWith(aliasAdaptation.NewName, access);
         					}
         				}
         				else if (adaptation.GetType() == typeof(TraitsUse.TraitAdaptationPrecedence))
@@ -923,31 +921,30 @@ namespace PHP.Core.AST.Analysis
 
 		internal virtual BaseSymbol FindMagicMethod(DebugTreeTracer tr, List<ActualParam> reference, BaseSymbol parent)
 		{
-			var allowconst = false;
+			var implementsArrayAccess = false;
 
 			// Walks the base chain looking for an ArrayAccess implementation and an offsetGet
 			// method. The two may come from different classes.
 			var scope = this;
 			// Stops the walk if a class name repeats, which guards against cyclic inheritance.
 			var processed = new HashSet<string>(StringComparer.Ordinal);
-			MethodSymbol constructor = null;
+			MethodSymbol offsetGet = null;
 
 			do
 			{
 				if (!processed.Add(scope.GetName()))
 					break;
 
-				if (!allowconst)
-					allowconst = scope.ImplementsInterface(tr, "ArrayAccess", false);
+				if (!implementsArrayAccess)
+					implementsArrayAccess = scope.ImplementsInterface(tr, "ArrayAccess", false);
 
-				// Despite its name, this variable holds the first offsetGet found along the chain.
-				if (constructor == null)
-					constructor = scope.FindMethod(tr, "offsetGet", false, false);
+				if (offsetGet == null)
+					offsetGet = scope.FindMethod(tr, "offsetGet", false, false);
 
 				// The result is offsetGet's return variable, which gives the element type for
 				// indexer access.
-				if (allowconst && constructor != null)
-					return constructor.EnsureReturnVariable() as BaseSymbol;
+				if (implementsArrayAccess && offsetGet != null)
+					return offsetGet.EnsureReturnVariable() as BaseSymbol;
 
 				// use another base class
 				scope = scope.GetBaseClasses(tr).FirstOrDefault();
