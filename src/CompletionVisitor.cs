@@ -38,7 +38,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
     /// <summary>
     /// Reusable enumerator of name candidates.
     /// </summary>
-    private static readonly NameCandidateEnumerator emptyNameEnumerator = new NameCandidateEnumerator();
+    private static readonly NameCandidateEnumerator sharedNameEnumerator = new NameCandidateEnumerator();
 
     /// <summary>
     /// The naming context is kept only when it has a current namespace or at least one alias.
@@ -201,7 +201,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         }
 
         // Resolve every name candidate from naming context
-        using (NameCandidateEnumerator names = emptyNameEnumerator.Begin(symbol, naming))
+        using (NameCandidateEnumerator names = sharedNameEnumerator.Begin(symbol, naming))
         {
             while (names.MoveNext())
             {
@@ -257,17 +257,15 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         bool ignoreStatic)
     {
         var request = new FilterRequest();
-        // The exact flag travels as Inherited and ignoreStatic travels as RequireStatic; Matches
-        // reads them under these names.
-        request.Inherited = exact;
+        request.Exact = exact;
         request.Types = types;
         request.Name = qn;
         request.Naming = naming;
-        request.RequireStatic = ignoreStatic;
+        request.IgnoreStatic = ignoreStatic;
 
         // A non-exact query for any kind with an empty simple name would accept everything, so the
         // input is returned unfiltered.
-        if (request.Types == BaseSymbol.SymbolTypes.Any && !request.Inherited && request.Name.IsSimpleName)
+        if (request.Types == BaseSymbol.SymbolTypes.Any && !request.Exact && request.Name.IsSimpleName)
         {
             // Only the start of a name.
             if (string.IsNullOrEmpty(request.Name.Name.Value))
@@ -280,11 +278,11 @@ internal sealed partial class CompletionVisitor : TreeVisitor
     /// <summary>
     /// The lookup runs on the nearest IClassLookup among the scope and its parents.
     /// </summary>
-    internal static IEnumerable<BaseSymbol> GetLocalSymbols(DebugTreeTracer program, BaseSymbol scope, BaseSymbol.SymbolTypes derivative)
+    internal static IEnumerable<BaseSymbol> GetLocalSymbols(DebugTreeTracer program, BaseSymbol scope, BaseSymbol.SymbolTypes types)
     {
         // Only local kinds are kept from the requested mask before the lookup is made.
-        derivative &= BaseSymbol.SymbolTypes.Locals;
-        return Cast<IClassLookup>(scope).FindSymbols(program, derivative);
+        types &= BaseSymbol.SymbolTypes.Locals;
+        return FindAncestorOrSelf<IClassLookup>(scope).FindSymbols(program, types);
     }
 
     /// <summary>
@@ -314,7 +312,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
             if (request.Name.IsSelfClassName || request.Name.IsParentClassName || request.Name.IsStaticClassName)
             {
                 // Find current ClassSymbol scope.
-                var owner = Cast<ClassSymbol>(request.Scope);
+                var owner = FindAncestorOrSelf<ClassSymbol>(request.Scope);
                 if (owner != null)
                 {
                     // Return self class.
@@ -349,7 +347,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
     /// parents, including the symbol itself. Returns null when no such symbol exists or when the
     /// given symbol is null.
     /// </summary>
-    internal static T Cast<T>(BaseSymbol symbol)
+    internal static T FindAncestorOrSelf<T>(BaseSymbol symbol)
         where T : class
     {
         for (T type = null; symbol != null; symbol = symbol.GetParent())
@@ -442,28 +440,26 @@ internal sealed partial class CompletionVisitor : TreeVisitor
     /// stops when nothing is deferred or when fewer groups are deferred than have been resolved.
     /// Private members outside the current class are filtered out last.
     /// </summary>
-    private IEnumerable<BaseSymbol> ResolveMemberUse(VarLikeConstructUse node, BaseSymbol.SymbolTypes derivative)
+    private IEnumerable<BaseSymbol> ResolveMemberUse(VarLikeConstructUse node, BaseSymbol.SymbolTypes types)
     {
         SymbolSet localResult = SymbolSet.Empty;
 
         // Evaluate and cache symbol for analysis scope.
         if (!VariableBindingVisitor.IsAutoGlobalVariable(node))
         {
-            var program = this.program;
-            BaseSymbol scope = this.scope;
             ClassLookup lookup;
 
             var visited = new HashSet<object>();
 
             // Make sure that the root is checked as the first
-            IEnumerable<BaseSymbol> base1 = FindSymbols(program, node, scope, false, namingContext);
+            IEnumerable<BaseSymbol> roots = FindSymbols(program, node, scope, false, namingContext);
 
             bool allowDuplicates = false;
 
             while (true)
             {
                 SymbolSet deferred = SymbolSet.Empty;
-                foreach (BaseSymbol elem in base1)
+                foreach (BaseSymbol elem in roots)
                 {
                     if ((lookup = elem as ClassLookup) != null)
                     {
@@ -485,7 +481,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
                     break;
                 }
 
-                base1 = deferred; allowDuplicates = true;
+                roots = deferred; allowDuplicates = true;
             }
         }
 
@@ -500,10 +496,10 @@ internal sealed partial class CompletionVisitor : TreeVisitor
     {
         if (s.GetKind() == ClassMemberInfo.Private)
         {
-            var sc = Cast<ClassSymbol>(s.GetParent());
+            var sc = FindAncestorOrSelf<ClassSymbol>(s.GetParent());
             if (sc != null)
             {
-                var current = Cast<ClassSymbol>(scope);
+                var current = FindAncestorOrSelf<ClassSymbol>(scope);
                 return ReferenceEquals(sc, current) || sc.IsTrait();
             }
         }
@@ -525,8 +521,8 @@ internal sealed partial class CompletionVisitor : TreeVisitor
     /// <summary>
     /// The class name is resolved with the naming context up front, so ResolveClassMembers receives
     /// null naming. Fields are matched exactly only for global items. Without stored data, any kind
-    /// marked static is accepted. The static requirement is waived for global items and for type or
-    /// function items.
+    /// marked static is accepted. The static requirement is waived for global items and for the
+    /// self and parent keyword symbols.
     /// </summary>
     public override void VisitDirectStFldUse(DirectStFldUse node)
     {
@@ -542,7 +538,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
             IClassDescriptor sc = item as IClassDescriptor;
             if (sc != null)
             {
-                bool specialType = BaseSymbol.IsTypeOrFunction(item);
+                bool isSelfOrParent = BaseSymbol.IsSelfOrParentKeyword(item);
 
                 // : Looking for other fields. Resolve the class members first.
                 var descriptor = sc.ResolveMembers(program);
@@ -555,7 +551,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
                         data != null ? data.Type : BaseSymbol.SymbolTypes.AccessStatic,
                         new QualifiedName(new Name(node.PropertyName.Value)),
                         null,
-                        isGlobalItem || specialType);
+                        isGlobalItem || isSelfOrParent);
 
                     result = result.KeepBest(new SymbolGroup(fields, descriptor.Kind, descriptor.Rank));
                 }
@@ -681,26 +677,26 @@ internal sealed partial class CompletionVisitor : TreeVisitor
                 return;
 
             var literals = new List<string>(exprs.Count);
-            bool anyFirst = false;
-            int anyCount = 0;
+            bool startsWithLiteral = false;
+            int literalLength = 0;
             for (int i = 0; i < exprs.Count; i++)
             {
                 if (exprs[i] is StringLiteral)
                 {
-                    string sll = ((StringLiteral)exprs[i]).Value as string;
-                    if (!string.IsNullOrEmpty(sll))
+                    string literal = ((StringLiteral)exprs[i]).Value as string;
+                    if (!string.IsNullOrEmpty(literal))
                     {
-                        literals.Add(sll);
-                        anyCount += sll.Length;
+                        literals.Add(literal);
+                        literalLength += literal.Length;
                         if (i == 0)
-                            anyFirst = true;
+                            startsWithLiteral = true;
                     }
                 }
             }
 
             // Fewer than three literal characters in total would match too many classes, so no
             // guess is made.
-            if (anyCount < 3)
+            if (literalLength < 3)
                 return;
 
             // Find all classes which match such an occurence
@@ -711,7 +707,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
                 if (sy.GetSymbolTypes() == BaseSymbol.SymbolTypes.Type && sy is ClassSymbol)
                 {
                     int idx = 0;
-                    bool set = true;
+                    bool matches = true;
                     string classname = sy.GetName();
                     if (classname != null)
                     {
@@ -721,15 +717,15 @@ internal sealed partial class CompletionVisitor : TreeVisitor
                             idx = classname.IndexOf(required, idx);
                             if (idx < 0)
                             {
-                                set = false;
+                                matches = false;
                                 break;
                             }
 
                             if (j == 0)
                             {
-                                if (anyFirst && idx != 0)
+                                if (startsWithLiteral && idx != 0)
                                 {
-                                    set = false;
+                                    matches = false;
                                     break;
                                 }
                             }
@@ -737,7 +733,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
                             idx += required.Length;
                         }
 
-                        if (set)
+                        if (matches)
                         {
                             AddSymbol(new ClassInstance((ClassSymbol)sy, parameters, scope));
                         }
@@ -983,12 +979,10 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         // get global code symbol
         request.Symbol = scope.GetGlobalCodeSymbol(); if (request.Symbol == null) return;
 
-        string test = null;
-
         // The result is cached per scope key object and constant name.
-        test = "/*GlobalConstUse*/ " + GetScopeKey(request.Symbol).GetHashCode().ToString("X") + ":" + request.Use.Name.ToString();
+        string key = "/*GlobalConstUse*/ " + GetScopeKey(request.Symbol).GetHashCode().ToString("X") + ":" + request.Use.Name.ToString();
 
-        var ss = program.GetOrCompute(test, request.Evaluate);
+        var ss = program.GetOrCompute(key, request.Evaluate);
 
         AddSymbols(ss);
     }
@@ -1021,11 +1015,11 @@ internal sealed partial class CompletionVisitor : TreeVisitor
         {
             var selection = new MethodSelection();
             selection.Context = state;
-            selection.MethodsByName = EnumerableExtensions.ToDictionaryBy<string, MethodSymbol>(state.Class.GetMethods(), GetMethodFullName);
+            selection.MethodsByName = EnumerableExtensions.ToDictionaryBy<string, MethodSymbol>(state.Class.GetMethods(), GetMethodName);
 
             var methods = state.Class.EnumerateMethods(program).ToArray();
 
-            var letterbased = new FunctionSymbol2[]
+            var predefinedMethods = new FunctionSymbol2[]
             {
                 new FunctionSymbol2(StringTable.Get(1632542132), member ? null : StringTable.Get(1632541558), null),
                 new FunctionSymbol2(StringTable.Get(1632542150), member ? null : StringTable.Get(1632541558), null),
@@ -1043,7 +1037,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
             };
 
             // The fixed entries are offered only when the selection finds them visible.
-            IEnumerable<FunctionSymbol2> visible = letterbased.Where(selection.IsVisible);
+            IEnumerable<FunctionSymbol2> visible = predefinedMethods.Where(selection.IsVisible);
 
             if (member)
             {
@@ -1071,7 +1065,7 @@ internal sealed partial class CompletionVisitor : TreeVisitor
             AddSymbols(results);
         }
     }
-    private static string GetMethodFullName(MethodSymbol symbol)
+    private static string GetMethodName(MethodSymbol symbol)
     {
         return symbol.GetName();
     }
@@ -1141,15 +1135,15 @@ internal sealed partial class CompletionVisitor : TreeVisitor
 
     private sealed partial class FilterRequest
     {
-        public bool Inherited;
+        public bool Exact;
         public BaseSymbol.SymbolTypes Types;
         public QualifiedName Name;
         public NamingContext Naming;
-        public bool RequireStatic;
+        public bool IgnoreStatic;
 
         public bool Matches(BaseSymbol symbol)
         {
-            return MatchesSymbol(symbol, Inherited, Types, Name, Naming, RequireStatic);
+            return MatchesSymbol(symbol, Exact, Types, Name, Naming, IgnoreStatic);
         }
     }
 

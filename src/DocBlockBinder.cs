@@ -78,7 +78,7 @@ internal sealed class DocBlockBinder : VariableBindingVisitor
             // The scope is found from the doc block's own start (zero-based, as the resolver takes
             // it), so a floating block binds to whatever symbol contains that point.
             var currentSymbol = SymbolResolver.FindBest(this.ModuleScope, phpdoc.Position.FirstLine - 1, phpdoc.Position.FirstColumn - 1);
-            var scope = CompletionVisitor.Cast<SymbolTableEntry>(currentSymbol);
+            var scope = CompletionVisitor.FindAncestorOrSelf<SymbolTableEntry>(currentSymbol);
             if (scope is GlobalCodeSymbol)
             {
                 // global variable

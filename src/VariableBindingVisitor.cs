@@ -18,7 +18,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
         if (var == null || parent == null)
             return null;
 
-        SymbolTableEntry tmp = CompletionVisitor.Cast<SymbolTableEntry>(parent);
+        SymbolTableEntry tmp = CompletionVisitor.FindAncestorOrSelf<SymbolTableEntry>(parent);
         if (tmp != null)
             tmp.AddVariable(var);
 
@@ -48,7 +48,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
         QualifiedName name = ((StaticFieldUse)node).TypeName.QualifiedName;
         if (name.IsSelfClassName || name.IsParentClassName || name.IsStaticClassName)
         {
-            ClassSymbol current_type = CompletionVisitor.Cast<ClassSymbol>(this.CurrentSymbol);
+            ClassSymbol current_type = CompletionVisitor.FindAncestorOrSelf<ClassSymbol>(this.CurrentSymbol);
             if (current_type != null)
             {
                 FieldSymbol field_symbol = new FieldSymbol(node.PropertyName.Value, node.Position, false, current_type);
@@ -279,7 +279,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
         if (node.LValue == null || value == null)
             return;
 
-        var variable = EvalExternalSuperType((VarLikeConstructUse)node.LValue, value, CompletionVisitor.Cast<SymbolTableEntry>(this.CurrentSymbol));
+        var variable = EvalExternalSuperType((VarLikeConstructUse)node.LValue, value, CompletionVisitor.FindAncestorOrSelf<SymbolTableEntry>(this.CurrentSymbol));
         // Array literals are broken into their items rather than remembered as one expression.
         if (variable != null && value != null)
         {
@@ -411,7 +411,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
 
     public override void VisitForeachStmt(ForeachStmt node)
     {
-        SymbolTableEntry node_cont = CompletionVisitor.Cast<SymbolTableEntry>(this.CurrentSymbol);
+        SymbolTableEntry node_cont = CompletionVisitor.FindAncestorOrSelf<SymbolTableEntry>(this.CurrentSymbol);
 
         VariableUse keyVariable;
         if (node.KeyVariable != null)
@@ -448,7 +448,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
 
     public override void VisitGlobalStmt(GlobalStmt node)
     {
-        SymbolTableEntry node_cont = CompletionVisitor.Cast<SymbolTableEntry>(this.CurrentSymbol);
+        SymbolTableEntry node_cont = CompletionVisitor.FindAncestorOrSelf<SymbolTableEntry>(this.CurrentSymbol);
         GlobalCodeSymbol node_gscope = this.CurrentSymbol.GetGlobalCodeSymbol();
         
         foreach (SimpleVarUse var in node.VarList)
@@ -469,7 +469,7 @@ internal abstract class VariableBindingVisitor : TreeVisitor
     {
         if (node.Variable != null)
         {
-            SymbolTableEntry node_cont = CompletionVisitor.Cast<SymbolTableEntry>(this.CurrentSymbol);
+            SymbolTableEntry node_cont = CompletionVisitor.FindAncestorOrSelf<SymbolTableEntry>(this.CurrentSymbol);
             var v = EvalExternalSuperType(node.Variable, null, node_cont);
             if (v != null)
             {

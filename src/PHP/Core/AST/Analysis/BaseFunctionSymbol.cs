@@ -61,9 +61,9 @@ namespace PHP.Core.AST.Analysis {
 				if (doc_param_type_and_summary.Count == 0) doc_param_type_and_summary = null;
 			}
 		}
-		public SymbolGroup LookupMembers(DebugTreeTracer options, HashSet<object> recursion) {
+		public SymbolGroup LookupMembers(DebugTreeTracer tracer, HashSet<object> recursion) {
 			Touch();
-			return EnsureReturnVariable().LookupMembers(options, recursion);
+			return EnsureReturnVariable().LookupMembers(tracer, recursion);
 		}
 		public BaseSymbol AddDynamicField(string name, global::PHP.Core.Parsers.Position position) {
 			Touch();
@@ -81,8 +81,8 @@ namespace PHP.Core.AST.Analysis {
 		public bool HasArrayKeys() {
 			return EnsureReturnVariable().HasArrayKeys();
 		}
-		public SymbolGroup LookupArrayMembers(DebugTreeTracer options, ISet<BaseSymbol> classSeenBefore) {
-			return EnsureReturnVariable().LookupArrayMembers(options, classSeenBefore);
+		public SymbolGroup LookupArrayMembers(DebugTreeTracer tracer, ISet<BaseSymbol> classSeenBefore) {
+			return EnsureReturnVariable().LookupArrayMembers(tracer, classSeenBefore);
 		}
 		internal ClassLookup EnsureReturnVariable() {
 			if (_returnVariable == null) {
@@ -116,7 +116,7 @@ namespace PHP.Core.AST.Analysis {
 			string qualname = this.GetName();
 			return new ConstantSymbol("__FUNCTION__", null, qualname, this);
 		}
-		public virtual IEnumerable<BaseSymbol> FindSymbols(DebugTreeTracer options, SymbolTypes types) {
+		public virtual IEnumerable<BaseSymbol> FindSymbols(DebugTreeTracer tracer, SymbolTypes types) {
 			Touch();
 			IEnumerable<BaseSymbol> symbols = null;
 			if (HasVariables() && SymbolFlags.HasVariable(types)) {
@@ -128,7 +128,7 @@ namespace PHP.Core.AST.Analysis {
 			// Global symbols are always added, but only of the kinds in the mask. The range filter
 			// keeps those kinds and any symbol that has no parent.
 			symbols = EnumerableExtensions.Concat(symbols, GetGlobalCodeSymbol()
-				.LookupMembers(options, types & (SymbolTypes.FunctionOrMethod | SymbolTypes.Type | SymbolTypes.Keyword | SymbolTypes.Constant | SymbolTypes.Namespace))
+				.LookupMembers(tracer, types & (SymbolTypes.FunctionOrMethod | SymbolTypes.Type | SymbolTypes.Keyword | SymbolTypes.Constant | SymbolTypes.Namespace))
 				.Where(range));
 			// With no variables, no constants and a null global lookup result, symbols stays null,
 			// so the shared empty sequence is returned.

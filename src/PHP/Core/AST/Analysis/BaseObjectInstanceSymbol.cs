@@ -12,10 +12,10 @@ namespace PHP.Core.AST.Analysis {
 	using global::PHP.Core.Parsers;
 	[Serializable]
 	internal partial class BaseObjectInstanceSymbol : BaseSymbol, ClassLookup {
-		public BaseObjectInstanceSymbol(string name, bool unique, TextSpan span, int scopeId, SymbolTypes symbolType, BaseSymbol context)
-			: base(name, unique, span, scopeId, symbolType, context) {
+		public BaseObjectInstanceSymbol(string name, bool caseSensitive, TextSpan span, int tokenKind, SymbolTypes symbolType, BaseSymbol parent)
+			: base(name, caseSensitive, span, tokenKind, symbolType, parent) {
 		}
-		public virtual SymbolGroup LookupMembers(DebugTreeTracer options, HashSet<object> recursion) {
+		public virtual SymbolGroup LookupMembers(DebugTreeTracer tracer, HashSet<object> recursion) {
 			Func<IEnumerable<BaseSymbol>> getter = null;
 			// The instance-level flag together with the shared recursion set stops cyclic lookups,
 			// such as $a = $b; $b = $a, and returns empty instead. The flag is cleared in finally,
@@ -31,7 +31,7 @@ namespace PHP.Core.AST.Analysis {
 						// The cache key combines the name and the hash code as 8 hex digits, so
 						// distinct instances with the same name get separate cache entries.
 						string key = "<BaseObjectInstanceSymbol:" + GetName() + GetHashCode().ToString("x8");
-						return new SymbolGroup(options.GetOrCompute(key, getter ?? (getter = () => EnumerateMembers(options, recursion, true))), SymbolGroup.GroupKind.CachedMembers, 16);
+						return new SymbolGroup(tracer.GetOrCompute(key, getter ?? (getter = () => EnumerateMembers(tracer, recursion, true))), SymbolGroup.GroupKind.CachedMembers, 16);
 					}
 				} finally {
 					this.inObjectMembers = false;
@@ -41,27 +41,27 @@ namespace PHP.Core.AST.Analysis {
 			}
 		}
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		private IEnumerable<BaseSymbol> EnumerateMembers(DebugTreeTracer options, HashSet<object> recursion, bool deduce) {
+		private IEnumerable<BaseSymbol> EnumerateMembers(DebugTreeTracer tracer, HashSet<object> recursion, bool deduce) {
 			SymbolSet list = SymbolSet.Empty;
 			#region Dynamic members
 			if (deduce) {
 				// TryEnter limits how deeply deduction can nest. Leave is called only when
 				// TryEnter succeeded.
-				if (_rememberedExpressions != null && options.TryEnter()) {
+				if (_rememberedExpressions != null && tracer.TryEnter()) {
 					var ee = _rememberedExpressions;
 					while (ee != null) {
-						var symbols = CompletionVisitor.FindSymbols(options, ee.expression, ee.expressionScope, false, ee.naming);
+						var symbols = CompletionVisitor.FindSymbols(tracer, ee.expression, ee.expressionScope, false, ee.naming);
 						if (!ReferenceEquals(symbols, EmptySymbols)) {
 							foreach (var s in symbols) {
 								if (s is ClassLookup) {
-									var elements = ((ClassLookup)s).LookupMembers(options, recursion);
+									var elements = ((ClassLookup)s).LookupMembers(tracer, recursion);
 									list = list.Append(elements);
 								}
 							}
 						}
 						ee = ee.next;
 					}
-					options.Leave();
+					tracer.Leave();
 				}
 			}
 			#endregion
@@ -95,9 +95,9 @@ namespace PHP.Core.AST.Analysis {
 			if (arrayAccessObject == null) return false;
 			if (arrayAccessObject.HasArrayKeys()) return true;
 			if (arrayAccessObject.GetType() == typeof(ClassInstance)) return true;
-			var asBOI = arrayAccessObject as BaseObjectInstanceSymbol;
-			if (asBOI != null) {
-				if (asBOI.HasRememberedExpressions() || asBOI._dynamicMembers != null || HasDynamicData(asBOI.arrayAccessObject)) return true;
+			var nestedInstance = arrayAccessObject as BaseObjectInstanceSymbol;
+			if (nestedInstance != null) {
+				if (nestedInstance.HasRememberedExpressions() || nestedInstance._dynamicMembers != null || HasDynamicData(nestedInstance.arrayAccessObject)) return true;
 			}
 			return false;
 		}
@@ -109,7 +109,7 @@ namespace PHP.Core.AST.Analysis {
 		public bool HasArrayKeys() {
 			return this.arrayKeys != null && this.arrayKeys.Count > 0;
 		}
-		public virtual SymbolGroup LookupArrayMembers(DebugTreeTracer options, ISet<BaseSymbol> classSeenBefore) {
+		public virtual SymbolGroup LookupArrayMembers(DebugTreeTracer tracer, ISet<BaseSymbol> classSeenBefore) {
 			// If there is no data at all, it returns early, before any cache entry or seen-set is
 			// created.
 			if (!HasDynamicData(arrayAccessObject) && _rememberedExpressions == null) return SymbolGroup.CreateEmpty();
@@ -120,31 +120,31 @@ namespace PHP.Core.AST.Analysis {
 			// This uses the key format of LookupMembers with "[]" added, so member and array
 			// lookups on one instance keep apart in the tracer cache.
 			string key = "<BaseObjectInstanceSymbol:" + GetName() + GetHashCode().ToString("x8") + "[]";
-			return new SymbolGroup(options.GetOrCompute(key, () => EnumerateArrayMembers(options, classSeenBefore)), SymbolGroup.GroupKind.CachedArrayAccess, 16);
+			return new SymbolGroup(tracer.GetOrCompute(key, () => EnumerateArrayMembers(tracer, classSeenBefore)), SymbolGroup.GroupKind.CachedArrayAccess, 16);
 		}
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		private IEnumerable<BaseSymbol> EnumerateArrayMembers(DebugTreeTracer options, ISet<BaseSymbol> classSeenBefore) {
+		private IEnumerable<BaseSymbol> EnumerateArrayMembers(DebugTreeTracer tracer, ISet<BaseSymbol> classSeenBefore) {
 			SymbolSet list = SymbolSet.Empty;
 			#region ArrayAccess
 			if (HasDynamicData(arrayAccessObject)) {
 				list = list.Append(new SymbolGroup(new BaseSymbol[] { (BaseSymbol)arrayAccessObject }, SymbolGroup.GroupKind.List, 16));
 			}
-			if (HasRememberedExpressions() && options.TryEnter()) {
+			if (HasRememberedExpressions() && tracer.TryEnter()) {
 				var ee = _rememberedExpressions;
 				while (ee != null) {
-					var symbols = CompletionVisitor.FindSymbols(options, ee.expression, ee.expressionScope, false, ee.naming);
+					var symbols = CompletionVisitor.FindSymbols(tracer, ee.expression, ee.expressionScope, false, ee.naming);
 					if (!ReferenceEquals(symbols, EmptySymbols)) {
 						foreach (var s in symbols) {
 							var classLookup = s as ClassLookup;
 							if (classLookup != null) {
-								var indexedObject = classLookup.LookupArrayMembers(options, classSeenBefore);
+								var indexedObject = classLookup.LookupArrayMembers(tracer, classSeenBefore);
 								list = list.Append(indexedObject);
 							}
 						}
 					}
 					ee = ee.next;
 				}
-				options.Leave();
+				tracer.Leave();
 			}
 			#endregion
 			return list;

@@ -105,9 +105,9 @@ namespace PHP.Core.AST.Analysis
         /// <summary>
         /// ISymbol name used for comparison.
         /// </summary>
-        private string fullName;
+        private string lowerName;
 
-        private int semanticHash;
+        private int tokenKind;
 
         /// <summary>
         /// Value is complex of flags
@@ -125,21 +125,20 @@ namespace PHP.Core.AST.Analysis
         /// <summary>
         /// Symbol.
         /// </summary>
-        internal BaseSymbol(string name, bool caseSensitive, TextSpan span, int hash, SymbolTypes flags, BaseSymbol parent)
+        internal BaseSymbol(string name, bool caseSensitive, TextSpan span, int tokenKind, SymbolTypes flags, BaseSymbol parent)
         {
             this.SetName(name);
             // The comparison name shares the source name's instance when case-sensitive, which is
             // what HasOriginalCase tests by reference.
             this.SetLowerName(caseSensitive ? this.GetName() : this.GetName().ToLowerInvariant());
             this.SetSpan(span);
-            // The hash is stored as the token kind; GetKind later reads it back as ClassMemberInfo
-            // flags.
-            this.SetTokenKind(hash);
+            // GetKind later reads the token kind back as ClassMemberInfo flags.
+            this.SetTokenKind(tokenKind);
             this.SetParent(parent);
             this.SetSymbolTypes(flags);
         }
 
-        internal BaseSymbol CloneWith(string name, int position)
+        internal BaseSymbol CloneWith(string name, int tokenKind)
         {
             // A shallow copy, so the clone shares its parent and span with this symbol.
             var result = (BaseSymbol)this.MemberwiseClone();
@@ -155,9 +154,9 @@ namespace PHP.Core.AST.Analysis
 
             // Zero means "keep the copied token kind", so zero can never be set as a new value
             // here.
-            if (position != 0)
+            if (tokenKind != 0)
             {
-                result.SetTokenKind(position);
+                result.SetTokenKind(tokenKind);
             }
 
             return result;
@@ -180,8 +179,8 @@ namespace PHP.Core.AST.Analysis
         /// <remarks>
         /// The name is lower cased unless the symbol was created as case sensitive.
         /// </remarks>
-        public string GetLowerName() { return this.fullName; }
-        private void SetLowerName(string value) { this.fullName = value; }
+        public string GetLowerName() { return this.lowerName; }
+        private void SetLowerName(string value) { this.lowerName = value; }
 
         /// <summary>
         /// Gets value indicating that <see cref="GetName"/> is equivalent to <see cref="GetLowerName"/>.
@@ -202,8 +201,8 @@ namespace PHP.Core.AST.Analysis
             // whole-file coordinates.
             return g.MapSpan(GetSpan());
         }
-        public int GetTokenKind() { return this.semanticHash; }
-        protected void SetTokenKind(int value) { this.semanticHash = value; }
+        public int GetTokenKind() { return this.tokenKind; }
+        protected void SetTokenKind(int value) { this.tokenKind = value; }
         public ClassMemberInfo GetKind() { return AccessFlagUtils.ReduceToCategory((ClassMemberInfo)this.GetTokenKind()); }
 
         /// <summary>
@@ -528,20 +527,20 @@ namespace PHP.Core.AST.Analysis
         /// <summary>
         /// Exact type checks: subclasses of these two types do not count.
         /// </summary>
-        internal static bool IsTypeOrFunction(BaseSymbol retnType) { return retnType != null && (retnType.GetType() == typeof(InheritedMemberSymbol) || retnType.GetType() == typeof(ClassProxySymbol)); }
+        internal static bool IsSelfOrParentKeyword(BaseSymbol symbol) { return symbol != null && (symbol.GetType() == typeof(InheritedMemberSymbol) || symbol.GetType() == typeof(ClassProxySymbol)); }
 
         /// <summary>
         /// Built-in PHP type names that never name a class; compared ignoring case.
         /// </summary>
         static HashSet<string> nonClassNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "array", "bool", "boolean", "callable", "int", "integer", "float", "real", "null", "resource", "scalar", "variant", "mixed", "string", "object" };
 
-        protected static bool IsValidClassName(string indexstr)
+        protected static bool IsValidClassName(string name)
         {
-            if (string.IsNullOrEmpty(indexstr)) return false;
+            if (string.IsNullOrEmpty(name)) return false;
             // A class name must begin with a letter, an underscore or a namespace backslash, which
             // rules out names such as "$this" or "1x".
-            if (!char.IsLetter(indexstr[0]) && indexstr[0] != '_' && indexstr[0] != '\\') return false;
-            return !nonClassNames.Contains(indexstr);
+            if (!char.IsLetter(name[0]) && name[0] != '_' && name[0] != '\\') return false;
+            return !nonClassNames.Contains(name);
         }
 
 

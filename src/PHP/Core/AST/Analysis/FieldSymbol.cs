@@ -58,18 +58,15 @@ namespace PHP.Core.AST.Analysis
                 // tag ends up as whichever of @var or @staticvar was found, and it supplies the
                 // summary when the doc block has none.
                 PHPDocBlock.TypeVarDescTag tag = null;
-                var vartag = dl.PHPDoc.GetElement<PHPDocBlock.VarTag>();
                 // A @var without type names falls through to @staticvar, but only for static
                 // fields.
-                if ((tag = vartag) != null && tag.TypeNames != null)
+                if ((tag = dl.PHPDoc.GetElement<PHPDocBlock.VarTag>()) != null && tag.TypeNames != null)
                 {
                     phpDocTypeHint = tag.TypeNames;
                 }
                 else if (IsStatic())
                 {
-                    var staticVarTag = dl.PHPDoc.GetElement<PHPDocBlock.StaticVarTag>();
-
-                    if ((tag = staticVarTag) != null)
+                    if ((tag = dl.PHPDoc.GetElement<PHPDocBlock.StaticVarTag>()) != null)
                         phpDocTypeHint = tag.TypeNames;
                 }
 
@@ -268,25 +265,25 @@ namespace PHP.Core.AST.Analysis
             return null;
         }
         internal override bool CollectLines(
-            List<string> navigateTo, int requestLimit, BaseSymbol requestedSymbol, out TextSpan position)
+            List<string> lines, int indentLevel, BaseSymbol requestedSymbol, out TextSpan span)
         {
-            if (requestLimit > 0)
+            if (indentLevel > 0)
             {
                 string s = GetDeclarationText();
                 // Column 4 matches the indentation added below, so the span covers just the
                 // declaration text.
-                position = new TextSpan()
+                span = new TextSpan()
                 {
                     iStartIndex = 4,
-                    iStartLine = navigateTo.Count,
+                    iStartLine = lines.Count,
                     iEndIndex = 4 + s.Length,
-                    iEndLine = navigateTo.Count
+                    iEndLine = lines.Count
                 };
-                navigateTo.Add(GetIndent(requestLimit) + s + StringTable.Get(1632540080));
+                lines.Add(GetIndent(indentLevel) + s + StringTable.Get(1632540080));
 
             }
             else
-                ((ClassSymbol)GetParent()).CollectLines(navigateTo, requestLimit, requestedSymbol, out position);
+                ((ClassSymbol)GetParent()).CollectLines(lines, indentLevel, requestedSymbol, out span);
 
             return true;
         }

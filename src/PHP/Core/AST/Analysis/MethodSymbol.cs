@@ -120,9 +120,9 @@ namespace PHP.Core.AST.Analysis
         /// Besides the base members, adds the __METHOD__ constant, the class pseudo-members, and
         /// $this when the method is not static.
         /// </summary>
-        public override IEnumerable<BaseSymbol> FindSymbols(DebugTreeTracer/*!*/module, BaseSymbol.SymbolTypes types)
+        public override IEnumerable<BaseSymbol> FindSymbols(DebugTreeTracer/*!*/tracer, BaseSymbol.SymbolTypes types)
         {
-            var members = base.FindSymbols(module, types);
+            var members = base.FindSymbols(tracer, types);
 
             if (SymbolFlags.HasFunctionOrMethod(types))   // interesting to access parent's __METHOD__ const
                 members = EnumerableExtensions.Concat(members, new BaseSymbol[] { GetConstant() });
@@ -151,16 +151,16 @@ namespace PHP.Core.AST.Analysis
         }
 
         /// <summary>
-        /// A positive position produces doc lines plus the signature; zero or a negative position
-        /// delegates to the containing class.
+        /// A positive indent level produces doc lines plus the signature; zero or a negative indent
+        /// level delegates to the containing class.
         /// </summary>
-        internal override bool CollectLines(List<string> lines, int position, BaseSymbol editorContext, out TextSpan editorSpan)
+        internal override bool CollectLines(List<string> lines, int indentLevel, BaseSymbol editorContext, out TextSpan editorSpan)
         {
-            if (position > 0)
+            if (indentLevel > 0)
             {
-                AppendDocLines(lines, position);
+                AppendDocLines(lines, indentLevel);
 
-                string prefix = BaseSymbol.GetIndent(position);
+                string prefix = BaseSymbol.GetIndent(indentLevel);
 
                 // The editor span is an empty span at the start of the signature line that is
                 // about to be added.
@@ -170,7 +170,7 @@ namespace PHP.Core.AST.Analysis
             }
             else
             {
-                ((ClassSymbol)GetParent()).CollectLines(lines, position, editorContext, out editorSpan);
+                ((ClassSymbol)GetParent()).CollectLines(lines, indentLevel, editorContext, out editorSpan);
             }
 
             return true;
