@@ -66,7 +66,7 @@ internal sealed partial class CommentTagScanner
     /// <param name="pragmaCtlVal">Control's value.</param>
     /// <param name="from">The source language.</param>
     /// <returns>Enumeration containing parsed pragma: Tuple(start location, end location, pragma name, pragma value).</returns>
-    internal static IEnumerable<Tuple<int, int, string, int>> CreateScanner(
+    internal static IEnumerable<Tuple<int, int, string, int>> ParsePragmaControl(
         string pragmaCtlVal, string from, ICommentSource language)
     {
         // Each pass reads a name token, skips separators, then reads a value token. Example:

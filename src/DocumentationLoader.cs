@@ -19,7 +19,7 @@ static class DocumentationLoader
 
         if (withinProgressFeedback != null)
         {
-            withinProgressFeedback.FeedbackSetDoomedReason(string.Format(ErrorMessages.ResourceText26(), library.XmlDocFileName));
+            withinProgressFeedback.SetProgressText(string.Format(ErrorMessages.ResourceText26(), library.XmlDocFileName));
         }
 
         try
@@ -44,7 +44,7 @@ static class DocumentationLoader
             // it returns early, succeeds or throws.
             if (withinProgressFeedback != null)
             {
-                withinProgressFeedback.FeedbackSetDoomedReason(null);
+                withinProgressFeedback.SetProgressText(null);
             }
         }
     }
@@ -120,8 +120,7 @@ static class DocumentationLoader
                                 {
                                     // The documented constructor name is replaced by the PHP
                                     // special constructor name so it matches the method symbol.
-                                    var ctorName = global::PHP.Core.Reflection.DObject.SpecialMethodNames.Construct;
-                                    methodName = ctorName.Value;
+                                    methodName = global::PHP.Core.Reflection.DObject.SpecialMethodNames.Construct.Value;
                                 }
 
                                 // first method of the type with this name gets the documentation

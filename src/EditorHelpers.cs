@@ -852,7 +852,7 @@ internal static class EditorHelpers
     /// <summary>
     /// Gets the texttiew view.
     /// </summary>
-    public static ITextView GetTextViewBuffer(this IVsTextView textView)
+    public static ITextView GetWpfTextView(this IVsTextView textView)
     {
         Object value;
         if (!(textView is IVsUserData))
@@ -1015,7 +1015,7 @@ internal static class EditorHelpers
     /// <summary>
     /// Gets the file path of the buffer behind the specified text view.
     /// </summary>
-    public static string GetTextViewContent(this IVsTextView textView)
+    public static string GetTextViewFilePath(this IVsTextView textView)
     {
         return GetBufferFilePath(textView.GetTextLines());
     }
@@ -1081,19 +1081,18 @@ internal static class EditorHelpers
     /// Gets index of the specified token in the list of tokens.
     /// </summary>
     /// <param name="currentToken">The token which contains current caret position.</param>
-    public static int FindTokenIndex(this TokenInfo[] tokens, int line, ref TokenInfo currentToken)
+    public static int FindTokenIndex(this TokenInfo[] tokens, int column, ref TokenInfo currentToken)
     {
         for (int i = 0, len = tokens.Length; i < len; ++i)
         {
             int start = tokens[i].StartIndex;
             int end = tokens[i].EndIndex;
 
-            // The "line" argument is compared against token character indexes, which makes it a
-            // column. If the first token starts after it, no later token can contain it.
-            if (i == 0 && start > line)
+            // If the first token starts after the column, no later token can contain it.
+            if (i == 0 && start > column)
                 return -1;
 
-            if (line >= start && line <= end)
+            if (column >= start && column <= end)
             {
                 currentToken = tokens[i];
                 return i;

@@ -75,7 +75,7 @@ sealed internal class PhpLibraryService : SLibraryService, IVsSimpleLibrary2, IP
             this._partial.OnItemRemoved(context);
     }
 
-    public void AddSymbols(PhpLanguage.ProjectWatcher context, string filename)
+    public void RemoveFileSymbols(PhpLanguage.ProjectWatcher context, string filename)
     {
         if (this._partial != null)
             this._partial.OnItemRenamed(context, filename);
@@ -89,7 +89,7 @@ sealed internal class PhpLibraryService : SLibraryService, IVsSimpleLibrary2, IP
 
     void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher) { AddSymbols(watcher); }
     void IPhpLibraryService.Unregister(PhpLanguage.ProjectWatcher watcher) { RemoveSymbols(watcher); }
-    void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher, string fileName) { AddSymbols(watcher, fileName); }
+    void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher, string fileName) { RemoveFileSymbols(watcher, fileName); }
     void IPhpLibraryService.Register(PhpLanguage.ProjectWatcher watcher, GlobalCodeSymbol globalCode, string fileName) { AddSymbols(watcher, globalCode, fileName); }
 
     // Methods implementing IVsSimpleLibrary2 interface

@@ -65,7 +65,7 @@ internal sealed class PhpContainedLanguage2 : IVsContainedLanguage
         // would then throw.
         var source = language.GetOrCreateSource(container) as PhpSource;
 
-        ITextView view = EditorHelpers.GetTextViewBuffer(textView);
+        ITextView view = EditorHelpers.GetWpfTextView(textView);
         var manager = language.CreateCodeWindowManager(EditorHelpers.GetCodeWindow(textView), source);
         language.AddCodeWindowManager(manager);
 
@@ -133,7 +133,7 @@ internal sealed class PhpContainedLanguage2 : IVsContainedLanguage
     private static IVsDropdownBar GetDropdownBar(IVsTextView textView)
     {
         IVsDropdownBar value;
-        EditorHelpers.GetTextViewBuffer(textView).Properties.TryGetProperty(typeof(IVsDropdownBar), out value);
+        EditorHelpers.GetWpfTextView(textView).Properties.TryGetProperty(typeof(IVsDropdownBar), out value);
         return value;
     }
 

@@ -59,8 +59,7 @@ internal sealed class PhpDocCommentReader : DocCommentSource
                     MethodDecl m = docElement as MethodDecl;
                     if (f != null)
                     {
-                        var ss = f.Signature;
-                        p = ss.FormalParams;
+                        p = f.Signature.FormalParams;
                     }
                     else if (m != null)
                     {

@@ -46,7 +46,7 @@ internal sealed class PhpViewCreationListener : IVsTextViewCreationListener
             if (DocumentNavigator.TryGetFrameInfo(pView, out hierarchy, out itemId) && phpLanguage.OpenedByPhpEditor(itemId, hierarchy, true)) return true;
 
             //Check by document
-            if (phpLanguage.IsAssociatedToPhpLanguage(EditorHelpers.GetTextViewContent(pView))) return true;
+            if (phpLanguage.IsAssociatedToPhpLanguage(EditorHelpers.GetTextViewFilePath(pView))) return true;
         }
         catch
         {
@@ -78,7 +78,7 @@ internal sealed class PhpViewCreationListener : IVsTextViewCreationListener
 
     private void AttachToProjection(IVsTextView textView)
     {
-        var tmp1 = EditorHelpers.GetTextViewBuffer(textView);
+        var tmp1 = EditorHelpers.GetWpfTextView(textView);
         // only projection buffers (mixed content) are attached
         var tmp2 = tmp1.TextBuffer as IProjectionBuffer;
         if (tmp2 == null) return;

@@ -53,7 +53,7 @@ internal sealed class SourceSelectionHandler : CommandFilter
             // left.
             if (formatSelection)
             {
-                ReformatSelection(EditorHelpers.GetTextViewBuffer(TextView).Selection, "object");
+                ReformatSelection(EditorHelpers.GetWpfTextView(TextView).Selection, "object");
             }
             else
             {

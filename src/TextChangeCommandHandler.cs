@@ -67,7 +67,7 @@ internal sealed class TextChangeCommandHandler : CommandFilter
 
         if (textView == null)
             return null;
-        ITextView wpfTextView = EditorHelpers.GetTextViewBuffer(textView);
+        ITextView wpfTextView = EditorHelpers.GetWpfTextView(textView);
         
         if (wpfTextView == null)
             return null;

@@ -48,7 +48,7 @@ internal sealed class TextViewWrapper :
 
         // Registered on the view's buffer so ResolveTextView can find this wrapper from the plain
         // inner view.
-        EditorHelpers.GetTextViewBuffer(subView).Properties.AddProperty(typeof(TextViewWrapper), this);
+        EditorHelpers.GetWpfTextView(subView).Properties.AddProperty(typeof(TextViewWrapper), this);
     }
     #endregion
 
@@ -67,7 +67,7 @@ internal sealed class TextViewWrapper :
         TextViewWrapper wrapper = view as TextViewWrapper;
         if (wrapper == null && view is IVsUserData)
         {
-            var wrappee = EditorHelpers.GetTextViewBuffer(view);
+            var wrappee = EditorHelpers.GetWpfTextView(view);
             if (wrappee != null)
             {
                 try

@@ -5,7 +5,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using Microsoft.VisualStudio.Package;
 
 /// <summary>
-/// Parse request that moves itself onto the resolved view. Requires a non-null phpProject that has
+/// Parse request that moves itself onto the resolved view. Requires a non-null source that has
 /// a buffer coordinator, and throws otherwise.
 /// </summary>
 internal sealed class ViewParseRequest : Microsoft.VisualStudio.Package.ParseRequest
@@ -13,21 +13,21 @@ internal sealed class ViewParseRequest : Microsoft.VisualStudio.Package.ParseReq
     private readonly IVsTextBufferCoordinator coord;
 
     public ViewParseRequest(int line, int col, TokenInfo info, string text, string fileName,
-        ParseReason reason, IVsTextView view, AuthoringSink sink, bool synchronous, PhpSource phpProject)
+        ParseReason reason, IVsTextView view, AuthoringSink sink, bool synchronous, PhpSource source)
         : base(line, col, info, text, fileName, reason, view, sink, synchronous)
     {
-        if (phpProject == null)
+        if (source == null)
         {
-            throw new ArgumentNullException("phpProject");
+            throw new ArgumentNullException("source");
         }
 
-        if (!phpProject.HasBufferCoordinator())
+        if (!source.HasBufferCoordinator())
         {
             throw new InvalidOperationException();
         }
 
         // make sure we have a correct buffer in the ParseRequest
-        this.coord = phpProject.GetBufferCoordinator();
+        this.coord = source.GetBufferCoordinator();
         IVsTextView correctView = TextViewWrapper.ResolveTextView(view);
 
         // correct the line and col numbers if we swiched to other view
@@ -37,7 +37,7 @@ internal sealed class ViewParseRequest : Microsoft.VisualStudio.Package.ParseReq
             // primary to the secondary buffer before it is stored.
             if (line != 0 || col != 0)
             {
-                TextBufferCoordinatorExtensions.MapPrimaryToSecondaryPosition(phpProject.GetBufferCoordinator(), ref line, ref col, true);
+                TextBufferCoordinatorExtensions.MapPrimaryToSecondaryPosition(source.GetBufferCoordinator(), ref line, ref col, true);
             }
 
             View = correctView;

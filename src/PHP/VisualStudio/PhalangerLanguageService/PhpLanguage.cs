@@ -1249,7 +1249,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
         /// </summary>
         private bool GetMappedCaretColumn(PhpSource source, IVsTextView txtView, out int reportedLine, out int reportedColumn)
         {
-            ITextView textView = EditorHelpers.GetTextViewBuffer(txtView);
+            ITextView textView = EditorHelpers.GetWpfTextView(txtView);
             var position = textView.Caret.Position.BufferPosition;
 
             // The cached mapping is reused only while both the caret buffer offset and the file
@@ -2212,7 +2212,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
             /// Shows the reason of a long operation (e.g. loading a library's documentation) in the
             /// status bar; null clears it.
             /// </summary>
-            internal void FeedbackSetDoomedReason(string reason)
+            internal void SetProgressText(string reason)
             {
                 SetStatusBarText(reason ?? string.Empty);
             }
@@ -2460,7 +2460,7 @@ namespace PHP.VisualStudio.PhalangerLanguageService
                         removed = files.Remove(path);
                     }
                     if (removed)
-                        GetLanguageService().GetProjectRegistry().AddSymbols(this, path);
+                        GetLanguageService().GetProjectRegistry().RemoveFileSymbols(this, path);
 
                     RemoveFileWatcher(path);
                 }
