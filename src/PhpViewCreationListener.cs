@@ -46,7 +46,7 @@ internal sealed class PhpViewCreationListener : IVsTextViewCreationListener
             if (DocumentNavigator.TryGetFrameInfo(pView, out hierarchy, out itemId) && phpLanguage.OpenedByPhpEditor(itemId, hierarchy, true)) return true;
 
             //Check by document
-            if (phpLanguage.IsAssociatedToPhpLanguage(EditorHelpers.GetTextViewContent(pView))) return true;
+            if (phpLanguage.IsAssociatedToPhpLanguage(EditorHelpers.GetTextViewFilePath(pView))) return true;
         }
         catch
         {
@@ -78,7 +78,7 @@ internal sealed class PhpViewCreationListener : IVsTextViewCreationListener
 
     private void AttachToProjection(IVsTextView textView)
     {
-        var wpfView = EditorHelpers.GetTextViewBuffer(textView);
+        var wpfView = EditorHelpers.GetWpfTextView(textView);
         // only projection buffers (mixed content) are attached
         var projection = wpfView.TextBuffer as IProjectionBuffer;
         if (projection == null) return;
