@@ -785,7 +785,7 @@ namespace PHP.Core.AST.Analysis
                 catch
                 {
                     xmlKeywords = BaseSymbol.EmptySymbols;
-                    return xmlKeywords;
+                    return BaseSymbol.EmptySymbols;
                 }
             }
 
